@@ -1,0 +1,7 @@
+using Godot;
+
+[Tool]
+public partial class BYWZSprite : AdobeAnimateSpriteBase
+{
+    
+}

@@ -1,0 +1,40 @@
+using Godot;
+
+public partial class DialogBoxReStart : DialogPopup
+{
+	public override void _Ready()
+	{
+		base._Ready();
+		GetNode<BaseButton>("%TrueButton").Pressed += TrueButtonPressed;
+		GetNode<BaseButton>("%FalseButton").Pressed += FalseButtonPressed;
+	}
+
+	/// <summary>
+	/// True按钮按下(重启关卡)
+	/// </summary>
+	public void TrueButtonPressed()
+	{
+		if (Global.Instance.enterLevelMode == "OnlineLevel")
+		{
+			// Not awaited, so the reload below goes ahead without waiting for the failure report.
+			_ = InternetServerManager.Instance.OnlineLevelPost("failure");
+		}
+		var tdNew = TowerDefenseManager.Instance?.currentControl;
+		// A freed control or a level with no name skips the progress deletion, but the scene still
+		// reloads.
+		var levelName = IsInstanceValid(tdNew) ? tdNew.levelConfig?.name : null;
+		if (!string.IsNullOrEmpty(levelName))
+			GameSaveManager.Instance.DeleteLevelProgress(levelName, tdNew.ModLevelIdentity);
+		else
+			GD.PushWarning("[ReStart] 缺少当前关卡信息，跳过进度清理直接重载。");
+		SceneManager.Instance.ReloadScene(restart: true);
+	}
+
+	/// <summary>
+	/// False按钮按下
+	/// </summary>
+	public void FalseButtonPressed()
+	{
+		CloseDialog();
+	}
+}

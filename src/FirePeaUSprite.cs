@@ -1,0 +1,4 @@
+using Godot;
+using Godot.Collections;
+
+public partial class FirePeaUSprite : AdobeAnimateSpriteBase { }

@@ -1,0 +1,4 @@
+using Godot;
+
+[GlobalClass]
+public partial class GloomSquidBigSplatsPartcles : GPUParticles2DOnece;

@@ -1,0 +1,10 @@
+using Godot;
+using PlantsVsZombies.Asset.Anime.FrameSystem;
+
+namespace PlantsVsZombies.Asset.Anime.Character.Plant.Chapter9.CactusQX
+{
+    [Tool]
+    public partial class CactusQXSprite : AdobeAnimateSpriteBase
+    {
+    }
+}

@@ -1,0 +1,61 @@
+using System.Collections.Frozen;
+using Godot;
+using PlantsVsZombies.Entity.Character;
+using PlantsVsZombies.Level.TowerDefense;
+using PlantsVsZombies.Tool.Service.ConfigService;
+using PlantsVsZombies.Tool.Service.Event;
+using PlantsVsZombies.Tool.Service.ResourceService;
+using Environment = PlantsVsZombies.Tool.Service.ConfigService.Environment;
+
+namespace PlantsVsZombies.Plant.Chapter8;
+
+[Tool]
+[ScriptPath("res://Asset/Anime/Character/Plant/Chapter8/HypnoBean/Scene/TowerDefensePlantHypnoBean.cs")]
+public partial class TowerDefensePlantHypnoBean : TowerDefensePlant
+{
+    private ExplodeComponent _explodeComponent;
+
+    public override void _Ready()
+    {
+        base._Ready();
+
+        // In the editor the component is never fetched, so the field stays null there.
+        if (Engine.IsEditorHint()) return;
+        _explodeComponent = componentManager.GetRuntime<ExplodeComponent>();
+        _explodeComponent.OnExplode += Explode;
+    }
+
+    public override void _ExitTree()
+    {
+        base._ExitTree();
+        // Skips unsubscribing when the component was never fetched or is already released.
+        if (_explodeComponent?.IsReleased == false) _explodeComponent.OnExplode -= Explode;
+    }
+
+    public void Explode()
+    {
+        if (IsInstanceValid(targetZombie))
+        {
+            targetZombie.WakeUp();
+            if (targetZombie.camp != camp)
+            {
+                // Only the targeted zombie can drop sun: bit 8 of unUseBuffFlags must be clear and
+                // it must have no SpecialHelmet.
+                if ((targetZombie.instance.unUseBuffFlags & 8) == 0
+                    && !targetZombie.instance.ArmorHas("SpecialHelmet"))
+                    BrainSunCreate(targetZombie.GetLogicalGlobalPosition(), 100);
+                targetZombie.Hypnoses();
+            }
+        }
+
+        if (IsInstanceValid(cell))
+        {
+            foreach (var c in cell.characterList)
+            {
+                // Same-camp characters are woken but not hypnotized.
+                if (c.instance.sleep) c.WakeUp();
+                if (c.camp != camp) c.Hypnoses();
+            }
+        }
+    }
+}

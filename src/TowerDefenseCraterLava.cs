@@ -1,0 +1,7 @@
+using Godot;
+using Godot.Collections;
+
+[Tool]
+public partial class TowerDefenseCraterLava : TowerDefenseCrater
+{
+} // class TowerDefenseCraterLava

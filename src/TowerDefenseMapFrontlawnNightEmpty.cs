@@ -1,0 +1,7 @@
+using Godot;
+using Godot.Collections;
+using Godot.Bridge;
+
+public partial class TowerDefenseMapFrontlawnNightEmpty : TowerDefenseMapRevealOnEnter
+{
+}

@@ -1,0 +1,6 @@
+using Godot;
+
+[Tool]
+public partial class TowerDefensePlantHypnoShroomBackup : TowerDefensePlantHypnoShroom
+{
+}

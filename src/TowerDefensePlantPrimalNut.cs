@@ -1,0 +1,6 @@
+using Godot;
+using Godot.Collections;
+[Tool]
+public partial class TowerDefensePlantPrimalNut: TowerDefensePlant
+{
+}
