@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using FairyGUI;
 using Godot;
-using TowerDefenseEnum;
+using static TowerDefenseEnum;
 using Vector2IExtensions = TowerDefense.Gameplay.Traversal.Vector2IExtensions;
 
 public partial class BulletField : Node2D

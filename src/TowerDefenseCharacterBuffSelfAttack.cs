@@ -1,5 +1,5 @@
 using Godot;
-using StateMachine;
+using static StateMachine;
 using System;
 
 [GlobalClass]

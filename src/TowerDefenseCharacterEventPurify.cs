@@ -1,5 +1,5 @@
 using Godot;
-using Global;
+using static Global;
 
 /// <summary>
 ///     清除植物预卡特效.

@@ -1,5 +1,5 @@
 using Godot;
-using Global;
+using static Global;
 using ZLogger;
 
 /// <summary>

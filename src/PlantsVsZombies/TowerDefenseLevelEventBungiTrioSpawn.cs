@@ -1,5 +1,7 @@
 namespace PlantsVsZombies;
 
+using global::Godot;
+
 /// <summary>
 /// 触发3只蹦极僵尸的伏击生成。
 /// </summary>
@@ -11,7 +13,7 @@ public partial class TowerDefenseLevelEventBungiTrioSpawn : TowerDefenseLevelEve
         return "LEVLE_EVENT_BUNGI_TRIO_SPAWN";
     }
 
-    public override Godot.Collections.Dictionary Export()
+    public override global::Godot.Collections.Dictionary Export()
     {
         // Saved level data records this event under this name.
         return new()

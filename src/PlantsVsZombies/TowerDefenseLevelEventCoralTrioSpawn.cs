@@ -1,5 +1,7 @@
 namespace PlantsVsZombies;
 
+using global::Godot;
+
 /// <summary>
 /// 触发3只珊瑚僵尸的伏击生成。
 /// </summary>
@@ -11,7 +13,7 @@ public partial class TowerDefenseLevelEventCoralTrioSpawn : TowerDefenseLevelEve
         return "LEVLE_EVENT_CORAL_TRIO_SPAWN";
     }
 
-    public override Godot.Collections.Dictionary Export()
+    public override global::Godot.Collections.Dictionary Export()
     {
         // Saved level data identifies this event by this name.
         return new()

@@ -1,6 +1,6 @@
 namespace PlantsVsZombies;
 
-using Godot;
+using global::Godot;
 
 [Tool]
 public partial class TowerDefensePlantSpikeBomb : TowerDefensePlant

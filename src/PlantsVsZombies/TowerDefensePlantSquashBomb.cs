@@ -1,6 +1,6 @@
 namespace PlantsVsZombies;
 
-using Godot;
+using global::Godot;
 
 
 [Tool]
@@ -71,7 +71,7 @@ public partial class TowerDefensePlantSquashBomb : TowerDefensePlant
 				if (!GodotObject.IsInstanceValid(createdSquash))
 					continue;
 				InheritSandboxTeam(createdSquash);
-				var spawnPayload = new Godot.Collections.Dictionary
+				var spawnPayload = new global::Godot.Collections.Dictionary
 				{
 					["plant_play_audio"] = false
 				};

@@ -110,8 +110,6 @@ public partial class XW2DViewport : Control
     private readonly Color _localYAxisColor = new(0.32f, 0.95f, 0.48f, 0.96f);
     private readonly Color _rulerMeasureColor = new(1f, 0.72f, 0.18f, 0.98f);
     private readonly List<CanvasLayer> _canvasLayerCache = new();
-    private readonly Dictionary<Node, DragTransformState> _dragStartStates = new();
-    private readonly Dictionary<Node, PivotTransformState> _pivotStartStates = new();
     private readonly Dictionary<long, DroppedResourceBatch> _droppedResourceBatches = new();
     /// <summary>
     /// Batch ids start at 1 and are the keys of _droppedResourceBatches.
@@ -124,11 +122,7 @@ public partial class XW2DViewport : Control
     private int _pointEditBeforeSelectedIndex = -1;
     private int _selectedPointIndex = -1;
     private readonly List<CanvasItem> _listSelectCandidates = new();
-    private readonly List<float> _verticalGuides = new();
-    private readonly List<float> _horizontalGuides = new();
     private int _guideDragIndex = -1;
-    private readonly List<float> _smartSnapXTargets = new();
-    private readonly List<float> _smartSnapYTargets = new();
     private Vector2 _moveSnapStep = new(8f, 8f);
     /// <summary>
     /// A 15 degree step gives 24 snapped angles per full turn.

@@ -86,15 +86,6 @@ namespace DALVEVAN.ModEditor.ScriptEditor
         private int _hoverColumn;
         private int _hoverGeneration;
 
-        private readonly System.Collections.Generic.Dictionary<string, ScriptTabInfo> _openTabs = new();
-        private readonly List<string> _tabKeys = new();
-        private string _currentTabKey;
-        private readonly List<XWCSharpIdeService.LocationResult> _referenceLocations = new();
-        /// <summary>
-        /// Passing false means no BOM is written when scripts are saved.
-        /// </summary>
-        private static readonly UTF8Encoding ScriptUtf8 = new(false);
-
         #endregion
 
         /// <summary>
