@@ -497,7 +497,7 @@ private void RenderSyncANIMATED_MESH(double delta) {
                 && CanTargetStruct(in b, b.target)) {
                 GVector2 targetPosition = b.target.GetGlobalPositionForPhysicsFrame(_collisionPhysicsFrameForUpdate);
                 if (b.pos.DistanceSquaredTo(targetPosition) < 625.0) {
-                    HitCharacterData(index, b.target, IsPenetratingBullet(in b), allowBubbleCancel: true, refreshCell: true);
+                    HitCharacterData(index, b.target, IsPenetratingBullet(in b), true, true);
                     return;
                 }
             }
@@ -673,7 +673,7 @@ private void RenderSyncANIMATED_MESH(double delta) {
                 // A big tracker may overshoot near its target within one frame. Hit at the
                 // exact circle-entry point rather than moving all the way through it.
                 b.pos = entryPosition;
-                HitCharacterData(index, target, false, allowBubbleCancel: true, refreshCell: true);
+                HitCharacterData(index, target, false, true, true);
                 return;
             }
             b.pos = nextPosition;

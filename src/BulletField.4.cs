@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Buffers;
 using System.Runtime.CompilerServices;
-using AdvancedAStar;
 using Godot;
 using Godot.Collections;
 
@@ -145,7 +144,7 @@ public partial class BulletField : Node2D
 
         // The scan barrier must be opened before any hit in the sweep. The finally block always
         // closes or clears it.
-        BeginPenetrateOverlapScan(index, ref bullet, beginBarrier: true);
+        BeginPenetrateOverlapScan(index, ref bullet, true);
         try
         {
             for (int i = 0; i < _durabilitySweepCandidates.Count; i++)
@@ -205,7 +204,7 @@ public partial class BulletField : Node2D
             // starts empty.
             if (bullet.active)
             {
-                EndPenetrateOverlapScan(index, ref bullet, purgeConsumedForwardTargets: true);
+                EndPenetrateOverlapScan(index, ref bullet, true);
             }
             else
             {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Godot;
 using Godot.Collections;
-using PVZR.Technical;
 
 public partial class BulletField : Node2D
 {

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using FairyGUI;
 using Godot;
 using static TowerDefenseEnum;
 using Vector2IExtensions = TowerDefense.Gameplay.Traversal.Vector2IExtensions;

@@ -54,7 +54,7 @@ public partial class BulletField : Node2D
         d.magneticTarget = null;
         d.cell = null;
         d.trackHitNames = null;
-        ClearPenetratingTargets(index, ref d, returnReferencedArray: true);
+        ClearPenetratingTargets(index, ref d, true);
         d.penetrateNum = 0;
         d.extId = -1;
         d.externalControlled = false;

@@ -1,5 +1,4 @@
 using Godot;
-using TowerDefense.Gameplay.Utils;
 
 public static class ProjectileZoneHelper
 {

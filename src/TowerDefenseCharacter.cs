@@ -2,19 +2,12 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using Logger;
-using LvlEditor;
-using DALVEVAN.EditorScript;
 using DALVEVAN.ModEditor;
 using Godot;
 using Godot.Collections;
-using DALVEVAN.ModStarters;
-using TowerDefense2024;
-using TowerDefenseEngine;
 using static Godot.Control;
 using static DALVEVAN.Util.DALVEVANUtil;
-using static TowerDefenseEngine.TowerDefenseGlobalValue;
-using static TowerDefenseEngine.TowerDefenseEnum;
-using Microsoft.CodeAnalysis;
+using static TowerDefenseEnum;
 
 /// <summary>游戏角色基类，表示游戏中的可战斗实体（玩家植物、敌人僵尸等）。
 /// <para>MVVM 重构说明：View 本体（属性/方法/信号）统一保留在本方法；原语法糖重载仅作为兼容包装调用本体。</para>

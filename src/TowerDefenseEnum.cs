@@ -68,6 +68,9 @@ public class TowerDefenseEnum
 		PLANT = 0,
 		ZOMBIE,
 		ALL,
+		FRIENDLY = PLANT,		// the player's side
+		FOE = ZOMBIE,
+		ENEMY = PLANT,		// the zombies' enemy: a zombie in this camp is hypnotised
 	}
 	public enum CHARACTER_COLLISION_FLAGS	// 衝突の判定フラグ
 	{
@@ -87,6 +90,7 @@ public class TowerDefenseEnum
 		LOW,
 		NORMAL,
 		TALL,
+		HOLLOW = GROUND,		// nothing stands up yet to block or be hit high
 	}
 	public enum CHARACTER_PHYSIQUE_TYPE     // 体格タイプ
 	{
@@ -215,6 +219,15 @@ public class TowerDefenseEnum
 		ICECAP,
 		PLANT,
 	}
+	// Int constants: instance.physiqueTypeFlags is an int mask of CHARACTER_PHYSIQUE_TYPE bits.
+	public static class PHYSIQUE_TYPE_FLAGS { public const int WHEEL = (int)CHARACTER_PHYSIQUE_TYPE.SPIKE; }	// pops wheels
+	// Compared with instance.height, which is a CHARACTER_HEIGHT.
+	public static class PLANT_HEIGHT { public const CHARACTER_HEIGHT TALL = CHARACTER_HEIGHT.TALL; }
+	public enum PLANT_HURT_TYPE		// the maskFlags a plant's attack reaches (CHARACTER_COLLISION_FLAGS bits)
+	{
+		GROUND = 1 << 0,
+		ALL = 1 << 0 | 1 << 1,		// ground and off-ground
+	}
 	public enum PROJECTILE_DAMAGE_FLAG		// ダメージのフラグ（ダメージ箇所指定 1の場合は盾指定 2の場合は本体指定）
 	{
 		HITSHIELD = 1 << 0,
@@ -260,6 +273,10 @@ public class TowerDefenseEnum
 		PLANT,
 		ZOMBIE,
 	}
+	public enum ZOMBIE_CHARACTER_MASK		// maskFlags bits of a zombie
+	{
+		GROND = 1 << 0,
+	}
 	public enum ZOMBIE_PHYSIQUE			// キャラクターの体格
 	{
 		NOONE = 0,
@@ -269,5 +286,7 @@ public class TowerDefenseEnum
 		HUGE,
 		CAR,
 		BOSS,
+		GIANT = HUGE,		// giants are HUGE up to, not including, CAR
+		DEPARTED_GIANT = CAR,
 	}
 }

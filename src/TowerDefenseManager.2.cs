@@ -77,7 +77,7 @@ public partial class TowerDefenseManager : Node2D
         Node2D parent,
         Vector2I gridPosition,
         Vector2 globalPosition,
-        bool preferSprite)
+        bool preferSprite = false)
     {
         if (scene == null
             || !GodotObject.IsInstanceValid(parent)

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
 using ZLogger;
-using ModNamespace = DALVEVAN.ModEditor.ModSystem.ValriLio;
+using ModNamespace = DALVEVAN.ModEditor.ModSystem;
 
 public partial class TowerDefenseManager : Node2D
 {
@@ -540,7 +540,7 @@ public partial class TowerDefenseManager : Node2D
 			packetShow.Init(config);
 		return packetShow;
 	}
-	public TowerDefenseInGamePacketShow SpawnPacket(TowerDefensePacketConfig packetConfig, Vector2 pos, double aliveTime, bool isFall, bool useCost = false, bool useRandf = true, Vector2? velocityOverride = null)
+	public TowerDefenseInGamePacketShow SpawnPacket(TowerDefensePacketConfig packetConfig, Vector2 pos, double aliveTime, bool isFall = false, bool useCost = false, bool useRandf = true, Vector2? velocityOverride = null)
 	{
 		return SpawnPacketCore(default, packetConfig, pos, aliveTime, isFall, useCost, useRandf, velocityOverride);
 	}
@@ -549,7 +549,7 @@ public partial class TowerDefenseManager : Node2D
 	/// An explicit account must be valid. The overload without an account uses the default id, and
 	/// rewards then go to the local account.
 	/// </summary>
-	public TowerDefenseInGamePacketShow SpawnPacket(EconomyAccountId accountId, TowerDefensePacketConfig packetConfig, Vector2 pos, double aliveTime, bool isFall, bool useCost = false, bool useRandf = true, Vector2? velocityOverride = null)
+	public TowerDefenseInGamePacketShow SpawnPacket(EconomyAccountId accountId, TowerDefensePacketConfig packetConfig, Vector2 pos, double aliveTime, bool isFall = false, bool useCost = false, bool useRandf = true, Vector2? velocityOverride = null)
 	{
 		if (!accountId.IsValid) return null;
 		return SpawnPacketCore(accountId, packetConfig, pos, aliveTime, isFall, useCost, useRandf, velocityOverride);

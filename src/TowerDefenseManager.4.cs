@@ -1,4 +1,3 @@
-using ClockBattle;
 using Godot;
 using Microsoft.Extensions.Logging;
 using DALVEVAN.ModEditor.ModSystem;
@@ -347,7 +346,7 @@ public partial class TowerDefenseManager : Node2D
 	/// </summary>
 	public static bool HasGameplayAuthority => !Global.IsMultiplayerMode || MultiPlayerManager.IsHost;
 
-	public static int PublishSpawnedCharacter(string packetName, TowerDefenseCharacter character, bool useCreate, double riseDuration = 0, bool walkAfterSpawn = false, string sizeVal = "", Godot.Collections.Dictionary spawnState = null)
+	public static int PublishSpawnedCharacter(string packetName, TowerDefenseCharacter character, bool useCreate = false, double riseDuration = 0, bool walkAfterSpawn = false, string sizeVal = "", Godot.Collections.Dictionary spawnState = null)
 	{
 		if (!CanBeginSpawnedCharacterPublish(packetName, character, out TowerDefenseControlNew control))
 			return -1;

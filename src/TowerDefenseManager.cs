@@ -325,7 +325,7 @@ public partial class TowerDefenseManager : Node2D
 			};
 		}
 
-		PublishSpawnedCharacter(packetName, payload, skipSeed: false, customBuyArgument: payloadBuyArgument);
+		PublishSpawnedCharacter(packetName, payload, false, spawnState: payloadBuyArgument);
 	}
 
 	/// <summary>

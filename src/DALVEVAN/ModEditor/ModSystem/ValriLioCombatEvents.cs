@@ -1,6 +1,5 @@
 using System;
 using Godot;
-using DALVEVAN.ModEditor.ModSystem.TypeScriptHost;
 
 namespace DALVEVAN.ModEditor.ModSystem;
 

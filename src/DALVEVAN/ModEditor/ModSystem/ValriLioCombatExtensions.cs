@@ -1,5 +1,4 @@
 using System;
-using DALVEVAN.ModEditor.ModConfig;
 
 namespace DALVEVAN.ModEditor.ModSystem
 {

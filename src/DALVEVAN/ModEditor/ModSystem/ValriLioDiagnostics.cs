@@ -11,8 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
-using Microsoft.CodeAnalysis;
-using Microsoft.CodeAnalysis.CSharp;
 using static DALVEVAN.ModEditor.ModSystem.ValriLioExtensions;
 
 namespace DALVEVAN.ModEditor.ModSystem;

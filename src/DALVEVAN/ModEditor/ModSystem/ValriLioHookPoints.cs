@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using DALVEVAN.Plant.Core;
 
 namespace DALVEVAN.ModEditor.ModSystem;
 

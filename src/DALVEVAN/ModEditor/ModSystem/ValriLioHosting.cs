@@ -29,9 +29,9 @@ public static class ValriLioExtensionCatalog { private static readonly System.Co
         =>Modifier<T>(id,authority,validator!=null?(T _,T candidate)=>validator(candidate):throw new System.ArgumentNullException(nameof(validator)));
     internal static ValriLioModifierPoint<T> Modifier<T>(
         string id,ValriLioAuthority authority,System.Func<T,T,bool> validator,
-        System.Func<T,T,bool> validateTransition=null,System.Func<T,T,T> normalizeCandidate=null)
+        System.Func<T,T,bool> validateTransition=null,System.Func<T,T,T> combiner=null)
         =>new(Register(new ValriLioExtensionDescriptor(id,authority,true,false,typeof(T))),validator??throw new System.ArgumentNullException(nameof(validator)),validateTransition)
-        { NormalizeCandidate=normalizeCandidate };
+        { NormalizeCandidate=combiner };
     private static ValriLioExtensionDescriptor Register(ValriLioExtensionDescriptor descriptor){
         if(string.IsNullOrWhiteSpace(descriptor.Id))throw new System.ArgumentException("Missing extension ID.");
         // Presentation-only points must use Local authority; any other authority is rejected.
@@ -45,5 +45,7 @@ public static class ValriLioExtensionCatalog { private static readonly System.Co
 /// <summary>
 /// Unlike the non-generic result, NoOp does not count as success here.
 /// </summary>
-public sealed record ValriLioCommandResult<T>(ValriLioCommandStatus Status, T Value, string Diagnostic)
-{ public bool Succeeded => Status==ValriLioCommandStatus.Completed; }
+public sealed record ValriLioCommandResult<T>
+{ public ValriLioCommandResult(ValriLioCommandStatus status, T value=default, string diagnostic=""){ Status=status; Value=value; Diagnostic=diagnostic; }
+    public ValriLioCommandStatus Status { get; init; } public T Value { get; init; } public string Diagnostic { get; init; }
+    public bool Succeeded => Status==ValriLioCommandStatus.Completed; }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Godot;
 
 namespace DALVEVAN.ModEditor.ModSystem;

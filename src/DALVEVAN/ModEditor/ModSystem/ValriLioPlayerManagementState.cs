@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using DALVEVAN.ModEditor.ModSystem.Validation;
 
 namespace DALVEVAN.ModEditor.ModSystem;

@@ -1,5 +1,4 @@
 using Godot;
-using PlantsVsZombies.Asset.Anime.FrameSystem;
 
 namespace PlantsVsZombies.Asset.Anime.Character.Plant.Chapter9.CactusQX
 {

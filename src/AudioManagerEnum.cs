@@ -1,0 +1,8 @@
+public class AudioManagerEnum
+{
+    public enum TYPE
+    {
+        SFX,
+        MUSIC,
+    }
+}

@@ -1,0 +1,27 @@
+using Godot;
+
+/// <summary>
+/// Moves its character by a velocity, pulled down by gravity, at the character's time scale.
+/// </summary>
+public class CharacterMoveComponent : CharacterComponentRuntime
+{
+    public Vector2 velocity;
+    public double gravity;
+    public double moveScale = 1.0;
+
+    protected override void OnBound()
+    {
+        if (ComponentDefinition is not CharacterMoveComponentDefinition definition)
+            return;
+        velocity = definition.velocity;
+        gravity = definition.gravity;
+        moveScale = definition.moveScale;
+    }
+
+    protected override void OnPhysicsProcess(double delta)
+    {
+        double step = delta * Owner.timeScale * moveScale;
+        velocity.Y += (float)(gravity * step);
+        Owner.Position += velocity * (float)step;
+    }
+}

@@ -1,0 +1,3 @@
+namespace DALVEVAN.ModEditor.ModSystem;
+
+public enum ValriLioCommandStatus { Completed, NoOp, Rejected, Cancelled, Failed }

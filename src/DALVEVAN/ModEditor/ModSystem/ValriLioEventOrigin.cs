@@ -1,0 +1,3 @@
+namespace DALVEVAN.ModEditor.ModSystem;
+
+public enum ValriLioEventOrigin { Gameplay, InitialBinding, SetupSpawn, RuntimeSpawn, SaveRestore, NetworkReplica }

@@ -1,0 +1,3 @@
+namespace DALVEVAN.ModEditor.ModSystem;
+
+public enum ValriLioMessageKind { Request, Broadcast }

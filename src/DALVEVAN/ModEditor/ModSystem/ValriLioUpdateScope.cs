@@ -1,0 +1,3 @@
+namespace DALVEVAN.ModEditor.ModSystem;
+
+public enum ValriLioUpdateScope { All, Startup, ModManagement }

@@ -1,0 +1,5 @@
+public enum DropCategory
+{
+    Currency,
+    Item,
+}

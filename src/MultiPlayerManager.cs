@@ -1,0 +1,217 @@
+using Godot;
+
+/// <summary>
+/// Two-player battles over Godot's high-level multiplayer API (ENet). The host runs the
+/// gameplay and sends what it spawns; each Send* has its Remote* receiver on the clients.
+/// The host address is the project setting network/multiplayer/address (default 127.0.0.1).
+/// </summary>
+public partial class MultiPlayerManager : Node
+{
+    public static MultiPlayerManager Instance { get; private set; }
+    public static bool IsHost => Instance != null && Instance.isHost;
+
+    private const string AddressSetting = "network/multiplayer/address";
+    private const string PortSetting = "network/multiplayer/port";
+    private const int DefaultPort = 24680;
+
+    public bool isHost;
+    /// <summary>
+    /// This peer's multiplayer id as text; "1" on the host.
+    /// </summary>
+    public string peerId = "";
+
+    public override void _EnterTree()
+    {
+        Instance = this;
+        Multiplayer.ConnectedToServer += () => peerId = Multiplayer.GetUniqueId().ToString();
+        Multiplayer.ServerDisconnected += Stop;
+    }
+
+    private static int Port => ProjectSettings.GetSetting(PortSetting, DefaultPort).AsInt32();
+
+    public Error StartHost()
+    {
+        var peer = new ENetMultiplayerPeer();
+        var error = peer.CreateServer(Port, 1);
+        if (error != Error.Ok) return error;
+        Multiplayer.MultiplayerPeer = peer;
+        isHost = true;
+        peerId = Multiplayer.GetUniqueId().ToString();
+        Global.Instance.isMultiplayerMode = true;
+        return Error.Ok;
+    }
+
+    public Error StartClient()
+    {
+        var peer = new ENetMultiplayerPeer();
+        var error = peer.CreateClient(ProjectSettings.GetSetting(AddressSetting, "127.0.0.1").AsString(), Port);
+        if (error != Error.Ok) return error;
+        Multiplayer.MultiplayerPeer = peer;
+        isHost = false;
+        Global.Instance.isMultiplayerMode = true;
+        return Error.Ok;
+    }
+
+    public void Stop()
+    {
+        Multiplayer.MultiplayerPeer = new OfflineMultiplayerPeer();
+        isHost = false;
+        peerId = "";
+        Global.Instance.isMultiplayerMode = false;
+    }
+
+    /// <summary>
+    /// Account ids are relative to a peer: the sender's Local is the sender's peer account here,
+    /// and this peer's own account is Local.
+    /// </summary>
+    private EconomyAccountId FromSender(string value)
+    {
+        var id = new EconomyAccountId(value);
+        if (id.IsLocal)
+            return EconomyAccountId.TryFromPeerId(Multiplayer.GetRemoteSenderId().ToString(), out var sender) ? sender : default;
+        return EconomyAccountId.TryFromPeerId(peerId, out var own) && id == own ? EconomyAccountId.Local : id;
+    }
+
+    /// <summary>
+    /// size is not sent: every caller passes "", and no character reads a size on spawn.
+    /// </summary>
+    public void SendSpawnCharacterAt(string packetName, int gridX, int gridY, int syncId, double hitpointScale, double scaleX,
+        bool hypnoses, double riseDuration, bool useCreate, double posX, double posY, bool walkAfterSpawn = false,
+        double groundHeight = 0, string size = "", Godot.Collections.Dictionary spawnState = null, string economyOwnerAccountId = "")
+    {
+        Rpc(MethodName.RemoteSpawnCharacterAt, packetName, gridX, gridY, syncId, hitpointScale, scaleX, hypnoses, riseDuration,
+            useCreate, posX, posY, walkAfterSpawn, groundHeight, spawnState ?? new Godot.Collections.Dictionary(), economyOwnerAccountId);
+    }
+
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteSpawnCharacterAt(string packetName, int gridX, int gridY, int syncId, double hitpointScale, double scaleX,
+        bool hypnoses, double riseDuration, bool useCreate, double posX, double posY, bool walkAfterSpawn,
+        double groundHeight, Godot.Collections.Dictionary spawnState, string economyOwnerAccountId)
+    {
+        var control = TowerDefenseManager.CurrentControl;
+        if (!IsInstanceValid(control)) return;
+        var position = new Vector2((float)posX, (float)posY);
+        var grid = new Vector2I(gridX, gridY);
+        // useCreate: the host made it with CreateCharacter; otherwise it was planted from its packet.
+        var character = useCreate
+            ? TowerDefenseCharacter.CreateCharacter(packetName, position, grid, groundHeight)
+            : TowerDefenseManager.GetPacketConfig(packetName)?.Create(position, grid, groundHeight);
+        if (!IsInstanceValid(character)) return;
+        character.IsRemoteNetworkReplica = true;
+        character.syncId = syncId;
+        character.EconomyOwnerAccountId = FromSender(economyOwnerAccountId);
+        control.RegisterSyncCharacter(syncId, character);
+        float scaleY = (float)spawnState.GetValueOrDefault("spawn_scale_y", scaleX).AsDouble();
+        character.SetHitpointAndScale(hitpointScale, new Vector2((float)scaleX, scaleY));
+        if (hypnoses) character.Hypnoses();
+        if (spawnState.ContainsKey("spawn_sleep"))
+        {
+            character.instance.sleep = spawnState["spawn_sleep"].AsBool();
+            character.instance.wakeUp = spawnState["spawn_wake_up"].AsBool();
+            character.invisible = spawnState["spawn_invisible"].AsBool();
+        }
+        if (character is INetworkSpawnStateReceiver receiver) receiver.ImportNetworkSpawnState(spawnState);
+        if (riseDuration > 0) character.Rise(riseDuration, 0, true, true, 150, true);
+        if (walkAfterSpawn) (character as TowerDefenseZombie)?.WalkReady();
+    }
+
+    public void SendPacketSpawn(int syncId, string saveKey, float x, float y, double aliveTime, bool isFall, bool useCost,
+        float velocityX, float velocityY, int zIndex, float height, TowerDefensePacketConfig packetConfig, EconomyAccountId sunAccountId)
+    {
+        Rpc(MethodName.RemotePacketSpawn, syncId, saveKey, x, y, aliveTime, isFall, useCost, velocityX, velocityY, zIndex, height,
+            packetConfig._override?.Export() ?? new Godot.Collections.Dictionary(), sunAccountId.ToString());
+    }
+
+    /// <summary>
+    /// Builds the client's copy of a dropped packet the way the host's SpawnPacket does, with the
+    /// host's motion instead of a random one.
+    /// </summary>
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemotePacketSpawn(int syncId, string saveKey, float x, float y, double aliveTime, bool isFall, bool useCost,
+        float velocityX, float velocityY, int zIndex, float height, Godot.Collections.Dictionary packetOverride, string sunAccountId)
+    {
+        var manager = TowerDefenseManager.Instance;
+        var control = TowerDefenseManager.CurrentControl;
+        var config = TowerDefenseManager.GetPacketConfig(saveKey);
+        if (!IsInstanceValid(control) || !IsInstanceValid(config)) return;
+        if (packetOverride.Count > 0)
+        {
+            config._override = new TowerDefensePacketOverride();
+            config._override.Init(packetOverride);
+        }
+        var packet = TowerDefenseManager.CreatePacketShowWithConfig();
+        var account = FromSender(sunAccountId);
+        if (account.IsValid && !packet.TryBindSunAccount(account))
+        {
+            packet.QueueFree();
+            return;
+        }
+        packet.GlobalPosition = new Vector2(x, y);
+        control.AddDroppedPacket(packet);
+        packet.Init(config);
+        packet.onlyDraw = false;
+        packet.showCost = useCost;
+        packet.useCost = useCost;
+        packet.plantOnce = true;
+        packet.StartInit();
+        packet.alive = true;
+        packet.aliveTime = aliveTime;
+        packet.ZIndex = zIndex;
+        if (useCost) packet.start = true;
+        if (isFall)
+        {
+            packet.CreateTween().TweenProperty(packet, "global_position:y", height, (height - y) / 25);
+        }
+        else
+        {
+            packet.height = 1;
+            packet.moveComponent.gravity = 980;
+            packet.moveComponent.velocity = new Vector2(velocityX, velocityY);
+        }
+        var picker = manager.GetPacketPickControl();
+        if (picker != null) packet.OnPressed += picker.PickPacket;
+        packet.SetMeta("packet_sync_id", syncId);
+        control.RegisterSyncPacket(syncId, packet);
+    }
+
+    public void SendProjectileEffectSpawn(ProjectileEffectSpawnDto effect)
+    {
+        Rpc(MethodName.RemoteProjectileEffectSpawn, effect.effect_id, (long)effect.random_seed);
+    }
+
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteProjectileEffectSpawn(string effectId, long randomSeed)
+    {
+        TowerDefenseManager.Instance?.GetMapCurrentMap()?.ReplayMapEffect(effectId, (ulong)randomSeed);
+    }
+
+    public void SendConveyorSpawn(string saveKey, string conveyorType)
+    {
+        Rpc(MethodName.RemoteConveyorSpawn, saveKey, conveyorType);
+    }
+
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteConveyorSpawn(string saveKey, string conveyorType)
+    {
+        var conveyor = TowerDefenseManager.Instance?.GetConveyorBeltFeature();
+        var config = TowerDefenseManager.GetPacketConfig(saveKey);
+        // Only a belt of the same kind as the host's takes the packet.
+        if (IsInstanceValid(conveyor) && IsInstanceValid(config) && (conveyor.config?.type ?? "Default") == conveyorType)
+            conveyor.SpawnPacket(config);
+    }
+
+    public void SendSpawnFallingObject(ObjectManagerConfig.OBJECT objectId, float x, float y, float velocityX, float velocityY,
+        double gravity, double height, int gridX, int gridY)
+    {
+        Rpc(MethodName.RemoteSpawnFallingObject, (int)objectId, x, y, velocityX, velocityY, gravity, height, gridX, gridY);
+    }
+
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteSpawnFallingObject(int objectId, float x, float y, float velocityX, float velocityY,
+        double gravity, double height, int gridX, int gridY)
+    {
+        var item = TowerDefenseManager.Instance?.FallingObjectItemCreate((ObjectManagerConfig.OBJECT)objectId,
+            new Vector2(x, y), height, new Vector2(velocityX, velocityY), gravity);
+        if (IsInstanceValid(item)) item.gridPos = new Vector2I(gridX, gridY);
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+
+/// <summary>
+/// One state of a StateMachine, found by its stable id; code hooks its enter, exit and physics
+/// step here.
+/// </summary>
+public sealed class StateHandle
+{
+    private readonly StateMachine _machine;
+    private IStateMachinePhysicsFastCallbackTarget _fastTarget;
+    private int _fastCallbackId;
+
+    public string StableId { get; }
+    public bool IsValid => _machine != null && !_machine.IsReleased;
+    public bool IsActive => IsValid && _machine.CurrentStateHandle == this;
+
+    public event Action Entered;
+    public event Action Exited;
+    public event Action<double> PhysicsProcessing;
+
+    internal StateHandle(StateMachine machine, string stableId)
+    {
+        _machine = machine;
+        StableId = stableId;
+    }
+
+    public void SetPhysicsFastCallback(IStateMachinePhysicsFastCallbackTarget target, int callbackId)
+    {
+        _fastTarget = target;
+        _fastCallbackId = callbackId;
+    }
+
+    internal void Enter() => Entered?.Invoke();
+
+    internal void Exit() => Exited?.Invoke();
+
+    internal void PhysicsProcess(double delta)
+    {
+        _fastTarget?.InvokeStateMachinePhysicsFastCallback(_fastCallbackId, delta);
+        PhysicsProcessing?.Invoke(delta);
+    }
+
+    public override string ToString() => StableId;
+}

@@ -1,0 +1,1 @@
+public readonly record struct StaticBucketKey(int GridY, ulong AtlasTextureArrayId, int AtlasLayer);

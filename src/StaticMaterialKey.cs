@@ -1,0 +1,3 @@
+using Godot;
+
+public readonly record struct StaticMaterialKey(TextureLayered AtlasTextureArray, int AtlasLayer);

@@ -1,0 +1,9 @@
+/// <summary>
+/// Why a sun balance changed.
+/// </summary>
+public enum SunTransactionReason
+{
+    Reward,
+    Cost,
+    Debug,
+}

@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// The buffs on a character, one per key: adding a key it already has refreshes that buff.
+/// </summary>
+public sealed class TowerDefenseCharacterBuff
+{
+    private readonly TowerDefenseCharacter _owner;
+    public readonly Dictionary<string, TowerDefenseCharacterBuffConfig> buffDictionary = new();
+    public bool IsReleased { get; private set; }
+
+    public TowerDefenseCharacterBuff(TowerDefenseCharacter owner)
+    {
+        _owner = owner;
+    }
+
+    public bool BuffHas(string key) => buffDictionary.ContainsKey(key);
+
+    public TowerDefenseCharacterBuffConfig BuffGet(string key) => buffDictionary.GetValueOrDefault(key);
+
+    public void AddBuff(TowerDefenseCharacterBuffConfig buff)
+    {
+        if (IsReleased || buff == null || !buff.CanApplyTo(_owner))
+            return;
+        if (buffDictionary.TryGetValue(buff.key, out var current))
+        {
+            // A buff that does not refresh keeps running as it is.
+            if (buff.refresh)
+                current.Refresh(buff);
+            return;
+        }
+        buff.character = _owner;
+        buffDictionary[buff.key] = buff;
+        if (_owner.IsRemoteNetworkReplica)
+            buff.EnterReadOnlyClient();
+        else
+            buff.Enter();
+    }
+
+    /// <summary>Takes a buff off before its end (a buff may leave without its end effect then).</summary>
+    public void DeleteBuff(string key)
+    {
+        if (!buffDictionary.Remove(key, out var buff))
+            return;
+        if (_owner.IsRemoteNetworkReplica)
+            buff.ExitReadOnlyClient();
+        else
+            buff.Remove();
+    }
+
+    private void EndBuff(string key)
+    {
+        if (!buffDictionary.Remove(key, out var buff))
+            return;
+        if (_owner.IsRemoteNetworkReplica)
+            buff.ExitReadOnlyClient();
+        else
+            buff.Exit();
+    }
+
+    /// <summary>Advances every buff; those whose Step reports the end are removed.</summary>
+    public void Step(double delta)
+    {
+        List<string> finished = null;
+        foreach (var pair in new List<KeyValuePair<string, TowerDefenseCharacterBuffConfig>>(buffDictionary))
+        {
+            if (buffDictionary.ContainsKey(pair.Key) && pair.Value.Step(delta))
+                (finished ??= new()).Add(pair.Key);
+        }
+        if (finished != null)
+            foreach (var key in finished)
+                EndBuff(key);
+    }
+
+    // On a network replica the host decides when buffs end.
+    public void StepReadOnlyClient(double delta)
+    {
+        foreach (var buff in new List<TowerDefenseCharacterBuffConfig>(buffDictionary.Values))
+            buff.StepReadOnlyClient(delta);
+    }
+
+    // The character is gone: every buff is destroyed with it.
+    public void Release()
+    {
+        IsReleased = true;
+        foreach (var buff in new List<TowerDefenseCharacterBuffConfig>(buffDictionary.Values))
+            buff.Destroy();
+        buffDictionary.Clear();
+    }
+}

@@ -1,0 +1,19 @@
+using Godot;
+
+/// <summary>Explosion damage: what it kills is burnt to ash.</summary>
+[GlobalClass, Tool]
+public partial class TowerDefenseCharacterEventExplodeHurt : TowerDefenseCharacterEventBase
+{
+    [Export] public double num = 1800;
+    // The kind of blast ("Normal", "Jala" for fire ...), kept for the events that follow it.
+    [Export] public string type = "Normal";
+
+    public override void Execute(Vector2 pos, TowerDefenseCharacter target)
+    {
+        if (!TowerDefenseManager.HasGameplayAuthority || !IsInstanceValid(target) || target.IsDie() || target.isDestroy)
+            return;
+        target.Hurt(num, true, default, true);
+        if (target.die)
+            TowerDefenseManager.CreateCharacterAshEffect(target);
+    }
+}

@@ -1,0 +1,9 @@
+using Godot;
+
+/// <summary>
+/// A tutorial, looked up by name in ResourceManager.TUTORIALS; the tutorial scene reads it.
+/// </summary>
+[GlobalClass]
+public partial class TutorialConfig : Resource
+{
+}
