@@ -52,6 +52,7 @@ public abstract class CharacterComponentRuntime
             return;
         OnDetaching(reason);
         Lifecycle = ComponentRuntimeLifecycle.Released;
+        StateMachine?.Release();
         StateMachine = null;
         OnRuntimeReleased();
     }

@@ -1,7 +1,8 @@
 using Godot;
 
 /// <summary>
-/// Moves its character by a velocity, pulled down by gravity, at the character's time scale.
+/// Moves its character by a velocity, pulled down by gravity (delta comes scaled by the
+/// character's time scale).
 /// </summary>
 public class CharacterMoveComponent : CharacterComponentRuntime
 {
@@ -20,7 +21,7 @@ public class CharacterMoveComponent : CharacterComponentRuntime
 
     protected override void OnPhysicsProcess(double delta)
     {
-        double step = delta * Owner.timeScale * moveScale;
+        double step = delta * moveScale;
         velocity.Y += (float)(gravity * step);
         Owner.Position += velocity * (float)step;
     }

@@ -7,94 +7,94 @@ using Godot;
 /// </summary>
 public partial class PacketPickControl : Node2D
 {
-	public TowerDefenseInGamePacketShow packetPick;
-	private ulong _interactionFrame = ulong.MaxValue;
+    public TowerDefenseInGamePacketShow packetPick;
+    private ulong _interactionFrame = ulong.MaxValue;
 
-	/// <summary>True when a click this frame already picked, planted or dropped a packet.</summary>
-	public bool HasPacketInteractionThisFrame => _interactionFrame == Engine.GetProcessFrames();
+    /// <summary>True when a click this frame already picked, planted or dropped a packet.</summary>
+    public bool HasPacketInteractionThisFrame => _interactionFrame == Engine.GetProcessFrames();
 
-	private void MarkInteraction() => _interactionFrame = Engine.GetProcessFrames();
+    private void MarkInteraction() => _interactionFrame = Engine.GetProcessFrames();
 
-	/// <summary>
-	/// Picks packet, or drops it again when it is the one already held.
-	/// </summary>
-	public void PickPacket(TowerDefenseInGamePacketShow packet)
-	{
-		MarkInteraction();
-		if (packetPick == packet)
-		{
-			PacketPickRelease();
-			return;
-		}
-		if (!IsInstanceValid(packet) || !packet.IsAvailable) return;
-		PacketPickRelease();
-		packetPick = packet;
-		packet.select = true;
-	}
+    /// <summary>
+    /// Picks packet, or drops it again when it is the one already held.
+    /// </summary>
+    public void PickPacket(TowerDefenseInGamePacketShow packet)
+    {
+        MarkInteraction();
+        if (packetPick == packet)
+        {
+            PacketPickRelease();
+            return;
+        }
+        if (!IsInstanceValid(packet) || !packet.IsAvailable) return;
+        PacketPickRelease();
+        packetPick = packet;
+        packet.select = true;
+    }
 
-	/// <summary>Drops the held packet without using it.</summary>
-	public void PacketPickRelease()
-	{
-		if (IsInstanceValid(packetPick)) packetPick.select = false;
-		packetPick = null;
-	}
+    /// <summary>Drops the held packet without using it.</summary>
+    public void PacketPickRelease()
+    {
+        if (IsInstanceValid(packetPick)) packetPick.select = false;
+        packetPick = null;
+    }
 
-	/// <summary>The held packet has been planted: it is used and let go.</summary>
-	public void Release()
-	{
-		if (IsInstanceValid(packetPick)) packetPick.Used();
-		packetPick = null;
-	}
+    /// <summary>The held packet has been planted: it is used and let go.</summary>
+    public void Release()
+    {
+        if (IsInstanceValid(packetPick)) packetPick.Used();
+        packetPick = null;
+    }
 
-	public List<TowerDefenseInGamePacketShow.ColumnPlacement> CollectColumnPlacements(int column)
-	{
-		var manager = TowerDefenseManager.Instance;
-		var placements = new List<TowerDefenseInGamePacketShow.ColumnPlacement>();
-		for (int line = 1; line <= manager.gridNum.Y; line++)
-		{
-			if (manager.GetMapLineUse(line)) placements.Add(new(new Vector2I(column, line), null, "column"));
-		}
-		return placements;
-	}
+    public List<TowerDefenseInGamePacketShow.ColumnPlacement> CollectColumnPlacements(int column)
+    {
+        var manager = TowerDefenseManager.Instance;
+        var placements = new List<TowerDefenseInGamePacketShow.ColumnPlacement>();
+        for (int line = 1; line <= manager.gridNum.Y; line++)
+        {
+            if (manager.GetMapLineUse(line)) placements.Add(new(new Vector2I(column, line), null, "column"));
+        }
+        return placements;
+    }
 
-	/// <summary>
-	/// Plants the held packet on every placement; false when nothing is held or nothing to place.
-	/// </summary>
-	public bool ProcessColumnPlacements(List<TowerDefenseInGamePacketShow.ColumnPlacement> placements)
-	{
-		if (!IsInstanceValid(packetPick) || placements == null || placements.Count == 0) return false;
-		MarkInteraction();
-		foreach (var placement in placements)
-			packetPick.config.Plant(placement.GridPos);
-		return true;
-	}
+    /// <summary>
+    /// Plants the held packet on every placement; false when nothing is held or nothing to place.
+    /// </summary>
+    public bool ProcessColumnPlacements(List<TowerDefenseInGamePacketShow.ColumnPlacement> placements)
+    {
+        if (!IsInstanceValid(packetPick) || placements == null || placements.Count == 0) return false;
+        MarkInteraction();
+        foreach (var placement in placements)
+            packetPick.config.Plant(placement.GridPos);
+        return true;
+    }
 
-	public ValriLioCardUseResult TryUseModCard(TowerDefenseInGamePacketShow card, Vector2I cell)
-	{
-		if (!IsInstanceValid(card) || !card.CanUseFromMod() || !TowerDefenseManager.Instance.CheckMapGridPosIn(cell))
-			return ValriLioCardUseResult.Rejected;
-		PickPacket(card);
-		ProcessColumnPlacements([new(cell, null, "mod")]);
-		Release();
-		return new ValriLioCardUseResult(true);
-	}
+    public ValriLioCardUseResult TryUseModCard(TowerDefenseInGamePacketShow card, Vector2I cell)
+    {
+        if (!IsInstanceValid(card) || !card.CanUseFromMod() || !TowerDefenseManager.Instance.CheckMapGridPosIn(cell))
+            return ValriLioCardUseResult.Rejected;
+        PickPacket(card);
+        ProcessColumnPlacements([new(cell, null, "mod")]);
+        Release();
+        return new ValriLioCardUseResult(true);
+    }
 
-	public override void _UnhandledInput(InputEvent @event)
-	{
-		if (!IsInstanceValid(packetPick) || @event is not InputEventMouseButton { Pressed: true } click) return;
-		GetViewport().SetInputAsHandled();
-		if (click.ButtonIndex != MouseButton.Left)
-		{
-			PacketPickRelease();
-			return;
-		}
-		var manager = TowerDefenseManager.Instance;
-		Vector2I cell = manager.GetMapGridPosFromMouse(GetGlobalMousePosition());
-		if (!manager.CheckMapGridPosIn(cell)) return;
-		var map = TowerDefenseManager.GetMapFeature();
-		List<TowerDefenseInGamePacketShow.ColumnPlacement> placements = IsInstanceValid(map) && map.isPlantColumn
-			? CollectColumnPlacements(cell.X)
-			: [new(cell, null, "cell")];
-		if (ProcessColumnPlacements(placements)) Release();
-	}
+    public override void _UnhandledInput(InputEvent @event)
+    {
+        if (!IsInstanceValid(packetPick) || @event is not InputEventMouseButton { Pressed: true } click) return;
+        GetViewport().SetInputAsHandled();
+        if (click.ButtonIndex != MouseButton.Left)
+        {
+            PacketPickRelease();
+            return;
+        }
+        var manager = TowerDefenseManager.Instance;
+        Vector2I cell = manager.GetMapGridPosFromMouse(GetGlobalMousePosition());
+        if (!manager.CheckMapGridPosIn(cell)) return;
+        var map = TowerDefenseManager.GetMapFeature();
+        List<TowerDefenseInGamePacketShow.ColumnPlacement> placements = IsInstanceValid(map) && map.isPlantColumn
+            ? CollectColumnPlacements(cell.X)
+            : [new(cell, null, "cell")];
+        if (ProcessColumnPlacements(placements)) Release();
+    }
 }

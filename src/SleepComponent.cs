@@ -7,16 +7,34 @@ using Godot;
 /// </summary>
 public class SleepComponent : CharacterComponentRuntime
 {
-    private bool Nocturnal => (ComponentDefinition as SleepComponentDefinition)?.nocturnal ?? false;
+    private bool _permanentSleep;
+    private long _sleepEffectSequence;
+
+    // A nocturnal character planted by day falls asleep at once.
+    protected override void OnBound() => ReevaluateEnvironmentState();
+
+    /// <summary>Orders the sleep buff's entries, so a restore can put them back in order.</summary>
+    public long AllocateSleepEffectSequence() => ++_sleepEffectSequence;
+
+    /// <summary>Sleep with no end (a sleep buff of negative duration), or its end.</summary>
+    public void ApplyPermanentState(bool asleep)
+    {
+        _permanentSleep = asleep;
+        // A new endless sleep takes a new wake-up (coffee) to end.
+        if (asleep && Owner?.instance != null)
+            Owner.instance.wakeUp = false;
+        ReevaluateEnvironmentState();
+    }
 
     public void ReevaluateEnvironmentState()
     {
         var owner = Owner;
         if (IsReleased || !GodotObject.IsInstanceValid(owner) || owner.instance == null)
             return;
-        bool byDay = Nocturnal && !owner.instance.wakeUp && !TowerDefenseManager.GetMapIsNight()
+        bool byDay = owner.config?.sleepTime == "Day" && !TowerDefenseManager.GetMapIsNight()
             && !TowerDefenseManager.MapSpecialRulesPreventSleep();
-        bool asleep = !owner.IsSleepImmune && (byDay || owner.buff?.BuffHas("Sleep") == true);
+        bool asleep = !owner.IsSleepImmune
+            && ((!owner.instance.wakeUp && (byDay || _permanentSleep)) || owner.buff?.BuffHas("Sleep") == true);
         if (asleep == owner.instance.sleep)
             return;
         // Not WakeUp(): that marks the character as woken for good (coffee).

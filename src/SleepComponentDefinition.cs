@@ -1,10 +1,10 @@
 using Godot;
 
+/// <summary>
+/// Gives a character a SleepComponent; whether it is nocturnal is its config's sleepTime.
+/// </summary>
 [GlobalClass, Tool]
 public partial class SleepComponentDefinition : CharacterComponentDefinition
 {
-    // A nocturnal character sleeps by day.
-    [Export] public bool nocturnal = true;
-
     public override CharacterComponentRuntime CreateRuntime() => new SleepComponent();
 }

@@ -114,8 +114,8 @@ public partial class TargetSystem : Node
         GetCharacterTargetNearestFromRect(character, AabbShapeUtil.ComputeAreaWorldRect(checkArea), method, fliterGravestone);
 
     /// <summary>
-    /// A zombie that a tracking shot may chase: on the field left of groundRight and matching the
-    /// collection flags; gargantuars only when allowed.
+    /// A zombie that a tracking shot may chase: between the grid's left edge and groundRight and
+    /// matching the collection flags; gargantuars only when allowed.
     /// </summary>
     public bool HasTrackTarget(TowerDefenseCharacter parent, int collectionFlag, bool canTargetGargantuar, float groundRight)
     {
@@ -123,7 +123,8 @@ public partial class TargetSystem : Node
         {
             if (c is not TowerDefenseZombie || !IsTarget(c, parent.camp, 0, false, true, false, collectionFlag)) continue;
             if (!canTargetGargantuar && c.instance.zombiePhysique is ZOMBIE_PHYSIQUE.HUGE or ZOMBIE_PHYSIQUE.GIANT) continue;
-            if (c.GetLogicalGlobalPosition().X <= groundRight) return true;
+            float x = c.GetLogicalGlobalPosition().X;
+            if (x >= _manager.GetMapGroundLeft() && x <= groundRight) return true;
         }
         return false;
     }

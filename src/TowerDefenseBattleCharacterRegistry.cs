@@ -16,9 +16,9 @@ public interface ITowerDefenseCharacterRectSelector
 public partial class TowerDefenseBattleCharacterRegistry : Node
 {
     private readonly List<TowerDefenseCharacter> _characters = new();
-    private readonly List<TowerDefenseCharacter> _clean = new();
-    private readonly Dictionary<int, List<TowerDefenseCharacter>> _lines = new();
-    private readonly List<TowerDefenseCharacter> _scratch = new();
+    // Rebuilt as new lists, so a caller still walking the previous snapshot is not disturbed.
+    private List<TowerDefenseCharacter> _clean = new();
+    private Dictionary<int, List<TowerDefenseCharacter>> _lines = new();
     private ulong _frame = ulong.MaxValue;
     private ulong _membershipRevision;
 
@@ -43,7 +43,7 @@ public partial class TowerDefenseBattleCharacterRegistry : Node
     {
         if (!_characters.Remove(character)) return;
         _frame = ulong.MaxValue;
-        TowerDefenseManager.GetActiveMapNode()?.OnBattleCharacterRemoved(character);
+        TowerDefenseProcessModeDispatch.Map?.OnBattleCharacterRemoved(character);
     }
 
     private void Sync(ulong frame)
@@ -51,8 +51,8 @@ public partial class TowerDefenseBattleCharacterRegistry : Node
         if (frame == _frame) return;
         _frame = frame;
         _membershipRevision++;
-        _clean.Clear();
-        foreach (var list in _lines.Values) list.Clear();
+        _clean = new List<TowerDefenseCharacter>(_characters.Count);
+        _lines = new Dictionary<int, List<TowerDefenseCharacter>>();
         for (int i = _characters.Count - 1; i >= 0; i--)
         {
             if (!IsInstanceValid(_characters[i]) || _characters[i].IsQueuedForDeletion()) _characters.RemoveAt(i);
@@ -90,15 +90,15 @@ public partial class TowerDefenseBattleCharacterRegistry : Node
     /// <summary>
     /// Characters whose cell lies within rangeX columns and rangeY rows of (x, y).
     /// </summary>
-    public List<TowerDefenseCharacter> GetCharactersForGridWindowList(int x, int y, int rangeX, int rangeY, bool includeDead)
+    public List<TowerDefenseCharacter> GetCharactersForGridWindowList(int x, int y, int rangeX, int rangeY = 0, bool includeDead = false)
     {
-        _scratch.Clear();
+        var result = new List<TowerDefenseCharacter>();
         foreach (var character in GetCleanCharactersList())
         {
             if (!includeDead && (character.die || character.isDestroy)) continue;
-            if (Mathf.Abs(character.gridPos.X - x) <= rangeX && Mathf.Abs(character.gridPos.Y - y) <= rangeY) _scratch.Add(character);
+            if (Mathf.Abs(character.gridPos.X - x) <= rangeX && Mathf.Abs(character.gridPos.Y - y) <= rangeY) result.Add(character);
         }
-        return _scratch;
+        return result;
     }
 
     /// <summary>

@@ -6,11 +6,11 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefenseBattleFeaturePacketBank : TowerDefenseBattleFeature
 {
-	public TowerDefenseInGamePacketBank packetBank;
+    public TowerDefenseInGamePacketBank packetBank;
 
-	public override void Init(Godot.Collections.Dictionary data)
-	{
-		base.Init(data);
-		packetBank = control.GetNodeOrNull<TowerDefenseInGamePacketBank>("%PacketBank");
-	}
+    public override void Init(Godot.Collections.Dictionary data)
+    {
+        base.Init(data);
+        packetBank = control.GetNodeOrNull<TowerDefenseInGamePacketBank>("%PacketBank");
+    }
 }

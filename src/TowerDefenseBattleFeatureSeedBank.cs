@@ -6,13 +6,13 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefenseBattleFeatureSeedBank : TowerDefenseBattleFeature
 {
-	public TowerDefenseLevelSeedBankConfig config;
-	public TowerDefenseInGameSeedBank seedBank;
+    public TowerDefenseLevelSeedBankConfig config;
+    public TowerDefenseInGameSeedBank seedBank;
 
-	public override void Init(Godot.Collections.Dictionary data)
-	{
-		base.Init(data);
-		config = data.GetValueOrDefault("Config", default(Variant)).AsGodotObject() as TowerDefenseLevelSeedBankConfig;
-		seedBank = control.GetNodeOrNull<TowerDefenseInGameSeedBank>("%SeedBank");
-	}
+    public override void Init(Godot.Collections.Dictionary data)
+    {
+        base.Init(data);
+        config = data.GetValueOrDefault("Config", default(Variant)).AsGodotObject() as TowerDefenseLevelSeedBankConfig;
+        seedBank = control.GetNodeOrNull<TowerDefenseInGameSeedBank>("%SeedBank");
+    }
 }

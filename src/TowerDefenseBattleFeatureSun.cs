@@ -9,144 +9,144 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
 {
-	public sealed class SunConfig
-	{
-		public bool open = true;
-		public long begin = 50;
-		public double interval = 10;
-	}
+    public sealed class SunConfig
+    {
+        public bool open = true;
+        public long begin = 50;
+        public double interval = 10;
+    }
 
-	public SunConfig config;
-	/// <summary>Sun in each sky drop and its kind ("Normal", "Brain", "Jala", ...).</summary>
-	public long spawnNum = 25;
-	public string type = "Normal";
-	public bool isRunning;
+    public SunConfig config;
+    /// <summary>Sun in each sky drop and its kind ("Normal", "Brain", "Jala", ...).</summary>
+    public long spawnNum = 25;
+    public string type = "Normal";
+    public bool isRunning;
 
-	public event Action<long> OnSunCollect;
-	public event Action<long, string> OnSkySunDropped;
+    public event Action<long> OnSunCollect;
+    public event Action<long, string> OnSkySunDropped;
 
-	private readonly Dictionary<EconomyAccountId, long> _balances = new();
-	private double _skyTimer;
-	private long _nextTransactionId;
+    private readonly Dictionary<EconomyAccountId, long> _balances = new();
+    private double _skyTimer;
+    private long _nextTransactionId;
 
-	public EconomyAccountId LocalAccountId => EconomyAccountId.Local;
+    public EconomyAccountId LocalAccountId => EconomyAccountId.Local;
 
-	/// <summary>The local account's balance.</summary>
-	public long sunNum => _balances.TryGetValue(LocalAccountId, out long balance) ? balance : 0;
+    /// <summary>The local account's balance.</summary>
+    public long sunNum => _balances.TryGetValue(LocalAccountId, out long balance) ? balance : 0;
 
-	public override void Init(Godot.Collections.Dictionary data)
-	{
-		base.Init(data);
-		config = new SunConfig
-		{
-			open = data.GetValueOrDefault("Open", true).AsBool(),
-			begin = data.GetValueOrDefault("Begin", 50).AsInt64(),
-			interval = data.GetValueOrDefault("Interval", 10.0).AsDouble(),
-		};
-		spawnNum = data.GetValueOrDefault("SpawnNum", 25).AsInt64();
-		type = data.GetValueOrDefault("Type", "Normal").AsString();
-		_balances.Clear();
-		RegisterAccount(LocalAccountId, config.begin);
-	}
+    public override void Init(Godot.Collections.Dictionary data)
+    {
+        base.Init(data);
+        config = new SunConfig
+        {
+            open = data.GetValueOrDefault("Open", true).AsBool(),
+            begin = data.GetValueOrDefault("Begin", 50).AsInt64(),
+            interval = data.GetValueOrDefault("Interval", 10.0).AsDouble(),
+        };
+        spawnNum = data.GetValueOrDefault("SpawnNum", 25).AsInt64();
+        type = data.GetValueOrDefault("Type", "Normal").AsString();
+        _balances.Clear();
+        RegisterAccount(LocalAccountId, config.begin);
+    }
 
-	public override System.Threading.Tasks.Task GameInit()
-	{
-		isRunning = true;
-		_skyTimer = config.interval;
-		return base.GameInit();
-	}
+    public override System.Threading.Tasks.Task GameInit()
+    {
+        isRunning = true;
+        _skyTimer = config.interval;
+        return base.GameInit();
+    }
 
-	public override void Destroy()
-	{
-		isRunning = false;
-		base.Destroy();
-	}
+    public override void Destroy()
+    {
+        isRunning = false;
+        base.Destroy();
+    }
 
-	/// <summary>
-	/// Drops a sky sun every interval seconds on maps that let sun fall; only the gameplay
-	/// authority drops it.
-	/// </summary>
-	public override void Process(double delta)
-	{
-		var map = TowerDefenseManager.GetMapFeature();
-		if (!isRunning || !config.open || !TowerDefenseManager.HasGameplayAuthority || !IsInstanceValid(map?.config) || !map.config.useSunFall) return;
-		_skyTimer -= delta;
-		if (_skyTimer > 0) return;
-		_skyTimer = config.interval;
-		var manager = TowerDefenseManager.Instance;
-		var pos = new Vector2((float)GD.RandRange(manager.GetMapGroundLeft(), manager.GetMapGroundRight()), manager.GetMapGridBeginPos().Y - 60);
-		TowerDefenseManager.CreateSunLikeSkyDrop(LocalAccountId, pos, spawnNum, type, TowerDefenseEnum.SUN_MOVING_METHOD.MOVING, false);
-		OnSkySunDropped?.Invoke(spawnNum, type);
-	}
+    /// <summary>
+    /// Drops a sky sun every interval seconds on maps that let sun fall; only the gameplay
+    /// authority drops it.
+    /// </summary>
+    public override void Process(double delta)
+    {
+        var map = TowerDefenseManager.GetMapFeature();
+        if (!isRunning || !config.open || !TowerDefenseManager.HasGameplayAuthority || !IsInstanceValid(map?.config) || !map.config.useSunFall) return;
+        _skyTimer -= delta;
+        if (_skyTimer > 0) return;
+        _skyTimer = config.interval;
+        var manager = TowerDefenseManager.Instance;
+        var pos = new Vector2((float)GD.RandRange(manager.GetMapGroundLeft(), manager.GetMapGroundRight()), manager.GetMapGridBeginPos().Y - 60);
+        TowerDefenseManager.CreateSunLikeSkyDrop(LocalAccountId, pos, spawnNum, type, TowerDefenseEnum.SUN_MOVING_METHOD.MOVING, false);
+        OnSkySunDropped?.Invoke(spawnNum, type);
+    }
 
-	public override Godot.Collections.Dictionary SyncSerialize() => new() { ["sun"] = sunNum };
+    public override Godot.Collections.Dictionary SyncSerialize() => new() { ["sun"] = sunNum };
 
-	public override void SyncDeserialize(Godot.Collections.Dictionary state) => _balances[LocalAccountId] = state.GetValueOrDefault("sun", sunNum).AsInt64();
+    public override void SyncDeserialize(Godot.Collections.Dictionary state) => _balances[LocalAccountId] = state.GetValueOrDefault("sun", sunNum).AsInt64();
 
-	public bool RegisterAccount(EconomyAccountId accountId, long balance)
-	{
-		if (!accountId.IsValid || _balances.ContainsKey(accountId)) return false;
-		_balances[accountId] = Math.Max(0, balance);
-		return true;
-	}
+    public bool RegisterAccount(EconomyAccountId accountId, long balance)
+    {
+        if (!accountId.IsValid || _balances.ContainsKey(accountId)) return false;
+        _balances[accountId] = Math.Max(0, balance);
+        return true;
+    }
 
-	public bool TryGetSun(EconomyAccountId accountId, out long balance) => _balances.TryGetValue(accountId, out balance);
+    public bool TryGetSun(EconomyAccountId accountId, out long balance) => _balances.TryGetValue(accountId, out balance);
 
-	/// <summary>
-	/// Adds delta to a registered account; the balance never drops below zero.
-	/// </summary>
-	private bool Change(EconomyAccountId accountId, long delta)
-	{
-		if (!_balances.TryGetValue(accountId, out long balance)) return false;
-		_balances[accountId] = Math.Max(0, balance + delta);
-		return true;
-	}
+    /// <summary>
+    /// Adds delta to a registered account; the balance never drops below zero.
+    /// </summary>
+    private bool Change(EconomyAccountId accountId, long delta)
+    {
+        if (!_balances.TryGetValue(accountId, out long balance)) return false;
+        _balances[accountId] = Math.Max(0, balance + delta);
+        return true;
+    }
 
-	public void AddSun(long num) => Change(LocalAccountId, num);
+    public void AddSun(long num) => Change(LocalAccountId, num);
 
-	public void UseSun(long num) => Change(LocalAccountId, -num);
+    public void UseSun(long num) => Change(LocalAccountId, -num);
 
-	public void SetSun(long num) => SetSun(LocalAccountId, num, SunTransactionReason.Debug);
+    public void SetSun(long num) => SetSun(LocalAccountId, num, SunTransactionReason.Debug);
 
-	public bool SetSun(EconomyAccountId accountId, long value, SunTransactionReason reason)
-	{
-		if (!_balances.ContainsKey(accountId)) return false;
-		_balances[accountId] = Math.Max(0, value);
-		return true;
-	}
+    public bool SetSun(EconomyAccountId accountId, long value, SunTransactionReason reason)
+    {
+        if (!_balances.ContainsKey(accountId)) return false;
+        _balances[accountId] = Math.Max(0, value);
+        return true;
+    }
 
-	public bool CreditSun(EconomyAccountId accountId, long amount, SunTransactionReason reason) => amount >= 0 && Change(accountId, amount);
+    public bool CreditSun(EconomyAccountId accountId, long amount, SunTransactionReason reason) => amount >= 0 && Change(accountId, amount);
 
-	public bool ApplyCollectedSunValue(EconomyAccountId accountId, long value) => ApplyCollectedSunValue(accountId, value, default);
+    public bool ApplyCollectedSunValue(EconomyAccountId accountId, long value) => ApplyCollectedSunValue(accountId, value, default);
 
-	public bool ApplyCollectedSunValue(EconomyAccountId accountId, long value, ValriLioSunSource attribution)
-	{
-		if (!Change(accountId, value)) return false;
-		OnSunCollect?.Invoke(value);
-		return true;
-	}
+    public bool ApplyCollectedSunValue(EconomyAccountId accountId, long value, ValriLioSunSource attribution)
+    {
+        if (!Change(accountId, value)) return false;
+        OnSunCollect?.Invoke(value);
+        return true;
+    }
 
-	public ValriLioCommandResult<ValriLioSunRewardReceipt> CreditRewardSun(EconomyAccountId accountId, long amount)
-	{
-		if (amount < 0 || !TryGetSun(accountId, out long before))
-			return new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Rejected, null, "Unknown account or negative reward.");
-		Change(accountId, amount);
-		TryGetSun(accountId, out long balance);
-		return new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Completed,
-			new ValriLioSunRewardReceipt(accountId.ToString(), amount, balance - before, balance, ValriLioExtensions.SessionId), "");
-	}
+    public ValriLioCommandResult<ValriLioSunRewardReceipt> CreditRewardSun(EconomyAccountId accountId, long amount)
+    {
+        if (amount < 0 || !TryGetSun(accountId, out long before))
+            return new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Rejected, null, "Unknown account or negative reward.");
+        Change(accountId, amount);
+        TryGetSun(accountId, out long balance);
+        return new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Completed,
+            new ValriLioSunRewardReceipt(accountId.ToString(), amount, balance - before, balance, ValriLioExtensions.SessionId), "");
+    }
 
-	public bool TrySpendSun(EconomyAccountId accountId, long amount, SunTransactionReason reason) => TryBeginSunSpend(accountId, amount, out _, reason);
+    public bool TrySpendSun(EconomyAccountId accountId, long amount, SunTransactionReason reason) => TryBeginSunSpend(accountId, amount, out _, reason);
 
-	/// <summary>
-	/// Takes amount from the balance when it is affordable and hands back the receipt.
-	/// </summary>
-	public bool TryBeginSunSpend(EconomyAccountId accountId, long amount, out SunSpendReceipt receipt, SunTransactionReason reason)
-	{
-		receipt = null;
-		if (amount < 0 || !TryGetSun(accountId, out long balance) || balance < amount) return false;
-		_balances[accountId] = balance - amount;
-		receipt = new SunSpendReceipt(accountId, amount, ++_nextTransactionId);
-		return true;
-	}
+    /// <summary>
+    /// Takes amount from the balance when it is affordable and hands back the receipt.
+    /// </summary>
+    public bool TryBeginSunSpend(EconomyAccountId accountId, long amount, out SunSpendReceipt receipt, SunTransactionReason reason)
+    {
+        receipt = null;
+        if (amount < 0 || !TryGetSun(accountId, out long balance) || balance < amount) return false;
+        _balances[accountId] = balance - amount;
+        receipt = new SunSpendReceipt(accountId, amount, ++_nextTransactionId);
+        return true;
+    }
 }

@@ -25,6 +25,8 @@ public partial class TowerDefenseCharacterConfig : Resource
     [Export] public ElementFlags elementFlags;
     // Buff flags the character is immune to.
     [Export] public int unUseBuffFlags;
+    // "Day" for a nocturnal character, which sleeps by day.
+    [Export] public string sleepTime = "";
     // The cells it can be placed on, and the one it turns the cell into (NOONE: unchanged).
     [Export] public Array<TowerDefenseEnum.PLANTGRIDTYPE> plantGridType = new();
     [Export] public TowerDefenseEnum.PLANTGRIDTYPE plantGridOverrideType = TowerDefenseEnum.PLANTGRIDTYPE.NOONE;

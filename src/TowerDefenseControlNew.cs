@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
@@ -10,172 +9,173 @@ using Godot;
 /// </summary>
 public partial class TowerDefenseControlNew : Node2D
 {
-	[Export] public Node2D characterNode;
-	[Export] public TowerDefenseInGameLevelControl levelControl;
+    [Export] public Node2D characterNode;
+    [Export] public TowerDefenseInGameLevelControl levelControl;
 
-	public TowerDefenseLevelBaseConfig levelConfig;
-	public TowerDefenseBattleProcess process;
-	public readonly Dictionary<string, TowerDefenseBattleFeature> featureDictionary = new();
-	public readonly List<TowerDefensePacketChangeCost> changeCostList = new();
-	public readonly Dictionary<int, TowerDefenseCharacter> _syncCharacters = new();
-	private readonly Dictionary<int, TowerDefenseInGamePacketShow> _syncPackets = new();
-	private readonly HashSet<int> _pendingBattleOperations = new();
-	private readonly HashSet<int> _pendingVictoryOperations = new();
+    public TowerDefenseLevelBaseConfig levelConfig;
+    public TowerDefenseBattleProcess process;
+    public readonly Dictionary<string, TowerDefenseBattleFeature> featureDictionary = new();
+    public readonly List<TowerDefensePacketChangeCost> changeCostList = new();
+    public readonly Dictionary<int, TowerDefenseCharacter> _syncCharacters = new();
+    private readonly Dictionary<int, TowerDefenseInGamePacketShow> _syncPackets = new();
+    private readonly HashSet<int> _pendingBattleOperations = new();
+    private readonly HashSet<int> _pendingVictoryOperations = new();
 
-	public bool isInit;
-	public bool isGameRunning;
-	public bool isGameFail;
-	public double runGameTime;
-	/// <summary>The mod level this battle plays, or null for a built-in level.</summary>
-	public ValriLioLevelIdentity ModLevelIdentity { get; private set; }
+    public bool isInit;
+    public bool isGameRunning;
+    public bool isGameFail;
+    public double runGameTime;
+    /// <summary>The mod level this battle plays, or null for a built-in level.</summary>
+    public ValriLioLevelIdentity ModLevelIdentity { get; private set; }
 
-	private int _nextSyncId;
-	private int _nextPacketSyncId;
-	private int _nextBattleOperationId;
+    private int _nextSyncId;
+    private int _nextPacketSyncId;
+    private int _nextBattleOperationId;
 
-	public bool HasPendingBattleOperations => _pendingBattleOperations.Count > 0;
+    public bool HasPendingBattleOperations => _pendingBattleOperations.Count > 0;
 
-	/// <summary>
-	/// The battle cannot be won while an operation that blocks victory is still open.
-	/// </summary>
-	public bool HasPendingVictoryOperations => _pendingVictoryOperations.Count > 0;
+    /// <summary>
+    /// The battle cannot be won while an operation that blocks victory is still open.
+    /// </summary>
+    public bool HasPendingVictoryOperations => _pendingVictoryOperations.Count > 0;
 
-	public override void _Ready()
-	{
-		var manager = TowerDefenseManager.Instance;
-		manager.currentControl = this;
-		levelConfig ??= manager.currentLevelConfig;
-		characterNode ??= GetNodeOrNull<Node2D>("%CharacterNode");
-		levelControl ??= GetNodeOrNull<TowerDefenseInGameLevelControl>("%LevelControl");
-		if (!isInit) _ = InitBattle();
-	}
+    public override void _Ready()
+    {
+        var manager = TowerDefenseManager.Instance;
+        manager.currentControl = this;
+        levelConfig ??= manager.currentLevelConfig;
+        characterNode ??= GetNodeOrNull<Node2D>("%CharacterNode");
+        levelControl ??= GetNodeOrNull<TowerDefenseInGameLevelControl>("%LevelControl");
+        if (!isInit) InitBattle();
+    }
 
-	private async Task InitBattle()
-	{
-		isInit = true;
-		ModLevelIdentity = Global.Instance.enterLevelMode == "ModLevel" ? ValriLioLevelSession.Current : null;
-		string processName = levelConfig switch
-		{
-			TowerDefenseLevelConfig classic => classic.processName?.ToString(),
-			TowerDefenseLevelNewConfig modern => modern.processName?.ToString(),
-			_ => null,
-		};
-		process = CreateByName<TowerDefenseBattleProcess>(processName) ?? new TowerDefenseBattleProcess();
-		process.control = this;
-		AddChild(process);
+    private async void InitBattle()
+    {
+        isInit = true;
+        ModLevelIdentity = Global.Instance.enterLevelMode == "ModLevel" ? ValriLioLevelSession.Current : null;
+        string processName = levelConfig switch
+        {
+            TowerDefenseLevelConfig classic => classic.processName?.ToString(),
+            TowerDefenseLevelNewConfig modern => modern.processName?.ToString(),
+            _ => null,
+        };
+        process = CreateByName<TowerDefenseBattleProcess>(processName) ?? new TowerDefenseBattleProcess();
+        process.control = this;
+        AddChild(process);
 
-		if (levelConfig is TowerDefenseLevelNewConfig config)
-		{
-			foreach (var pair in config.featureData)
-			{
-				string name = pair.Key.ToString();
-				var feature = CreateByName<TowerDefenseBattleFeature>("TowerDefenseBattleFeature" + name);
-				if (feature == null)
-				{
-					GD.PushWarning($"[Battle] Unknown feature '{name}'.");
-					continue;
-				}
-				feature.control = this;
-				featureDictionary[name] = feature;
-			}
-			foreach (var pair in config.featureData)
-			{
-				if (featureDictionary.TryGetValue(pair.Key.ToString(), out var feature))
-					feature.Init((Godot.Collections.Dictionary)pair.Value);
-			}
-		}
-		foreach (var feature in featureDictionary.Values)
-			await feature.GameInit();
-		TowerDefenseManager.Instance.MapIsChange();
-		isGameRunning = true;
-	}
+        if (levelConfig is TowerDefenseLevelNewConfig config)
+        {
+            foreach (var pair in config.featureData)
+            {
+                string name = pair.Key.ToString();
+                var feature = CreateByName<TowerDefenseBattleFeature>("TowerDefenseBattleFeature" + name);
+                if (feature == null)
+                {
+                    GD.PushWarning($"[Battle] Unknown feature '{name}'.");
+                    continue;
+                }
+                feature.control = this;
+                featureDictionary[name] = feature;
+            }
+            foreach (var pair in config.featureData)
+            {
+                if (featureDictionary.TryGetValue(pair.Key.ToString(), out var feature))
+                    feature.Init((Godot.Collections.Dictionary)pair.Value);
+            }
+        }
+        // Grid metrics come from the map feature and are needed by the features' GameInit.
+        TowerDefenseManager.Instance.MapIsChange();
+        foreach (var feature in featureDictionary.Values)
+            await feature.GameInit();
+        isGameRunning = true;
+    }
 
-	/// <summary>
-	/// Creates the named class of this assembly when it derives from T.
-	/// </summary>
-	private static T CreateByName<T>(string typeName) where T : class
-	{
-		if (string.IsNullOrEmpty(typeName)) return null;
-		Type type = Type.GetType(typeName);
-		return type != null && typeof(T).IsAssignableFrom(type) ? Activator.CreateInstance(type) as T : null;
-	}
+    /// <summary>
+    /// Creates the named class of this assembly when it derives from T.
+    /// </summary>
+    private static T CreateByName<T>(string typeName) where T : class
+    {
+        if (string.IsNullOrEmpty(typeName)) return null;
+        Type type = Type.GetType(typeName);
+        return type != null && typeof(T).IsAssignableFrom(type) ? Activator.CreateInstance(type) as T : null;
+    }
 
-	public override void _PhysicsProcess(double delta)
-	{
-		if (!isGameRunning) return;
-		runGameTime += delta;
-		foreach (var feature in featureDictionary.Values)
-			feature.Process(delta);
-		if (TowerDefenseManager.HasGameplayAuthority) process?.EvaluateOutcome();
-	}
+    public override void _PhysicsProcess(double delta)
+    {
+        if (!isGameRunning) return;
+        runGameTime += delta;
+        foreach (var feature in featureDictionary.Values)
+            feature.Process(delta);
+        if (TowerDefenseManager.HasGameplayAuthority) process?.EvaluateOutcome();
+    }
 
-	public override void _ExitTree()
-	{
-		foreach (var feature in featureDictionary.Values)
-			feature.Destroy();
-		if (TowerDefenseManager.Instance != null)
-			TowerDefenseManager.Instance.ReleaseBattleReferences(this, true);
-	}
+    public override void _ExitTree()
+    {
+        foreach (var feature in featureDictionary.Values)
+            feature.Destroy();
+        if (TowerDefenseManager.Instance != null)
+            TowerDefenseManager.Instance.ReleaseBattleReferences(this, true);
+    }
 
-	public TowerDefenseBattleFeature GetFeature(string name) =>
-		featureDictionary.TryGetValue(name, out var feature) ? feature : null;
+    public TowerDefenseBattleFeature GetFeature(string name) =>
+        featureDictionary.TryGetValue(name, out var feature) ? feature : null;
 
-	public T GetFeature<T>(string name) where T : class => GetFeature(name) as T;
+    public T GetFeature<T>(string name) where T : class => GetFeature(name) as T;
 
-	public void GameOver(bool win)
-	{
-		isGameRunning = false;
-		isGameFail = !win;
-		if (win && IsInstanceValid(levelControl)) levelControl.awardCreate = true;
-	}
+    public void GameOver(bool win)
+    {
+        isGameRunning = false;
+        isGameFail = !win;
+        if (win && IsInstanceValid(levelControl)) levelControl.awardCreate = true;
+    }
 
-	public void TipsPlay(string text, double duration)
-	{
-		if (IsInstanceValid(levelControl)) levelControl.TipsPlay(text, duration);
-	}
+    public void TipsPlay(string text, double duration)
+    {
+        if (IsInstanceValid(levelControl)) levelControl.TipsPlay(text, duration);
+    }
 
-	/// <summary>
-	/// Dropped packets live under the character node like the characters they can plant.
-	/// </summary>
-	public void AddDroppedPacket(TowerDefenseInGamePacketShow packet)
-	{
-		characterNode.AddChild(packet);
-	}
+    /// <summary>
+    /// Dropped packets live under the character node like the characters they can plant.
+    /// </summary>
+    public void AddDroppedPacket(TowerDefenseInGamePacketShow packet)
+    {
+        characterNode.AddChild(packet);
+    }
 
-	public int GetNextSyncId() => ++_nextSyncId;
+    public int GetNextSyncId() => ++_nextSyncId;
 
-	public int GetNextPacketSyncId() => ++_nextPacketSyncId;
+    public int GetNextPacketSyncId() => ++_nextPacketSyncId;
 
-	public void RegisterSyncCharacter(int syncId, TowerDefenseCharacter character) => _syncCharacters[syncId] = character;
+    public void RegisterSyncCharacter(int syncId, TowerDefenseCharacter character) => _syncCharacters[syncId] = character;
 
-	public void RegisterSyncPacket(int syncId, TowerDefenseInGamePacketShow packet) => _syncPackets[syncId] = packet;
+    public void RegisterSyncPacket(int syncId, TowerDefenseInGamePacketShow packet) => _syncPackets[syncId] = packet;
 
-	/// <summary>
-	/// Opens an operation (ids start at 1); with blocksVictory the battle cannot be won until it
-	/// completes.
-	/// </summary>
-	public int BeginPendingBattleOperation(bool blocksVictory = true)
-	{
-		int id = ++_nextBattleOperationId;
-		_pendingBattleOperations.Add(id);
-		if (blocksVictory) _pendingVictoryOperations.Add(id);
-		return id;
-	}
+    /// <summary>
+    /// Opens an operation (ids start at 1); with blocksVictory the battle cannot be won until it
+    /// completes.
+    /// </summary>
+    public int BeginPendingBattleOperation(bool blocksVictory = true)
+    {
+        int id = ++_nextBattleOperationId;
+        _pendingBattleOperations.Add(id);
+        if (blocksVictory) _pendingVictoryOperations.Add(id);
+        return id;
+    }
 
-	public void CompletePendingBattleOperation(int operationId)
-	{
-		_pendingBattleOperations.Remove(operationId);
-		_pendingVictoryOperations.Remove(operationId);
-	}
+    public void CompletePendingBattleOperation(int operationId)
+    {
+        _pendingBattleOperations.Remove(operationId);
+        _pendingVictoryOperations.Remove(operationId);
+    }
 
-	public bool IsPendingBattleOperationCurrent(int operationId) => _pendingBattleOperations.Contains(operationId);
+    public bool IsPendingBattleOperationCurrent(int operationId) => _pendingBattleOperations.Contains(operationId);
 
-	public bool ChangeCostAdd(TowerDefensePacketChangeCost changeCost)
-	{
-		if (changeCost == null || changeCostList.Contains(changeCost)) return false;
-		changeCostList.Add(changeCost);
-		return true;
-	}
+    public bool ChangeCostAdd(TowerDefensePacketChangeCost changeCost)
+    {
+        if (changeCost == null || changeCostList.Contains(changeCost)) return false;
+        changeCostList.Add(changeCost);
+        return true;
+    }
 
-	public bool ChangeCostRemove(TowerDefensePacketChangeCost changeCost) => changeCostList.Remove(changeCost);
+    public bool ChangeCostRemove(TowerDefensePacketChangeCost changeCost) => changeCostList.Remove(changeCost);
 }

@@ -8,135 +8,135 @@ using Godot;
 /// </summary>
 public partial class TowerDefenseInGamePacketShow : Node2D
 {
-	/// <summary>One cell a picked packet goes to, with the character it is placed on.</summary>
-	public sealed class ColumnPlacement(Vector2I gridPos, TowerDefenseCharacter host, string kind)
-	{
-		public Vector2I GridPos { get; } = gridPos;
-		public TowerDefenseCharacter Host { get; } = host;
-		public string Kind { get; } = kind;
-	}
+    /// <summary>One cell a picked packet goes to, with the character it is placed on.</summary>
+    public sealed class ColumnPlacement(Vector2I gridPos, TowerDefenseCharacter host, string kind)
+    {
+        public Vector2I GridPos { get; } = gridPos;
+        public TowerDefenseCharacter Host { get; } = host;
+        public string Kind { get; } = kind;
+    }
 
-	[Export] public Vector2 cardSize = new(50, 70);
-	[Export] public double coldDownTime = 7.5;
-	[Export] public Label costLabel;
+    [Export] public Vector2 cardSize = new(50, 70);
+    [Export] public double coldDownTime = 7.5;
+    [Export] public Label costLabel;
 
-	public TowerDefensePacketConfig config;
-	public readonly MoveComponent moveComponent = new();
-	/// <summary>Drawn only: not clickable and not part of the battle.</summary>
-	public bool onlyDraw = true;
-	public bool showCost = true;
-	public bool useCost = true;
-	/// <summary>Freed after it has been planted once (dropped packets).</summary>
-	public bool plantOnce;
-	public bool start;
-	public bool select;
-	/// <summary>A dropped packet lives aliveTime seconds.</summary>
-	public bool alive;
-	public double aliveTime;
-	/// <summary>Seconds of cooldown left.</summary>
-	public double coldDownTimer;
+    public TowerDefensePacketConfig config;
+    public readonly MoveComponent moveComponent = new();
+    /// <summary>Drawn only: not clickable and not part of the battle.</summary>
+    public bool onlyDraw = true;
+    public bool showCost = true;
+    public bool useCost = true;
+    /// <summary>Freed after it has been planted once (dropped packets).</summary>
+    public bool plantOnce;
+    public bool start;
+    public bool select;
+    /// <summary>A dropped packet lives aliveTime seconds.</summary>
+    public bool alive;
+    public double aliveTime;
+    /// <summary>Seconds of cooldown left.</summary>
+    public double coldDownTimer;
 
-	public event Action<TowerDefenseInGamePacketShow> OnPressed;
+    public event Action<TowerDefenseInGamePacketShow> OnPressed;
 
-	private double _height;
-	private AdobeAnimateSprite _sprite;
+    private double _height;
+    private AdobeAnimateSprite _sprite;
 
-	public EconomyAccountId SunAccountId { get; private set; }
-	public bool HasSunAccount => SunAccountId.IsValid;
+    public EconomyAccountId SunAccountId { get; private set; }
+    public bool HasSunAccount => SunAccountId.IsValid;
 
-	/// <summary>Height the card falls back to after it was thrown.</summary>
-	public double height
-	{
-		get => _height;
-		set
-		{
-			_height = value;
-			moveComponent.floorY = GlobalPosition.Y + (float)value;
-		}
-	}
+    /// <summary>Height the card falls back to after it was thrown.</summary>
+    public double height
+    {
+        get => _height;
+        set
+        {
+            _height = value;
+            moveComponent.floorY = GlobalPosition.Y + (float)value;
+        }
+    }
 
-	public override void _Ready()
-	{
-		AddChild(moveComponent);
-	}
+    public override void _Ready()
+    {
+        AddChild(moveComponent);
+    }
 
-	public long Cost => IsInstanceValid(config) ? config.GetCost(false) : 0;
+    public long Cost => IsInstanceValid(config) ? config.GetCost(false) : 0;
 
-	public void Init(TowerDefensePacketConfig packetConfig)
-	{
-		config = packetConfig;
-		if (IsInstanceValid(_sprite)) _sprite.QueueFree();
-		_sprite = TowerDefenseManager.GetPacketSprite(config);
-		if (_sprite != null) AddChild(_sprite);
-		costLabel ??= GetNodeOrNull<Label>("%Cost");
-		if (IsInstanceValid(costLabel))
-		{
-			costLabel.Text = Cost.ToString();
-			costLabel.Visible = showCost;
-		}
-	}
+    public void Init(TowerDefensePacketConfig packetConfig)
+    {
+        config = packetConfig;
+        if (IsInstanceValid(_sprite)) _sprite.QueueFree();
+        _sprite = TowerDefenseManager.GetPacketSprite(config);
+        if (_sprite != null) AddChild(_sprite);
+        costLabel ??= GetNodeOrNull<Label>("%Cost");
+        if (IsInstanceValid(costLabel))
+        {
+            costLabel.Text = Cost.ToString();
+            costLabel.Visible = showCost;
+        }
+    }
 
-	/// <summary>
-	/// Makes the card usable; a card that is not started yet cools down first.
-	/// </summary>
-	public void StartInit()
-	{
-		if (IsInstanceValid(costLabel)) costLabel.Visible = showCost;
-		if (start) return;
-		coldDownTimer = coldDownTime;
-	}
+    /// <summary>
+    /// Makes the card usable; a card that is not started yet cools down first.
+    /// </summary>
+    public void StartInit()
+    {
+        if (IsInstanceValid(costLabel)) costLabel.Visible = showCost;
+        if (start) return;
+        coldDownTimer = coldDownTime;
+    }
 
-	public bool TryBindSunAccount(EconomyAccountId accountId)
-	{
-		if (!accountId.IsValid || !TowerDefenseManager.Instance.TryGetSun(accountId, out _)) return false;
-		SunAccountId = accountId;
-		return true;
-	}
+    public bool TryBindSunAccount(EconomyAccountId accountId)
+    {
+        if (!accountId.IsValid || !TowerDefenseManager.Instance.TryGetSun(accountId, out _)) return false;
+        SunAccountId = accountId;
+        return true;
+    }
 
-	public EconomyAccountId CostAccountId => HasSunAccount ? SunAccountId : TowerDefenseManager.Instance.GetLocalSunAccountId();
+    public EconomyAccountId CostAccountId => HasSunAccount ? SunAccountId : TowerDefenseManager.Instance.GetLocalSunAccountId();
 
-	/// <summary>Ready, not cooling down and affordable.</summary>
-	public bool IsAvailable =>
-		!onlyDraw && coldDownTimer <= 0 && (!useCost || TowerDefenseManager.Instance.CanAffordSun(CostAccountId, Cost));
+    /// <summary>Ready, not cooling down and affordable.</summary>
+    public bool IsAvailable =>
+        !onlyDraw && coldDownTimer <= 0 && (!useCost || TowerDefenseManager.Instance.CanAffordSun(CostAccountId, Cost));
 
-	public bool CanUseFromMod() => IsAvailable && !select;
+    public bool CanUseFromMod() => IsAvailable && !select;
 
-	public ValriLioCardState GetModCardState() =>
-		new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", Cost, coldDownTimer, coldDownTime, coldDownTimer > 0, IsAvailable, select);
+    public ValriLioCardState GetModCardState() =>
+        new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", Cost, coldDownTimer, coldDownTime, coldDownTimer > 0, IsAvailable, select);
 
-	/// <summary>
-	/// Called once the packet has been planted: pays its cost and cools down, or frees a
-	/// one-use packet.
-	/// </summary>
-	public void Used()
-	{
-		select = false;
-		if (useCost) TowerDefenseManager.Instance.TrySpendSun(CostAccountId, Cost);
-		if (plantOnce)
-		{
-			QueueFree();
-			return;
-		}
-		coldDownTimer = coldDownTime;
-	}
+    /// <summary>
+    /// Called once the packet has been planted: pays its cost and cools down, or frees a
+    /// one-use packet.
+    /// </summary>
+    public void Used()
+    {
+        select = false;
+        if (useCost) TowerDefenseManager.Instance.TrySpendSun(CostAccountId, Cost);
+        if (plantOnce)
+        {
+            QueueFree();
+            return;
+        }
+        coldDownTimer = coldDownTime;
+    }
 
-	public override void _Process(double delta)
-	{
-		if (onlyDraw) return;
-		if (coldDownTimer > 0) coldDownTimer = Math.Max(0, coldDownTimer - delta);
-		Modulate = IsAvailable || select ? Colors.White : new Color(0.6f, 0.6f, 0.6f);
-		if (!alive || select) return;
-		aliveTime -= delta;
-		if (aliveTime <= 0) QueueFree();
-		// Blinks during its last three seconds.
-		else if (aliveTime < 3) Visible = (int)(aliveTime * 5) % 2 == 0;
-	}
+    public override void _Process(double delta)
+    {
+        if (onlyDraw) return;
+        if (coldDownTimer > 0) coldDownTimer = Math.Max(0, coldDownTimer - delta);
+        Modulate = IsAvailable || select ? Colors.White : new Color(0.6f, 0.6f, 0.6f);
+        if (!alive || select) return;
+        aliveTime -= delta;
+        if (aliveTime <= 0) QueueFree();
+        // Blinks during its last three seconds.
+        else if (aliveTime < 3) Visible = (int)(aliveTime * 5) % 2 == 0;
+    }
 
-	public override void _UnhandledInput(InputEvent @event)
-	{
-		if (onlyDraw || @event is not InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }) return;
-		if (!new Rect2(GlobalPosition - cardSize * 0.5f, cardSize).HasPoint(GetGlobalMousePosition())) return;
-		GetViewport().SetInputAsHandled();
-		OnPressed?.Invoke(this);
-	}
+    public override void _UnhandledInput(InputEvent @event)
+    {
+        if (onlyDraw || @event is not InputEventMouseButton { Pressed: true, ButtonIndex: MouseButton.Left }) return;
+        if (!new Rect2(GlobalPosition - cardSize * 0.5f, cardSize).HasPoint(GetGlobalMousePosition())) return;
+        GetViewport().SetInputAsHandled();
+        OnPressed?.Invoke(this);
+    }
 }

@@ -1,23 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// Level events built into the game, created by name before the resource table is consulted.
-/// A name resolves to the TowerDefenseLevelEvent class of that name.
+/// "X" names the concrete event class TowerDefenseLevelEventX (in any namespace).
 /// </summary>
 public static class TowerDefenseLevelEventRegistry
 {
-    private static readonly Dictionary<string, Type> Types = new(StringComparer.Ordinal);
+    private const string Prefix = "TowerDefenseLevelEvent";
+    private static Dictionary<string, Type> _types;
 
     public static TowerDefenseLevelEventBase Create(string eventName)
     {
         if (string.IsNullOrWhiteSpace(eventName)) return null;
-        if (!Types.TryGetValue(eventName, out Type type))
-        {
-            type = Type.GetType("TowerDefenseLevelEvent" + eventName) ?? Type.GetType(eventName);
-            if (type != null && (type.IsAbstract || !typeof(TowerDefenseLevelEventBase).IsAssignableFrom(type))) type = null;
-            Types[eventName] = type;
-        }
-        return type == null ? null : (TowerDefenseLevelEventBase)Activator.CreateInstance(type);
+        _types ??= typeof(TowerDefenseLevelEventBase).Assembly.GetTypes()
+            .Where(t => !t.IsAbstract && typeof(TowerDefenseLevelEventBase).IsAssignableFrom(t) && t.Name.StartsWith(Prefix, StringComparison.Ordinal))
+            .GroupBy(t => t.Name[Prefix.Length..], StringComparer.Ordinal)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
+        return _types.TryGetValue(eventName, out Type type) ? (TowerDefenseLevelEventBase)Activator.CreateInstance(type) : null;
     }
 }

@@ -121,8 +121,8 @@ public partial class TowerDefensePacketConfig : Resource
 
     /// <summary>
     /// Plants the packet's character on a map cell: at the cell's plant position and ground
-    /// height, in the cell and the battle. visible plays the planting sound; a small one is
-    /// planted at half size.
+    /// height, in the cell and the battle. visible plays the planting sound, attackReady sets a
+    /// zombie walking at once, and a small one is planted at half size.
     /// </summary>
     public TowerDefenseCharacter Plant(Vector2I gridPos, bool visible = true, bool attackReady = false,
         EconomyAccountId accountId = default, bool isSmall = false, bool editorPreviewMode = false,
@@ -142,6 +142,8 @@ public partial class TowerDefensePacketConfig : Resource
             cell.AddCharacter(character);
         }
         parent.AddChild(character);
+        if (attackReady && character is TowerDefenseZombie zombie)
+            zombie.WalkReady();
         if (isSmall)
             character.SetHitpointAndScale(character.instance?.hitpointScale ?? 1, new Vector2(0.5f, 0.5f));
         if (visible)

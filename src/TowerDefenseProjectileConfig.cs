@@ -14,8 +14,16 @@ public partial class TowerDefenseProjectileConfig : Resource
     [Export] public Vector2 scale = Vector2.One;
     // Collider size; the shadow scales with it too.
     [Export] public Vector2 size = new(20, 20);
+    // Base rotation of the sprite, and its spin speed; or it turns with the flight direction.
+    [Export] public float spriteRotation;
+    [Export] public float rotateScale;
+    [Export] public bool rotateFollowVelocity;
 
     [Export] public double baseDamage = 20;
+    // Share of the damage that reaches the target.
+    [Export] public double hitPesontage = 1;
+    // Apex height of a catapult arc.
+    [Export] public double catapultHeight = 150;
     // PROJECTILE_DAMAGE_FLAG and PROJECTILE_FIRE_METHOD_FLAG bits.
     [Export] public int damageFlags = (int)TowerDefenseEnum.PROJECTILE_DAMAGE_FLAG.HITSHIELD;
     [Export] public int fireMethodFlags = (int)TowerDefenseEnum.PROJECTILE_FIRE_METHOD_FLAG.SHOOTER;
@@ -23,6 +31,8 @@ public partial class TowerDefenseProjectileConfig : Resource
     [Export] public int penetrateNum = -1;
     // Different targets a tracking shot may hit before it stops.
     [Export] public int trackHitLimit = 1;
+    // Frames between two target searches of a tracking shot.
+    [Export] public int trackSearchInterval = 5;
     [Export] public bool hitBody;
     [Export] public bool hitSameCampZombie;
     [Export] public bool stopOnVehicle;
@@ -31,6 +41,8 @@ public partial class TowerDefenseProjectileConfig : Resource
 
     // Range damage around the hit point; explosion damage is what explosion-immune targets ignore.
     [Export] public bool useRange;
+    // Range area, in cells.
+    [Export] public Vector2 rangeSize = Vector2.One;
     [Export] public bool UsesExplosionDamage { get; set; }
 
     [Export] public Array<TowerDefenseCharacterEventBase> hitTargetEventList = new();

@@ -26,11 +26,13 @@ public partial class TowerDefenseProjectileEffectCobCannonExplode : TowerDefense
     public void EffectCreate()
     {
         Node2D parent = TowerDefenseManager.GetCharacterNode();
+        // Peers call this on a blast never added to the tree, whose position is then its global one.
+        Vector2 position = IsInsideTree() ? GlobalPosition : Position;
         if (explodeEffect == null || !IsInstanceValid(parent)
-            || TowerDefenseManager.TryCreateEffectSceneOnceFast(explodeEffect, parent, gridPos, GlobalPosition, false))
+            || TowerDefenseManager.TryCreateEffectSceneOnceFast(explodeEffect, parent, gridPos, position, false))
             return;
         Node2D effect = explodeEffect.Instantiate<Node2D>();
         parent.AddChild(effect);
-        effect.GlobalPosition = GlobalPosition;
+        effect.GlobalPosition = position;
     }
 }

@@ -6,15 +6,15 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefenseSunJalapeno : TowerDefenseSunBase
 {
-	public bool zombieCamp;
+    public bool zombieCamp;
 
-	public override string GetGroupName() => "JalapenoSun";
+    public override string GetGroupName() => "JalapenoSun";
 
-	public override ObjectManagerConfig.OBJECT GetPoolKey() => ObjectManagerConfig.OBJECT.SUN_JALAPENO;
+    public override ObjectManagerConfig.OBJECT GetPoolKey() => ObjectManagerConfig.OBJECT.SUN_JALAPENO;
 
-	public override long GetCollectValue() => zombieCamp ? -sunNum : sunNum;
+    public override long GetCollectValue() => zombieCamp ? -sunNum : sunNum;
 
-	public override void OnRefresh() => zombieCamp = false;
+    public override void OnRefresh() => zombieCamp = false;
 
-	public override void OnReady() => dieDownTimer.Timeout += DieDown;
+    public override void OnReady() => dieDownTimer.Timeout += DieDown;
 }

@@ -6,15 +6,15 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefenseSunMagic : TowerDefenseSunBase
 {
-	public bool zombieCamp;
+    public bool zombieCamp;
 
-	public override string GetGroupName() => "MagicSun";
+    public override string GetGroupName() => "MagicSun";
 
-	public override ObjectManagerConfig.OBJECT GetPoolKey() => ObjectManagerConfig.OBJECT.SUN_MAGIC;
+    public override ObjectManagerConfig.OBJECT GetPoolKey() => ObjectManagerConfig.OBJECT.SUN_MAGIC;
 
-	public override long GetCollectValue() => zombieCamp ? -sunNum : sunNum;
+    public override long GetCollectValue() => zombieCamp ? -sunNum : sunNum;
 
-	public override void OnRefresh() => zombieCamp = false;
+    public override void OnRefresh() => zombieCamp = false;
 
-	public override void OnReady() => dieDownTimer.Timeout += DieDown;
+    public override void OnReady() => dieDownTimer.Timeout += DieDown;
 }

@@ -238,7 +238,7 @@ public static class ZenGardenAnimation
         return opaque;
     }
 
-    public static AdobeAnimateSprite CreateEffect(string scenePath, string animation, Node parent, Control clip, Vector2 position, float scale, bool loop = true)
+    public static AdobeAnimateSprite CreateEffect(string scenePath, string animation, Node parent, Control clip, Vector2 position, float scale = 1f, bool loop = true)
     {
         var started = TowerDefensePerfProfiler.Begin();
         var scene = GD.Load<PackedScene>(scenePath);

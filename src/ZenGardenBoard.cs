@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Godot;
+using PlantsVsZombies.Gameplay.Economy;
 
 public partial class ZenGardenBoard : Control
 {
@@ -407,7 +408,7 @@ public partial class ZenGardenBoard : Control
 		bubble.AddChild(icon);
 		garden.Views.Add(plant.Id, (bubble, icon, sprite, visual));
 	}
-	private (AdobeAnimateSprite, Control) CreatePlantVisual(ZenGardenPlant plant, Control parent)
+	private (AdobeAnimateSprite Sprite, Control Visual) CreatePlantVisual(ZenGardenPlant plant, Control parent)
 	{
 		var startedProfile = TowerDefensePerfProfiler.Begin();
 		var packet = _session.Catalog[plant.Packet];

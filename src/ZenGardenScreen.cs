@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using PlantsVsZombies.Gameplay.Economy;
 
 public partial class ZenGardenScreen : Control
 {
@@ -1073,7 +1074,7 @@ public partial class ZenGardenScreen : Control
         };
         action.Can.ZIndex = 60;
         action.Can.timeScale = 60 / action.Can.flashAnimeData.frameRate;
-        action.Can.OnAnimeCompleted += _ =>
+        action.Can.OnAnimeCompleted += clip =>
         {
             // Completion commits only for a can that still holds targets.
             if (action.Targets != null) _ = FinishWatering(action);

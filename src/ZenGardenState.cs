@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
+using PlantsVsZombies.Gameplay.Economy;
 
 /// <summary>
 /// 玩家花园的植物、道具、升级与掉落状态。

@@ -32,8 +32,10 @@ public static class ModLoader
         public string Failure { get; init; } = "";
     }
 
-    private sealed class ModLoadContext(string root) : AssemblyLoadContext("mod:" + root, isCollectible: true)
+    internal sealed class ModLoadContext(string owner, string root) : AssemblyLoadContext("mod:" + owner, isCollectible: true)
     {
+        internal string Owner => owner;
+
         protected override Assembly? Load(AssemblyName name)
         {
             string path = System.IO.Path.Combine(root, "Dependencies", name.Name + ".dll");
@@ -132,7 +134,7 @@ public static class ModLoader
                     Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
                     if (!File.Exists(target)) file.ExtractToFile(target);
                 }
-            var context = new ModLoadContext(root);
+            var context = new ModLoadContext(manifest.Id, root);
             var assembly = context.LoadFromAssemblyPath(System.IO.Path.Combine(root, "ModAssembly.dll"));
             var runtime = session.CreateContext(manifest, root, context);
             runtime.Settings = values;

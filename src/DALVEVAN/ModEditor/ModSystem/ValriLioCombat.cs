@@ -43,11 +43,10 @@ public static class ValriLioCombat
     /// <summary>Reports a hit point change: to the host's handlers, and to every peer's local observers.</summary>
     public static void Life(TowerDefenseCharacterInstance instance, double before, string cause, ValriLioEventContext? context)
     {
-        if (!GodotObject.IsInstanceValid(instance) || before == instance.hitpoints) return;
-        bool host = ValriLioExtensions.HasHandlers(ValriLioCombatPoints.LifeChanged.Id) && Host;
-        if (!host && !ValriLioExtensions.HasHandlers(ValriLioCombatPoints.LifeObserved.Id)) return;
+        if (!GodotObject.IsInstanceValid(instance) || before == instance.hitpoints
+            || !ValriLioExtensions.HasHandlers(ValriLioCombatPoints.LifeChanged.Id) && !ValriLioExtensions.HasHandlers(ValriLioCombatPoints.LifeObserved.Id)) return;
         var change = new ValriLioLifeChanged(ValriLioCharacters.GetHandle(instance.character), before, instance.hitpoints, cause ?? "");
-        if (host) ValriLioExtensions.Notify(ValriLioCombatPoints.LifeChanged, change, context);
+        ValriLioExtensions.Notify(ValriLioCombatPoints.LifeChanged, change, context);
         ValriLioExtensions.Notify(ValriLioCombatPoints.LifeObserved, change, context);
     }
 }

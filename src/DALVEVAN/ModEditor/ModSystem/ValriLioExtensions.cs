@@ -86,13 +86,16 @@ public static class ValriLioExtensions
         return new Scope(() => { Callback.Value = previous; Operation.Value = previousOperation; });
     }
 
+    /// <summary>Host points run only where the battle is simulated: single-player or the host.</summary>
+    private static bool Authorized(ValriLioExtensionDescriptor point) => point.Authority != ValriLioAuthority.Host || ValriLioCombat.Host;
+
     /// <summary>
     /// A handler that throws faults its owner, whose handlers are then removed; the other handlers
     /// still receive the event.
     /// </summary>
     public static void Notify<T>(ValriLioEventPoint<T> point, T payload, ValriLioEventContext? context = null)
     {
-        if (!Handlers.TryGetValue(point.Id, out var list) || list.Count == 0) return;
+        if (!Handlers.TryGetValue(point.Id, out var list) || list.Count == 0 || !Authorized(point.Descriptor)) return;
         context ??= CreateEventContext(ValriLioEventOrigin.Gameplay, point.Descriptor.Authority, point.Id);
         foreach (var handler in list.ToArray())
             Invoke(point.Id, handler, context, false, () => ((Action<T, ValriLioEventContext>)handler.Callback)(payload, context));
@@ -105,7 +108,7 @@ public static class ValriLioExtensions
     /// </summary>
     public static T Modify<T>(ValriLioModifierPoint<T> point, T value, ValriLioEventContext? context = null)
     {
-        if (!Handlers.TryGetValue(point.Id, out var list) || list.Count == 0) return value;
+        if (!Handlers.TryGetValue(point.Id, out var list) || list.Count == 0 || !Authorized(point.Descriptor)) return value;
         context ??= CreateEventContext(ValriLioEventOrigin.Gameplay, point.Descriptor.Authority, point.Id);
         T original = value, current = value;
         foreach (var handler in list.ToArray())
