@@ -25,10 +25,13 @@ public abstract class CharacterComponentRuntime
     public bool IsReleased => Lifecycle == ComponentRuntimeLifecycle.Released;
     // Cleared to stop the component's gameplay while it stays attached.
     public bool Alive { get; set; } = true;
+    public bool alive { get => Alive; set => Alive = value; }
     // Null for components that run without states.
     public StateMachine StateMachine { get; protected set; }
 
     public string Key => ComponentDefinition?.key ?? "";
+
+    public void SetAlive(bool value) => Alive = value;
 
     public string GetRealName() => string.IsNullOrEmpty(Key) ? GetType().Name : Key;
 

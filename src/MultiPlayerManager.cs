@@ -92,19 +92,28 @@ public partial class MultiPlayerManager : Node
         if (!IsInstanceValid(control)) return;
         var position = new Vector2((float)posX, (float)posY);
         var grid = new Vector2I(gridX, gridY);
-        // useCreate: the host made it with CreateCharacter; otherwise it was planted from its packet.
-        var character = useCreate
-            ? TowerDefenseCharacter.CreateCharacter(packetName, position, grid, groundHeight)
-            : TowerDefenseManager.GetPacketConfig(packetName)?.Create(position, grid, groundHeight);
+        var owner = FromSender(economyOwnerAccountId);
+        // useCreate: the host made it with CreateCharacter; otherwise it was made from its packet.
+        TowerDefenseCharacter character;
+        if (useCreate)
+        {
+            character = TowerDefenseCharacter.CreateCharacter(packetName, position, grid, groundHeight);
+        }
+        else
+        {
+            var parent = TowerDefenseManager.GetCharacterNode();
+            character = TowerDefenseManager.GetPacketConfig(packetName)?.Create(parent.ToLocal(position), grid, groundHeight, owner);
+            if (IsInstanceValid(character)) parent.AddChild(character);
+        }
         if (!IsInstanceValid(character)) return;
         character.IsRemoteNetworkReplica = true;
         character.syncId = syncId;
-        character.EconomyOwnerAccountId = FromSender(economyOwnerAccountId);
+        character.EconomyOwnerAccountId = owner;
         control.RegisterSyncCharacter(syncId, character);
         float scaleY = (float)spawnState.GetValueOrDefault("spawn_scale_y", scaleX).AsDouble();
         character.SetHitpointAndScale(hitpointScale, new Vector2((float)scaleX, scaleY));
         if (hypnoses) character.Hypnoses();
-        if (spawnState.ContainsKey("spawn_sleep"))
+        if (spawnState.ContainsKey("spawn_sleep") && IsInstanceValid(character.instance))
         {
             character.instance.sleep = spawnState["spawn_sleep"].AsBool();
             character.instance.wakeUp = spawnState["spawn_wake_up"].AsBool();

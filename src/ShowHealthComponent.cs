@@ -10,6 +10,23 @@ public sealed class ShowHealthComponent
     private Label _label;
     private bool _inPlantingArea = true;
     public bool IsReleased { get; private set; }
+    private bool _alive = true;
+
+    // A hidden read-out stays hidden whatever the hitpoints.
+    public bool Visible
+    {
+        get => _visible;
+        set
+        {
+            _visible = value;
+            if (!value && GodotObject.IsInstanceValid(_label))
+                _label.Visible = false;
+        }
+    }
+    private bool _visible = true;
+
+    /// <summary>A read-out that is not alive is no longer brought up to date.</summary>
+    public void SetAlive(bool alive) => _alive = alive;
 
     public ShowHealthComponent(TowerDefenseCharacter owner)
     {
@@ -26,9 +43,9 @@ public sealed class ShowHealthComponent
     public void MarkDirty()
     {
         var instance = _owner.instance;
-        if (IsReleased || !GodotObject.IsInstanceValid(_owner) || instance == null)
+        if (IsReleased || !_alive || !GodotObject.IsInstanceValid(_owner) || instance == null)
             return;
-        bool show = _inPlantingArea && !instance.die && instance.hitpoints < instance.hitpointsSave;
+        bool show = _visible && _inPlantingArea && !instance.die && instance.hitpoints < instance.hitpointsSave;
         if (!show && _label == null)
             return;
         if (_label == null)

@@ -34,11 +34,48 @@ public class SleepComponent : CharacterComponentRuntime
         bool byDay = owner.config?.sleepTime == "Day" && !TowerDefenseManager.GetMapIsNight()
             && !TowerDefenseManager.MapSpecialRulesPreventSleep();
         bool asleep = !owner.IsSleepImmune
-            && ((!owner.instance.wakeUp && (byDay || _permanentSleep)) || owner.buff?.BuffHas("Sleep") == true);
+            && ((!owner.instance.wakeUp && (byDay || _permanentSleep) && !HasContinuousWakeSource()) || owner.buff?.BuffHas("Sleep") == true);
         if (asleep == owner.instance.sleep)
             return;
         // Not WakeUp(): that marks the character as woken for good (coffee).
         owner.instance.sleep = asleep;
         owner.OnSleepStateChanged();
+    }
+
+    /// <summary>Whether this character's wake light (its definition's wakeRadius) reaches target.</summary>
+    public bool CoversWakeTarget(TowerDefenseCharacter target)
+    {
+        Vector2I radius = (ComponentDefinition as SleepComponentDefinition)?.wakeRadius ?? new Vector2I(-1, -1);
+        if (IsReleased || radius.X < 0 || !GodotObject.IsInstanceValid(target) || target == Owner || Owner.IsDie())
+            return false;
+        Vector2I distance = (target.gridPos - Owner.gridPos).Abs();
+        return distance.X <= radius.X && distance.Y <= radius.Y;
+    }
+
+    /// <summary>Whether a friendly wake light (a coffee lantern) keeps this character awake.</summary>
+    public bool HasContinuousWakeSource()
+    {
+        var manager = TowerDefenseManager.Instance;
+        if (IsReleased || !GodotObject.IsInstanceValid(manager))
+            return false;
+        foreach (var value in manager.GetCampFriendly(Owner.camp))
+        {
+            var source = value.As<TowerDefenseCharacter>();
+            if (GodotObject.IsInstanceValid(source) && source.sleepComponent?.CoversWakeTarget(Owner) == true)
+                return true;
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// A woken sleeper has done what waking made it do: the wake-up is used up, so it sleeps again
+    /// unless something keeps it awake.
+    /// </summary>
+    public void CompleteWakeAction()
+    {
+        if (IsReleased || Owner?.instance == null)
+            return;
+        Owner.instance.wakeUp = false;
+        ReevaluateEnvironmentState();
     }
 }

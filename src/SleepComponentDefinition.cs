@@ -6,5 +6,8 @@ using Godot;
 [GlobalClass, Tool]
 public partial class SleepComponentDefinition : CharacterComponentDefinition
 {
+    // Cells around the character its wake light keeps awake (a coffee lantern); -1 for none.
+    [Export] public Vector2I wakeRadius = new(-1, -1);
+
     public override CharacterComponentRuntime CreateRuntime() => new SleepComponent();
 }

@@ -56,7 +56,9 @@ public partial class TowerDefenseCharacter
                 if (data.GetValueOrDefault("sleep", false).AsBool())
                     Sleep();
             }
-            ImportVariantSave(data.GetValueOrDefault("variant", new Godot.Collections.Dictionary()).AsGodotDictionary());
+            var variant = data.GetValueOrDefault("variant", new Godot.Collections.Dictionary()).AsGodotDictionary();
+            if (variant.Count > 0 || ImportVariantSaveWhenEmpty())
+                ImportVariantSave(variant);
             showHealthComponent?.MarkDirty();
         }
         finally

@@ -75,7 +75,7 @@ public partial class TowerDefenseCharacter
     // unUseBuffFlags of -1 (every flag) makes the character immune to all effects.
     public bool IsEffectImmune => instance != null && instance.unUseBuffFlags == (int)CHARACTER_BUFF_FLAGS.ALL;
     public bool IsBossCharacter => instance?.zombiePhysique == ZOMBIE_PHYSIQUE.BOSS;
-    public bool IsHardControlImmune => IsEffectImmune || IsBossCharacter;
+    public virtual bool IsHardControlImmune => IsEffectImmune || IsBossCharacter;
     public bool IsSleepImmune => instance != null && (instance.unUseBuffFlags & (int)CHARACTER_BUFF_FLAGS.SLEEP) != 0;
     public bool IsSleep() => instance?.sleep ?? false;
 

@@ -230,5 +230,6 @@ public partial class TowerDefenseCharacterInstance : Resource
         if (nearDie && hitpoints > hitpointsNearDeath)
             nearDie = false;
         character.DamagePointRefresh(fraction);
+        character.OnBodyHealthRestored(oldHitpoints);
     }
 }

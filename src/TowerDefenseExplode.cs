@@ -1,10 +1,11 @@
 using System.Collections.Generic;
 using Godot;
+using DALVEVAN.ModEditor.ModSystem;
 using Godot.Collections;
 using static TowerDefenseEnum;
 
 /// <summary>
-/// Area blasts: runs the events on every character whose hit box meets the blast rect.
+/// Area blasts: events or projectile damage for every character whose hit box meets the blast rect.
 /// </summary>
 public static class TowerDefenseExplode
 {
@@ -39,5 +40,44 @@ public static class TowerDefenseExplode
                 ev?.Execute(pos, character);
         }
         return hit;
+    }
+
+    /// <summary>
+    /// A projectile's splash around pos, sparing the character it hit directly.
+    /// </summary>
+    public static void CreateProjectileExplodeSingleExclude(Vector2 pos, TowerDefenseProjectileConfig config, TowerDefenseCharacter exclude, CHARACTER_CAMP camp,
+        bool explosionDamage, double damage, int damageFlags, int fireMethodFlags, int collisionFlags, ValriLioProjectileSource attribution, TowerDefenseCharacter fireCharacter) =>
+        CreateProjectileExplode(pos, config, exclude, camp, explosionDamage, damage, damageFlags, fireMethodFlags, collisionFlags, attribution, fireCharacter);
+
+    /// <summary>
+    /// Hurts every character of another camp within config.rangeSize (half-extent in cells) of
+    /// pos as a range hit. Explosion damage is the full damage; a plain splash deals the
+    /// config's hit share of it.
+    /// </summary>
+    public static void CreateProjectileExplode(Vector2 pos, TowerDefenseProjectileConfig config, TowerDefenseCharacter exclude, CHARACTER_CAMP camp,
+        bool explosionDamage, double damage, int damageFlags, int fireMethodFlags, int collisionFlags, ValriLioProjectileSource attribution, TowerDefenseCharacter fireCharacter)
+    {
+        var manager = TowerDefenseManager.Instance;
+        if (!GodotObject.IsInstanceValid(manager) || config == null) return;
+        Vector2 halfSize = config.rangeSize * manager.gridSize;
+        var info = new ProjectileHitInfo
+        {
+            damage = explosionDamage ? damage : damage * config.hitPesontage,
+            damageFlags = damageFlags,
+            fireMethodFlags = fireMethodFlags,
+            position = pos,
+            config = config,
+            fireCharacter = fireCharacter,
+            attribution = attribution,
+            camp = camp,
+            collisionFlags = collisionFlags,
+            gridPos = manager.GetMapGridPos(pos),
+        };
+        foreach (var character in manager.GetCharactersIntersectingRect(new Rect2(pos - halfSize, halfSize * 2)))
+        {
+            if (character == exclude || character.die || character.isDestroy || character.camp == camp) continue;
+            if (collisionFlags != -1 && (character.instance.maskFlags & collisionFlags) == 0) continue;
+            character.ProjectileHurt(info, config, false, default, true);
+        }
     }
 }

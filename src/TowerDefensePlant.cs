@@ -8,9 +8,6 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefensePlant : TowerDefenseCharacter
 {
-    // The plant decides itself which packets may be stacked onto it (PlantStackComponent asks).
-    [Export] public bool hasOwnStackRule;
-
     public TowerDefensePlant()
     {
         camp = TowerDefenseEnum.CHARACTER_CAMP.PLANT;

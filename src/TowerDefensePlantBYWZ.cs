@@ -1,10 +1,6 @@
 using System;
 using Godot;
 using Godot.Collections;
-using TowerDefenseModel;
-using TowerDefenseModel.Common;
-using TowerDefenseView.Tool;
-using Range = TowerDefenseModel.Common.Range;
 using Vector2 = Godot.Vector2;
 
 [Tool]

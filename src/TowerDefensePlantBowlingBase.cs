@@ -5,4 +5,15 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefensePlantBowlingBase : TowerDefensePlant
 {
+    protected BowlingComponent bowlingComponent;
+    protected CharacterMoveComponent moveComponent;
+
+    public override void _Ready()
+    {
+        base._Ready();
+        if (CachedEditorHint || componentManager == null)
+            return;
+        bowlingComponent = componentManager.GetRuntime<BowlingComponent>();
+        moveComponent = componentManager.GetRuntime<CharacterMoveComponent>();
+    }
 }

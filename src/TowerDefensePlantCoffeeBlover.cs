@@ -2,7 +2,6 @@ using static Godot.GD;
 using Godot;
 using System.Collections.Generic;
 using Godot.Collections;
-using GodotTask;
 
 #nullable enable
 [Tool]

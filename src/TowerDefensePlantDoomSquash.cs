@@ -1,8 +1,6 @@
 using System.Linq;
 using Godot;
 using Godot.Collections;
-using StateMachineFramework;
-using TowerDefenseFramework;
 
 /// <summary>
 /// TowerDefensePlant 的 TowerDefensePlantDoomSquash 实现类,提供 Jump Explode Question Angry WakeUp Finished 等行为方法。

@@ -6,7 +6,7 @@ using System;
 public partial class TowerDefensePlantHypnoPult : TowerDefensePlant
 {
     FireComponent fireComponent;
-    static Array BulletLayers = ["HypnoPult_bullet1", "HypnoPult_bullet2", "HypnoPult_bullet3"];
+    static Godot.Collections.Array BulletLayers = ["HypnoPult_bullet1", "HypnoPult_bullet2", "HypnoPult_bullet3"];
 
     public override void _Ready()
     {

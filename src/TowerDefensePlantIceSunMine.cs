@@ -1,6 +1,4 @@
 using Godot;
-using GGi.Component.TowerDefense;
-using GGi.TowerDefense.Character.Plant;
 
 [Tool]
 public partial class TowerDefensePlantIceSunMine : TowerDefensePlant {

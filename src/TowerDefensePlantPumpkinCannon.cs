@@ -1,15 +1,6 @@
 using Godot;
 using Godot.Collections;
-using PVZR.Component;
-using PVZR.Component.Resources;
-using PVZR.Extensions;
-using PVZR.Extension;
-using PVZR.Global;
-using PVZR.Utility;
-using static PVZR.System.Logging;
-using PVZR.ViewModel;
 using Array = Godot.Collections.Array;
-using Logger = PVZR.Utility.Logger;
 using Node = Godot.Node;
 
 [Tool]

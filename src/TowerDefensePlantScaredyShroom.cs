@@ -1,8 +1,5 @@
 using Godot;
 using System.Collections.Generic;
-using PVZR.Godot;
-using PVZR.Resource;
-using PVZR.Server;
 
 [Tool]
 public partial class TowerDefensePlantScaredyShroom : TowerDefensePlant, INetworkSpawnStateReceiver

@@ -1,12 +1,6 @@
 using System.ComponentModel;
 using Godot;
 using Godot.Collections;
-using PVZR.Component;
-using PVZR.Component.Resources;
-using PVZR.Extensions;
-using PVZR.Utility;
-using static PVZR.Component.ComponentManager;
-using static PVZR.Utility.Logger.LogType;
 
 [Tool]
 public partial class TowerDefensePlantSquashKing : TowerDefensePlant

@@ -1,9 +1,6 @@
 using Godot;
 using System;
 using System.Collections.Generic;
-using PlantsVsZombies.Network;
-using PlantsVsZombiesRH.Asset.Anime.Character.Zombie.Scene;
-using PlantsVsZombies.Asset.ExtendScripts;
 
 // ReSharper disable once CheckNamespace
 [Tool, GlobalClass]

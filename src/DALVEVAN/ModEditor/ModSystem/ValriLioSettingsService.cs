@@ -48,7 +48,7 @@ internal static class ValriLioSettingsService
                 };
                 if (!double.IsFinite(number) || item.Min is { } min && number < min || item.Max is { } max && number > max) return false;
                 if (item.Type == "int" && (Math.Truncate(number) != number || number < int.MinValue || number > int.MaxValue)) return false;
-                result = item.Type == "int" ? (int)number : number;
+                result = item.Type == "int" ? (object)(int)number : number;
                 return true;
             case "string" when value is string text:
                 result = text;

@@ -1,11 +1,5 @@
 using System.Collections.Frozen;
 using Godot;
-using PlantsVsZombies.Entity.Character;
-using PlantsVsZombies.Level.TowerDefense;
-using PlantsVsZombies.Tool.Service.ConfigService;
-using PlantsVsZombies.Tool.Service.Event;
-using PlantsVsZombies.Tool.Service.ResourceService;
-using Environment = PlantsVsZombies.Tool.Service.ConfigService.Environment;
 
 namespace PlantsVsZombies.Plant.Chapter8;
 

@@ -1,0 +1,5 @@
+// The component runtimes the battle reaches on any character.
+public partial class TowerDefenseCharacter
+{
+    public ShadowComponent shadowComponent => componentManager?.GetRuntime<ShadowComponent>();
+}
