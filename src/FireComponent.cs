@@ -128,27 +128,30 @@ public class FireComponent : CharacterComponentRuntime
             return false;
         Rect2 ground = manager.GetGroundRect();
         float x = Owner.GetLogicalGlobalPosition().X;
-        float facing = GetProjectileFacing(Owner);
-        float end = checkLength > 0 ? x + facing * checkLength * manager.GetMapGridSize().X : facing > 0 ? ground.End.X : ground.Position.X;
+        float forward = ShotDirection;
+        float end = checkLength > 0 ? x + forward * checkLength * manager.GetMapGridSize().X : forward > 0 ? ground.End.X : ground.Position.X;
         var area = new Rect2(Mathf.Min(x, end), ground.Position.Y, Mathf.Abs(end - x), ground.Size.Y);
         return manager.GetCharacterHasTargetFromRect(Owner, area, true);
     }
 
     /// <summary>
     /// Shoots one projectile of check checkIndex from its muzzle (plus offset); velocity is turned
-    /// with the body. collisionFlags -1 takes the data's.
+    /// to the character's forward. collisionFlags -1 takes the data's.
     /// </summary>
     public void CreateProjectileByData(int checkIndex, Vector2 velocity, TowerDefenseProjectileCreateData data, int collisionFlags,
         CHARACTER_CAMP camp, Vector2 offset, BulletFieldSpawnOverrides overrides = null)
     {
-        float facing = GetProjectileFacing(Owner);
         Vector2 muzzle = checkIndex >= 0 && checkIndex < fireCheckList.Count ? fireCheckList[checkIndex].fireOffset : Vector2.Zero;
-        Vector2 position = Owner.GetLogicalGlobalPosition() + new Vector2(muzzle.X * facing, muzzle.Y);
-        CreateProjectilePositionByData(Owner, null, -muzzle.Y, position, new Vector2(velocity.X * facing, velocity.Y), data,
+        Vector2 position = Owner.GetLogicalGlobalPosition() + new Vector2(muzzle.X * GetProjectileFacing(Owner), muzzle.Y);
+        CreateProjectilePositionByData(Owner, null, -muzzle.Y, position, new Vector2(velocity.X * ShotDirection, velocity.Y), data,
             collisionFlags, camp, offset, overrides);
     }
 
-    /// <summary>1 when the character faces right, -1 when it is mirrored to face left.</summary>
+    // Forward for the character's shots: a zombie's art faces left, and a plant of the zombies'
+    // camp shoots left; a mirrored body turns both round.
+    private float ShotDirection => (Owner is TowerDefenseZombie || Owner.camp == CHARACTER_CAMP.ZOMBIE ? -1f : 1f) * GetProjectileFacing(Owner);
+
+    /// <summary>1 when the body is drawn as authored, -1 when it is mirrored.</summary>
     public static float GetProjectileFacing(TowerDefenseCharacter character)
     {
         if (!GodotObject.IsInstanceValid(character))

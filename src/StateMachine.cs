@@ -14,6 +14,8 @@ public sealed class StateMachine
     // Rises on every state change, so peers can tell a newer main state from a stale one.
     public long Revision { get; private set; }
     public bool IsReleased { get; private set; }
+    // Started and not released: its states can be hooked.
+    public bool IsInitialized => CurrentStateHandle != null && !IsReleased;
 
     public StateHandle AddState(string stableId)
     {

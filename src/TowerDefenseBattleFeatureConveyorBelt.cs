@@ -49,10 +49,10 @@ public partial class TowerDefenseBattleFeatureConveyorBelt : TowerDefenseBattleF
         TowerDefenseInGameSeedBank seedBank = TowerDefenseManager.Instance.GetSeedBank();
         if (!IsInstanceValid(seedBank) || !IsInstanceValid(packetConfig)) return null;
         var packet = seedBank.AddPacket(packetConfig, false);
-        packet.onlyDraw = false;
         packet.useCost = packet.showCost = false;
         packet.plantOnce = true;
         packet.start = true;
+        packet.StartInit();
         return packet;
     }
 }

@@ -120,21 +120,24 @@ public partial class TowerDefenseBattleFeatureMap : TowerDefenseBattleFeature
     }
 
     /// <summary>
-    /// The ice cap of a line reaches from the right edge to its front (leftmost) point.
+    /// The ice cap of a line is its "Ice" ground path, reaching from its front (leftmost) point to
+    /// the map's right edge; it only grows leftwards.
     /// </summary>
     public void SetIceCapPos(int line, Vector2 pos)
     {
         if (line <= 0 || line >= iceCapList.Count) return;
-        Variant old = iceCapList[line];
-        if (old.VariantType == Variant.Type.Nil || pos.X < old.AsVector2().X) iceCapList[line] = pos;
+        if (TryGetIceCapFrontX(line, out float frontX) && frontX <= pos.X) return;
+        var path = SetGroundPathPos("Ice", line, pos);
+        if (path == null) return;
+        path.length = System.Math.Max(0, config.mapSize.X - pos.X);
+        iceCapList[line] = path;
     }
 
     public bool TryGetIceCapFrontX(int line, out float frontX)
     {
-        frontX = 0f;
-        if (line <= 0 || line >= iceCapList.Count || iceCapList[line].VariantType == Variant.Type.Nil) return false;
-        frontX = iceCapList[line].AsVector2().X;
-        return true;
+        var path = GetGroundPath("Ice", line);
+        frontX = path?.GlobalPosition.X ?? 0f;
+        return path != null;
     }
 
     public TowerDefenseGroundPath GetGroundPath(string pathType, int line) =>

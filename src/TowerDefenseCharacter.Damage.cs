@@ -60,6 +60,7 @@ public partial class TowerDefenseCharacter
     /// <summary>The body lost num hitpoints.</summary>
     public virtual void BodyHurt(double num)
     {
+        EmitBodyHurt(num);
         showHealthComponent?.MarkDirty();
     }
 

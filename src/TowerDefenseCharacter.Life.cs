@@ -209,6 +209,7 @@ public partial class TowerDefenseCharacter
         if (isDestroy)
             return;
         isDestroy = true;
+        OnDestroy?.Invoke(this);
         if (!skipDestroySet)
             DestroySet();
         buff?.Release();

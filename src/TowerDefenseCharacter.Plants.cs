@@ -10,6 +10,19 @@ public partial class TowerDefenseCharacter
     // The armour took num at a position (the character's own).
     public System.Action<int, Vector2> OnArmorHurt;
 
+    // A display copy (almanac, packet preview) that takes no part in battle.
+    public bool isShow;
+
+    // The node all body sprites hang under (tinted and shaded as one).
+    [Export] public Node2D spriteGroup;
+
+    public void SetSpriteGroupShaderParameter(string name, Variant value)
+    {
+        var item = IsInstanceValid(spriteGroup) ? spriteGroup : (CanvasItem)sprite;
+        if (IsInstanceValid(item) && item.Material is ShaderMaterial material)
+            material.SetShaderParameter(name, value);
+    }
+
     // A hologram (projected copy) that still holds its cells on the grid.
     public bool hologramOccupiesGrid;
 
@@ -102,8 +115,9 @@ public partial class TowerDefenseCharacter
     public virtual void Garlic()
     {
         var manager = TowerDefenseManager.Instance;
-        if (manager == null || IsDie() || isDestroy)
+        if (manager == null || IsDie() || isDestroy || manager.gridNum.Y < 2)
             return;
+        // Rows count from 1; the edge rows can only turn inwards.
         int row = gridPos.Y <= 1 ? 2 : gridPos.Y >= manager.gridNum.Y ? gridPos.Y - 1 : gridPos.Y + (GD.Randi() % 2 == 0 ? -1 : 1);
         float dy = (row - gridPos.Y) * manager.gridSize.Y;
         gridPos = new Vector2I(gridPos.X, row);
@@ -131,7 +145,11 @@ public partial class TowerDefenseCharacter
     }
 
     // Height above the ground (a jumping or flying character).
-    public double z => IsInstanceValid(transformPoint) ? -transformPoint.Position.Y : 0;
+    public double z
+    {
+        get => IsInstanceValid(transformPoint) ? -transformPoint.Position.Y : 0;
+        set { if (IsInstanceValid(transformPoint)) transformPoint.Position = new Vector2(transformPoint.Position.X, -(float)value); }
+    }
 
     /// <summary>An attack over time (an eating zombie): num per second for delta seconds.</summary>
     public virtual void AttackDealDps(TowerDefenseCharacter character, string type, double num, double delta)

@@ -42,7 +42,7 @@ public partial class TowerDefenseCharacter
 
     public void ImportCharacterSave(Godot.Collections.Dictionary data)
     {
-        IsProgressRestoreInFlight = true;
+        PrepareForProgressRestore();
         try
         {
             gridPos = data.GetValueOrDefault("gridPos", gridPos).AsVector2I();

@@ -64,8 +64,8 @@ public partial class TowerDefenseCharacter
     public string name => config?.name ?? "";
     protected string iname => $"[{syncId}]";
 
-    public bool die => instance?.die ?? false;
-    public bool nearDie => instance?.nearDie ?? false;
+    public bool die { get => instance?.die ?? false; set { if (instance != null) instance.die = value; } }
+    public bool nearDie { get => instance?.nearDie ?? false; set { if (instance != null) instance.nearDie = value; } }
     public bool IsDie() => die || nearDie;
     public bool HasValidRuntimeConfiguration => IsInstanceValid(config) && IsInstanceValid(instance);
 
@@ -149,7 +149,7 @@ public partial class TowerDefenseCharacter
     private Transform2D HitTransform => IsInstanceValid(transformPoint) ? transformPoint.GlobalTransform : GlobalTransform;
 
     /// <summary>The hit box in world space, cached per physics frame unless refresh is asked.</summary>
-    public bool TryGetActiveWorldHitRect(out Rect2 rect, bool refresh)
+    public bool TryGetActiveWorldHitRect(out Rect2 rect, bool refresh = false)
     {
         if (!IsHitBoxEnabled || !IsInsideTree())
         {

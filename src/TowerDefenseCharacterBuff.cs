@@ -3,7 +3,7 @@ using System.Collections.Generic;
 /// <summary>
 /// The buffs on a character, one per key: adding a key it already has refreshes that buff.
 /// </summary>
-public sealed class TowerDefenseCharacterBuff
+public sealed partial class TowerDefenseCharacterBuff
 {
     private readonly TowerDefenseCharacter _owner;
     public readonly Dictionary<string, TowerDefenseCharacterBuffConfig> buffDictionary = new();

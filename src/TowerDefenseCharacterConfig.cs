@@ -30,4 +30,7 @@ public partial class TowerDefenseCharacterConfig : Resource
     // The cells it can be placed on, and the one it turns the cell into (NOONE: unchanged).
     [Export] public Array<TowerDefenseEnum.PLANTGRIDTYPE> plantGridType = new();
     [Export] public TowerDefenseEnum.PLANTGRIDTYPE plantGridOverrideType = TowerDefenseEnum.PLANTGRIDTYPE.NOONE;
+    // Damage of one smash (a zombie's crush or stomp), and whether an imitater may copy it.
+    [Export] public double smashAttack = 1800;
+    [Export] public bool canImitate = true;
 }

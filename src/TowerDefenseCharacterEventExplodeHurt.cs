@@ -12,7 +12,13 @@ public partial class TowerDefenseCharacterEventExplodeHurt : TowerDefenseCharact
     {
         if (!TowerDefenseManager.HasGameplayAuthority || !IsInstanceValid(target) || target.IsDie() || target.isDestroy)
             return;
+        // A plant this blast kills dies blown up (its death visuals read isExplode).
+        var plant = target as TowerDefensePlant;
+        if (plant != null)
+            plant.isExplode = true;
         target.Hurt(num, true, default, true);
+        if (plant != null)
+            plant.isExplode = plant.IsDie();
         if (target.die)
             TowerDefenseManager.CreateCharacterAshEffect(target);
     }

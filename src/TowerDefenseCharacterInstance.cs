@@ -58,7 +58,7 @@ public partial class TowerDefenseCharacterInstance : Resource
         foreach (var armor in owner.armorSlots)
         {
             if (armor != null)
-                armorList.Add(new TowerDefenseArmorInstance(armor));
+                armorList.Add(new TowerDefenseArmorInstance(armor) { owner = this });
         }
         foreach (var point in owner.damagePoints)
             _pendingDamagePoints[point.Key] = point.Value;
@@ -131,12 +131,13 @@ public partial class TowerDefenseCharacterInstance : Resource
                 if (!armor.Has(TowerDefenseEnum.ARMOR_METHOD_FLAGS.PASSDAMAGE))
                     damage = armor.Has(TowerDefenseEnum.ARMOR_METHOD_FLAGS.ABSORBOVERFLOW) ? 0 : damage - absorbed;
                 ArmorDamaged(armor);
+                character?.OnArmorHurt?.Invoke((int)absorbed, character.GlobalPosition);
             }
         }
         return Math.Max(0, damage);
     }
 
-    private void ArmorDamaged(TowerDefenseArmorInstance armor)
+    internal void ArmorDamaged(TowerDefenseArmorInstance armor)
     {
         var points = armor.slotConfig?.damagePoints ?? System.Array.Empty<float>();
         while (armor.stage < points.Length && armor.hitPoints <= armor.hitpointsSave * points[armor.stage])

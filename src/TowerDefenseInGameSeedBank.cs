@@ -15,6 +15,7 @@ public partial class TowerDefenseInGameSeedBank : Control
     public TowerDefenseInGamePacketShow AddPacket(TowerDefensePacketConfig config, bool start)
     {
         var packet = TowerDefenseManager.CreatePacketShowWithConfig(config);
+        packet.onlyDraw = false;
         (packetContainer ?? (Node)this).AddChild(packet);
         packetList.Add(packet);
         PacketPickControl pickControl = TowerDefenseManager.Instance.GetPacketPickControl();

@@ -1,6 +1,5 @@
 using Godot;
 using Godot.Collections;
-using System;
 
 [GlobalClass]
 public partial class TowerDefenseLevelEventGridSpawnZombie : TowerDefenseLevelEventBase

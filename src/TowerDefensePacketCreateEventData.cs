@@ -153,7 +153,7 @@ public partial class TowerDefensePacketCreateEventData : Resource
             (float)GD.RandRange(begin.Y, manager.GetMapGroundDown()));
         // Normalized again because aliveTime can also be set through the editor without going
         // through Init.
-        return manager.SpawnPacket(config, pos, NormalizeAliveTime(aliveTime), false, useCost, isSyncHost: true);
+        return manager.SpawnPacket(config, pos, NormalizeAliveTime(aliveTime), false, useCost);
     }
     /// <summary>把运行属性显示面板填充为 Godot 字典。</summary>
     /// <returns>属性显示数据。</returns>

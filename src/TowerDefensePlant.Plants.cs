@@ -1,8 +1,139 @@
 using Godot;
+using static TowerDefenseEnum;
 
-// Hooks of the base plant that single plants override.
+// Members of the base plant that single plants call or override.
 public partial class TowerDefensePlant : IPlantStackHost
 {
+    // The plant's ground shadow sprite (plants without a ShadowComponent).
+    [Export] public Node2D shadowSprite;
+
+    // The zombie that attacked (ate) the plant last.
+    public TowerDefenseZombie targetZombie;
+
+    // The custom skins switched on for the plant ("Custom0" ...); none means the default look.
+    [Export] public Godot.Collections.Array<string> currentCustom = new();
+
+    // A plant outside battle or in a preview does nothing.
+    public bool characterDisabled => !inGame || editorPreviewMode || isShow || isDestroy;
+
+    // A preview standing on the level editor's map, outside a running battle.
+    public bool editorMapPreviewMode => editorPreviewMode && !inGame;
+
+    public Node2D characterNode => TowerDefenseManager.GetCharacterNode();
+
+    // How the plant died (blown up, crushed), which decides its death visuals.
+    public bool isExplode, isSmash;
+
+    // Whether another plant may transform this one (a power-up, a magic bolt).
+    public bool CanBeTransformed => CanBeReplacedByTransform && !isShovel;
+
+    public bool CanTarget(TowerDefenseCharacter target) => CanTargetWithAbility(target) && CanCollision(target.instance.maskFlags) && CanTargetHeight(target);
+
+    // The plant's attacks reach characters of these mask flags.
+    public bool CanCollision(int maskFlags) => (config.collisionFlags & maskFlags) != 0;
+
+    // A character still under the ground cannot be hit.
+    public bool CanTargetHeight(TowerDefenseCharacter target) => target.instance != null && target.instance.height > CHARACTER_HEIGHT.GROUND;
+
+    // A night plant sleeps by day unless something keeps it awake.
+    public bool CanSleep() => sleepComponent != null && !sleepComponent.IsReleased && !IsSleep() && !instance.wakeUp && !TowerDefenseManager.GetMapIsNight();
+
+    // One-shot effects wait until the battle really runs (not while a save is restored).
+    public bool IsIzmOneShotGateOpen() => inGame && !IsProgressRestoreInFlight && TowerDefenseManager._IsGameRunning();
+
+    /// <summary>Plays an action once, then loops loopIdle after a random pause of up to randomTime.</summary>
+    public void PlayIdleActionAnimation(string clip, double randomTime = 0, string loopIdle = "Idle")
+    {
+        if (!IsInstanceValid(sprite))
+            return;
+        sprite.SetAnimation(clip, false);
+        sprite.AddAnimation(loopIdle, randomTime > 0 ? GD.RandRange(0, randomTime) : 0, true);
+    }
+
+    /// <summary>The ground height under the plant's column at world height y.</summary>
+    public double GetGroundHeight(double y)
+    {
+        var manager = TowerDefenseManager.Instance;
+        if (manager == null)
+            return groundHeight;
+        var cell = TowerDefenseManager.GetMapCell(manager.GetMapGridPos(new Vector2(GlobalPosition.X, (float)y)));
+        return IsInstanceValid(cell) ? cell.GetGroundHeight() : groundHeight;
+    }
+
+    /// <summary>Back to the idle loop.</summary>
+    public void Idle()
+    {
+        if (IsInstanceValid(sprite))
+            sprite.SetAnimation(idleAnimeClip, true);
+    }
+
+    /// <summary>Flashes the sprite white: fadeIn, hold, fadeOut seconds.</summary>
+    public void White(double fadeIn, double hold, double fadeOut)
+    {
+        if (!IsInstanceValid(sprite))
+            return;
+        var tween = CreateTween();
+        tween.TweenProperty(sprite, "self_modulate", new Color(2, 2, 2), fadeIn);
+        tween.TweenInterval(hold);
+        tween.TweenProperty(sprite, "self_modulate", Colors.White, fadeOut);
+    }
+
+    // Buffs change timeScale every frame; this applies it at once.
+    public void RefreshTimeScale()
+    {
+        timeScale = timeScaleInit;
+        buff?.Step(0);
+        if (IsInstanceValid(sprite))
+            sprite.timeScale = timeScale;
+    }
+
+    public void SetVisualScale(Vector2 scale)
+    {
+        if (IsInstanceValid(transformPoint))
+            transformPoint.Scale = scale;
+        if (AppliesFormBodyScale && shadowComponent is { IsReleased: false } shadow)
+            shadow.MarkDirty();
+    }
+
+    public void RestoreFullHealthAfterRevive()
+    {
+        if (instance == null)
+            return;
+        double old = instance.hitpoints;
+        instance.hitpoints = instance.hitpointsSave;
+        instance.nearDie = false;
+        instance.RefreshAfterBodyHealing(old);
+        showHealthComponent?.MarkDirty();
+    }
+
+    /// <summary>Drops a seed packet at pos that can be picked up for exitMapDuration seconds.</summary>
+    public TowerDefenseInGamePacketShow SpawnPacket(TowerDefensePacketConfig packet, Vector2 pos, double exitMapDuration, bool isFall = false, bool useCost = false, bool useRandf = true)
+        => TowerDefenseManager.Instance?.SpawnPacket(EconomyOwnerAccountId, packet, pos, exitMapDuration, isFall, useCost, useRandf);
+
+    public TowerDefenseSunBase SunCreate(Vector2 pos, long sunNum, SUN_MOVING_METHOD movingMethod = SUN_MOVING_METHOD.LAND, Vector2 velocity = default, double gravity = 980, double moveStopTime = -1)
+        => TowerDefenseManager.Instance?.SunCreate(EconomyOwnerAccountId, pos, sunNum, movingMethod, 0, velocity, gravity, moveStopTime);
+
+    // Sun for the zombie side (a hypnotized plant's).
+    public TowerDefenseSunBase BrainSunCreate(Vector2 pos, long sunNum, SUN_MOVING_METHOD movingMethod = SUN_MOVING_METHOD.LAND, Vector2 velocity = default, double gravity = 980, double moveStopTime = -1)
+        => TowerDefenseManager.Instance?.BrainSunCreate(EconomyOwnerAccountId, pos, sunNum, movingMethod, 0, velocity, gravity, moveStopTime);
+
+    /// <summary>Sun made by the authority for one side; the manager sends it to the peers.</summary>
+    public TowerDefenseSunBase ReplicatedEventSunCreate(Vector2 pos, long sunNum, bool zombieCamp, SUN_MOVING_METHOD movingMethod)
+    {
+        if (!TowerDefenseManager.HasGameplayAuthority)
+            return null;
+        var velocity = new Vector2((float)GD.RandRange(-50d, 50d), -400);
+        return zombieCamp ? BrainSunCreate(pos, sunNum, movingMethod, velocity) : SunCreate(pos, sunNum, movingMethod, velocity);
+    }
+
+    /// <summary>A cold blast over the 3x3 cells around gridPos: every enemy of camp there gets the events.</summary>
+    public void CreateColdEffect(CHARACTER_CAMP sourceCamp, Vector2I center, Godot.Collections.Array<TowerDefenseCharacterEventBase> events)
+    {
+        if (!TowerDefenseManager.HasGameplayAuthority)
+            return;
+        TowerDefenseExplode.CreateExplode(TowerDefenseManager.GetMapCellPlantPos(center), new Vector2(1.5f, 1.5f), events, null, sourceCamp, config.collisionFlags);
+    }
+
     // The plant decides itself which packets may be stacked onto it (PlantStackComponent asks).
     public virtual bool hasOwnStackRule => false;
     public virtual string stackPlacementKind => PlantStackComponent.DefaultPlacementKind;
@@ -14,6 +145,13 @@ public partial class TowerDefensePlant : IPlantStackHost
 
     // Plants stand in their cell; one that walks keeps its grid position updated.
     public virtual bool ShouldUpdateGridPos() => false;
+
+    public override void BatchUpdate(double delta)
+    {
+        base.BatchUpdate(delta);
+        if (ShouldUpdateGridPos() && TowerDefenseManager.Instance != null)
+            gridPos = TowerDefenseManager.Instance.GetMapGridPos(GetLogicalGlobalPosition());
+    }
 
     // Whether planting this plant raises its packet's cost.
     public virtual bool CountsTowardPacketCostGrowth => true;
@@ -32,8 +170,13 @@ public partial class TowerDefensePlant : IPlantStackHost
 
     public override void AttackDeal(TowerDefenseCharacter character, string type, double num)
     {
-        if (!TryConsumeAttack(character, type, num))
-            base.AttackDeal(character, type, num);
+        if (character is TowerDefenseZombie zombie)
+            targetZombie = zombie;
+        if (TryConsumeAttack(character, type, num))
+            return;
+        isSmash = type == "Smash";
+        base.AttackDeal(character, type, num);
+        isSmash &= IsDie();
     }
 
     public override void DamagePointReach(string damagePointName) => ApplyDamagePointState(damagePointName);

@@ -232,7 +232,7 @@ public partial class TowerDefensePlantPeaCola : TowerDefensePlant
         };
         FireComponent.CreateProjectilePosition(this, target,
             GetGroundHeight(muzzle.Y) - groundHeight, muzzle, Vector2.Zero, _bubble,
-            (int)PLANT_HURT_TYPE.ALL, camp, fieldSpawnOverrides: spawn);
+            (int)PLANT_HURT_TYPE.ALL, camp, spawnOverrides: spawn);
     }
 
     public override void BodyHurt(double num)

@@ -434,7 +434,7 @@ public partial class TowerDefensePlantSuperWallnutMan : TowerDefensePlant, INetw
             data,
             data.collisionFlags,
             camp,
-            spawnOptions: new BulletFieldSpawnOverrides { gridYOverride = gridPos.Y });
+            spawnOverrides: new BulletFieldSpawnOverrides { gridYOverride = gridPos.Y });
         PlaySkillAudio("Swing");
     }
 

@@ -24,16 +24,8 @@ public partial class TowerDefenseZombie : TowerDefenseCharacter
             zombie.brainRetreating = sourceZombie.brainRetreating;
     }
 
-    /// <summary>Starts walking: the move component runs and the walk clip plays.</summary>
-    public virtual void Walk()
-    {
-        isWalking = true;
-        var move = componentManager?.GetRuntime<CharacterMoveComponent>();
-        if (move != null)
-            move.Alive = true;
-        if (IsInstanceValid(sprite) && sprite.HasClip(walkAnimeClip))
-            sprite.SetAnimation(walkAnimeClip);
-    }
+    /// <summary>Starts walking: enters the walk state (WalkEntered).</summary>
+    public virtual void Walk() => SendStateEvent("ToWalk");
 
     /// <summary>A spawned zombie (risen, dropped, replaced) sets off.</summary>
     public void WalkReady()

@@ -1,7 +1,5 @@
 using Godot;
 using Godot.Collections;
-using static Tools;
-using static GlobalPool;
 using System.Collections.Generic;
 using static TowerDefenseManager;
 [Tool]
@@ -255,7 +253,7 @@ public partial class TowerDefenseZombieNormalWallnutZ : TowerDefenseZombie
         }
         var logicalPos = GetLogicalGlobalPosition();
         TowerDefenseCharacter tBaseNormal = TowerDefenseCharacter.CreateCharacter(
-            nameof(ZombieNormalWallnut),
+            "ZombieNormalWallnut",
             logicalPos,
             gridPos,
             groundHeight,
@@ -278,7 +276,7 @@ public partial class TowerDefenseZombieNormalWallnutZ : TowerDefenseZombie
                 int tSyncId = tWorldControl.GetNextSyncId();
                 tWorldControl.RegisterSyncCharacter(tSyncId, tBaseNormal);
                 MultiPlayerManager.Instance.SendSpawnCharacterAt(
-                    nameof(ZombieNormalWallnut),
+                    "ZombieNormalWallnut",
                     gridPos.X, gridPos.Y,
                     tSyncId,
                     GetInheritedSpawnHitpointScale(tBaseNormal),
@@ -356,7 +354,7 @@ public partial class TowerDefenseZombieNormalWallnutZ : TowerDefenseZombie
             Destroy(true);
             return;
         }
-        TowerDefensePacketConfig tConfig = TowerDefenseManager.GetPacketConfig(nameof(PlantWallnutZ));
+        TowerDefensePacketConfig tConfig = TowerDefenseManager.GetPacketConfig("PlantWallnutZ");
         // If the cell cannot take the plant, the zombie is still destroyed and nothing replaces
         // it.
         if (cell.CanPacketPlant(tConfig, false, false, true))
@@ -367,7 +365,7 @@ public partial class TowerDefenseZombieNormalWallnutZ : TowerDefenseZombie
             {
                 tPlant.EnsureSpawnHypnosis(true);
             }
-            TowerDefenseManager.PublishSpawnedCharacter(nameof(PlantWallnutZ), tPlant);
+            TowerDefenseManager.PublishSpawnedCharacter("PlantWallnutZ", tPlant);
         }
         Destroy(true);
     }

@@ -245,7 +245,7 @@ public partial class TowerDefenseZombieSeaDemonHP: TowerDefenseZombie
 		for (int row = Math.Max(1, gridPos.Y - 1); row <= Math.Min(gridNum.Y, gridPos.Y + 1); row++)
 		{
 			var grid = new Vector2I(gridPos.X, row);
-			var pos = new Vector2(destination, TowerDefenseManager.GetMapLineY(row));
+			var pos = new Vector2(destination, (float)TowerDefenseManager.GetMapLineY(row));
 			var snorkle = config.Create(pos, grid, 0, default, this);
 			if (!GodotObject.IsInstanceValid(snorkle))
 			{

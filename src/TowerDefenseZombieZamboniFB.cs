@@ -1,5 +1,4 @@
 using Godot;
-using PlantsVsZombies.Asset.Core.StateMachine;
 
 [Tool]
 [GlobalClass]

@@ -1,0 +1,6 @@
+// Battle lookups the plants make.
+public partial class TowerDefenseManager
+{
+	public TowerDefenseBattleFeatureRainMode GetRainModeFeature() =>
+		currentControl?.GetFeature(FeatureName_RainMode) as TowerDefenseBattleFeatureRainMode;
+}
