@@ -1,6 +1,5 @@
 using Godot;
 using Godot.Collections;
-using PlantsVsZombies.NetworkLogic;
 using static Godot.GD;
 
 [GlobalClass]

@@ -54,7 +54,7 @@ public partial class TowerDefenseMapFrozenLaboratory : TowerDefenseMap
             if (!_entered.TryGetValue(key, out var entered)) _entered[key] = entered = _elapsed;
             if (isWindWave)
                 unit.BuffAdd(new TowerDefenseCharacterBuffFrozen { time = 5.0, iceSpeedDownTime = 0.0, freezeAirborne = true });
-            if (_elapsed - entered >= 10.0 && !unit.buff.BuffHas("Frozen") && !unit.buff.BuffHas("IceSpeedDown") && (unit.instance.unUseBuffFlags & TowerDefenseCharacter.Instance.UnUseBuffFlags.IceSpeedDown) == 0)
+            if (_elapsed - entered >= 10.0 && !unit.buff.BuffHas("Frozen") && !unit.buff.BuffHas("IceSpeedDown") && (unit.instance.unUseBuffFlags & (int)TowerDefenseEnum.CHARACTER_BUFF_FLAGS.ICESPEEDDOWN) == 0)
                 unit.BuffAdd(new TowerDefenseCharacterBuffIceSpeedDown { time = double.MaxValue });
         }
     }
