@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using Godot;
 using static TowerDefenseEnum;
-using Vector2IExtensions = TowerDefense.Gameplay.Traversal.Vector2IExtensions;
 
 public partial class BulletField : Node2D
 {

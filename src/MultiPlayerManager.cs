@@ -73,37 +73,54 @@ public partial class MultiPlayerManager : Node
     }
 
     /// <summary>
-    /// size is not sent: every caller passes "", and no character reads a size on spawn.
+    /// useCreate: the host created it at (posX, posY); otherwise it was planted in its cell.
+    /// relyOnCell: a created plant takes its cell like a planted one (a hologram copy does not).
+    /// extraFlags: "hologram" and "wake_up" set on the copy. size is not sent: every caller
+    /// passes "", and no character reads a size on spawn.
     /// </summary>
     public void SendSpawnCharacterAt(string packetName, int gridX, int gridY, int syncId, double hitpointScale, double scaleX,
-        bool hypnoses, double riseDuration, bool useCreate, double posX, double posY, bool walkAfterSpawn = false,
-        double groundHeight = 0, string size = "", Godot.Collections.Dictionary spawnState = null, string economyOwnerAccountId = "")
+        bool hypnoses, double riseDuration, bool useCreate = false, double posX = 0, double posY = 0, bool walkAfterSpawn = false,
+        double groundHeight = 0, string size = "", Godot.Collections.Dictionary spawnState = null, string economyOwnerAccountId = "",
+        bool relyOnCell = true, Godot.Collections.Dictionary extraFlags = null)
     {
         Rpc(MethodName.RemoteSpawnCharacterAt, packetName, gridX, gridY, syncId, hitpointScale, scaleX, hypnoses, riseDuration,
-            useCreate, posX, posY, walkAfterSpawn, groundHeight, spawnState ?? new Godot.Collections.Dictionary(), economyOwnerAccountId);
+            useCreate, posX, posY, walkAfterSpawn, groundHeight, spawnState ?? new Godot.Collections.Dictionary(), economyOwnerAccountId,
+            relyOnCell, extraFlags ?? new Godot.Collections.Dictionary());
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
     private void RemoteSpawnCharacterAt(string packetName, int gridX, int gridY, int syncId, double hitpointScale, double scaleX,
         bool hypnoses, double riseDuration, bool useCreate, double posX, double posY, bool walkAfterSpawn,
-        double groundHeight, Godot.Collections.Dictionary spawnState, string economyOwnerAccountId)
+        double groundHeight, Godot.Collections.Dictionary spawnState, string economyOwnerAccountId,
+        bool relyOnCell, Godot.Collections.Dictionary extraFlags)
     {
         var control = TowerDefenseManager.CurrentControl;
-        if (!IsInstanceValid(control)) return;
-        var position = new Vector2((float)posX, (float)posY);
+        var parent = TowerDefenseManager.GetCharacterNode();
+        if (!IsInstanceValid(control) || !IsInstanceValid(parent)) return;
         var grid = new Vector2I(gridX, gridY);
         var owner = FromSender(economyOwnerAccountId);
-        // useCreate: the host made it with CreateCharacter; otherwise it was made from its packet.
+        var config = TowerDefenseManager.GetPacketConfig(packetName);
         TowerDefenseCharacter character;
-        if (useCreate)
+        if (!useCreate)
         {
-            character = TowerDefenseCharacter.CreateCharacter(packetName, position, grid, groundHeight);
+            character = config?.Plant(grid, true, false, owner);
+        }
+        else if (config == null)
+        {
+            // Not a packet: a character the host made by name.
+            character = TowerDefenseCharacter.CreateCharacter(packetName, new Vector2((float)posX, (float)posY), grid, groundHeight);
         }
         else
         {
-            var parent = TowerDefenseManager.GetCharacterNode();
-            character = TowerDefenseManager.GetPacketConfig(packetName)?.Create(parent.ToLocal(position), grid, groundHeight, owner);
-            if (IsInstanceValid(character)) parent.AddChild(character);
+            character = config.Create(parent.ToLocal(new Vector2((float)posX, (float)posY)), grid, groundHeight, owner);
+            if (!IsInstanceValid(character)) return;
+            var cell = TowerDefenseManager.GetMapCell(grid);
+            if (relyOnCell && character is TowerDefensePlant && IsInstanceValid(cell))
+            {
+                character.cell = cell;
+                cell.AddCharacter(character);
+            }
+            parent.AddChild(character);
         }
         if (!IsInstanceValid(character)) return;
         character.IsRemoteNetworkReplica = true;
@@ -119,6 +136,13 @@ public partial class MultiPlayerManager : Node
             character.instance.wakeUp = spawnState["spawn_wake_up"].AsBool();
             character.invisible = spawnState["spawn_invisible"].AsBool();
         }
+        if (extraFlags.GetValueOrDefault("hologram", false).AsBool())
+        {
+            character.instance.hologram = true;
+            character.SetSpriteGroupShaderParameter("hologram", true);
+            character.SyncHologramHypnoses(hypnoses);
+        }
+        if (extraFlags.GetValueOrDefault("wake_up", false).AsBool()) character.WakeUp();
         if (character is INetworkSpawnStateReceiver receiver) receiver.ImportNetworkSpawnState(spawnState);
         if (riseDuration > 0) character.Rise(riseDuration, 0, true, true, 150, true);
         if (walkAfterSpawn) (character as TowerDefenseZombie)?.WalkReady();

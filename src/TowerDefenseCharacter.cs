@@ -6,7 +6,6 @@ using DALVEVAN.ModEditor;
 using Godot;
 using Godot.Collections;
 using static Godot.Control;
-using static DALVEVAN.Util.DALVEVANUtil;
 using static TowerDefenseEnum;
 
 /// <summary>游戏角色基类，表示游戏中的可战斗实体（玩家植物、敌人僵尸等）。

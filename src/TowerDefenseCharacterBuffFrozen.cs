@@ -31,11 +31,6 @@ public partial class TowerDefenseCharacterBuffFrozen : TowerDefenseCharacterBuff
         return freezeAirborne || (target.instance.maskFlags & (int)TowerDefenseEnum.ZOMBIE_CHARACTER_MASK.GROND) != 0;
     }
 
-    public override void Enter()
-    {
-        character.buff.DeleteBuff("EMSpeedDown");
-    }
-
     public override bool Step(double delta)
     {
         currentTime += delta;

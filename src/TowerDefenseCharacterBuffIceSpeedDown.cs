@@ -19,12 +19,6 @@ public partial class TowerDefenseCharacterBuffIceSpeedDown : TowerDefenseCharact
     public override bool CanApplyTo(TowerDefenseCharacter target)
         => target.instance == null || (target.instance.unUseBuffFlags & (int)TowerDefenseEnum.CHARACTER_BUFF_FLAGS.ICESPEEDDOWN) == 0;
 
-    public override void Enter()
-    {
-        // The chill replaces the electric slow rather than stacking with it.
-        character.buff.DeleteBuff("EMSpeedDown");
-    }
-
     public override bool Step(double delta)
     {
         currentTime += delta;

@@ -1,0 +1,35 @@
+using Godot;
+
+// Zombie members that the battle's buffs call: the fear (turning round) and the visual slots.
+public partial class TowerDefenseZombie
+{
+    // The slot where lobbed butter sits on the head (set in the zombie's scene); status visuals ride there too.
+    [Export] public AdobeAnimateSlot ButterVisualSlot { get; set; }
+
+    // Frightened: turned round and walking back the way it came.
+    public bool isFrightened;
+
+    // Zombies that bite while flying (a ".fly_attack" state) say so.
+    public virtual bool CanBiteInFlight => false;
+
+    /// <summary>Turns the zombie round when it becomes frightened, and back when the fear ends.</summary>
+    public void SetFrightened(bool frightened)
+    {
+        if (isFrightened == frightened)
+            return;
+        isFrightened = frightened;
+        if (IsInstanceValid(transformPoint))
+            transformPoint.Scale = new Vector2(-transformPoint.Scale.X, transformPoint.Scale.Y);
+        groundMoveComponent?.RefreshDirectionCache();
+    }
+
+    /// <summary>Outside the map's left and right edges, where a zombie walking back cannot go on.</summary>
+    public bool IsOutsideReverseTravelBounds()
+    {
+        var map = TowerDefenseManager.GetMapFeature();
+        if (!IsInstanceValid(map) || map.config == null)
+            return false;
+        var x = GetLogicalGlobalPosition().X;
+        return x < map.config.edge.X || x > map.config.edge.Z;
+    }
+}
