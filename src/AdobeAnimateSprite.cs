@@ -37,7 +37,7 @@ public partial class AdobeAnimateSprite : Node2D
     private double _frameTime;
     private readonly Queue<(string Clip, double Delay, bool Loop)> _queue = new();
     private double _queueDelay;
-    private readonly System.Collections.Generic.Dictionary<string, bool> _layerVisible = new();
+    private readonly System.Collections.Generic.Dictionary<string, string> _atlasReplace = new();
 
     public override void _Ready()
     {
@@ -155,14 +155,11 @@ public partial class AdobeAnimateSprite : Node2D
 
     public void SetFliter(string layer, bool visible)
     {
-        _layerVisible[layer] = visible;
-        // Layers that are real child nodes (slots, parts) are shown or hidden with the layer.
+        // Layers that are real child nodes (slots, parts) are shown or hidden; the atlas renderer filters the rest.
         if (GetNodeOrNull(layer) is CanvasItem item)
             item.Visible = visible;
         QueueRedraw();
     }
-
-    public bool IsLayerVisible(string layer) => !_layerVisible.TryGetValue(layer, out var visible) || visible;
 
     /// <summary>Updates the child slots to the current frame; from playback only those that follow every frame.</summary>
     public void UpdateChild() => UpdateChild(false);
@@ -210,6 +207,25 @@ public partial class AdobeAnimateSprite : Node2D
     public void SetRenderSelfModulate(Color color) => SelfModulate = color;
 
     public void NotifyAncestorTransformChangedForRender(bool immediate) => QueueRedraw();
+
+    /// <summary>
+    /// Draws the media (a picture of the export, e.g. "Wallnut_bodyZ.png") from another texture;
+    /// an empty path restores it. False when the texture cannot be had.
+    /// </summary>
+    public bool SetAtlasReplace(string media, string path, bool updateNow)
+    {
+        if (string.IsNullOrEmpty(path))
+            _atlasReplace.Remove(media);
+        else if (AdobeAnimateGlobalAtlasCache.TryGetReplaceTextureAllocation(path, out _))
+            _atlasReplace[media] = path;
+        else
+            return false;
+        if (updateNow)
+            UpdateMediaReplaceData();
+        return true;
+    }
+
+    public string GetAtlasReplacePath(string media) => _atlasReplace.TryGetValue(media, out var path) ? path : string.Empty;
 
     public void UpdateMediaReplaceData() => QueueRedraw();
 

@@ -25,8 +25,8 @@ public class SandboxPlacement
         error = string.IsNullOrWhiteSpace(Packet) ? "角色包名不能为空。"
             : Team is not (0 or 1) ? "队伍只能是红队（0）或蓝队（1）。"
             : Facing is not (1 or -1) ? "朝向只能是 1 或 -1。"
-            : !InRange(HealthScale) ? "生命倍率须在 0 到 100 之间且大于 0。"
-            : !InRange(ActionSpeed) ? "行动速度须在 0 到 100 之间且大于 0。"
+            : !InRange(HealthScale) ? "生命倍率须大于 0 且不超过 100。"
+            : !InRange(ActionSpeed) ? "行动速度须大于 0 且不超过 100。"
             : !float.IsFinite(OffsetX) ? "水平偏移无效。"
             : Column < 1 || Row < 1 || map != null && (Column > map.gridNum.X || Row > map.gridNum.Y)
                 ? $"格子（{Column}, {Row}）不在草坪内。"

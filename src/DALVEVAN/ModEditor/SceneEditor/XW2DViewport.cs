@@ -1,7 +1,6 @@
 using Godot;
 using System.Collections.Generic;
 using DALVEVAN.ModEditor.Core;
-using DALVEVAN.ModEditor.SceneEditor.Util;
 
 namespace DALVEVAN.ModEditor.SceneEditor;
 
