@@ -1,24 +1,5 @@
 using Godot;
 using Godot.Collections;
-using PlantsVsZombies.Codebase.Battle.Configuration.LookStar;
-using PlantsVsZombies.Codebase.Battle.Configuration.LookStar.Component.Logic;
-using PlantsVsZombies.Codebase.Battle.Feature.LookStar.Component.Data;
-using PlantsVsZombies.Codebase.Battle.Feature.LookStar.Component.Event;
-using PlantsVsZombies.Codebase.Component;
-using PlantsVsZombies.Codebase.CSharpExt;
-using PlantsVsZombies.Codebase.ECS;
-using PlantsVsZombies.Codebase.ExportResource;
-using PlantsVsZombies.Codebase.Extends._2DAnchor;
-using PlantsVsZombies.Codebase.Extends.Logic.PacketDataMethod;
-using PlantsVsZombies.Codebase.FSM;
-using PlantsVsZombies.Codebase.GameAudio;
-using PlantsVsZombies.Codebase.GameLogic;
-using PlantsVsZombies.Codebase.Json;
-using PlantsVsZombies.Codebase.Logging;
-using PlantsVsZombies.Codebase.OnlyGodot;
-using PlantsVsZombies.Codebase.Poolable;
-using PlantsVsZombies.Registry.Battle.Feature.None;
-using PlantsVsZombies.Registry.Common.Packet;
 
 [GlobalClass]
 public partial class TowerDefenseLevelLookStarCheckConfig:Resource

@@ -409,7 +409,7 @@ public partial class TowerDefensePlantCactusCannon : TowerDefensePlant
         {
             var target = value.AsGodotObject() as TowerDefenseCharacter;
             if (!IsTarget(target) || !range.Intersects(target.WorldHitRect)) continue;
-            target.Hurt(_shell.baseDamage, true, attackerCanHypnotized: true);
+            target.Hurt(_shell.baseDamage, true);
         }
     }
 

@@ -32,4 +32,24 @@ public partial class TowerDefenseZombie
         var x = GetLogicalGlobalPosition().X;
         return x < map.config.edge.X || x > map.config.edge.Z;
     }
+
+    private Color? _intimidationGhostModulate;
+
+    /// <summary>The ghost a brave scaredy-shroom shows on a zombie it may frighten: a pale tint until removed.</summary>
+    public void AddIntimidationGhost()
+    {
+        if (_intimidationGhostModulate != null || !IsInstanceValid(sprite))
+            return;
+        _intimidationGhostModulate = sprite.SelfModulate;
+        sprite.SelfModulate = new Color(0.7f, 0.7f, 1f, 0.6f);
+    }
+
+    public void RemoveIntimidationGhost()
+    {
+        if (_intimidationGhostModulate is not Color color)
+            return;
+        _intimidationGhostModulate = null;
+        if (IsInstanceValid(sprite))
+            sprite.SelfModulate = color;
+    }
 }

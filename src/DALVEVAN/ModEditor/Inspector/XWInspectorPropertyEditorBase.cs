@@ -3,7 +3,7 @@ using Godot;
 namespace DALVEVAN.ModEditor.Inspector;
 
 /// <summary>
-/// One row of the inspector: edits the property PropertyName of Target. Subclasses build their
+/// One row of the inspector: edits the property Property of Target. Subclasses build their
 /// controls in _Ready, show the property in UpdateValue and report their value in GetValue.
 /// </summary>
 public abstract partial class XWInspectorPropertyEditorBase : Control
@@ -11,7 +11,7 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
     [Signal] public delegate void PropertyChangedEventHandler(string property, Variant value);
 
     public GodotObject Target { get; set; }
-    public string PropertyName { get; set; } = "";
+    public string Property { get; set; } = "";
 
     public override void _Ready()
     {
@@ -23,14 +23,14 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
 
     public abstract Variant GetValue();
 
-    protected Variant GetPropertyValue() => IsInstanceValid(Target) ? Target.Get(PropertyName) : default;
+    protected Variant GetPropertyValue() => IsInstanceValid(Target) ? Target.Get(Property) : default;
 
     protected void SetPropertyValue(Variant value)
     {
         if (!IsInstanceValid(Target))
             return;
-        Target.Set(PropertyName, value);
-        EmitSignal(SignalName.PropertyChanged, PropertyName, value);
+        Target.Set(Property, value);
+        EmitSignal(SignalName.PropertyChanged, Property, value);
     }
 
     /// <summary>Writes one component ("x", "y", ...) through Godot's indexed property path.</summary>
@@ -38,7 +38,7 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
     {
         if (!IsInstanceValid(Target))
             return;
-        Target.SetIndexed($"{PropertyName}:{component}", value);
-        EmitSignal(SignalName.PropertyChanged, PropertyName, GetPropertyValue());
+        Target.SetIndexed($"{Property}:{component}", value);
+        EmitSignal(SignalName.PropertyChanged, Property, GetPropertyValue());
     }
 }

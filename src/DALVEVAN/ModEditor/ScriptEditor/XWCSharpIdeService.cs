@@ -25,6 +25,7 @@ public static class XWCSharpIdeService
 
     public sealed class SymbolInfoResult
     {
+        public string Name { get; init; } = "";
         public string Display { get; init; } = "";
         public string Kind { get; init; } = "";
         public string Documentation { get; init; } = "";
@@ -140,6 +141,7 @@ public static class XWCSharpIdeService
         var definition = symbol.Locations.FirstOrDefault(location => location.IsInSource);
         return new SymbolInfoResult
         {
+            Name = symbol.Name,
             Display = symbol.ToDisplayString(SymbolDisplayFormat.CSharpErrorMessageFormat),
             Kind = symbol.Kind.ToString(),
             Documentation = documentation,

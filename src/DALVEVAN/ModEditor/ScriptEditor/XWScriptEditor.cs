@@ -13,7 +13,6 @@ using System.Text.Json.Serialization.Metadata;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.CodeAnalysis.Text;
-using DALVEVAN.ModEditor.Asset;
 using DALVEVAN.ModEditor.Core;
 using DALVEVAN.ModEditor.Registry.BP;
 using Timer = Godot.Timer;
