@@ -1,3 +1,4 @@
+using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
 /// <summary>
@@ -35,4 +36,9 @@ public partial class Global : Node
     {
         Instance = this;
     }
+
+    // The first autoload: the mods load before any screen, and the update answers arrive on this thread.
+    public override void _Ready() => ModLoader.LoadApplied();
+
+    public override void _Process(double delta) => ValriLioUpdateInbox.Shared.Pump();
 }

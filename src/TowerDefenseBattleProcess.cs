@@ -1,3 +1,4 @@
+using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
 /// <summary>
@@ -22,6 +23,7 @@ public partial class TowerDefenseBattleProcess : Node
         {
             if (character.camp == TowerDefenseEnum.CHARACTER_CAMP.ZOMBIE && !character.die && !character.isDestroy) return false;
         }
+        if (!ValriLioExtensions.Modify(ValriLioLevelPoints.VictoryGate, new(ValriLioModeService.ModeKey(control, this), true)).Allowed) return false;
         control.GameOver(true);
         return true;
     }

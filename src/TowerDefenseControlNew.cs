@@ -43,7 +43,7 @@ public partial class TowerDefenseControlNew : Node2D
     {
         var manager = TowerDefenseManager.Instance;
         manager.currentControl = this;
-        levelConfig ??= manager.currentLevelConfig;
+        levelConfig ??= ValriLioLevelPreparation.PrepareForLaunch(manager.currentLevelConfig, false);
         characterNode ??= GetNodeOrNull<Node2D>("%CharacterNode");
         levelControl ??= GetNodeOrNull<TowerDefenseInGameLevelControl>("%LevelControl");
         if (!isInit) InitBattle();
@@ -52,6 +52,7 @@ public partial class TowerDefenseControlNew : Node2D
     private async void InitBattle()
     {
         isInit = true;
+        ValriLioExtensions.BeginBattle();
         ModLevelIdentity = Global.Instance.enterLevelMode == "ModLevel" ? ValriLioLevelSession.Current : null;
         string processName = levelConfig switch
         {
@@ -88,6 +89,9 @@ public partial class TowerDefenseControlNew : Node2D
         foreach (var feature in featureDictionary.Values)
             await feature.GameInit();
         isGameRunning = true;
+        ValriLioExtensions.Notify(ValriLioLifecyclePoints.Ready, new(levelConfig?.name ?? "", "ready"));
+        ValriLioPresentation.Mount(levelControl, ValriLioPresentationPoints.BattleHud, "battle-hud");
+        ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleStarted, new ValriLioBattleEvent { Battle = this, Reason = "ready" });
     }
 
     /// <summary>
@@ -115,6 +119,9 @@ public partial class TowerDefenseControlNew : Node2D
             feature.Destroy();
         if (TowerDefenseManager.Instance != null)
             TowerDefenseManager.Instance.ReleaseBattleReferences(this, true);
+        ValriLioExtensions.Notify(ValriLioLifecyclePoints.Exited, new(levelConfig?.name ?? "", "exited"));
+        ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleEnded, new ValriLioBattleEvent { Battle = this, Reason = "exited" });
+        ValriLioExtensions.EndBattle();
     }
 
     public TowerDefenseBattleFeature GetFeature(string name) =>
@@ -127,6 +134,8 @@ public partial class TowerDefenseControlNew : Node2D
         isGameRunning = false;
         isGameFail = !win;
         if (win && IsInstanceValid(levelControl)) levelControl.awardCreate = true;
+        if (win && ModLevelIdentity != null) ValriLioPlayerProgressService.RecordFinish(ModLevelIdentity);
+        ValriLioExtensions.Notify(ValriLioLifecyclePoints.Result, new(levelConfig?.name ?? "", "result", win ? "win" : "lose"));
     }
 
     public void TipsPlay(string text, double duration)

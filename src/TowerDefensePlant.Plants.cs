@@ -4,9 +4,6 @@ using static TowerDefenseEnum;
 // Members of the base plant that single plants call or override.
 public partial class TowerDefensePlant : IPlantStackHost
 {
-    // The plant's ground shadow sprite (plants without a ShadowComponent).
-    [Export] public Node2D shadowSprite;
-
     // The zombie that attacked (ate) the plant last.
     public TowerDefenseZombie targetZombie;
 
@@ -48,16 +45,6 @@ public partial class TowerDefensePlant : IPlantStackHost
             return;
         sprite.SetAnimation(clip, false);
         sprite.AddAnimation(loopIdle, randomTime > 0 ? GD.RandRange(0, randomTime) : 0, true);
-    }
-
-    /// <summary>The ground height under the plant's column at world height y.</summary>
-    public double GetGroundHeight(double y)
-    {
-        var manager = TowerDefenseManager.Instance;
-        if (manager == null)
-            return groundHeight;
-        var cell = TowerDefenseManager.GetMapCell(manager.GetMapGridPos(new Vector2(GlobalPosition.X, (float)y)));
-        return IsInstanceValid(cell) ? cell.GetGroundHeight() : groundHeight;
     }
 
     /// <summary>Back to the idle loop.</summary>

@@ -137,6 +137,7 @@ public static class XWCSharpIdeService
         }
         catch (System.Xml.XmlException)
         {
+            // A malformed doc comment just shows no documentation.
         }
         var definition = symbol.Locations.FirstOrDefault(location => location.IsInSource);
         return new SymbolInfoResult

@@ -1,4 +1,3 @@
-using System;
 using Godot;
 
 namespace DALVEVAN.ModEditor.ScriptEditor;
@@ -9,7 +8,7 @@ namespace DALVEVAN.ModEditor.ScriptEditor;
 /// </summary>
 public partial class XWScriptDebugHost : Node
 {
-    public int MainThreadId { get; } = Environment.CurrentManagedThreadId;
+    public int MainThreadId { get; } = System.Environment.CurrentManagedThreadId;
 
     /// <summary>One host per editor, kept as its child.</summary>
     public static XWScriptDebugHost GetOrCreate(Node owner)

@@ -310,7 +310,6 @@ public partial class XWScriptEditor
         SaveCurrentTabState();
         _openTabs[key].CursorLine = line;
         _openTabs[key].CursorColumn = column;
-        _currentTabKey = "";
         LoadTabData(key);
         _codeEdit.CenterViewportToCaret();
         _codeEdit.GrabFocus();

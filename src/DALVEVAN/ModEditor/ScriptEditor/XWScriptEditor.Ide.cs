@@ -139,6 +139,7 @@ public partial class XWScriptEditor
         catch (Exception exception)
         {
             _renamePreviewLabel.Text = exception.GetBaseException().Message;
+            return null;
         }
         // A newer keystroke or another rename made this preview stale.
         if (stamp != _renameStamp || newName != _renameInput.Text.Trim())

@@ -254,9 +254,10 @@ public partial class ValriLioToolsPanel : Control
         AddButton(buttons, "返回", () => TryClosePlayerUtility());
         rows.AddChild(status);
         rows.AddChild(buttons);
-        panel.AddChild(new ScrollContainer { FollowFocus = true });
-        panel.GetChild(0).AddChild(rows);
+        var scroll = new ScrollContainer { FollowFocus = true };
         rows.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        scroll.AddChild(rows);
+        panel.AddChild(scroll);
         _utility = panel;
         AddChild(panel);
         panel.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
