@@ -15,4 +15,6 @@ public partial class DropItemConfig : Resource
     [Export] public double CardFrameRate;
     [Export] public float CardScale = 1f;
     [Export] public Vector2 CardOffset;
+    /// <summary>What collecting the drop does; none keeps the drop's own credit.</summary>
+    [Export] public DropItemHandler Handler;
 }

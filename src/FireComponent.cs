@@ -260,8 +260,11 @@ public class FireComponent : CharacterComponentRuntime
         if (burst == null || !GodotObject.IsInstanceValid(burst.field))
             return;
         BulletData b = burst.template;
+        double launchSpeed = speed;
+        // Mods may change the shot's damage, speed and velocity as it is fired.
+        DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.ModifyProjectile(b.fireCharacter, b.config?.name, ref b.damage, ref launchSpeed, ref velocity, b.attribution);
         b.vel = velocity;
-        b.speed = speed;
+        b.speed = (float)launchSpeed;
         b.fireDirX = velocity.X < 0 ? -1f : 1f;
         if (overrides != null)
         {

@@ -30,12 +30,17 @@ public partial class PacketPickControl : Node2D
         PacketPickRelease();
         packetPick = packet;
         packet.select = true;
+        ValriLioCards.Notify(packet, "selected");
     }
 
     /// <summary>Drops the held packet without using it.</summary>
     public void PacketPickRelease()
     {
-        if (IsInstanceValid(packetPick)) packetPick.select = false;
+        if (IsInstanceValid(packetPick))
+        {
+            packetPick.select = false;
+            ValriLioCards.Notify(packetPick, "released");
+        }
         packetPick = null;
     }
 
@@ -64,8 +69,10 @@ public partial class PacketPickControl : Node2D
     {
         if (!IsInstanceValid(packetPick) || placements == null || placements.Count == 0) return false;
         MarkInteraction();
+        var hooks = ValriLioRuntimeSession.Current?.Hooks;
         foreach (var placement in placements)
-            packetPick.config.Plant(placement.GridPos);
+            if (hooks?.Run(ValriLioHookPoints.PlantPlacement, new ValriLioPlantPlacementRequest { Packet = packetPick.config, Target = placement.Host, Cell = placement.GridPos }, _ => true) != false)
+                packetPick.config.Plant(placement.GridPos);
         return true;
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 using static TowerDefenseEnum;
 
@@ -80,8 +81,17 @@ public partial class TargetSystem : Node
         return list;
     }
 
-    public TowerDefenseCharacter GetCharacterTargetNearestFromRect(TowerDefenseCharacter character, Rect2 checkRect, TARGET_NEAR_METHOD method, bool fliterGravestone) =>
-        Nearest(FromRect(checkRect, character.camp, character.gridPos.Y, false, fliterGravestone, false), character.GetLogicalGlobalPosition(), method);
+    /// <summary>Mods may pick another of the candidates, or none.</summary>
+    public TowerDefenseCharacter GetCharacterTargetNearestFromRect(TowerDefenseCharacter character, Rect2 checkRect, TARGET_NEAR_METHOD method, bool fliterGravestone)
+    {
+        var candidates = FromRect(checkRect, character.camp, character.gridPos.Y, false, fliterGravestone, false);
+        var nearest = Nearest(candidates, character.GetLogicalGlobalPosition(), method);
+        if (!ValriLioExtensions.HasHandlers(ValriLioCharacterPoints.TargetSelection.Id)) return nearest;
+        var handles = candidates.ConvertAll(ValriLioCharacters.GetHandle);
+        var original = new ValriLioTargetSelection(ValriLioCharacters.GetHandle(character), handles, ValriLioCharacters.GetHandle(nearest));
+        var selected = ValriLioExtensions.Modify(ValriLioCharacterPoints.TargetSelection, original).Selected;
+        return selected == original.Selected ? nearest : selected == default ? null : candidates[handles.IndexOf(selected)];
+    }
 
     public List<TowerDefenseCharacter> GetCharacterTargetFromRect(TowerDefenseCharacter character, Rect2 checkRect, bool checkLine, bool fliterGraveStone, bool fliterVase) =>
         FromRect(checkRect, character.camp, character.gridPos.Y, checkLine, fliterGraveStone, fliterVase);

@@ -40,7 +40,7 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
         config = new SunConfig
         {
             open = data.GetValueOrDefault("Open", true).AsBool(),
-            begin = data.GetValueOrDefault("Begin", 50).AsInt64(),
+            begin = data.GetValueOrDefault("Begin", 300L).AsInt64(),
             interval = data.GetValueOrDefault("Interval", 10.0).AsDouble(),
         };
         spawnNum = data.GetValueOrDefault("SpawnNum", 25).AsInt64();
@@ -95,10 +95,11 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
     /// <summary>
     /// Adds delta to a registered account; the balance never drops below zero.
     /// </summary>
-    private bool Change(EconomyAccountId accountId, long delta)
+    private bool Change(EconomyAccountId accountId, long delta, string reason = "")
     {
         if (!_balances.TryGetValue(accountId, out long balance)) return false;
         _balances[accountId] = Math.Max(0, balance + delta);
+        ValriLioExtensions.Notify(ValriLioEconomyPoints.BalanceChanged, new(accountId.ToString(), balance, _balances[accountId], reason));
         return true;
     }
 
@@ -110,19 +111,23 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
 
     public bool SetSun(EconomyAccountId accountId, long value, SunTransactionReason reason)
     {
-        if (!_balances.ContainsKey(accountId)) return false;
+        if (!_balances.TryGetValue(accountId, out long before)) return false;
         _balances[accountId] = Math.Max(0, value);
+        ValriLioExtensions.Notify(ValriLioEconomyPoints.BalanceChanged, new(accountId.ToString(), before, _balances[accountId], reason.ToString()));
         return true;
     }
 
-    public bool CreditSun(EconomyAccountId accountId, long amount, SunTransactionReason reason) => amount >= 0 && Change(accountId, amount);
+    public bool CreditSun(EconomyAccountId accountId, long amount, SunTransactionReason reason) => amount >= 0 && Change(accountId, amount, reason.ToString());
 
     public bool ApplyCollectedSunValue(EconomyAccountId accountId, long value) => ApplyCollectedSunValue(accountId, value, default);
 
     public bool ApplyCollectedSunValue(EconomyAccountId accountId, long value, ValriLioSunSource attribution)
     {
-        if (!Change(accountId, value)) return false;
+        long requested = value;
+        value = ValriLioExtensions.Modify(ValriLioEconomyPoints.CollectionValue, new(accountId.ToString(), value, "Collect")).Value;
+        if (!TryGetSun(accountId, out long before) || !Change(accountId, value, "Collect")) return false;
         OnSunCollect?.Invoke(value);
+        ValriLioExtensions.Notify(ValriLioEconomyPoints.Collected, new(accountId.ToString(), requested, _balances[accountId] - before, _balances[accountId]) { Attribution = attribution });
         return true;
     }
 
@@ -130,7 +135,7 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
     {
         if (amount < 0 || !TryGetSun(accountId, out long before))
             return new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Rejected, null, "Unknown account or negative reward.");
-        Change(accountId, amount);
+        Change(accountId, ValriLioExtensions.Modify(ValriLioEconomyPoints.RewardValue, new(accountId.ToString(), amount, "Reward")).Value, "Reward");
         TryGetSun(accountId, out long balance);
         return new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Completed,
             new ValriLioSunRewardReceipt(accountId.ToString(), amount, balance - before, balance, ValriLioExtensions.SessionId), "");
@@ -145,8 +150,9 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
     {
         receipt = null;
         if (amount < 0 || !TryGetSun(accountId, out long balance) || balance < amount) return false;
-        _balances[accountId] = balance - amount;
+        Change(accountId, -amount, reason.ToString());
         receipt = new SunSpendReceipt(accountId, amount, ++_nextTransactionId);
+        ValriLioExtensions.Notify(ValriLioEconomyPoints.SpendChanged, new(accountId.ToString(), amount, -amount, receipt.TransactionId, "begin"));
         return true;
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
 /// <summary>
@@ -32,7 +33,7 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         isSurvival = data.GetValueOrDefault("Survival", false).AsBool();
         waveInterval = data.GetValueOrDefault("Interval", 25.0).AsDouble();
         _waveList = data.GetValueOrDefault("WaveList", new Godot.Collections.Array()).AsGodotArray();
-        _waveTimer = data.GetValueOrDefault("BeginTime", 20.0).AsDouble();
+        _waveTimer = data.GetValueOrDefault("BeginCol", 20.0).AsDouble();
     }
 
     public override void Destroy()
@@ -49,8 +50,11 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         foreach (var character in _waveCharacters) currentHpPoint += character.GetTotalHitPoint();
         _waveTimer -= delta;
         if (_waveTimer > 0 && (currentHpPointTotal <= 0 || currentHpPoint > currentHpPointTotal * 0.5)) return;
+        var state = new ValriLioWaveState(currentWave + 1, 0, false, currentWave + 1 == _waveList.Count);
+        ValriLioExtensions.Notify(ValriLioLifecyclePoints.WaveBegin, state);
         SpawnWave(_waveList[currentWave].AsGodotArray());
         currentWave++;
+        ValriLioExtensions.Notify(ValriLioLifecyclePoints.WaveSpawnCompleted, state);
         _waveTimer = waveInterval;
     }
 
@@ -60,12 +64,17 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         _waveCharacters.Clear();
         var manager = TowerDefenseManager.Instance;
         Vector2I gridNum = manager.GetMapGridNum();
+        var entries = new List<ValriLioReinforcement>();
         foreach (Variant name in zombieNames)
         {
             int line = GD.RandRange(1, gridNum.Y);
             if (!manager.GetMapLineUse(line)) line = 1 + (line % gridNum.Y);
-            SpawnZombie(name.AsString(), new Vector2I(gridNum.X + 1, line), null);
+            entries.Add(new(name.AsString(), line));
         }
+        // Mods may change who comes on which line in this wave.
+        foreach (var entry in ValriLioExtensions.Modify(ValriLioLifecyclePoints.Reinforcements, new(currentWave + 1, entries)).Entries)
+            for (int i = 0; i < entry.Count; i++)
+                SpawnZombie(entry.ContentKey, new Vector2I(gridNum.X + 1, entry.Lane), null);
     }
 
     private TowerDefenseCharacter SpawnZombie(string name, Vector2I gridPos, TowerDefenseCharacterOverride override_)

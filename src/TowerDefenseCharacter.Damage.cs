@@ -26,8 +26,13 @@ public partial class TowerDefenseCharacter
         if ((info.damageFlags & DamageFlags.SUPPRESS_DEATHRATTLES) != 0)
             suppressDeathrattles = true;
         bool hurtArmor = (info.damageFlags & DamageFlags.IGNORE_SHIELD) == 0;
+        double life = instance.hitpoints;
+        double dealt;
         using (new DamageContactScope(this, cell))
-            return Hurt(info.damage, playSplatAudio, velocity, hurtArmor);
+            dealt = Hurt(info.damage, playSplatAudio, velocity, hurtArmor);
+        DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.ProjectileHit(info.fireCharacter, this, projectileConfig?.name,
+            System.Math.Max(0, life - System.Math.Max(0, instance.hitpoints)), null, info.attribution);
+        return dealt;
     }
 
     /// <summary>
@@ -53,6 +58,7 @@ public partial class TowerDefenseCharacter
     public virtual void AttackDeal(TowerDefenseCharacter character, string type, double num)
     {
         double dealt = Hurt(num, true, default, type != "Smash");
+        DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Attack(character, this, type, "hit");
         if (IsInstanceValid(character))
             TowerDefenseManager.ApplyMapAttackDpsLifesteal(character, dealt);
     }

@@ -1,4 +1,5 @@
 using System;
+using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 using Godot.Collections;
 using static TowerDefenseEnum;
@@ -49,6 +50,8 @@ public partial class TowerDefenseCharacter
         }
         IdleEntered();
         DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Ready(this);
+        if (inGame && !editorPreviewMode)
+            ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.CharacterCreated, new ValriLioCharacterEvent { Character = this, Position = GlobalPosition, GridPosition = gridPos });
     }
 
     public override void _ExitTree()
@@ -218,6 +221,8 @@ public partial class TowerDefenseCharacter
         targetRegistrationComponent?.Release();
         Lifecycle("destroyed");
         DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Release(this);
+        if (inGame && !editorPreviewMode)
+            ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.CharacterDestroyed, new ValriLioCharacterEvent { Character = this, Position = GlobalPosition, GridPosition = gridPos });
         if (freeInstance)
             QueueFree();
     }
@@ -353,6 +358,7 @@ public partial class TowerDefenseCharacter
     {
         if (instance == null || die)
             return;
+        num = ValriLioExtensions.Modify(ValriLioCombatPoints.Healing, new ValriLioDamageValue(GetHandle(), default, "Heal", num)).Amount;
         if (num < 0)
         {
             Hurt(-num, false);
@@ -361,6 +367,7 @@ public partial class TowerDefenseCharacter
         double old = instance.hitpoints;
         instance.hitpoints += num;
         instance.RefreshAfterBodyHealing(old);
+        ValriLioCombat.Life(instance, old, "Heal", null);
         showHealthComponent?.MarkDirty();
     }
 }

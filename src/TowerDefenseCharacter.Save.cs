@@ -65,5 +65,6 @@ public partial class TowerDefenseCharacter
         {
             IsProgressRestoreInFlight = false;
         }
+        DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Ready(this, true);
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DALVEVAN.ModEditor.ModSystem;
 
 /// <summary>
 /// The buffs on a character, one per key: adding a key it already has refreshes that buff.
@@ -22,19 +23,28 @@ public sealed partial class TowerDefenseCharacterBuff
     {
         if (IsReleased || buff == null || !buff.CanApplyTo(_owner))
             return;
+        // Mods may block the buff, and set a new one's duration and strength.
+        if (ValriLioExtensions.Modify(ValriLioCombatPoints.EffectAdmission, new(ValriLioCharacters.GetHandle(_owner), buff.key)).Blocked)
+            return;
         if (buffDictionary.TryGetValue(buff.key, out var current))
         {
             // A buff that does not refresh keeps running as it is.
             if (buff.refresh)
+            {
                 current.Refresh(buff);
+                ValriLioCombat.Effect(_owner, current, ValriLioEffectChange.Refreshed);
+            }
             return;
         }
+        if (ValriLioExtensions.HasHandlers(ValriLioCombatPoints.EffectParameters.Id))
+            ValriLioCombat.ApplyParameters(buff, ValriLioExtensions.Modify(ValriLioCombatPoints.EffectParameters, ValriLioCombat.Parameters(_owner, buff)));
         buff.character = _owner;
         buffDictionary[buff.key] = buff;
         if (_owner.IsRemoteNetworkReplica)
             buff.EnterReadOnlyClient();
         else
             buff.Enter();
+        ValriLioCombat.Effect(_owner, buff, ValriLioEffectChange.Applied);
     }
 
     /// <summary>Takes a buff off before its end (a buff may leave without its end effect then).</summary>
@@ -46,6 +56,7 @@ public sealed partial class TowerDefenseCharacterBuff
             buff.ExitReadOnlyClient();
         else
             buff.Remove();
+        ValriLioCombat.Effect(_owner, buff, ValriLioEffectChange.Removed);
     }
 
     private void EndBuff(string key)
@@ -56,6 +67,7 @@ public sealed partial class TowerDefenseCharacterBuff
             buff.ExitReadOnlyClient();
         else
             buff.Exit();
+        ValriLioCombat.Effect(_owner, buff, ValriLioEffectChange.Removed);
     }
 
     /// <summary>Advances every buff; those whose Step reports the end are removed.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
 /// <summary>
@@ -131,6 +132,9 @@ public partial class TowerDefenseCharacterInstance : Resource
                 if (!armor.Has(TowerDefenseEnum.ARMOR_METHOD_FLAGS.PASSDAMAGE))
                     damage = armor.Has(TowerDefenseEnum.ARMOR_METHOD_FLAGS.ABSORBOVERFLOW) ? 0 : damage - absorbed;
                 ArmorDamaged(armor);
+                var change = new ValriLioArmorChanged(ValriLioCharacters.GetHandle(character), armor.ArmorName, armor.hitPoints + absorbed, armor.hitPoints, armor.isRemove, "Hurt");
+                ValriLioExtensions.Notify(ValriLioCombatPoints.ArmorChanged, change);
+                ValriLioExtensions.Notify(ValriLioCombatPoints.ArmorObserved, change);
                 character?.OnArmorHurt?.Invoke((int)absorbed, character.GlobalPosition);
             }
         }

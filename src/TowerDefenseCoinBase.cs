@@ -17,6 +17,8 @@ public partial class TowerDefenseCoinBase : TowerDefenseGroundItemBase
     /// <summary>Set once the pickup's value has been credited.</summary>
     public bool CollectionCredited;
     public Timer dieDownTimer;
+    /// <summary>The handler of the drop's config, set when the drop is created.</summary>
+    public DropItemHandler handler;
 
     private Vector2 _velocity;
     private double _gravity;
@@ -25,8 +27,11 @@ public partial class TowerDefenseCoinBase : TowerDefenseGroundItemBase
 
     public virtual string GetGroupName() => "Coin";
 
+    /// <summary>The pool the pickup was popped from, set when it is created.</summary>
+    public ObjectManagerConfig.OBJECT poolKey = ObjectManagerConfig.OBJECT.NOONE;
+
     /// <summary>The pool the pickup returns to; NOONE frees it instead.</summary>
-    public virtual ObjectManagerConfig.OBJECT GetPoolKey() => ObjectManagerConfig.OBJECT.NOONE;
+    public virtual ObjectManagerConfig.OBJECT GetPoolKey() => poolKey;
 
     public override void _Ready()
     {
@@ -87,13 +92,17 @@ public partial class TowerDefenseCoinBase : TowerDefenseGroundItemBase
     }
 
     /// <summary>Whether the pickup collects itself as soon as it lands.</summary>
-    public virtual bool ShouldAutoCollect() => false;
+    public virtual bool ShouldAutoCollect() => handler?.ShouldAutoCollect() ?? false;
 
     /// <summary>Runs once when collection starts, before the value is credited.</summary>
     public virtual void OnCollectStart() { }
 
     /// <summary>Credits the pickup's value; coins add num to the coin bank.</summary>
-    protected virtual void Credit() => TowerDefenseManager.Instance.AddCoin(num);
+    protected virtual void Credit()
+    {
+        if (handler != null) handler.OnCollect(GlobalPosition, num);
+        else TowerDefenseManager.Instance.AddCoin(num);
+    }
 
     /// <summary>
     /// Credits the pickup once and flies it to the top-left bank before it is recycled.

@@ -53,6 +53,9 @@ public partial class TowerDefenseControlNew : Node2D
     {
         isInit = true;
         ValriLioExtensions.BeginBattle();
+        // Drop handlers count pickups per battle.
+        foreach (var collectable in ResourceManager.Instance.COLLECTABLES.Values)
+            if (collectable is CollectableConfig { config: DropItemConfig { Handler: { } handler } }) handler.Reset();
         ModLevelIdentity = Global.Instance.enterLevelMode == "ModLevel" ? ValriLioLevelSession.Current : null;
         string processName = levelConfig switch
         {
@@ -120,8 +123,8 @@ public partial class TowerDefenseControlNew : Node2D
         if (TowerDefenseManager.Instance != null)
             TowerDefenseManager.Instance.ReleaseBattleReferences(this, true);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Exited, new(levelConfig?.name ?? "", "exited"));
-        ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleEnded, new ValriLioBattleEvent { Battle = this, Reason = "exited" });
         ValriLioExtensions.EndBattle();
+        ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleEnded, new ValriLioBattleEvent { Battle = this, Reason = "exited" });
     }
 
     public TowerDefenseBattleFeature GetFeature(string name) =>

@@ -60,7 +60,20 @@ public partial class TowerDefenseInGamePacketShow : Node2D
         AddChild(moveComponent);
     }
 
-    public long Cost => IsInstanceValid(config) ? config.GetCost(false) : 0;
+    /// <summary>The packet's cost as the mods quote it: the legacy cost hook, then the card cost modifier.</summary>
+    public long Cost
+    {
+        get
+        {
+            if (!IsInstanceValid(config)) return 0;
+            long cost = config.GetCost(false);
+            var hooks = ValriLioRuntimeSession.Current?.Hooks;
+            if (hooks?.HasHandlers(ValriLioHookPoints.PlantCost.Id) == true)
+                cost = hooks.Run(ValriLioHookPoints.PlantCost, new ValriLioPlantCostRequest { Packet = config, Cost = cost }, request => request.Cost);
+            return !ValriLioExtensions.HasHandlers(ValriLioCardPoints.Cost.Id) ? cost
+                : ValriLioExtensions.Modify(ValriLioCardPoints.Cost, new(ValriLioCards.GetHandle(this), config.saveKey ?? "", cost)).Cost;
+        }
+    }
 
     public void Init(TowerDefensePacketConfig packetConfig)
     {
@@ -82,8 +95,9 @@ public partial class TowerDefenseInGamePacketShow : Node2D
     public void StartInit()
     {
         if (IsInstanceValid(costLabel)) costLabel.Visible = showCost;
+        ValriLioPresentation.MountCard(this);
         if (start) return;
-        coldDownTimer = coldDownTime;
+        coldDownTimer = ValriLioExtensions.Modify(ValriLioCardPoints.Cooldown, new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", coldDownTime, true)).Seconds;
     }
 
     public bool TryBindSunAccount(EconomyAccountId accountId)
@@ -112,22 +126,32 @@ public partial class TowerDefenseInGamePacketShow : Node2D
     {
         select = false;
         if (useCost) TowerDefenseManager.Instance.TrySpendSun(CostAccountId, Cost);
+        ValriLioCards.Notify(this, "used");
         if (plantOnce)
         {
+            ValriLioCards.Unbind(this);
             QueueFree();
             return;
         }
-        coldDownTimer = coldDownTime;
+        coldDownTimer = ValriLioExtensions.Modify(ValriLioCardPoints.Cooldown, new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", coldDownTime, false)).Seconds;
     }
 
     public override void _Process(double delta)
     {
         if (onlyDraw) return;
-        if (coldDownTimer > 0) coldDownTimer = Math.Max(0, coldDownTimer - delta);
+        if (coldDownTimer > 0)
+        {
+            coldDownTimer = Math.Max(0, coldDownTimer - delta);
+            if (coldDownTimer == 0) ValriLioCards.Notify(this, "ready");
+        }
         Modulate = IsAvailable || select ? Colors.White : new Color(0.6f, 0.6f, 0.6f);
         if (!alive || select) return;
         aliveTime -= delta;
-        if (aliveTime <= 0) QueueFree();
+        if (aliveTime <= 0)
+        {
+            ValriLioCards.Unbind(this);
+            QueueFree();
+        }
         // Blinks during its last three seconds.
         else if (aliveTime < 3) Visible = (int)(aliveTime * 5) % 2 == 0;
     }

@@ -214,6 +214,8 @@ public partial class TowerDefenseManager : Node2D
             {
                 coin.num = dropConfig.Value;
             }
+            coin.handler = dropConfig?.Handler;
+            coin.poolKey = id;
 
             coin.Init(height, velocity, gravity);
         }

@@ -134,6 +134,8 @@ public partial class TowerDefenseManager : Node2D
         }
 
         sun.GlobalPosition = pos;
+        sun.handler = DropItemRegistry.GetById(poolKey)?.Handler;
+        sun.poolKey = poolKey;
         sun.InitAttributed(
             accountId,
             ownershipPolicy,

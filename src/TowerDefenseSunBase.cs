@@ -60,7 +60,7 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
         base.Move(delta);
     }
 
-    public override bool ShouldAutoCollect() => autoCollect;
+    public override bool ShouldAutoCollect() => autoCollect || base.ShouldAutoCollect();
 
     /// <summary>The sun added to the account; negative for zombie-side suns.</summary>
     public virtual long GetCollectValue() => sunNum;
@@ -77,7 +77,8 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
     {
         var context = new DropItemCollectionContext(accountId, GetCollectValue(), attribution, ValriLioExtensions.SessionId,
             ownershipPolicy == SunDropOwnershipPolicy.LegacySharedReplica);
-        TowerDefenseManager.Instance.ApplyCollectedSun(context);
+        if (handler != null) handler.OnCollect(context);
+        else TowerDefenseManager.Instance.ApplyCollectedSun(context);
     }
 
     /// <summary>Subclass state that a network copy of the drop needs.</summary>

@@ -40,6 +40,16 @@ public static class ValriLioCombat
         if (parameters.Strength is { } strength) StrengthField(buff)?.SetValue(buff, strength);
     }
 
+    /// <summary>Reports a buff applied, refreshed or removed: to the host's handlers and to every peer's local observers.</summary>
+    public static void Effect(TowerDefenseCharacter character, TowerDefenseCharacterBuffConfig buff, ValriLioEffectChange change)
+    {
+        if (!ValriLioExtensions.HasHandlers(ValriLioCombatPoints.EffectChanged.Id) && !ValriLioExtensions.HasHandlers(ValriLioCombatPoints.EffectObserved.Id)) return;
+        var parameters = Parameters(character, buff);
+        var changed = new ValriLioEffectChanged(parameters.Target, parameters.Key, change, parameters.Duration, parameters.Strength);
+        ValriLioExtensions.Notify(ValriLioCombatPoints.EffectChanged, changed);
+        ValriLioExtensions.Notify(ValriLioCombatPoints.EffectObserved, changed);
+    }
+
     /// <summary>Reports a hit point change: to the host's handlers, and to every peer's local observers.</summary>
     public static void Life(TowerDefenseCharacterInstance instance, double before, string cause, ValriLioEventContext? context)
     {

@@ -1,0 +1,6 @@
+/// <summary>
+/// The map node of the Cube Box Blover scenes; it holds the map like TowerDefenseMapControl.
+/// </summary>
+public partial class CubeBoxBloverMap : TowerDefenseMapControl
+{
+}
