@@ -68,6 +68,8 @@ public partial class TowerDefenseCharacter
             return;
         // Buffs scale timeScale again every frame, starting from the character's own speed.
         timeScale = timeScaleInit * _mapSpeed;
+        if (TowerDefenseManager.Instance?.IsCharacterClockPaused(this) == true)
+            timeScale = 0;
         if (!IsRemoteNetworkReplica)
             buff?.Step(delta);
         else

@@ -139,7 +139,8 @@ public partial class TowerDefenseInGamePacketShow : Node2D
     public override void _Process(double delta)
     {
         if (onlyDraw) return;
-        if (coldDownTimer > 0)
+        // An apple's pause stops the cooldowns too.
+        if (coldDownTimer > 0 && TowerDefenseManager.Instance?.pausePacket != true)
         {
             coldDownTimer = Math.Max(0, coldDownTimer - delta);
             if (coldDownTimer == 0) ValriLioCards.Notify(this, "ready");
