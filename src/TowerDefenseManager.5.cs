@@ -221,7 +221,7 @@ public partial class TowerDefenseManager : Node2D
     {
         var feature = GetSunFeature();
         return feature is null
-            ? new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Rejected, default, "Sun ledger is unavailable.")
+            ? new ValriLioCommandResult<ValriLioSunRewardReceipt>(ValriLioCommandStatus.Rejected, diagnostic: "Sun ledger is unavailable.")
             : feature.CreditRewardSun(accountId, amount);
     }
 
