@@ -24,10 +24,7 @@ public sealed class DamagePipeline
         num = ValriLioExtensions.Modify(ValriLioCombatPoints.Damage, new ValriLioDamageValue(handle, default, "Hurt", num)).Amount;
         double life = character.instance.hitpoints;
         bool wasDead = character.instance.die;
-        // Without hurtBody only the armour takes the hit.
-        double dealt = hurtBody
-            ? character.instance.DealHurt(num, playAudio, velocity, hurtArmor)
-            : num - character.instance.ApplyDealHurtReduce(num);
+        double dealt = character.instance.DealHurt(num, playAudio, velocity, hurtArmor);
         double lifeLost = Math.Max(0, life - Math.Max(0, character.instance.hitpoints));
         ValriLioCombat.Life(character.instance, life, "Hurt", null);
         ValriLioExtensions.Notify(ValriLioCombatPoints.DamageApplied, new(handle, default, "Hurt", requested, num, lifeLost,

@@ -71,8 +71,9 @@ public partial class PacketPickControl : Node2D
         MarkInteraction();
         var hooks = ValriLioRuntimeSession.Current?.Hooks;
         foreach (var placement in placements)
-            if (hooks?.Run(ValriLioHookPoints.PlantPlacement, new ValriLioPlantPlacementRequest { Packet = packetPick.config, Target = placement.Host, Cell = placement.GridPos }, _ => true) != false)
-                packetPick.config.Plant(placement.GridPos);
+            if (hooks?.Run(ValriLioHookPoints.PlantPlacement, new ValriLioPlantPlacementRequest { Packet = packetPick.config, Target = placement.Host, Cell = placement.GridPos }, _ => true) != false
+                && packetPick.config.Plant(placement.GridPos) is { } planted)
+                BattleEventBus.Instance?.EmitPlantManuallyPlanted(planted);
         return true;
     }
 

@@ -1,17 +1,9 @@
 using Godot;
-using Godot.Collections;
 
 /// <summary>
-/// A shovel tool: what digging up a character with it does.
+/// A shovel tool, looked up by name in ResourceManager.SHOVELS.
 /// </summary>
 [GlobalClass]
 public partial class ShovelConfig : Resource
 {
-    [Export] public Array<ShovelEventConfig> eventList = new();
-
-    public void Execute(TowerDefenseCharacter character)
-    {
-        foreach (var eventConfig in eventList)
-            eventConfig.Execute(character);
-    }
 }

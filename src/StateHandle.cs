@@ -7,8 +7,6 @@ using System;
 public sealed class StateHandle
 {
     private readonly StateMachine _machine;
-    private IStateMachinePhysicsFastCallbackTarget _fastTarget;
-    private int _fastCallbackId;
 
     public string StableId { get; }
     public bool IsValid => _machine != null && !_machine.IsReleased;
@@ -24,21 +22,11 @@ public sealed class StateHandle
         StableId = stableId;
     }
 
-    public void SetPhysicsFastCallback(IStateMachinePhysicsFastCallbackTarget target, int callbackId)
-    {
-        _fastTarget = target;
-        _fastCallbackId = callbackId;
-    }
-
     internal void Enter() => Entered?.Invoke();
 
     internal void Exit() => Exited?.Invoke();
 
-    internal void PhysicsProcess(double delta)
-    {
-        _fastTarget?.InvokeStateMachinePhysicsFastCallback(_fastCallbackId, delta);
-        PhysicsProcessing?.Invoke(delta);
-    }
+    internal void PhysicsProcess(double delta) => PhysicsProcessing?.Invoke(delta);
 
     public override string ToString() => StableId;
 }

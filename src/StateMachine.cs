@@ -11,8 +11,6 @@ public sealed class StateMachine
 
     public StateHandle CurrentStateHandle { get; private set; }
     public string CurrentState => CurrentStateHandle?.StableId ?? "";
-    // Rises on every state change, so peers can tell a newer main state from a stale one.
-    public long Revision { get; private set; }
     public bool IsReleased { get; private set; }
     // Started and not released: its states can be hooked.
     public bool IsInitialized => CurrentStateHandle != null && !IsReleased;
@@ -57,7 +55,6 @@ public sealed class StateMachine
             return;
         CurrentStateHandle?.Exit();
         CurrentStateHandle = state;
-        Revision++;
         state.Enter();
     }
 

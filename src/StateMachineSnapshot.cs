@@ -3,7 +3,4 @@
 /// </summary>
 public sealed class StateMachineSnapshot
 {
-    public string StateId = "";
-    // The machine's revision when it was taken; a newer one wins.
-    public long Revision;
 }

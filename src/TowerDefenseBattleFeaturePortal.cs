@@ -23,7 +23,7 @@ public partial class TowerDefenseBattleFeaturePortal : TowerDefenseBattleFeature
     }
 
     /// <summary>
-    /// Puts each portal on its own random cell of the range, on different lines where possible.
+    /// Puts each portal of the shape on its own random cell of the range, on different lines where possible.
     /// </summary>
     public void PortalChangePos()
     {
@@ -31,7 +31,7 @@ public partial class TowerDefenseBattleFeaturePortal : TowerDefenseBattleFeature
         int lastLine = -1;
         foreach (Node node in control.GetTree().GetNodesInGroup("Portal"))
         {
-            if (node is not Node2D portal) continue;
+            if (node is not TowerDefensePortal portal || (shape != "" && portal.shape != shape)) continue;
             int line = GD.RandRange(posRange.Y, posRange.W);
             if (line == lastLine && posRange.W > posRange.Y) line = line == posRange.W ? posRange.Y : line + 1;
             lastLine = line;

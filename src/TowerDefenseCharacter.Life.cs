@@ -48,6 +48,9 @@ public partial class TowerDefenseCharacter
             _spawnHypnosisPending = false;
             Hypnoses();
         }
+        // A spawn override (level event, wave, bungee payload) brings the character in hypnotised.
+        if (@override is { hypnoses: true } && !instance.hypnoses)
+            Hypnoses();
         IdleEntered();
         DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Ready(this);
         if (inGame && !editorPreviewMode)

@@ -80,15 +80,7 @@ public partial class TowerDefenseCharacter
     public bool IsSleep() => instance?.sleep ?? false;
 
     /// <summary>Whether the character stands inside the map's grid.</summary>
-    public bool IsInsidePlantingArea
-    {
-        get
-        {
-            var manager = TowerDefenseManager.Instance;
-            return manager != null && gridPos.X >= 0 && gridPos.Y >= 0
-                && gridPos.X < manager.gridNum.X && gridPos.Y < manager.gridNum.Y;
-        }
-    }
+    public bool IsInsidePlantingArea => TowerDefenseManager.Instance?.CheckMapGridPosIn(gridPos) ?? false;
 
     /// <summary>A position past the ground's left or right edge (where characters leave the field).</summary>
     public static bool IsOutsideExitBounds(Vector2 pos)

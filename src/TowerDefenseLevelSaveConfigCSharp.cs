@@ -1,19 +1,15 @@
 using System;
-using System.Collections.Generic;
 using Godot;
 
 /// <summary>
-/// A battle being restored from a save; its report collects what could not be restored.
+/// A battle being restored from a save; its report warns of what could not be restored.
 /// </summary>
 public sealed class TowerDefenseLevelSaveConfigCSharp
 {
     public sealed class Report
     {
-        public readonly List<(string Category, string Message, int Count)> entries = new();
-
         public void Record(string category, string message, int count)
         {
-            entries.Add((category, message, count));
             GD.PushWarning($"[Restore] {category}: {message} ({count})");
         }
 

@@ -106,7 +106,10 @@ public partial class TowerDefenseMower : Node2D
         foreach (var character in TowerDefenseManager.Instance.characterRegistry.GetCharactersForLineList(hitLine).ToArray())
         {
             if (CheckDifferentCamp(character.camp) && CanCrushTarget(character) && character.WorldHitRect.Intersects(rect, true))
+            {
+                config?.Execute(character);
                 character.Destroy();
+            }
         }
     }
 
@@ -114,15 +117,6 @@ public partial class TowerDefenseMower : Node2D
         ObjectManager.PoolPop(ObjectManagerConfig.OBJECT.PARTICLES_SPLASH, TowerDefenseManager.GetCharacterNode()) as TowerDefenseEffectSpriteOnce;
 
     protected virtual bool HasReachedExit(float edgeX, Vector2 position) => position.X > edgeX;
-
-    /// <summary>
-    /// Moves the mower by a portal's displacement.
-    /// </summary>
-    public void PortalTeleport(Vector2 displacement)
-    {
-        GlobalPosition += displacement;
-        OnPortalTeleported(displacement);
-    }
 
     protected virtual void OnPortalTeleported(Vector2 displacement) { }
 

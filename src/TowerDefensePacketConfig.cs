@@ -13,13 +13,8 @@ public partial class TowerDefensePacketConfig : Resource
     [Export] public TowerDefenseCharacterConfig characterConfig;
     [Export] public TowerDefenseEnum.PACKET_TYPE type = TowerDefenseEnum.PACKET_TYPE.WHITE;
     [Export] public int cost = 100;
-    // Added to the cost for each copy already on the field, unless the map fixes the cost.
-    [Export] public int costRise;
     [Export] public bool canChangeCost = true;
-    [Export] public double packetCooldown = 7.5;
-    [Export] public double startingCooldown;
     [Export] public int weight = 100;
-    [Export] public int wavePointCost = 1;
     [Export] public Array<string> initArmor = new();
     // A packet that stands for a drop spawns dropAmount of dropItem instead of a card.
     [Export] public DropItemConfig dropItem;

@@ -174,14 +174,12 @@ public partial class TowerDefenseZombie
 
     private void StopWalking()
     {
-        isWalking = false;
         groundMoveComponent?.SetAlive(false);
     }
 
     /// <summary>Starts walking (the walk state): the subclass decides how.</summary>
     public virtual void WalkEntered()
     {
-        isWalking = true;
         groundMoveComponent?.SetAlive(true);
         if (IsInstanceValid(sprite) && sprite.HasClip(walkAnimeClip))
             sprite.SetAnimation(walkAnimeClip);
@@ -206,7 +204,6 @@ public partial class TowerDefenseZombie
 
     public virtual void AttackEntered()
     {
-        isWalking = false;
         groundMoveComponent?.SetAlive(false);
         if (IsInstanceValid(sprite) && sprite.HasClip(attackAnimeClip))
             sprite.SetAnimation(attackAnimeClip);
@@ -282,7 +279,6 @@ public partial class TowerDefenseZombie
 
     public virtual void DieEntered()
     {
-        isWalking = false;
         groundMoveComponent?.SetAlive(false);
         if (attackComponent != null)
             attackComponent.target = null;
@@ -448,16 +444,6 @@ public partial class TowerDefenseZombie
             splash.GlobalPosition = GetLogicalGlobalPosition();
     }
 
-    /// <summary>The host (or a save) set the main state: enter it without replaying its enter effects twice.</summary>
-    public void RestoreMainState(StateMachineSnapshot snapshot, bool remote)
-    {
-        var state = StateMachine?.GetStateById(snapshot.StateId);
-        if (state == null)
-            return;
-        if (!state.IsActive)
-            StateMachine.ChangeState(state);
-        OnAuthoritativeMainStateRestored(snapshot, remote);
-    }
-
+    // Zombies with transient state (a pogo's squash) reset it when the host or a save sets the main state.
     protected virtual void OnAuthoritativeMainStateRestored(StateMachineSnapshot snapshot, bool remote) { }
 }

@@ -10,7 +10,6 @@ public partial class TowerDefenseZombie : TowerDefenseCharacter
     [Export] public string walkAnimeClip = "Walk";
     // Retreating for the brain (it leaves the field instead of fighting on).
     public bool brainRetreating;
-    public bool isWalking;
 
     public TowerDefenseZombie()
     {

@@ -13,12 +13,6 @@ public partial class ModEditorManager : Node
 
     public override void _EnterTree() => Instance = this;
 
-    public override void _ExitTree()
-    {
-        if (Instance == this)
-            Instance = null;
-    }
-
     /// <summary>Only one editor is open at a time; a second call keeps the open one.</summary>
     public void OpenEditor()
     {

@@ -16,11 +16,11 @@ public sealed class ValriLioAssemblyLoader
     public int LoadedAssemblyCount => _context?.Assemblies is { } assemblies ? System.Linq.Enumerable.Count(assemblies) : 0;
 
     /// <summary>Unloads what was loaded before.</summary>
-    public Assembly Load(string name, byte[] image, byte[] symbols = null)
+    public Assembly Load(string name, byte[] image, byte[] symbols)
     {
         Unload();
         _context = new AssemblyLoadContext("xw-editor:" + name, isCollectible: true);
-        return _context.LoadFromStream(new MemoryStream(image), symbols == null ? null : new MemoryStream(symbols));
+        return _context.LoadFromStream(new MemoryStream(image), new MemoryStream(symbols));
     }
 
     /// <summary>The reference stays alive until the garbage collector has freed the context; null when nothing was loaded.</summary>

@@ -3,7 +3,5 @@ namespace DALVEVAN.ModEditor.ModSystem;
 /// <summary>A mod's economy facade; its points are in ValriLioEconomyPoints.</summary>
 public sealed class ValriLioEconomyService
 {
-    internal ValriLioEconomyService(string owner) => Owner = owner;
-
-    internal string Owner { get; }
+    internal ValriLioEconomyService() { }
 }

@@ -37,7 +37,7 @@ public sealed class ValriLioRuntimeContext
     public ValriLioCharacterService Characters => GetOrCreateService(() => new ValriLioCharacterService(ModId));
     public ValriLioCombatService Combat => GetOrCreateService(() => new ValriLioCombatService(ModId));
     public ValriLioCardService Cards => GetOrCreateService(() => new ValriLioCardService(ModId));
-    public ValriLioEconomyService Economy => GetOrCreateService(() => new ValriLioEconomyService(ModId));
+    public ValriLioEconomyService Economy => GetOrCreateService(() => new ValriLioEconomyService());
     public ValriLioModeService Modes => GetOrCreateService(() => new ValriLioModeService(ModId));
     public ValriLioDataService Data => GetOrCreateService(() => new ValriLioDataService(ModId));
     public ValriLioNetworkService Network => GetOrCreateService(() => new ValriLioNetworkService(ModId));

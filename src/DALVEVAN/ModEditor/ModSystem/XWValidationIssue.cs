@@ -7,7 +7,7 @@ public sealed class XWValidationIssue
 {
     public enum Severity { Info, Warning, Error }
 
-    public enum IssueCode { RuntimeLoadFailed, MissingDependency, DependencyVersion, DuplicateId, PackageInvalid }
+    public enum IssueCode { RuntimeLoadFailed }
 
     public IssueCode Code { get; init; }
     public Severity Level { get; init; }

@@ -27,7 +27,6 @@ public static class XWCSharpIdeService
     {
         public string Name { get; init; } = "";
         public string Display { get; init; } = "";
-        public string Kind { get; init; } = "";
         public string Documentation { get; init; } = "";
         /// <summary>Null when the symbol is declared outside the mod's sources.</summary>
         public LocationResult Definition { get; init; }
@@ -144,7 +143,6 @@ public static class XWCSharpIdeService
         {
             Name = symbol.Name,
             Display = symbol.ToDisplayString(SymbolDisplayFormat.CSharpErrorMessageFormat),
-            Kind = symbol.Kind.ToString(),
             Documentation = documentation,
             Definition = definition == null ? null : ToLocation(definition),
             References = references.Distinct().OrderBy(item => item.FilePath, StringComparer.OrdinalIgnoreCase).ThenBy(item => item.Line).ThenBy(item => item.Column).ToList()
