@@ -107,7 +107,7 @@ public partial class TowerDefenseMower : Node2D
         {
             if (CheckDifferentCamp(character.camp) && CanCrushTarget(character) && character.WorldHitRect.Intersects(rect, true))
             {
-                config?.Execute(character);
+                if (config?.eventList != null) config.Execute(character);
                 character.Destroy();
             }
         }
