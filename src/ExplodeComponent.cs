@@ -77,25 +77,13 @@ public class ExplodeComponent : CharacterComponentRuntime
             TowerDefenseExplode.CreateExplode(position, definition?.explodeRange ?? new Vector2(1.5f, 1.5f), explodeEvent,
                 new Array<TowerDefenseCharacter> { Owner }, Owner.camp, line: definition?.rowOnly == true ? Owner.gridPos.Y : -1);
             if (craterCreateUse)
-                CreateCrater(definition?.craterName ?? "CraterDayGround");
+                Owner.CraterCreate(true, definition?.craterName ?? "CraterDayGround");
         }
         if (!string.IsNullOrEmpty(definition?.explodeAudio))
             AudioManager.Instance?.AudioPlay(definition.explodeAudio, AudioManagerEnum.TYPE.SFX);
         CreateEffect(explodeEffect, position);
         OnExplode?.Invoke();
         return true;
-    }
-
-    private void CreateCrater(string craterName)
-    {
-        var cell = TowerDefenseManager.GetMapCell(Owner.gridPos);
-        var crater = TowerDefenseCharacter.CreateCharacter(craterName, TowerDefenseManager.GetMapCellPlantPos(Owner.gridPos), Owner.gridPos,
-            GodotObject.IsInstanceValid(cell) ? cell.GetGroundHeight() : 0, Owner);
-        if (GodotObject.IsInstanceValid(crater) && GodotObject.IsInstanceValid(cell))
-        {
-            crater.cell = cell;
-            cell.AddCharacter(crater);
-        }
     }
 
     /// <summary>The burst of particles (a gift box opening) without a blast.</summary>

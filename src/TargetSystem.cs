@@ -32,14 +32,12 @@ public partial class TargetSystem : Node
             && (collisionFlags == -1 || (candidate.instance.maskFlags & collisionFlags) != 0);
     }
 
-    private static bool Touches(Rect2 a, Rect2 b) => a.Abs().Intersects(b.Abs(), true);
-
     private List<TowerDefenseCharacter> FromRect(Rect2 rect, CHARACTER_CAMP camp, int line, bool checkLine, bool filterGravestone, bool filterVase, int collisionFlags = -1)
     {
         var result = new List<TowerDefenseCharacter>();
         foreach (var c in _registry.GetCleanCharactersList())
         {
-            if (IsTarget(c, camp, line, checkLine, filterGravestone, filterVase, collisionFlags) && Touches(rect, c.WorldHitRect)) result.Add(c);
+            if (IsTarget(c, camp, line, checkLine, filterGravestone, filterVase, collisionFlags) && AabbShapeUtil.Intersects(rect, c.WorldHitRect)) result.Add(c);
         }
         return result;
     }
@@ -103,7 +101,7 @@ public partial class TargetSystem : Node
     {
         foreach (var c in _registry.GetCleanCharactersList())
         {
-            if (IsTarget(c, character.camp, character.gridPos.Y, checkLine, fliterGraveStone, fliterVase) && Touches(checkRect, c.WorldHitRect)) return true;
+            if (IsTarget(c, character.camp, character.gridPos.Y, checkLine, fliterGraveStone, fliterVase) && AabbShapeUtil.Intersects(checkRect, c.WorldHitRect)) return true;
         }
         return false;
     }

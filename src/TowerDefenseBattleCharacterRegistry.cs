@@ -108,11 +108,10 @@ public partial class TowerDefenseBattleCharacterRegistry : Node
     public void FillCharactersIntersectingRectList(Rect2 rect, List<TowerDefenseCharacter> result, int line, bool filterLine)
     {
         result.Clear();
-        rect = rect.Abs();
         var source = filterLine && line != int.MinValue ? GetCharactersForLineList(line) : GetCleanCharactersList();
         foreach (var character in source)
         {
-            if (character.IsHitBoxEnabled && Intersects(rect, character.WorldHitRect.Abs())) result.Add(character);
+            if (character.IsHitBoxEnabled && AabbShapeUtil.Intersects(rect, character.WorldHitRect)) result.Add(character);
         }
     }
 
@@ -128,9 +127,6 @@ public partial class TowerDefenseBattleCharacterRegistry : Node
         FillCharactersIntersectingRectList(rect, result, line, filterLine);
         return result;
     }
-
-    private static bool Intersects(Rect2 a, Rect2 b) =>
-        a.Position.X <= b.End.X && b.Position.X <= a.End.X && a.Position.Y <= b.End.Y && b.Position.Y <= a.End.Y;
 
     /// <summary>
     /// Hands out the line list itself, without the camp's own members, when the line holds at most
@@ -176,10 +172,9 @@ public partial class TowerDefenseBattleCharacterRegistry : Node
     {
         match = null;
         if (!needsTarget && !needsCarrier) return false;
-        rect = rect.Abs();
         foreach (var character in GetCleanCharactersList())
         {
-            if (!character.IsHitBoxEnabled || !Intersects(rect, character.WorldHitRect.Abs())) continue;
+            if (!character.IsHitBoxEnabled || !AabbShapeUtil.Intersects(rect, character.WorldHitRect)) continue;
             if (selector.CanConsider(character) && selector.Visit(character, ref match)) return true;
         }
         return false;

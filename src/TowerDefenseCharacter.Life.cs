@@ -90,7 +90,7 @@ public partial class TowerDefenseCharacter
         BatchUpdate(scaled);
     }
 
-    // Per-state hooks the subclasses fill in (the main state machine calls them through its fast callbacks).
+    // Per-state hooks the subclasses fill in (_PhysicsProcess runs the one of the current state).
     public virtual void IdleEntered()
     {
         if (useIdleAnimeReset && IsInstanceValid(sprite) && !IsSleep())

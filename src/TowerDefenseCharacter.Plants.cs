@@ -80,8 +80,7 @@ public partial class TowerDefenseCharacter
 
     public bool GetHasArmor(string armorName) => instance?.ArmorHas(armorName) ?? false;
 
-    public TowerDefenseArmorInstance GetArmorFromName(string armorName)
-        => instance?.armorList.FirstOrDefault(a => !a.isRemove && a.ArmorName == armorName);
+    public TowerDefenseArmorInstance GetArmorFromName(string armorName) => instance?.FindArmor(armorName);
 
     /// <summary>Timer speed; a timer that counts as an ability tick runs at a buff's produce time scale if one is set.</summary>
     public double GetTimerTimeScale(bool countAsTick)

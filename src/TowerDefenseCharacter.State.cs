@@ -94,24 +94,12 @@ public partial class TowerDefenseCharacter
     public bool IsTargetableFromLine(int line, bool includeSpan)
         => line == gridPos.Y || includeSpan && Math.Abs(line - gridPos.Y) <= lineSpan;
 
-    public bool HasShield()
-    {
-        if (instance == null)
-            return false;
-        foreach (var armor in instance.armorList)
-            if (!armor.isRemove && armor.Has(ARMOR_METHOD_FLAGS.SHIELD)) return true;
-        return false;
-    }
+    public bool HasShield() => instance?.HasArmorWith(ARMOR_METHOD_FLAGS.SHIELD) ?? false;
 
     /// <summary>Armour that blocks projectile effects stops them unless the shot goes past the shield.</summary>
     public bool ProjectileEffectsBlocked(int damageFlags, int fireMethodFlags)
-    {
-        if (instance == null || (damageFlags & DamageFlags.IGNORE_SHIELD) != 0 || (fireMethodFlags & FireMethodFlags.DEAD) != 0)
-            return false;
-        foreach (var armor in instance.armorList)
-            if (!armor.isRemove && armor.Has(ARMOR_METHOD_FLAGS.BLOCK_PROJECTILE_EFFECTS)) return true;
-        return false;
-    }
+        => instance != null && (damageFlags & DamageFlags.IGNORE_SHIELD) == 0 && (fireMethodFlags & FireMethodFlags.DEAD) == 0
+           && instance.HasArmorWith(ARMOR_METHOD_FLAGS.BLOCK_PROJECTILE_EFFECTS);
 
     public Vector2 GetLogicalGlobalPosition() => GlobalPosition;
 

@@ -48,25 +48,19 @@ public sealed partial class TowerDefenseCharacterBuff
     }
 
     /// <summary>Takes a buff off before its end (a buff may leave without its end effect then).</summary>
-    public void DeleteBuff(string key)
+    public void DeleteBuff(string key) => EndBuff(key, false);
+
+    // ranOut: the buff ended by itself (Exit) rather than being taken off (Remove).
+    private void EndBuff(string key, bool ranOut)
     {
         if (!buffDictionary.Remove(key, out var buff))
             return;
         if (_owner.IsRemoteNetworkReplica)
             buff.ExitReadOnlyClient();
+        else if (ranOut)
+            buff.Exit();
         else
             buff.Remove();
-        ValriLioCombat.Effect(_owner, buff, ValriLioEffectChange.Removed);
-    }
-
-    private void EndBuff(string key)
-    {
-        if (!buffDictionary.Remove(key, out var buff))
-            return;
-        if (_owner.IsRemoteNetworkReplica)
-            buff.ExitReadOnlyClient();
-        else
-            buff.Exit();
         ValriLioCombat.Effect(_owner, buff, ValriLioEffectChange.Removed);
     }
 
@@ -81,7 +75,7 @@ public sealed partial class TowerDefenseCharacterBuff
         }
         if (finished != null)
             foreach (var key in finished)
-                EndBuff(key);
+                EndBuff(key, true);
     }
 
     // On a network replica the host decides when buffs end.

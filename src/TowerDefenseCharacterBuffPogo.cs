@@ -23,25 +23,25 @@ public partial class TowerDefenseCharacterBuffPogo : TowerDefenseCharacterBuffCo
 
     public override bool Step(double delta)
     {
-        currentTime += delta;
-        bool landed = currentTime >= JumpTime;
-        double t = Mathf.Min(currentTime / JumpTime, 1.0);
-        SetHeight((float)(4 * t * (1 - t)) * JumpHeight);
-        if (!landed)
+        if (!Jump(delta))
             return false;
         if (landingDamage > 0 && (int)character.camp != landingDamageCamp && TowerDefenseManager.HasGameplayAuthority)
             character.Hurt(landingDamage, true);
-        currentTime = 0;
         return !repeatJump || character.IsDie();
     }
 
-    public override void StepReadOnlyClient(double delta)
+    public override void StepReadOnlyClient(double delta) => Jump(delta);
+
+    // Moves the body along its jump arc; true on landing, when the next jump starts.
+    private bool Jump(double delta)
     {
         currentTime += delta;
         double t = Mathf.Min(currentTime / JumpTime, 1.0);
         SetHeight((float)(4 * t * (1 - t)) * JumpHeight);
-        if (currentTime >= JumpTime)
-            currentTime = 0;
+        if (currentTime < JumpTime)
+            return false;
+        currentTime = 0;
+        return true;
     }
 
     private void SetHeight(float height)

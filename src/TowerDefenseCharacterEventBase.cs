@@ -10,7 +10,7 @@ public partial class TowerDefenseCharacterEventBase : Resource
     // Once, on a character at a position.
     public virtual void Execute(Vector2 pos, TowerDefenseCharacter target) { }
 
-    // Every frame while the character stays in an area; by default a once-event fires each frame.
+    // Every frame of a continuous attack (a bite); only the events made for it override this.
     public virtual void ExecuteDps(Vector2 pos, TowerDefenseCharacter target, double delta) { }
 
     // A projectile hit the character.

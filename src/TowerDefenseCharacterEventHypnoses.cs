@@ -10,15 +10,7 @@ public partial class TowerDefenseCharacterEventHypnoses : TowerDefenseCharacterE
 
     public static void Run(TowerDefenseCharacter target, double time)
     {
-        if (!TowerDefenseManager.HasGameplayAuthority || !IsInstanceValid(target) || target.IsDie() || target.instance == null || target.instance.hypnoses)
-            return;
-        target.Hypnoses();
-        if (time < 0 || !target.IsInsideTree())
-            return;
-        target.GetTree().CreateTimer(time, false).Timeout += () =>
-        {
-            if (IsInstanceValid(target) && !target.IsDie() && target.instance.hypnoses)
-                target.Hypnoses();
-        };
+        if (TowerDefenseManager.HasGameplayAuthority && IsInstanceValid(target) && !target.IsDie())
+            target.Hypnoses(time, false);
     }
 }

@@ -67,24 +67,19 @@ public partial class TowerDefenseCharacterInstance : Resource
 
     public bool IsFootballSeries => (physiqueTypeFlags & (int)TowerDefenseEnum.CHARACTER_PHYSIQUE_TYPE.FOOTBALL) != 0;
 
-    public bool HasAnyArmor
-    {
-        get
-        {
-            foreach (var armor in armorList)
-                if (!armor.isRemove) return true;
-            return false;
-        }
-    }
+    public bool HasAnyArmor => armorList.Exists(armor => !armor.isRemove);
 
     public bool ArmorHas(string armorName) => FindArmor(armorName) != null;
 
-    private TowerDefenseArmorInstance FindArmor(string armorName)
+    internal TowerDefenseArmorInstance FindArmor(string armorName)
     {
         foreach (var armor in armorList)
             if (!armor.isRemove && armor.ArmorName == armorName) return armor;
         return null;
     }
+
+    // Wears a piece of armour with the flag.
+    public bool HasArmorWith(TowerDefenseEnum.ARMOR_METHOD_FLAGS flag) => armorList.Exists(armor => !armor.isRemove && armor.Has(flag));
 
     /// <summary>Takes the armour off; with drop set the character lets it fall (view effect).</summary>
     public void ArmorDelete(string armorName, bool drop = false)

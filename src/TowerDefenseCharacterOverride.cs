@@ -1,18 +1,10 @@
 using Godot;
-using Godot.Collections;
 
 /// <summary>
-/// Per-spawn changes to a character, saved with the level event that spawns it.
+/// Per-spawn changes to a character, saved with the level event that spawns it: the same values a
+/// packet's override carries.
 /// </summary>
 [GlobalClass]
-public partial class TowerDefenseCharacterOverride : Resource
+public partial class TowerDefenseCharacterOverride : TowerDefensePacketOverride
 {
-    [Export] public bool hypnoses;
-
-    public void Init(Dictionary data)
-    {
-        hypnoses = data.GetValueOrDefault("Hypnoses", false).AsBool();
-    }
-
-    public Dictionary Export() => new() { ["Hypnoses"] = hypnoses };
 }

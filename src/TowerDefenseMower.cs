@@ -20,6 +20,7 @@ public partial class TowerDefenseMower : Node2D
     public bool run;
     public bool isDestroy;
     public bool CachedEditorHint { get; private set; }
+    private float? _portalExitRightEdge;
 
     public virtual bool CrushesHugeTargets => false;
     public bool CanTravelInWater => false;
@@ -85,8 +86,41 @@ public partial class TowerDefenseMower : Node2D
             Destroy();
             return;
         }
-        if (!Global.IsMultiplayerMode || MultiPlayerManager.IsHost) ProcessMowerHits(WorldHitRect, line, Vector2.Zero);
+        // Portal moves and hits happen only offline or on the host; a portal may move the body to another row.
+        if (!Global.IsMultiplayerMode || MultiPlayerManager.IsHost)
+        {
+            TryPassPortal();
+            position = GetLogicalGlobalPosition();
+            ProcessMowerHits(WorldHitRect, TowerDefenseManager.Instance.GetMapGridPos(position).Y, Vector2.Zero);
+        }
         if (HasReachedExit(map.config.edge.Z, position)) Destroy();
+    }
+
+    /// <summary>
+    /// Carries the body to the twin of a level portal or Por-Tallnut it runs into; it cannot enter
+    /// again until its hit box has passed the exit.
+    /// </summary>
+    private void TryPassPortal()
+    {
+        Rect2 rect = WorldHitRect;
+        if (_portalExitRightEdge.HasValue && rect.Position.X <= _portalExitRightEdge.Value) return;
+        _portalExitRightEdge = null;
+        int row = TowerDefenseManager.Instance.GetMapGridPos(GetLogicalGlobalPosition()).Y;
+        foreach (string group in new[] { "Portal", "PorTallnut" })
+        {
+            foreach (Node node in GetTree().GetNodesInGroup(group))
+            {
+                Rect2 exitRect;
+                Vector2 exitPosition;
+                if (!(node is TowerDefensePortal portal && portal.TryGetExit(rect, row, out exitRect, out exitPosition))
+                    && !(node is TowerDefensePlantPorTallnut nut && nut.TryGetExit(rect, row, out exitRect, out exitPosition))) continue;
+                Vector2 displacement = exitPosition - GetLogicalGlobalPosition();
+                GlobalPosition += displacement;
+                _portalExitRightEdge = exitRect.End.X;
+                OnPortalTeleported(displacement);
+                return;
+            }
+        }
     }
 
     public void Run()

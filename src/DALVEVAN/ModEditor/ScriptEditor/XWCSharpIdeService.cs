@@ -118,15 +118,7 @@ public static class XWCSharpIdeService
         if (symbol == null)
             return null;
         var solution = document.Project.Solution;
-        var references = new List<LocationResult>();
-        if (includeReferences)
-        {
-            foreach (var referenced in await SymbolFinder.FindReferencesAsync(symbol, solution, token))
-            {
-                references.AddRange(referenced.Definition.Locations.Where(location => location.IsInSource).Select(location => ToLocation(location)));
-                references.AddRange(referenced.Locations.Select(location => ToLocation(location.Location)));
-            }
-        }
+        var references = includeReferences ? await ReferencesAsync(symbol, solution, token) : new List<LocationResult>();
         var documentation = "";
         try
         {
@@ -147,6 +139,18 @@ public static class XWCSharpIdeService
             Definition = definition == null ? null : ToLocation(definition),
             References = references.Distinct().OrderBy(item => item.FilePath, StringComparer.OrdinalIgnoreCase).ThenBy(item => item.Line).ThenBy(item => item.Column).ToList()
         };
+    }
+
+    /// <summary>The symbol's declarations in source and every reference to it.</summary>
+    private static async Task<List<LocationResult>> ReferencesAsync(ISymbol symbol, Solution solution, CancellationToken token)
+    {
+        var locations = new List<LocationResult>();
+        foreach (var referenced in await SymbolFinder.FindReferencesAsync(symbol, solution, token))
+        {
+            locations.AddRange(referenced.Definition.Locations.Where(location => location.IsInSource).Select(ToLocation));
+            locations.AddRange(referenced.Locations.Select(location => ToLocation(location.Location)));
+        }
+        return locations;
     }
 
     private static LocationResult ToLocation(Location location)
@@ -172,12 +176,7 @@ public static class XWCSharpIdeService
             var after = await renamed.GetDocument(id)!.GetTextAsync(token);
             edits.Add(new FileEdit(solution.GetDocument(id)!.FilePath!, before.ToString(), after.ToString()));
         }
-        var locations = new List<LocationResult>();
-        foreach (var referenced in await SymbolFinder.FindReferencesAsync(symbol, solution, token))
-        {
-            locations.AddRange(referenced.Definition.Locations.Where(location => location.IsInSource).Select(location => ToLocation(location)));
-            locations.AddRange(referenced.Locations.Select(location => ToLocation(location.Location)));
-        }
+        var locations = await ReferencesAsync(symbol, solution, token);
         return new RenamePreview
         {
             OldName = symbol.Name,

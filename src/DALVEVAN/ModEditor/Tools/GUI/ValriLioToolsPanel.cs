@@ -195,60 +195,61 @@ public partial class ValriLioToolsPanel : Control
         return true;
     }
 
-    /// <summary>The settings page over the list: one field per setting, saved through the settings service.</summary>
+    /// <summary>The settings page over the list: one field per setting, edited in a settings draft and saved through the settings service.</summary>
     private void OpenSettings()
     {
         var manifest = _selected.Entry.Manifest!;
         var editor = new ValriLioSettingsEditor(manifest);
+        var draft = new ValriLioSettingsDraft(editor);
         var panel = new PanelContainer();
         var rows = new VBoxContainer();
         var status = new Label { Text = editor.Diagnostic };
-        var readers = new List<(ValriLioSettingDefinition Definition, Func<object> Read)>();
         rows.AddChild(new Label { Text = manifest.Name + " 设置" });
         foreach (var definition in editor.Definitions)
         {
+            string key = definition.Key;
             var row = new HBoxContainer();
-            row.AddChild(new Label { Text = string.IsNullOrWhiteSpace(definition.Label) ? definition.Key : definition.Label, CustomMinimumSize = new Vector2(220f, 0f) });
-            object saved = editor.SavedValues.GetValueOrDefault(definition.Key);
+            row.AddChild(new Label { Text = ValriLioSettingsDraft.DisplayName(definition), CustomMinimumSize = new Vector2(220f, 0f) });
+            object saved = draft.Values.GetValueOrDefault(key);
             if (definition.IsDisplay)
                 row.AddChild(new Label { Text = definition.Content, AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = SizeFlags.ExpandFill });
             else if (definition.Type == "bool")
             {
                 var check = new CheckBox { ButtonPressed = saved is true };
+                check.Toggled += pressed => draft.Set(key, pressed);
                 row.AddChild(check);
-                readers.Add((definition, () => check.ButtonPressed));
             }
             else if (definition.Type == "enum")
             {
                 var options = new OptionButton();
                 foreach (var option in definition.Options)
-                    options.AddItem(string.IsNullOrWhiteSpace(option.Label) ? option.Value : option.Label);
-                options.Selected = Math.Max(0, definition.Options.FindIndex(option => option.Value == saved as string));
+                    options.AddItem(ValriLioSettingsDraft.OptionLabel(definition, option.Value));
+                options.Selected = definition.Options.FindIndex(option => option.Value == saved as string);
+                options.ItemSelected += index => draft.Set(key, definition.Options[(int)index].Value);
                 row.AddChild(options);
-                readers.Add((definition, () => definition.Options.Count == 0 ? "" : definition.Options[options.Selected].Value));
             }
             else
             {
-                var text = new LineEdit { Text = saved is string[] list ? string.Join(",", list) : Convert.ToString(saved) ?? "", SizeFlagsHorizontal = SizeFlags.ExpandFill };
+                // Multienum values are typed comma-separated, colours as #RRGGBBAA.
+                var text = new LineEdit
+                {
+                    Text = saved switch { IEnumerable<string> list => string.Join(",", list), Color color => "#" + color.ToHtml(true), _ => Convert.ToString(saved) ?? "" },
+                    SizeFlagsHorizontal = SizeFlags.ExpandFill
+                };
+                text.TextChanged += value => draft.Set(key, definition.Type == "multienum" ? value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) : value);
                 row.AddChild(text);
-                readers.Add((definition, () => definition.Type == "multienum" ? text.Text.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) : text.Text));
             }
             rows.AddChild(row);
         }
         var buttons = new HBoxContainer();
         AddButton(buttons, "保存", () =>
         {
-            var values = new Dictionary<string, object>(editor.SavedValues);
-            foreach (var (definition, read) in readers)
+            if (draft.Errors.Count > 0)
             {
-                if (!ValriLioSettingsService.TryValue(definition, read(), out var value))
-                {
-                    status.Text = $"{definition.Label} 的值无效。";
-                    return;
-                }
-                values[definition.Key] = value!;
+                status.Text = string.Join("\n", draft.Errors.Select(error => $"{ValriLioSettingsDraft.DisplayName(draft.Definitions[error.Key])}：{error.Value}"));
+                return;
             }
-            status.Text = ValriLioSettingsService.Save(manifest, values).Message;
+            status.Text = ValriLioSettingsService.Save(manifest, draft.Values).Message;
             Refresh();
         });
         AddButton(buttons, "返回", () => TryClosePlayerUtility());
