@@ -6,4 +6,6 @@ using Godot;
 [GlobalClass]
 public partial class ShovelConfig : Resource
 {
+    /// <summary>Run in order on the character the shovel digs.</summary>
+    [Export] public Godot.Collections.Array<ShovelEventConfig> events = new();
 }
