@@ -22,15 +22,18 @@ public partial class SandboxBoard : Control
         container.SetAnchorsPreset(LayoutPreset.FullRect);
         var viewport = new SubViewport();
         container.AddChild(viewport);
+        container.GuiInput += OnLawnInput;
         AddChild(container);
         // Z 1 keeps the rings above the map and below the characters.
         _rings = new SandboxTeamRings { Board = this, ZIndex = 1 };
         viewport.AddChild(_rings);
         Session = new SandboxSession();
         AddChild(Session);
+        BuildControls();
         try
         {
             await Session.InitializeAsync(viewport);
+            foreach (var name in ResourceManager.Instance.GetPacketNames()) _packet.AddItem(name);
         }
         catch (Exception ex)
         {
