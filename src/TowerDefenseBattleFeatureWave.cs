@@ -51,6 +51,7 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         _waveTimer -= delta;
         if (_waveTimer > 0 && (currentHpPointTotal <= 0 || currentHpPoint > currentHpPointTotal * 0.5)) return;
         var state = new ValriLioWaveState(currentWave + 1, 0, false, currentWave + 1 == _waveList.Count);
+        ValriLioExtensions.Notify(ValriLioLifecyclePoints.WaveReady, state);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.WaveBegin, state);
         SpawnWave(_waveList[currentWave].AsGodotArray());
         currentWave++;

@@ -122,6 +122,7 @@ public partial class TowerDefenseControlNew : Node2D
             feature.Destroy();
         if (TowerDefenseManager.Instance != null)
             TowerDefenseManager.Instance.ReleaseBattleReferences(this, true);
+        ValriLioPresentation.Unmount(levelControl);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Exited, new(levelConfig?.name ?? "", "exited"));
         ValriLioExtensions.EndBattle();
         ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleEnded, new ValriLioBattleEvent { Battle = this, Reason = "exited" });

@@ -7,9 +7,8 @@ using System.Text.Json;
 namespace DALVEVAN.ModEditor.ModSystem;
 
 /// <summary>
-/// File operations on the mods folder. Installing replaces a package only after the new one has
-/// been read successfully and puts the old one back on any failure; deleting waits for the next
-/// start, when no mod assembly holds the package open.
+/// File operations on the mods folder: deleting waits for the next start, when no mod assembly
+/// holds the package open.
 /// </summary>
 internal static class ValriLioInstallTransaction
 {
@@ -52,32 +51,5 @@ internal static class ValriLioInstallTransaction
             catch (UnauthorizedAccessException) { left.Add(item); }
         }
         if (File.Exists(PendingPath(directory))) SavePendingDeletes(directory, left);
-    }
-
-    internal static ValriLioManifest Install(string directory, string source)
-    {
-        Directory.CreateDirectory(directory);
-        if (!ModLoader.TryReadPackageMetadata(source, out var manifest, out _, out _, out string diagnostic, false, out _))
-            throw new InvalidDataException(diagnostic);
-        string target = Path.Combine(directory, manifest.Id + ".pmod"), staged = target + ".tmp", backup = target + ".bak";
-        File.Copy(source, staged, true);
-        bool replaced = File.Exists(target);
-        try
-        {
-            if (replaced) File.Move(target, backup, true);
-            File.Move(staged, target);
-            if (replaced) File.Delete(backup);
-        }
-        catch
-        {
-            // Roll back: the previous package is restored and the staged copy dropped.
-            if (replaced && File.Exists(backup)) File.Move(backup, target, true);
-            File.Delete(staged);
-            throw;
-        }
-        var pending = LoadPendingDeletes(directory);
-        if (pending.RemoveAll(item => string.Equals(item.ModId, manifest.Id, StringComparison.OrdinalIgnoreCase)) > 0)
-            SavePendingDeletes(directory, pending);
-        return manifest;
     }
 }

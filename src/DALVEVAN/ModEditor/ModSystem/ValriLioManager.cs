@@ -76,8 +76,6 @@ public static class ValriLioManager
         return entries;
     }
 
-    public static ValriLioManifest Install(string packagePath) => ValriLioInstallTransaction.Install(ModsDirectory, packagePath);
-
     public static void SetEnabled(string id, bool enabled)
     {
         var state = ReadState();

@@ -48,8 +48,24 @@ internal static class ValriLioRuntimeRegistry
         string key = $"{owner.ToLowerInvariant()}/{id.RuntimeKey}";
         if (entries.ContainsKey(key)) throw new InvalidOperationException("Duplicate content registration: " + id);
         entries[key] = new Registration { ContentId = id, OwnerMod = owner, Value = value, Order = order };
-        var same = entries.Values.Where(item => item.ContentId.RuntimeKey == id.RuntimeKey).OrderBy(item => item.Order).ToArray();
+        MarkEffective(entries, id.RuntimeKey);
+    }
+
+    private static void MarkEffective(Dictionary<string, Registration> entries, string runtimeKey)
+    {
+        var same = entries.Values.Where(item => item.ContentId.RuntimeKey == runtimeKey).OrderBy(item => item.Order).ToArray();
         foreach (var item in same) item.IsEffective = ReferenceEquals(item, same[^1]);
+    }
+
+    /// <summary>Drops what a failed or ending mod registered; an earlier mod's registration of the same key becomes effective again.</summary>
+    internal static void RemoveOwner(string owner)
+    {
+        foreach (var entries in Categories.Values)
+            foreach (var pair in entries.Where(pair => string.Equals(pair.Value.OwnerMod, owner, StringComparison.OrdinalIgnoreCase)).ToArray())
+            {
+                entries.Remove(pair.Key);
+                MarkEffective(entries, pair.Value.ContentId.RuntimeKey);
+            }
     }
 
     internal static bool TryResolve(string category, string runtimeKey, out Registration registration)

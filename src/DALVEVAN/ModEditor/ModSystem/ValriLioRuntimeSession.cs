@@ -108,6 +108,7 @@ public sealed class ValriLioRuntimeSession : IDisposable
         // whether Fault or RemoveOwner gets there first.
         if (_endingOwners.Add(owner)) ValriLioExtensions.NotifyOwnerEnding(owner);
         Hooks.RemoveOwner(owner);
+        ValriLioRuntimeRegistry.RemoveOwner(owner);
         if (_lifetimes.Remove(owner, out ValriLioLifetime? lifetime))
         {
             // Hooks are already removed at this point. Every cleanup error is recorded, but only

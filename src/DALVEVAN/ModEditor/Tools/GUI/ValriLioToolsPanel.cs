@@ -25,6 +25,7 @@ public partial class ValriLioToolsPanel : Control
     public string SelectedManagementModId => _selected?.Entry.Id ?? "";
 
     private readonly List<ValriLioPlayerManagementState.Item> _shown = new();
+    private IReadOnlyList<XWHostUpdateNotice> _notices = Array.Empty<XWHostUpdateNotice>();
     private ValriLioPlayerManagementState _state;
     private ValriLioPlayerManagementState.Item _selected;
     private bool _sessionOpen;
@@ -47,6 +48,10 @@ public partial class ValriLioToolsPanel : Control
         theme.SetColor("font_color", "Button", new Color("fff3cf"));
         return theme;
     }
+
+    public override void _EnterTree() => ValriLioUpdateInbox.Shared.Changed += Refresh;
+
+    public override void _ExitTree() => ValriLioUpdateInbox.Shared.Changed -= Refresh;
 
     public override void _Ready()
     {
@@ -99,12 +104,14 @@ public partial class ValriLioToolsPanel : Control
         return button;
     }
 
-    /// <summary>Re-reads the installed mods and keeps the selection on the same package when it is still listed.</summary>
+    /// <summary>Re-reads the installed mods and their update notices and keeps the selection on the same package when it is still listed.</summary>
     private void Refresh()
     {
         if (!_sessionOpen)
             return;
         var entries = ValriLioManager.List();
+        ValriLioUpdateInbox.Shared.ReconcileInstalled(entries);
+        _notices = ValriLioUpdateInbox.Shared.Snapshot(ValriLioUpdateScope.ModManagement);
         var running = ModLoader.GetLoadedMods().Where(mod => mod.Applied).Select(mod => mod.LoadedId);
         bool orderChanged = !entries.Where(entry => entry.Enabled && entry.Loaded).Select(entry => entry.Id).SequenceEqual(running, StringComparer.OrdinalIgnoreCase);
         _state = new ValriLioPlayerManagementState(entries, Array.Empty<XWValidationIssue>(), orderChanged);
@@ -113,7 +120,7 @@ public partial class ValriLioToolsPanel : Control
         _shown.AddRange(_state.Match(_search.Text, (ValriLioPlayerManagementState.Filter)_filter.Selected));
         _list.Clear();
         foreach (var item in _shown)
-            _list.AddItem($"{item.Entry.DisplayName}  [{item.Entry.EffectiveState}]{(item.Pending ? " *" : "")}{(item.HasProblems ? " !" : "")}");
+            _list.AddItem($"{item.Entry.DisplayName}  [{item.Entry.EffectiveState}]{(item.Pending ? " *" : "")}{(item.HasProblems ? " !" : "")}{(Notice(item.Entry) != null ? " ↑" : "")}");
         int index = _shown.FindIndex(item => ValriLioPlayerManagementState.Key(item.Entry).Equals(key, StringComparison.OrdinalIgnoreCase));
         Select(index >= 0 ? _shown[index] : _shown.FirstOrDefault());
         if (index >= 0)
@@ -135,8 +142,12 @@ public partial class ValriLioToolsPanel : Control
         _settings.Disabled |= entry.Manifest?.Settings.Count is null or 0;
         _details.Text = $"[b]{entry.DisplayName}[/b]  {entry.Version}\nID：{entry.Id}\n作者：{entry.Manifest?.Author}\n状态：{entry.EffectiveState}"
             + string.Concat(item.PendingReasons.Select(reason => "\n[color=#f8df9a]· " + reason + "[/color]"))
-            + string.Concat(item.Issues.Select(issue => "\n[color=#ff8a78]· " + issue.Message + "[/color]"));
+            + string.Concat(item.Issues.Select(issue => "\n[color=#ff8a78]· " + issue.Message + "[/color]"))
+            + (Notice(entry) is { } notice ? $"\n[color=#a8e68a]· 有新版本 {notice.LatestVersion}{(notice.Notes.Length > 0 ? "：" + notice.Notes : "")}[/color]" : "");
     }
+
+    private XWHostUpdateNotice Notice(ValriLioManager.ModEntry entry)
+        => _notices.FirstOrDefault(notice => notice.ModId.Equals(entry.Id, StringComparison.OrdinalIgnoreCase));
 
     public void SelectManagementMod(string id)
     {
@@ -205,6 +216,22 @@ public partial class ValriLioToolsPanel : Control
         var rows = new VBoxContainer();
         var status = new Label { Text = editor.Diagnostic };
         rows.AddChild(new Label { Text = manifest.Name + " 设置" });
+        // Rows follow their visibleWhen/enabledWhen conditions, re-evaluated after every change.
+        var fields = new List<(string Key, HBoxContainer Row, Control Input)>();
+        void ApplyConditions()
+        {
+            foreach (var (fieldKey, fieldRow, input) in fields)
+            {
+                fieldRow.Visible = draft.Visible(fieldKey);
+                if (input is BaseButton button) button.Disabled = !draft.Enabled(fieldKey);
+                else if (input is LineEdit line) line.Editable = draft.Enabled(fieldKey);
+            }
+        }
+        void Change(string fieldKey, object value)
+        {
+            draft.Set(fieldKey, value);
+            ApplyConditions();
+        }
         foreach (var definition in editor.Definitions)
         {
             string key = definition.Key;
@@ -216,7 +243,7 @@ public partial class ValriLioToolsPanel : Control
             else if (definition.Type == "bool")
             {
                 var check = new CheckBox { ButtonPressed = saved is true };
-                check.Toggled += pressed => draft.Set(key, pressed);
+                check.Toggled += pressed => Change(key, pressed);
                 row.AddChild(check);
             }
             else if (definition.Type == "enum")
@@ -225,7 +252,7 @@ public partial class ValriLioToolsPanel : Control
                 foreach (var option in definition.Options)
                     options.AddItem(ValriLioSettingsDraft.OptionLabel(definition, option.Value));
                 options.Selected = definition.Options.FindIndex(option => option.Value == saved as string);
-                options.ItemSelected += index => draft.Set(key, definition.Options[(int)index].Value);
+                options.ItemSelected += index => Change(key, definition.Options[(int)index].Value);
                 row.AddChild(options);
             }
             else
@@ -236,11 +263,13 @@ public partial class ValriLioToolsPanel : Control
                     Text = saved switch { IEnumerable<string> list => string.Join(",", list), Color color => "#" + color.ToHtml(true), _ => Convert.ToString(saved) ?? "" },
                     SizeFlagsHorizontal = SizeFlags.ExpandFill
                 };
-                text.TextChanged += value => draft.Set(key, definition.Type == "multienum" ? value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) : value);
+                text.TextChanged += value => Change(key, definition.Type == "multienum" ? value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) : value);
                 row.AddChild(text);
             }
+            fields.Add((key, row, row.GetChild<Control>(1)));
             rows.AddChild(row);
         }
+        ApplyConditions();
         var buttons = new HBoxContainer();
         AddButton(buttons, "保存", () =>
         {
