@@ -2,7 +2,7 @@ using System.Linq;
 using Godot;
 
 /// <summary>
-/// Debug switches, given as user arguments after "--" on the command line, e.g.
+/// Switches, given as user arguments after "--" on the command line, e.g.
 /// <c>godot --path . -- --debug-packet-open-all</c>.
 /// </summary>
 public partial class CommandManager : Node
@@ -17,6 +17,14 @@ public partial class CommandManager : Node
     /// Unlimited fire, read through TowerDefenseManager.IsUnlimitedFire.
     /// </summary>
     public bool debugUnlimitedFire;
+    /// <summary>
+    /// Hosts a two-player battle; read by MultiPlayerManager at start.
+    /// </summary>
+    public bool multiplayerHost;
+    /// <summary>
+    /// Joins the host at the setting network/multiplayer/address.
+    /// </summary>
+    public bool multiplayerJoin;
 
     public override void _EnterTree()
     {
@@ -24,5 +32,7 @@ public partial class CommandManager : Node
         var args = OS.GetCmdlineUserArgs();
         debugPacketOpenAll = args.Contains("--debug-packet-open-all");
         debugUnlimitedFire = args.Contains("--debug-unlimited-fire");
+        multiplayerHost = args.Contains("--multiplayer-host");
+        multiplayerJoin = args.Contains("--multiplayer-join");
     }
 }

@@ -1,9 +1,11 @@
+using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
 /// <summary>
 /// Two-player battles over Godot's high-level multiplayer API (ENet). The host runs the
 /// gameplay and sends what it spawns; each Send* has its Remote* receiver on the clients.
 /// The host address is the project setting network/multiplayer/address (default 127.0.0.1).
+/// The switches --multiplayer-host and --multiplayer-join (CommandManager) start a session.
 /// </summary>
 public partial class MultiPlayerManager : Node
 {
@@ -25,6 +27,14 @@ public partial class MultiPlayerManager : Node
         Instance = this;
         Multiplayer.ConnectedToServer += () => peerId = Multiplayer.GetUniqueId().ToString();
         Multiplayer.ServerDisconnected += Stop;
+        // A client that joins while the host is in a battle enters that battle's level.
+        Multiplayer.PeerConnected += peer => SendLevel(peer);
+    }
+
+    public override void _Ready()
+    {
+        var error = CommandManager.Instance.multiplayerHost ? StartHost() : CommandManager.Instance.multiplayerJoin ? StartClient() : Error.Ok;
+        if (error != Error.Ok) GD.PushError($"[Multiplayer] cannot start the session: {error}");
     }
 
     private static int Port => ProjectSettings.GetSetting(PortSetting, DefaultPort).AsInt32();
@@ -58,6 +68,83 @@ public partial class MultiPlayerManager : Node
         isHost = false;
         peerId = "";
         Global.Instance.isMultiplayerMode = false;
+    }
+
+    /// <summary>
+    /// Called when this peer's battle is ready: the host sends its level to the client, and a
+    /// client asks the host for the features' state.
+    /// </summary>
+    public void BattleReady()
+    {
+        if (!Global.IsMultiplayerMode) return;
+        if (isHost) SendLevel();
+        else RpcId(1, MethodName.RemoteClientBattleReady);
+    }
+
+    /// <summary>
+    /// Sends the host's current level (its resource path, or the mod level identity) to every
+    /// client, or to the given peer only.
+    /// </summary>
+    public void SendLevel(long peer = 0)
+    {
+        var control = TowerDefenseManager.CurrentControl;
+        var source = TowerDefenseManager.Instance?.currentLevelConfig;
+        if (!isHost || !IsInstanceValid(control) || !IsInstanceValid(source)) return;
+        var global = Global.Instance;
+        var mod = control.ModLevelIdentity;
+        Variant[] level = [source.ResourcePath, global.enterLevelMode, global.currentLevelChoose, global.currentChapterId, global.currentLevelId,
+            mod?.OwnerModId ?? "", mod?.CatalogKey ?? "", mod?.LevelSaveKey ?? "", mod?.Difficulty ?? ""];
+        if (peer == 0) Rpc(MethodName.RemoteEnterLevel, level);
+        else RpcId(peer, MethodName.RemoteEnterLevel, level);
+    }
+
+    /// <summary>
+    /// The client enters the host's level the way a level choice does, in the client's role.
+    /// </summary>
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteEnterLevel(string levelPath, string enterLevelMode, string levelChoose, int chapterId, int levelId,
+        string ownerModId, string catalogKey, string levelSaveKey, string difficulty)
+    {
+        var identity = new ValriLioLevelIdentity(ownerModId, catalogKey, levelSaveKey, difficulty);
+        TowerDefenseLevelBaseConfig config = null;
+        string diagnostic = "";
+        if (enterLevelMode != "ModLevel") config = GD.Load<TowerDefenseLevelBaseConfig>(levelPath);
+        else if (ValriLioContentCatalog.TryResolve(identity, out config, out diagnostic)) ValriLioLevelSession.Select(identity);
+        if (!IsInstanceValid(config))
+        {
+            GD.PushError($"[Multiplayer] the host's level is not available here: {(diagnostic.Length > 0 ? diagnostic : levelPath)}");
+            return;
+        }
+        TowerDefenseManager.Instance.currentLevelConfig = config;
+        var global = Global.Instance;
+        global.enterLevelMode = enterLevelMode;
+        global.currentLevelChoose = levelChoose;
+        global.currentChapterId = chapterId;
+        global.currentLevelId = levelId;
+        GetTree().ChangeSceneToFile(SandboxSession.BattleScenePath);
+    }
+
+    /// <summary>
+    /// The host answers a client whose battle is ready with each feature's SyncSerialize.
+    /// </summary>
+    [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteClientBattleReady()
+    {
+        var control = TowerDefenseManager.CurrentControl;
+        if (!isHost || !IsInstanceValid(control)) return;
+        var states = new Godot.Collections.Dictionary();
+        foreach (var pair in control.featureDictionary)
+            states[pair.Key] = pair.Value.SyncSerialize();
+        RpcId(Multiplayer.GetRemoteSenderId(), MethodName.RemoteFeatureStates, states);
+    }
+
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteFeatureStates(Godot.Collections.Dictionary states)
+    {
+        var control = TowerDefenseManager.CurrentControl;
+        if (!IsInstanceValid(control)) return;
+        foreach (var pair in control.featureDictionary)
+            if (states.ContainsKey(pair.Key)) pair.Value.SyncDeserialize(states[pair.Key].AsGodotDictionary());
     }
 
     /// <summary>

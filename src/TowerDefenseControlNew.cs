@@ -95,6 +95,7 @@ public partial class TowerDefenseControlNew : Node2D
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Ready, new(levelConfig?.name ?? "", "ready"));
         ValriLioPresentation.Mount(levelControl, ValriLioPresentationPoints.BattleHud, "battle-hud");
         ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleStarted, new ValriLioBattleEvent { Battle = this, Reason = "ready" });
+        MultiPlayerManager.Instance?.BattleReady();
     }
 
     /// <summary>
