@@ -95,6 +95,7 @@ public partial class TowerDefenseControlNew : Node2D
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Ready, new(levelConfig?.name ?? "", "ready"));
         ValriLioPresentation.Mount(levelControl, ValriLioPresentationPoints.BattleHud, "battle-hud");
         ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleStarted, new ValriLioBattleEvent { Battle = this, Reason = "ready" });
+        MultiPlayerManager.Instance?.BattleReady();
     }
 
     /// <summary>
@@ -122,6 +123,7 @@ public partial class TowerDefenseControlNew : Node2D
             feature.Destroy();
         if (TowerDefenseManager.Instance != null)
             TowerDefenseManager.Instance.ReleaseBattleReferences(this, true);
+        ValriLioPresentation.Unmount(levelControl);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Exited, new(levelConfig?.name ?? "", "exited"));
         ValriLioExtensions.EndBattle();
         ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleEnded, new ValriLioBattleEvent { Battle = this, Reason = "exited" });
