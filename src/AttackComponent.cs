@@ -239,7 +239,7 @@ public class AttackComponent : CharacterComponentRuntime
     protected override void OnPhysicsProcess(double delta)
     {
         _cooldown = Math.Max(0, _cooldown - delta);
-        if (OnAttack == null || _cooldown > 0 || !CanAttack())
+        if (OnAttack == null || _cooldown > 0 || Owner.IsSleep() || !CanAttack())
             return;
         _cooldown = attackInterval;
         OnAttack.Invoke();

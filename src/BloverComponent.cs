@@ -48,7 +48,11 @@ public class BloverComponent : CharacterComponentRuntime
                 || (target.instance.maskFlags & (int)TowerDefenseEnum.CHARACTER_COLLISION_FLAGS.OFF_GROUND_CHARACTRE) == 0
                 || TowerDefenseManager.GetActiveMapNode()?.PreventsBlowAway(target) == true)
                 continue;
-            target.Destroy();
+            // A zombie is blown its own way (some resist); anything else just leaves the field.
+            if (target is TowerDefenseZombie zombie)
+                zombie.Blow();
+            else
+                target.Destroy();
         }
     }
 

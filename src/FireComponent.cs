@@ -109,12 +109,14 @@ public class FireComponent : CharacterComponentRuntime
         OnFireVolley?.Invoke(_seed);
         if (Definition?.spawnProjectiles ?? true)
         {
+            // Lobbed shots land on the nearest enemy ahead.
+            var target = GetTargetAhead();
             for (int i = 0; i < _volley.Length && i < fireCheckList.Count; i++)
             {
                 for (int n = 0; n < fireNum; n++)
                 {
                     CreateProjectileByData(i, fireCheckList[i].velocity, _volley[i], -1, Owner.camp, Vector2.Zero,
-                        new BulletFieldSpawnOverrides { gridYOverride = Owner.gridPos.Y, fireLengthOverride = fireLength > 0 ? fireLength : null });
+                        new BulletFieldSpawnOverrides { gridYOverride = Owner.gridPos.Y, fireLengthOverride = fireLength > 0 ? fireLength : null }, target);
                 }
             }
         }
@@ -126,12 +128,32 @@ public class FireComponent : CharacterComponentRuntime
         var manager = TowerDefenseManager.Instance;
         if (!GodotObject.IsInstanceValid(manager))
             return false;
+        return manager.GetCharacterHasTargetFromRect(Owner, GetAheadRect(manager), true);
+    }
+
+    private TowerDefenseCharacter GetTargetAhead()
+    {
+        var manager = TowerDefenseManager.Instance;
+        if (!GodotObject.IsInstanceValid(manager))
+            return null;
+        float x = Owner.GetLogicalGlobalPosition().X;
+        TowerDefenseCharacter nearest = null;
+        foreach (var target in manager.GetCharacterTargetFromRect(Owner, GetAheadRect(manager), true))
+        {
+            if (nearest == null || Mathf.Abs(target.GetLogicalGlobalPosition().X - x) < Mathf.Abs(nearest.GetLogicalGlobalPosition().X - x))
+                nearest = target;
+        }
+        return nearest;
+    }
+
+    // The lane ahead of the character up to checkLength cells (or the ground's edge).
+    private Rect2 GetAheadRect(TowerDefenseManager manager)
+    {
         Rect2 ground = manager.GetGroundRect();
         float x = Owner.GetLogicalGlobalPosition().X;
         float forward = ShotDirection;
         float end = checkLength > 0 ? x + forward * checkLength * manager.GetMapGridSize().X : forward > 0 ? ground.End.X : ground.Position.X;
-        var area = new Rect2(Mathf.Min(x, end), ground.Position.Y, Mathf.Abs(end - x), ground.Size.Y);
-        return manager.GetCharacterHasTargetFromRect(Owner, area, true);
+        return new Rect2(Mathf.Min(x, end), ground.Position.Y, Mathf.Abs(end - x), ground.Size.Y);
     }
 
     /// <summary>
@@ -139,11 +161,11 @@ public class FireComponent : CharacterComponentRuntime
     /// to the character's forward. collisionFlags -1 takes the data's.
     /// </summary>
     public void CreateProjectileByData(int checkIndex, Vector2 velocity, TowerDefenseProjectileCreateData data, int collisionFlags,
-        CHARACTER_CAMP camp, Vector2 offset, BulletFieldSpawnOverrides overrides = null)
+        CHARACTER_CAMP camp, Vector2 offset, BulletFieldSpawnOverrides overrides = null, TowerDefenseCharacter target = null)
     {
         Vector2 muzzle = checkIndex >= 0 && checkIndex < fireCheckList.Count ? fireCheckList[checkIndex].fireOffset : Vector2.Zero;
         Vector2 position = Owner.GetLogicalGlobalPosition() + new Vector2(muzzle.X * GetProjectileFacing(Owner), muzzle.Y);
-        CreateProjectilePositionByData(Owner, null, -muzzle.Y, position, new Vector2(velocity.X * ShotDirection, velocity.Y), data,
+        CreateProjectilePositionByData(Owner, target, -muzzle.Y, position, new Vector2(velocity.X * ShotDirection, velocity.Y), data,
             collisionFlags, camp, offset, overrides);
     }
 

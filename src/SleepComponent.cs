@@ -31,15 +31,24 @@ public class SleepComponent : CharacterComponentRuntime
         var owner = Owner;
         if (IsReleased || !GodotObject.IsInstanceValid(owner) || owner.instance == null)
             return;
-        bool byDay = owner.config?.sleepTime == "Day" && !TowerDefenseManager.GetMapIsNight()
-            && !TowerDefenseManager.MapSpecialRulesPreventSleep();
-        bool asleep = !owner.IsSleepImmune
-            && ((!owner.instance.wakeUp && (byDay || _permanentSleep) && !HasContinuousWakeSource()) || owner.buff?.BuffHas("Sleep") == true);
+        bool asleep = ShouldSleep();
         if (asleep == owner.instance.sleep)
             return;
         // Not WakeUp(): that marks the character as woken for good (coffee).
         owner.instance.sleep = asleep;
         owner.OnSleepStateChanged();
+    }
+
+    /// <summary>The sleep rule: whether the character should be asleep now.</summary>
+    public bool ShouldSleep()
+    {
+        var owner = Owner;
+        if (IsReleased || !GodotObject.IsInstanceValid(owner) || owner.instance == null)
+            return false;
+        bool byDay = owner.config?.sleepTime == "Day" && !TowerDefenseManager.GetMapIsNight()
+            && !TowerDefenseManager.MapSpecialRulesPreventSleep();
+        return !owner.IsSleepImmune
+            && ((!owner.instance.wakeUp && (byDay || _permanentSleep) && !HasContinuousWakeSource()) || owner.buff?.BuffHas("Sleep") == true);
     }
 
     /// <summary>Whether this character's wake light (its definition's wakeRadius) reaches target.</summary>

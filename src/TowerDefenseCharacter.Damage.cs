@@ -27,9 +27,14 @@ public partial class TowerDefenseCharacter
             suppressDeathrattles = true;
         bool hurtArmor = (info.damageFlags & DamageFlags.IGNORE_SHIELD) == 0;
         double life = instance.hitpoints;
+        // A body or worn armour that cannot be penetrated ends a piercing shot.
+        bool stopsShot = (instance.physiqueTypeFlags & (int)TowerDefenseEnum.CHARACTER_PHYSIQUE_TYPE.CANT_PENETRATE) != 0
+            || hurtArmor && instance.HasArmorWith(TowerDefenseEnum.ARMOR_METHOD_FLAGS.CANT_PENETRATE);
         double dealt;
         using (new DamageContactScope(this, cell))
             dealt = Hurt(info.damage, playSplatAudio, velocity, hurtArmor);
+        if (stopsShot)
+            info.onSourceDespawn?.Invoke();
         DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.ProjectileHit(info.fireCharacter, this, projectileConfig?.name,
             System.Math.Max(0, life - System.Math.Max(0, instance.hitpoints)), null, info.attribution);
         return dealt;

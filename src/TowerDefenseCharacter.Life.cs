@@ -43,18 +43,17 @@ public partial class TowerDefenseCharacter
         }
         if (inGame && !editorPreviewMode && TowerDefenseManager.Instance != null)
             TowerDefenseManager.Instance.CharacterRegister(this);
-        if (_spawnHypnosisPending)
+        // A spawn override (level event, wave, bungee payload) brings the character in hypnotised;
+        // like ApplySpawnCampWhenReady, it waits until the subclass has fetched its components.
+        if (_spawnHypnosisPending || @override is { hypnoses: true } && !instance.hypnoses)
         {
             _spawnHypnosisPending = false;
-            Hypnoses();
+            Ready += Hypnoses;
         }
-        // A spawn override (level event, wave, bungee payload) brings the character in hypnotised.
-        if (@override is { hypnoses: true } && !instance.hypnoses)
-            Hypnoses();
         IdleEntered();
         DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Ready(this);
         if (inGame && !editorPreviewMode)
-            ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.CharacterCreated, new ValriLioCharacterEvent { Character = this, Position = GlobalPosition, GridPosition = gridPos });
+            ValriLioRuntimeSession.PublishIsolated(ValriLioHookPoints.CharacterCreated, new ValriLioCharacterEvent { Character = this, Position = GlobalPosition, GridPosition = gridPos });
     }
 
     public override void _ExitTree()
@@ -69,7 +68,8 @@ public partial class TowerDefenseCharacter
     {
         if (CachedEditorHint || !inGame || isDestroy)
             return;
-        // Buffs scale timeScale again every frame, starting from the character's own speed.
+        // Buffs scale timeScale again every frame, starting from the character's own speed on this map.
+        _mapSpeed = TowerDefenseManager.GetActiveMapNode()?.GetCharacterTimeScaleMultiplier(this) ?? 1;
         timeScale = timeScaleInit * _mapSpeed;
         if (TowerDefenseManager.Instance?.IsCharacterClockPaused(this) == true)
             timeScale = 0;
@@ -181,6 +181,7 @@ public partial class TowerDefenseCharacter
         camp = camp == CHARACTER_CAMP.PLANT ? CHARACTER_CAMP.ZOMBIE : CHARACTER_CAMP.PLANT;
         if (IsInstanceValid(transformPoint))
             transformPoint.Scale = new Vector2(-transformPoint.Scale.X, transformPoint.Scale.Y);
+        componentManager?.GetRuntime<GroundMoveComponent>()?.RefreshDirectionCache();
         OnHypnosisStateChanged();
     }
 
@@ -202,10 +203,12 @@ public partial class TowerDefenseCharacter
             Destroy();
     }
 
-    /// <summary>Called by the model when the hitpoints fall to the near-death level.</summary>
+    /// <summary>Called by the model when the hitpoints fall to the near-death level: the body dies with what is left.</summary>
     public virtual void NearDie()
     {
         showHealthComponent?.MarkDirty();
+        die = true;
+        Die();
     }
 
     /// <summary>What the character leaves behind when it dies (an explosion, a smaller zombie ...).</summary>
@@ -227,7 +230,7 @@ public partial class TowerDefenseCharacter
         Lifecycle("destroyed");
         DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Release(this);
         if (inGame && !editorPreviewMode)
-            ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.CharacterDestroyed, new ValriLioCharacterEvent { Character = this, Position = GlobalPosition, GridPosition = gridPos });
+            ValriLioRuntimeSession.PublishIsolated(ValriLioHookPoints.CharacterDestroyed, new ValriLioCharacterEvent { Character = this, Position = GlobalPosition, GridPosition = gridPos });
         if (freeInstance)
             QueueFree();
     }

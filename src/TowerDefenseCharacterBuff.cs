@@ -7,6 +7,8 @@ using DALVEVAN.ModEditor.ModSystem;
 public sealed partial class TowerDefenseCharacterBuff
 {
     private readonly TowerDefenseCharacter _owner;
+    // The tint last put on the sprite; it is set again only when it changes.
+    private Godot.Color _tint = Godot.Colors.White;
     public readonly Dictionary<string, TowerDefenseCharacterBuffConfig> buffDictionary = new();
     public bool IsReleased { get; private set; }
 
@@ -76,6 +78,7 @@ public sealed partial class TowerDefenseCharacterBuff
         if (finished != null)
             foreach (var key in finished)
                 EndBuff(key, true);
+        RefreshTint();
     }
 
     // On a network replica the host decides when buffs end.
@@ -83,6 +86,20 @@ public sealed partial class TowerDefenseCharacterBuff
     {
         foreach (var buff in new List<TowerDefenseCharacterBuffConfig>(buffDictionary.Values))
             buff.StepReadOnlyClient(delta);
+        RefreshTint();
+    }
+
+    // The sprite takes the product of the tints of the buffs that tint.
+    private void RefreshTint()
+    {
+        var tint = Godot.Colors.White;
+        foreach (var buff in buffDictionary.Values)
+            if (buff.canFliter)
+                tint *= buff.FrameMeshColorMultiplier;
+        if (tint == _tint || !Godot.GodotObject.IsInstanceValid(_owner.sprite))
+            return;
+        _tint = tint;
+        _owner.sprite.SetRenderColorMultiplier(tint);
     }
 
     // The character is gone: every buff is destroyed with it.

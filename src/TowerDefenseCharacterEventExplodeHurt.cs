@@ -12,13 +12,18 @@ public partial class TowerDefenseCharacterEventExplodeHurt : TowerDefenseCharact
     {
         if (!TowerDefenseManager.HasGameplayAuthority || !IsInstanceValid(target) || target.IsDie() || target.isDestroy)
             return;
-        // A plant this blast kills dies blown up (its death visuals read isExplode).
+        // A plant or zombie this blast kills dies blown up (its death visuals read isExplode).
         var plant = target as TowerDefensePlant;
+        var zombie = target as TowerDefenseZombie;
         if (plant != null)
             plant.isExplode = true;
+        if (zombie != null)
+            zombie.isExplode = true;
         target.Hurt(num, true, default, true);
         if (plant != null)
             plant.isExplode = plant.IsDie();
+        if (zombie != null)
+            zombie.isExplode = zombie.IsDie();
         if (target.die)
             TowerDefenseManager.CreateCharacterAshEffect(target);
     }

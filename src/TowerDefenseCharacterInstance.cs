@@ -162,15 +162,15 @@ public partial class TowerDefenseCharacterInstance : Resource
     {
         if (die || num <= 0 || !double.IsFinite(num))
             return 0;
-        double before = hitpoints + (hurtArmor ? ArmorHitpoints() : 0);
-        double body = hurtArmor ? ApplyDealHurtReduce(num) : num;
+        double before = hitpoints + (hurtArmor ? ArmorHitpoints() + shieldValue : 0);
+        double body = hurtArmor ? ApplyDealHurtReduce(AbsorbShield(ref shieldValue, num)) : num;
         if (body > 0)
         {
             hitpoints -= body;
             character?.BodyHurt(body);
             CheckDamagePoints();
         }
-        double dealt = before - (Math.Max(0, hitpoints) + (hurtArmor ? ArmorHitpoints() : 0));
+        double dealt = before - (Math.Max(0, hitpoints) + (hurtArmor ? ArmorHitpoints() + shieldValue : 0));
         if (hitpoints <= 0)
         {
             die = true;
@@ -182,6 +182,14 @@ public partial class TowerDefenseCharacterInstance : Resource
             character?.NearDie();
         }
         return dealt;
+    }
+
+    /// <summary>A magnet shield takes the damage first; returns what passes on to the armour.</summary>
+    public static double AbsorbShield(ref double shield, double damage)
+    {
+        double absorbed = Math.Clamp(shield, 0, damage);
+        shield -= absorbed;
+        return damage - absorbed;
     }
 
     private double ArmorHitpoints()

@@ -94,7 +94,7 @@ public partial class TowerDefenseControlNew : Node2D
         isGameRunning = true;
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Ready, new(levelConfig?.name ?? "", "ready"));
         ValriLioPresentation.Mount(levelControl, ValriLioPresentationPoints.BattleHud, "battle-hud");
-        ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleStarted, new ValriLioBattleEvent { Battle = this, Reason = "ready" });
+        ValriLioRuntimeSession.PublishIsolated(ValriLioHookPoints.BattleStarted, new ValriLioBattleEvent { Battle = this, Reason = "ready" });
     }
 
     /// <summary>
@@ -124,7 +124,7 @@ public partial class TowerDefenseControlNew : Node2D
             TowerDefenseManager.Instance.ReleaseBattleReferences(this, true);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Exited, new(levelConfig?.name ?? "", "exited"));
         ValriLioExtensions.EndBattle();
-        ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleEnded, new ValriLioBattleEvent { Battle = this, Reason = "exited" });
+        ValriLioRuntimeSession.PublishIsolated(ValriLioHookPoints.BattleEnded, new ValriLioBattleEvent { Battle = this, Reason = "exited" });
     }
 
     public TowerDefenseBattleFeature GetFeature(string name) =>

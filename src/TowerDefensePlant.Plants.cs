@@ -32,8 +32,8 @@ public partial class TowerDefensePlant : IPlantStackHost
     // A character still under the ground cannot be hit.
     public bool CanTargetHeight(TowerDefenseCharacter target) => target.instance != null && target.instance.height > CHARACTER_HEIGHT.GROUND;
 
-    // A night plant sleeps by day unless something keeps it awake.
-    public bool CanSleep() => sleepComponent != null && !sleepComponent.IsReleased && !IsSleep() && !instance.wakeUp && !TowerDefenseManager.GetMapIsNight();
+    // Awake now, but its sleep component's rule says it is to sleep (a night plant by day).
+    public bool CanSleep() => sleepComponent != null && !IsSleep() && sleepComponent.ShouldSleep();
 
     // One-shot effects wait until the battle really runs (not while a save is restored).
     public bool IsIzmOneShotGateOpen() => inGame && !IsProgressRestoreInFlight && TowerDefenseManager._IsGameRunning();

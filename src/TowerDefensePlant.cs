@@ -8,6 +8,12 @@ using Godot;
 [GlobalClass]
 public partial class TowerDefensePlant : TowerDefenseCharacter
 {
+    private const string PlantStateId = "plant.plant";
+
+    // The scene's own states of the main machine, as the zombies' stateTransitions
+    // ("from>event>to", an empty from is any state); "ToIdle" goes back to plant.plant.
+    [Export] public string[] stateTransitions = [];
+
     public TowerDefensePlant()
     {
         camp = TowerDefenseEnum.CHARACTER_CAMP.PLANT;
@@ -15,13 +21,32 @@ public partial class TowerDefensePlant : TowerDefenseCharacter
 
     public override void _Ready()
     {
+        if (!CachedEditorHint && StateMachine == null)
+            BuildStateMachine();
         base._Ready();
         if (CachedEditorHint)
             return;
         if (inGame && IsInstanceValid(cell))
             cell.AddCharacter(this);
-        if (inGame && !editorPreviewMode)
-            BindBattlefieldAbilities();
+    }
+
+    private void BuildStateMachine()
+    {
+        var machine = new StateMachine();
+        var idle = machine.AddState(PlantStateId);
+        machine.AddTransition("", "ToIdle", PlantStateId);
+        TowerDefenseZombie.AddSceneTransitions(machine, stateTransitions);
+        StateMachine = machine;
+        machine.Start(PlantStateId);
+        idle.Entered += IdleEntered;
+    }
+
+    public override void _PhysicsProcess(double delta)
+    {
+        base._PhysicsProcess(delta);
+        // As the zombies' states, the plant's count in unscaled seconds and scale by timeScale themselves.
+        if (!CachedEditorHint && inGame && !isDestroy && !IsSleep())
+            StateMachine?.PhysicsProcess(delta);
     }
 
     // Hooks a plant's abilities (components, timers) into the battle once it is planted.

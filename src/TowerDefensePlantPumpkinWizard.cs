@@ -55,9 +55,9 @@ public partial class TowerDefensePlantPumpkinWizard : TowerDefensePlant
 		{
 			if (_timerComponent?.IsReleased == false)
 			{
-				// The attack speed multiplier scales the cycle: at 2.0 a cast comes every 10
-				// seconds; outside a game the timer stops.
-				_timerComponent.timeScale = inGame ? (buff?.GetAttackSpeedMultiplier(false) ?? 1.0) : 0.0;
+				// Coffee and slows already scale the delta the timer gets (through timeScale);
+				// outside a game the timer stops.
+				_timerComponent.timeScale = inGame ? 1.0 : 0.0;
 			}
 		}
 

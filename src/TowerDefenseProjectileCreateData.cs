@@ -14,7 +14,7 @@ public partial class TowerDefenseProjectileCreateData : Resource
     [Export] public double baseDamage = 20;
     [Export] public Vector2 scale = Vector2.One;
     [Export] public Vector2 size = new(20, 20);
-    [Export] public int collisionFlags;
+    [Export] public int collisionFlags = 1;
     [Export] public int damageFlags = (int)TowerDefenseEnum.PROJECTILE_DAMAGE_FLAG.HITSHIELD;
     [Export] public int fireMethodFlags = (int)TowerDefenseEnum.PROJECTILE_FIRE_METHOD_FLAG.SHOOTER;
     // Share of the damage dealt to the targets in range.

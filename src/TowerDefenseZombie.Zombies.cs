@@ -233,7 +233,7 @@ public partial class TowerDefenseZombie
             return;
         }
         if (useAttackDps && !sprite.pause && config is TowerDefenseZombieConfig zombieConfig)
-            attack.AttackDpsExecute(delta, zombieConfig.attack);
+            attack.AttackDpsExecute(delta * timeScale, zombieConfig.attack);
     }
 
     /// <summary>The brain is eaten: the zombie turns round and carries it out of the field.</summary>
@@ -256,6 +256,14 @@ public partial class TowerDefenseZombie
 
     // Drops gear it does not leave the brain with (see UsesEquippedBrainRetreatMovement).
     protected virtual void DiscardBrainJumpEquipment() { }
+
+    // A crush that kills leaves the zombie marked as crushed, as a plant's AttackDeal does.
+    public override void AttackDeal(TowerDefenseCharacter character, string type, double num)
+    {
+        isSmash = type == "Smash";
+        base.AttackDeal(character, type, num);
+        isSmash &= IsDie();
+    }
 
     /// <summary>The model emptied the hitpoints (or the zombie died of its own accord).</summary>
     public override void Die()

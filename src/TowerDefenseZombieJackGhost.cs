@@ -209,7 +209,7 @@ public partial class TowerDefenseZombieJackGhost : TowerDefenseZombie, INetworkS
     {
         base.WalkProcessing(delta);
 		if (ghost && !nearDie && !sprite.pause && sprite.timeScale > 0 && useAttackDps && attackComponent.target != null)
-			attackComponent.AttackDpsExecute(delta, ((TowerDefenseZombieConfig)config).attack);
+			attackComponent.AttackDpsExecute(delta * timeScale, ((TowerDefenseZombieConfig)config).attack);
     }
 
     public override void DieEntered()

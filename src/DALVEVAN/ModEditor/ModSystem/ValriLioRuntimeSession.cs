@@ -126,6 +126,21 @@ public sealed class ValriLioRuntimeSession : IDisposable
         GD.PushWarning($"[Mod:{owner}] 扩展点或清理失败，需要重启：{error.GetBaseException().Message}");
     }
 
+    /// <summary>
+    /// Publishes a battle notification to the current session; like MountUi, a mod whose hook
+    /// throws is isolated (already faulted) and the battle goes on.
+    /// </summary>
+    public static void PublishIsolated<T>(ValriLioNotificationPoint<T> point, T payload)
+    {
+        try
+        {
+            Current?.Hooks.Publish(point, payload);
+        }
+        catch (ValriLioHookCallbackException)
+        {
+        }
+    }
+
     public static void MountUi(Control root)
     {
         ValriLioRuntimeSession? session = Current;
