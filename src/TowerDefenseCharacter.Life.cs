@@ -48,7 +48,7 @@ public partial class TowerDefenseCharacter
         if (_spawnHypnosisPending || @override is { hypnoses: true } && !instance.hypnoses)
         {
             _spawnHypnosisPending = false;
-            Ready += Hypnoses;
+            Ready += () => { if (!instance.hypnoses) Hypnoses(); };
         }
         IdleEntered();
         DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Ready(this);
