@@ -90,8 +90,7 @@ public partial class GameSaveManager : Node
     /// </summary>
     public void DeleteLevelProgress(string levelName, ValriLioLevelIdentity modLevel)
     {
-        string key = modLevel == null ? levelName : $"{modLevel.OwnerModId}/{modLevel.CatalogKey}/{modLevel.LevelSaveKey}";
-        if (Section("LevelProgress").Remove(key))
+        if (Section("LevelProgress").Remove(LevelProgressKey(levelName, modLevel)))
             Save();
     }
 

@@ -32,6 +32,8 @@ public partial class SceneManager : Node
     public async void ChangeScene(string name, bool fade = false)
     {
         if (fade) await Fade(1);
+        // A battle left for another screen keeps its progress; its own _ExitTree comes too late (its characters leave first).
+        if (IsInstanceValid(TowerDefenseManager.CurrentControl)) TowerDefenseManager.CurrentControl.SaveProgress();
         var error = GetTree().ChangeSceneToFile($"res://Scene/{name}/{name}.tscn");
         if (error != Error.Ok) GD.PushError($"[Scene] cannot change to {name}: {error}");
         if (fade) await Fade(0);

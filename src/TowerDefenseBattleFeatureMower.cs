@@ -66,6 +66,26 @@ public partial class TowerDefenseBattleFeatureMower : TowerDefenseBattleFeature
         return mower;
     }
 
+    // A restored battle gets back the mowers it had (GameInitFromProgress does not lay new ones).
+    public override Godot.Collections.Dictionary SaveFeature()
+    {
+        var mowers = new Godot.Collections.Array();
+        foreach (Variant mower in TowerDefenseManager.Instance.GetMower())
+        {
+            if (mower.AsGodotObject() is TowerDefenseMower { isDestroy: false } m) mowers.Add(m.ExportVariantSave());
+        }
+        return new Godot.Collections.Dictionary { ["mowers"] = mowers };
+    }
+
+    public override void LoadFeature(Godot.Collections.Dictionary data, TowerDefenseLevelSaveConfigCSharp owner)
+    {
+        foreach (Variant saved in data.GetValueOrDefault("mowers", new Godot.Collections.Array()).AsGodotArray())
+        {
+            var mower = saved.AsGodotDictionary();
+            CreateMower(mower.GetValueOrDefault("line", 1).AsInt32())?.ImportVariantSave(mower);
+        }
+    }
+
     public override Godot.Collections.Dictionary SyncSerialize()
     {
         var mowers = new Godot.Collections.Dictionary();

@@ -83,6 +83,21 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
 
     public override void SyncDeserialize(Godot.Collections.Dictionary state) => _balances[LocalAccountId] = state.GetValueOrDefault("sun", sunNum).AsInt64();
 
+    // A restored battle keeps its saved balance and sky timer (LoadFeature).
+    public override System.Threading.Tasks.Task GameInitFromProgress()
+    {
+        isRunning = true;
+        return base.GameInitFromProgress();
+    }
+
+    public override Godot.Collections.Dictionary SaveFeature() => new() { ["sun"] = sunNum, ["skyTimer"] = _skyTimer };
+
+    public override void LoadFeature(Godot.Collections.Dictionary data, TowerDefenseLevelSaveConfigCSharp owner)
+    {
+        SyncDeserialize(data);
+        _skyTimer = data.GetValueOrDefault("skyTimer", config.interval).AsDouble();
+    }
+
     public bool RegisterAccount(EconomyAccountId accountId, long balance)
     {
         if (!accountId.IsValid || _balances.ContainsKey(accountId)) return false;

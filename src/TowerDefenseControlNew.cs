@@ -43,7 +43,9 @@ public partial class TowerDefenseControlNew : Node2D
     {
         var manager = TowerDefenseManager.Instance;
         manager.currentControl = this;
-        levelConfig ??= ValriLioLevelPreparation.PrepareForLaunch(manager.currentLevelConfig, false);
+        ModLevelIdentity = Global.Instance.enterLevelMode == "ModLevel" ? ValriLioLevelSession.Current : null;
+        FindProgress((levelConfig ?? manager.currentLevelConfig)?.name);
+        levelConfig ??= ValriLioLevelPreparation.PrepareForLaunch(manager.currentLevelConfig, IsRestoring);
         characterNode ??= GetNodeOrNull<Node2D>("%CharacterNode");
         levelControl ??= GetNodeOrNull<TowerDefenseInGameLevelControl>("%LevelControl");
         if (!isInit) InitBattle();
@@ -56,7 +58,6 @@ public partial class TowerDefenseControlNew : Node2D
         // Drop handlers count pickups per battle.
         foreach (var collectable in ResourceManager.Instance.COLLECTABLES.Values)
             if (collectable is CollectableConfig { config: DropItemConfig { Handler: { } handler } }) handler.Reset();
-        ModLevelIdentity = Global.Instance.enterLevelMode == "ModLevel" ? ValriLioLevelSession.Current : null;
         string processName = levelConfig switch
         {
             TowerDefenseLevelConfig classic => classic.processName?.ToString(),
@@ -90,9 +91,10 @@ public partial class TowerDefenseControlNew : Node2D
         // Grid metrics come from the map feature and are needed by the features' GameInit.
         TowerDefenseManager.Instance.MapIsChange();
         foreach (var feature in featureDictionary.Values)
-            await feature.GameInit();
+            await (IsRestoring ? feature.GameInitFromProgress() : feature.GameInit());
+        _progress?.Restore(this);
         isGameRunning = true;
-        ValriLioExtensions.Notify(ValriLioLifecyclePoints.Ready, new(levelConfig?.name ?? "", "ready"));
+        ValriLioExtensions.Notify(IsRestoring ? ValriLioLifecyclePoints.Restored : ValriLioLifecyclePoints.Ready, new(levelConfig?.name ?? "", IsRestoring ? "restored" : "ready"));
         ValriLioPresentation.Mount(levelControl, ValriLioPresentationPoints.BattleHud, "battle-hud");
         ValriLioRuntimeSession.Current?.Hooks.Publish(ValriLioHookPoints.BattleStarted, new ValriLioBattleEvent { Battle = this, Reason = "ready" });
     }
@@ -138,6 +140,7 @@ public partial class TowerDefenseControlNew : Node2D
         isGameFail = !win;
         if (win && IsInstanceValid(levelControl)) levelControl.awardCreate = true;
         if (win && ModLevelIdentity != null) ValriLioPlayerProgressService.RecordFinish(ModLevelIdentity);
+        GameSaveManager.Instance.DeleteLevelProgress(levelConfig?.name ?? "", ModLevelIdentity);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Result, new(levelConfig?.name ?? "", "result", win ? "win" : "lose"));
     }
 
