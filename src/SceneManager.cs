@@ -32,7 +32,8 @@ public partial class SceneManager : Node
     public async void ChangeScene(string name, bool fade = false)
     {
         if (fade) await Fade(1);
-        // A battle left for another screen keeps its progress; its own _ExitTree comes too late (its characters leave first).
+        // A battle left for another screen keeps its progress. This is done here, not in the
+        // battle's _ExitTree, which runs after its characters have left the battle.
         if (IsInstanceValid(TowerDefenseManager.CurrentControl)) TowerDefenseManager.CurrentControl.SaveProgress();
         var error = GetTree().ChangeSceneToFile($"res://Scene/{name}/{name}.tscn");
         if (error != Error.Ok) GD.PushError($"[Scene] cannot change to {name}: {error}");

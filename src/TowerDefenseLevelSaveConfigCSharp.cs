@@ -116,11 +116,7 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
 
         var restored = new List<TowerDefenseCharacter>();
         foreach (var record in data.GetValueOrDefault("Character", new Godot.Collections.Array()).AsGodotArray())
-            RestoreReport.Try("Character", () =>
-            {
-                var character = RestoreCharacter(record.AsGodotDictionary(), control.characterNode);
-                if (character != null) restored.Add(character);
-            });
+            RestoreReport.Try("Character", () => RestoreCharacter(record.AsGodotDictionary(), control.characterNode, restored));
 
         var bullets = new Godot.Collections.Array<Godot.Collections.Dictionary>();
         foreach (var bullet in data.GetValueOrDefault("Bullet", new Godot.Collections.Array()).AsGodotArray())
@@ -142,9 +138,10 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
 
     /// <summary>
     /// Re-creates a character from its packet (or by name when it had none) at its place, then
-    /// puts back its hit points, armour, camp, state and its own save.
+    /// puts back its hit points, armour, camp, state and its own save. Once in the battle it is in
+    /// restored, so it is finalised even when a later step fails.
     /// </summary>
-    private TowerDefenseCharacter RestoreCharacter(Godot.Collections.Dictionary record, Node2D characterNode)
+    private void RestoreCharacter(Godot.Collections.Dictionary record, Node2D characterNode, List<TowerDefenseCharacter> restored)
     {
         Variant V(string key) => record.GetValueOrDefault(key, default(Variant));
         string packetKey = V("packet").AsString();
@@ -172,7 +169,7 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
         if (!GodotObject.IsInstanceValid(character))
         {
             RestoreReport.Record("Character", $"Skipped unavailable character '{packetKey}{V("character").AsString()}'.", 1);
-            return null;
+            return;
         }
 
         var cell = TowerDefenseManager.GetMapCell(gridPos);
@@ -185,6 +182,7 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
         character.Name = V("node").AsString();
         character.PrepareForProgressRestore();
         characterNode.AddChild(character);
+        restored.Add(character);
 
         character.SetHitpointAndScale(V("hitpointScale").AsDouble(), V("scale").AsVector2());
         character.instance.hitpoints = V("hitpoints").AsDouble();
@@ -202,6 +200,5 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
         var variant = V("variant").AsGodotDictionary();
         if (variant.Count > 0 || character.ImportVariantSaveWhenEmpty())
             character.ImportVariantSave(variant);
-        return character;
     }
 }
