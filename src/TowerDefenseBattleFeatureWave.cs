@@ -86,6 +86,7 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         if (override_ != null) zombie.@override = override_;
         zombie.SetLogicalGlobalPosition(TowerDefenseManager.GetMapCellPlantPos(gridPos));
         characterNode.AddChild(zombie);
+        (zombie as TowerDefenseZombie)?.WalkReady();
         AddSpawnCharacter(zombie);
         TowerDefenseManager.PublishSpawnedCharacter(name, zombie, true);
         return zombie;

@@ -10,6 +10,8 @@ public partial class TowerDefenseCoinBase : TowerDefenseGroundItemBase
     [Export] public long num = 10;
     [Export] public double lifeTime = 10;
     [Export] public AdobeAnimateSprite sprite;
+    // The area around the pickup that a click collects it in.
+    [Export] public Vector2 collectSize = new(60, 60);
 
     public bool canMagnet = true;
     public bool isCollect;
@@ -119,6 +121,14 @@ public partial class TowerDefenseCoinBase : TowerDefenseGroundItemBase
         tween.TweenProperty(this, "global_position", GetViewport().GetCanvasTransform().AffineInverse() * new Vector2(40, 40), 0.6)
             .SetTrans(Tween.TransitionType.Quad).SetEase(Tween.EaseType.Out);
         tween.TweenCallback(Callable.From(Recycle));
+    }
+
+    public override void _UnhandledInput(InputEvent @event)
+    {
+        if (isCollect || die || !@event.IsActionPressed("Press")) return;
+        if (!new Rect2(GlobalPosition - collectSize * 0.5f, collectSize).HasPoint(GetGlobalMousePosition())) return;
+        GetViewport().SetInputAsHandled();
+        Collection();
     }
 
     /// <summary>

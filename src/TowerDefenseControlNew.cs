@@ -113,6 +113,7 @@ public partial class TowerDefenseControlNew : Node2D
         runGameTime += delta;
         foreach (var feature in featureDictionary.Values)
             feature.Process(delta);
+        if (IsInstanceValid(BulletField.Instance)) BulletField.Instance.Update(delta, Engine.GetPhysicsFrames());
         if (TowerDefenseManager.HasGameplayAuthority) process?.EvaluateOutcome();
     }
 

@@ -42,6 +42,7 @@ public partial class TowerDefenseCrater : TowerDefenseCharacter
         if (IsInstanceValid(zombie))
         {
             ApplySpawnCampWhenReady(zombie, TowerDefenseEnum.CHARACTER_CAMP.ZOMBIE);
+            (zombie as TowerDefenseZombie)?.WalkReady();
             TowerDefenseManager.PublishSpawnedCharacter(characterName, zombie, true);
         }
         return zombie;

@@ -467,6 +467,7 @@ public partial class TowerDefenseManager : Node2D
 			zombie = GetChacraterScene(characterName).Instantiate<TowerDefenseCharacter>();
 		}
 		zombie.gridPos = gridPos;
+		zombie.packet = GetPacketConfigReadOnlyByCharacterName(characterName);
 		return zombie;
 	}
 	

@@ -91,6 +91,7 @@ public partial class TowerDefenseZombieBungiSpawn : TowerDefenseZombie
                 InheritSpawnCamp(payload, this);
                 if (payload is TowerDefenseZombie zombie)
                     InheritBrainRetreat(zombie, this);
+                (payload as TowerDefenseZombie)?.WalkReady();
                 waveOperationOwner?.AddSpawnCharacter(payload);
                 TowerDefenseManager.SyncBungiSpawn(characterName, payload, skipPayloadPlacementCheck);
             }
