@@ -63,28 +63,67 @@ public partial class PacketPickControl : Node2D
     }
 
     /// <summary>
-    /// Plants the held packet on every placement; false when nothing is held or nothing to place.
+    /// Plants the held packet on every placement its cell allows: onto a plant that takes it as a
+    /// stack, over the plants a cover packet covers, or on a free cell of its ground. False when
+    /// nothing was planted or stacked.
     /// </summary>
-    public bool ProcessColumnPlacements(List<TowerDefenseInGamePacketShow.ColumnPlacement> placements)
+    public bool ProcessColumnPlacements(List<TowerDefenseInGamePacketShow.ColumnPlacement> placements) =>
+        ProcessColumnPlacements(placements, out _);
+
+    private bool ProcessColumnPlacements(List<TowerDefenseInGamePacketShow.ColumnPlacement> placements, out TowerDefenseCharacter lastPlanted)
     {
+        lastPlanted = null;
         if (!IsInstanceValid(packetPick) || placements == null || placements.Count == 0) return false;
         MarkInteraction();
         var hooks = ValriLioRuntimeSession.Current?.Hooks;
+        var config = packetPick.config;
+        bool cover = config._GetType() == TowerDefenseEnum.PACKET_TYPE.COVER;
+        bool used = false;
         foreach (var placement in placements)
-            if (hooks?.Run(ValriLioHookPoints.PlantPlacement, new ValriLioPlantPlacementRequest { Packet = packetPick.config, Target = placement.Host, Cell = placement.GridPos }, _ => true) != false
-                && packetPick.config.Plant(placement.GridPos) is { } planted)
-                BattleEventBus.Instance?.EmitPlantManuallyPlanted(planted);
-        return true;
+        {
+            if (hooks?.Run(ValriLioHookPoints.PlantPlacement, new ValriLioPlantPlacementRequest { Packet = config, Target = placement.Host, Cell = placement.GridPos }, _ => true) == false)
+                continue;
+            var cell = TowerDefenseManager.GetMapCell(placement.GridPos);
+            var host = placement.Host as IPlantStackHost ?? PlantStack.FindHost(cell, config);
+            if (host is TowerDefensePlant stackHost && host.CanStackPlant(config))
+            {
+                used |= stackHost.TryStackPlant(config);
+                continue;
+            }
+            if (config.characterConfig is TowerDefensePlantConfig && !(IsInstanceValid(cell) && cell.CanPacketPlant(config, cover, false, false)))
+                continue;
+            var covered = cover && IsInstanceValid(cell) ? cell.GetCharacterListSave(true).FindAll(IsCoverable) : [];
+            if (config.Plant(packetPick.CostAccountId, placement.GridPos, true, true) is not { } planted)
+                continue;
+            used = true;
+            lastPlanted = planted;
+            foreach (var old in covered)
+            {
+                (planted as TowerDefensePlant)?.Cover(old);
+                if (!planted.isDestroy) old.Destroy();
+            }
+            BattleEventBus.Instance?.EmitPlantManuallyPlanted(planted);
+            (planted as TowerDefensePlantPowerShroom)?.TransformOnPlacement();
+        }
+        return used;
     }
+
+    // The plants a cover packet replaces: those that take the cell (not the pots and pads under them).
+    private static bool IsCoverable(TowerDefenseCharacter character) =>
+        character is TowerDefensePlant && character.config != null && character.config.plantGridOverrideType == TowerDefenseEnum.PLANTGRIDTYPE.NOONE;
 
     public ValriLioCardUseResult TryUseModCard(TowerDefenseInGamePacketShow card, Vector2I cell)
     {
         if (!IsInstanceValid(card) || !card.CanUseFromMod() || !TowerDefenseManager.Instance.CheckMapGridPosIn(cell))
             return ValriLioCardUseResult.Rejected;
         PickPacket(card);
-        ProcessColumnPlacements([new(cell, null, "mod")]);
+        if (!ProcessColumnPlacements([new(cell, null, "mod")], out var planted))
+        {
+            PacketPickRelease();
+            return ValriLioCardUseResult.Rejected;
+        }
         Release();
-        return new ValriLioCardUseResult(true);
+        return new ValriLioCardUseResult(true, IsInstanceValid(planted) ? planted.GetHandle() : default);
     }
 
     public override void _UnhandledInput(InputEvent @event)
