@@ -77,12 +77,16 @@ public partial class TowerDefenseBattleFeatureMap : TowerDefenseBattleFeature
             _cellConfigs[cellConfig.pos] = cellConfig;
         }
         lineUse = new();
-        for (int y = 0; y <= num.Y; y++) lineUse.Add(true);
+        for (int y = 0; y <= num.Y; y++) lineUse.Add(IsConfigLineUsable(config.lineUse, y));
         iceCapList = new();
         iceCapList.Resize(num.Y + 1);
         groundRect = new Rect2(config.gridBeginPos, config.gridSize * new Vector2(num.X, num.Y));
         PlantGridRevision++;
     }
+
+    /// <summary>Whether the map config opens line (1-based) for planting: lineUse lists the lines from line 1, and lines it leaves out are open.</summary>
+    public static bool IsConfigLineUsable(IList<bool> configLineUse, int line) =>
+        line < 1 || line > configLineUse.Count || configLineUse[line - 1];
 
     public TowerDefenseCellInstance GetPlantGridCell(Vector2I gridPos)
     {

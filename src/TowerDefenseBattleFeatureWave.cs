@@ -67,14 +67,23 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         var entries = new List<ValriLioReinforcement>();
         foreach (Variant name in zombieNames)
         {
-            int line = GD.RandRange(1, gridNum.Y);
-            if (!manager.GetMapLineUse(line)) line = 1 + (line % gridNum.Y);
-            entries.Add(new(name.AsString(), line));
+            entries.Add(new(name.AsString(), PickLane(GD.RandRange(1, gridNum.Y), gridNum.Y, manager.GetMapLineUse)));
         }
         // Mods may change who comes on which line in this wave.
         foreach (var entry in ValriLioExtensions.Modify(ValriLioLifecyclePoints.Reinforcements, new(currentWave + 1, entries)).Entries)
             for (int i = 0; i < entry.Count; i++)
                 SpawnZombie(entry.ContentKey, new Vector2I(gridNum.X + 1, entry.Lane), null);
+    }
+
+    /// <summary>The first usable lane from line on, wrapping past the last; line itself when none is usable.</summary>
+    public static int PickLane(int line, int lineCount, System.Func<int, bool> usable)
+    {
+        for (int i = 0; i < lineCount; i++)
+        {
+            int lane = 1 + (line - 1 + i) % lineCount;
+            if (usable(lane)) return lane;
+        }
+        return line;
     }
 
     private TowerDefenseCharacter SpawnZombie(string name, Vector2I gridPos, TowerDefenseCharacterOverride override_)

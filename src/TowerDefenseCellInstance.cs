@@ -17,6 +17,7 @@ public partial class TowerDefenseCellInstance : Resource
     public void Init(TowerDefenseCellConfig cellConfig)
     {
         config = cellConfig;
+        groundHeightCurve = cellConfig.groundHeightCurve;
     }
 
     public bool isWater => config != null && config.gridType.Contains(PLANTGRIDTYPE.WATER);

@@ -97,8 +97,20 @@ public partial class TowerDefenseInGamePacketShow : Node2D
         if (IsInstanceValid(costLabel)) costLabel.Visible = showCost;
         ValriLioPresentation.MountCard(this);
         if (start) return;
-        coldDownTimer = ValriLioExtensions.Modify(ValriLioCardPoints.Cooldown, new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", coldDownTime, true)).Seconds;
+        coldDownTimer = ValriLioExtensions.Modify(ValriLioCardPoints.Cooldown, new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", GetCooldown(true), true)).Seconds;
     }
+
+    /// <summary>
+    /// The seconds a card cools down: the packet copy's override when set, else the card's own
+    /// time, times the map's scale for the packet's type.
+    /// </summary>
+    public static double ChooseCooldown(double overrideSeconds, double cardSeconds, double mapScale) =>
+        (overrideSeconds >= 0 ? overrideSeconds : cardSeconds) * mapScale;
+
+    /// <summary>The card's cooldown after use, or at the start of the battle with starting.</summary>
+    public double GetCooldown(bool starting) => !IsInstanceValid(config) ? coldDownTime
+        : ChooseCooldown(starting ? config.overrideStartingCooldown : config.overridePacketCooldown, coldDownTime,
+            TowerDefenseManager.ApplyMapPacketCooldownRules(config._GetType(), 1, config.characterConfig));
 
     public bool TryBindSunAccount(EconomyAccountId accountId)
     {
@@ -116,7 +128,7 @@ public partial class TowerDefenseInGamePacketShow : Node2D
     public bool CanUseFromMod() => IsAvailable && !select;
 
     public ValriLioCardState GetModCardState() =>
-        new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", Cost, coldDownTimer, coldDownTime, coldDownTimer > 0, IsAvailable, select);
+        new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", Cost, coldDownTimer, GetCooldown(false), coldDownTimer > 0, IsAvailable, select);
 
     /// <summary>
     /// Called once the packet has been planted: pays its cost and cools down, or frees a
@@ -133,7 +145,7 @@ public partial class TowerDefenseInGamePacketShow : Node2D
             QueueFree();
             return;
         }
-        coldDownTimer = ValriLioExtensions.Modify(ValriLioCardPoints.Cooldown, new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", coldDownTime, false)).Seconds;
+        coldDownTimer = ValriLioExtensions.Modify(ValriLioCardPoints.Cooldown, new(ValriLioCards.GetHandle(this), config?.saveKey ?? "", GetCooldown(false), false)).Seconds;
     }
 
     public override void _Process(double delta)

@@ -16,8 +16,15 @@ public partial class TowerDefenseInGameSeedBank : Control
     {
         var packet = TowerDefenseManager.CreatePacketShowWithConfig(config);
         packet.onlyDraw = false;
-        (packetContainer ?? (Node)this).AddChild(packet);
+        // A container lays out Controls only: each card sits centred in a slot of its size.
+        var slot = new Control { CustomMinimumSize = packet.cardSize, MouseFilter = MouseFilterEnum.Ignore };
+        slot.AddChild(packet);
+        packet.Position = packet.cardSize * 0.5f;
+        (packetContainer ?? (Node)this).AddChild(slot);
         packetList.Add(packet);
+        // A used one-use card frees itself: its place in the bank goes with it.
+        packet.TreeExiting += () => packetList.Remove(packet);
+        packet.TreeExited += slot.QueueFree;
         PacketPickControl pickControl = TowerDefenseManager.Instance.GetPacketPickControl();
         if (pickControl != null) packet.OnPressed += pickControl.PickPacket;
         if (start) packet.StartInit();
