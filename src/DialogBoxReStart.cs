@@ -35,6 +35,8 @@ public partial class DialogBoxReStart : DialogPopup
 	/// </summary>
 	public void FalseButtonPressed()
 	{
+		var tdNew = TowerDefenseManager.Instance?.currentControl;
+		if (IsInstanceValid(tdNew)) tdNew.SetPause(false);
 		CloseDialog();
 	}
 }

@@ -15,6 +15,8 @@ public partial class DialogManager : Node
     public override void _EnterTree()
     {
         Instance = this;
+        // Dialogs such as the pause's restart dialog get input while the tree is paused.
+        ProcessMode = ProcessModeEnum.Always;
     }
 
     public DialogBoxBase PrepareDialog(string name)

@@ -15,6 +15,7 @@ public partial class GameSaveManager : Node
     public static GameSaveManager Instance { get; private set; }
 
     private const string SavePath = "user://save.json";
+    private const string LocalUser = "Player";
     private readonly Dictionary<string, Dictionary<string, Variant>> _users = new();
     private Godot.Collections.Dictionary _config = new();
     private string _current = "";
@@ -30,6 +31,13 @@ public partial class GameSaveManager : Node
     {
         if (_loaded) return;
         _loaded = true;
+        Load();
+        // With no user in the save, the save starts with one local user.
+        if (_users.Count == 0) GetUserDictionary(_current = LocalUser);
+    }
+
+    private void Load()
+    {
         if (!Godot.FileAccess.FileExists(SavePath)) return;
         var data = Json.ParseString(Godot.FileAccess.GetFileAsString(SavePath));
         if (data.VariantType != Variant.Type.Dictionary)
@@ -82,8 +90,13 @@ public partial class GameSaveManager : Node
     public Godot.Collections.Dictionary GetLevelValue(string levelSaveKey) =>
         Section("Level").GetValueOrDefault(levelSaveKey, new Godot.Collections.Dictionary()).AsGodotDictionary();
 
+    public void SetLevelValue(string levelSaveKey, Godot.Collections.Dictionary value) => Section("Level")[levelSaveKey] = value;
+
     public Godot.Collections.Dictionary GetTowerDefensePacketValue(string packetName) =>
         Section("TowerDefensePacket").GetValueOrDefault(packetName, new Godot.Collections.Dictionary()).AsGodotDictionary();
+
+    public void SetTowerDefensePacketValue(string packetName, Godot.Collections.Dictionary value) =>
+        Section("TowerDefensePacket")[packetName] = value;
 
     /// <summary>
     /// Drops the saved mid-battle progress of a level; mod levels are kept apart by their identity.

@@ -9,7 +9,7 @@ using Godot;
 /// </summary>
 public partial class SandboxSession : Node
 {
-    private const string BattleScenePath = "res://Scene/TowerDefesne/TowerDefenseNew/TowerDefenseControlNew.tscn";
+    internal const string BattleScenePath = "res://Scene/TowerDefesne/TowerDefenseNew/TowerDefenseControlNew.tscn";
     private readonly Dictionary<TowerDefenseCharacter, SandboxPlacement> _placements = new();
     private PackedScene _battleScene;
     private SubViewport _viewport;

@@ -8,6 +8,18 @@ public partial class TowerDefenseBattleFeatureRainMode : TowerDefenseBattleFeatu
 {
     // Seconds a fallen packet stays on the field.
     private const double PacketAliveTime = 15;
+    private double _timer;
+
+    /// <summary>
+    /// The host lets a random packet of the level's "PacketList" fall every "Interval" seconds.
+    /// </summary>
+    public override void Process(double delta)
+    {
+        if (!TowerDefenseManager.HasGameplayAuthority || (_timer -= delta) > 0) return;
+        _timer = data.GetValueOrDefault("Interval", 8.0).AsDouble();
+        var packetList = data.GetValueOrDefault("PacketList", new Godot.Collections.Array()).AsGodotArray();
+        if (packetList.Count > 0) SpawnPacket(TowerDefenseManager.GetPacketConfig(packetList.PickRandom().AsString()));
+    }
 
     /// <summary>Lets the packet fall from above the field over a random column.</summary>
     public TowerDefenseInGamePacketShow SpawnPacket(TowerDefensePacketConfig packetConfig)

@@ -44,7 +44,9 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
 
     public override void Process(double delta)
     {
-        if (!IsLifetimeActive || !TowerDefenseManager.HasGameplayAuthority || currentWave >= _waveList.Count) return;
+        if (!IsLifetimeActive || !TowerDefenseManager.HasGameplayAuthority) return;
+        RunBeginLevelEvents();
+        if (currentWave >= _waveList.Count) return;
         currentHpPoint = 0;
         _waveCharacters.RemoveAll(c => !IsInstanceValid(c) || c.die || c.isDestroy);
         foreach (var character in _waveCharacters) currentHpPoint += character.GetTotalHitPoint();
@@ -54,6 +56,7 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.WaveBegin, state);
         SpawnWave(_waveList[currentWave].AsGodotArray());
         currentWave++;
+        RunLevelEvents(currentWave);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.WaveSpawnCompleted, state);
         _waveTimer = waveInterval;
     }

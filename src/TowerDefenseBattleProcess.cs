@@ -2,8 +2,8 @@ using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
 /// <summary>
-/// Decides how a battle ends. The base rule: the battle is lost once the control says so, and won
-/// when every wave has been sent, nothing is pending and no zombie-camp character is left.
+/// Decides how a battle ends. The base rule: the battle is lost once a zombie reaches the house,
+/// and won when every wave has been sent, nothing is pending and no zombie-camp character is left.
 /// </summary>
 public partial class TowerDefenseBattleProcess : Node
 {
@@ -12,6 +12,13 @@ public partial class TowerDefenseBattleProcess : Node
     public virtual bool EvaluateOutcome()
     {
         if (!IsInstanceValid(control) || !control.isGameRunning) return false;
+        var manager = TowerDefenseManager.Instance;
+        foreach (var character in manager.characterRegistry.GetCleanCharactersList())
+        {
+            if (character is TowerDefenseZombie && character.camp == TowerDefenseEnum.CHARACTER_CAMP.ZOMBIE && !character.die && !character.isDestroy
+                && ReachedHouse(character.GetLogicalGlobalPosition().X, manager.GetMapGroundLeft(), manager.gridSize.X))
+                control.isGameFail = true;
+        }
         if (control.isGameFail)
         {
             control.GameOver(false);
@@ -27,4 +34,10 @@ public partial class TowerDefenseBattleProcess : Node
         control.GameOver(true);
         return true;
     }
+
+    /// <summary>
+    /// A zombie has reached the house once it walks a cell left of the ground, past where the
+    /// line's mower waits.
+    /// </summary>
+    public static bool ReachedHouse(float x, double groundLeft, float cellWidth) => x < groundLeft - cellWidth;
 }

@@ -52,6 +52,7 @@ public partial class TowerDefenseControlNew : Node2D
     private async void InitBattle()
     {
         isInit = true;
+        if (IsInstanceValid(levelControl)) levelControl.config = levelConfig as TowerDefenseLevelConfig;
         ValriLioExtensions.BeginBattle();
         // Drop handlers count pickups per battle.
         foreach (var collectable in ResourceManager.Instance.COLLECTABLES.Values)
@@ -139,6 +140,10 @@ public partial class TowerDefenseControlNew : Node2D
         if (win && IsInstanceValid(levelControl)) levelControl.awardCreate = true;
         if (win && ModLevelIdentity != null) ValriLioPlayerProgressService.RecordFinish(ModLevelIdentity);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Result, new(levelConfig?.name ?? "", "result", win ? "win" : "lose"));
+        if (win) TowerDefenseManager.Instance.RecordLevelFinish();
+        // Coins picked up in the battle are kept whether it was won or lost.
+        GameSaveManager.Instance.Save();
+        if (win) TowerDefenseManager.Instance.LevelRewardCreate();
     }
 
     public void TipsPlay(string text, double duration)

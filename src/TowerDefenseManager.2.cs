@@ -614,7 +614,7 @@ public partial class TowerDefenseManager : Node2D
         return true;
     }
 
-    private TowerDefenseLevelConfig LoadNextLevelConfig(Godot.Collections.Dictionary nextLevel)
+    internal TowerDefenseLevelConfig LoadNextLevelConfig(Godot.Collections.Dictionary nextLevel)
     {
         string levelDifficult = GameSaveManager.Instance.GetKeyValue("CurrentDifficult").AsString();
         var levelConfigs = nextLevel["Level"].AsGodotDictionary();
@@ -638,7 +638,7 @@ public partial class TowerDefenseManager : Node2D
         return null;
     }
 
-    private bool CanOpenNextLevel(Godot.Collections.Dictionary nextLevel)
+    internal bool CanOpenNextLevel(Godot.Collections.Dictionary nextLevel)
     {
         // "Lock" keeps a level closed for good, and an empty OpenKey means always open. Any other
         // key names a level whose saved Finish must be above zero.
@@ -696,7 +696,7 @@ public partial class TowerDefenseManager : Node2D
     public GeneralEnum.HOMEWORLD GetLevelHomeworld()
     {
         TowerDefenseInGameLevelControl levelControl = GetLevelControl();
-        if (levelControl == null)
+        if (levelControl == null || levelControl.config == null)
         {
             return GeneralEnum.HOMEWORLD.NOONE;
         }

@@ -261,7 +261,7 @@ public partial class TowerDefenseManager : Node2D
 	/// the level with that save key, in the same mod, catalog and difficulty, has been finished at
 	/// least once.
 	/// </summary>
-	private static bool ModOpen(string key, ModNamespace.ValriLioLevelIdentity identity)
+	internal static bool ModOpen(string key, ModNamespace.ValriLioLevelIdentity identity)
 	{
 		return key.Length == 0
 			? true

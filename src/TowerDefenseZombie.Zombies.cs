@@ -264,6 +264,7 @@ public partial class TowerDefenseZombie
             return;
         if (instance != null)
             instance.die = true;
+        TowerDefenseManager.Instance.ZombieDeathDrop(this);
         HitpointsEmpty();
     }
 
