@@ -22,7 +22,8 @@ public partial class LevelChoose : Control
             {
                 var identity = new ValriLioLevelIdentity(catalog.OwnerModId, catalog.Key, "", "Normal");
                 AddLevels(catalog.Data,
-                    (chapter, level) => TowerDefenseManager.ModOpen(chapter.GetValueOrDefault("OpenKey", "").AsString(), identity)
+                    (chapter, level) => !chapter.GetValueOrDefault("Lock", false).AsBool()
+                        && TowerDefenseManager.ModOpen(chapter.GetValueOrDefault("OpenKey", "").AsString(), identity)
                         && TowerDefenseManager.ModOpen(level.GetValueOrDefault("OpenKey", "").AsString(), identity),
                     (level, chapterId, levelId) => EnterModLevel(identity with { LevelSaveKey = level["SaveKey"].AsString() }, chapterId, levelId));
             }
@@ -32,11 +33,11 @@ public partial class LevelChoose : Control
         var levelLists = ResourceManager.LEVEL_RESOURCE.Data.AsGodotDictionary();
         AddLevels(levelLists.GetValueOrDefault(Global.Instance.currentLevelChoose, new Godot.Collections.Dictionary()).AsGodotDictionary(),
             (_, level) => manager.CanOpenNextLevel(level),
-            (level, chapterId, levelId) => Enter(manager.LoadNextLevelConfig(level), "", chapterId, levelId));
+            (level, chapterId, levelId) => Enter(manager.LoadNextLevelConfig(level), null, chapterId, levelId));
     }
 
     /// <summary>
-    /// One button per level of each chapter; locked chapters and unopened levels are disabled.
+    /// One button per level of each chapter; the levels not open yet are disabled.
     /// </summary>
     private void AddLevels(Godot.Collections.Dictionary levelList, Func<Godot.Collections.Dictionary, Godot.Collections.Dictionary, bool> isOpen,
         Action<Godot.Collections.Dictionary, int, int> enter)
@@ -50,7 +51,7 @@ public partial class LevelChoose : Control
             {
                 var level = levels[levelId].AsGodotDictionary();
                 var button = new Button { Text = level.GetValueOrDefault("SaveKey", "").AsString() };
-                button.Disabled = chapter.GetValueOrDefault("Lock", false).AsBool() || !isOpen(chapter, level);
+                button.Disabled = !isOpen(chapter, level);
                 int c = chapterId, l = levelId;
                 button.Pressed += () => enter(level, c, l);
                 _levelList.AddChild(button);
@@ -65,19 +66,20 @@ public partial class LevelChoose : Control
             GD.PushWarning("[LevelChoose] " + diagnostic);
             return;
         }
-        Enter(level, "ModLevel", chapterId, levelId);
-        ValriLioLevelSession.Select(identity);
+        Enter(level, identity, chapterId, levelId);
     }
 
     /// <summary>
-    /// Sets the manager's level and the chosen ids, then changes to the battle scene.
+    /// Sets the manager's level, the mod level session and the chosen ids, then changes to the
+    /// battle scene.
     /// </summary>
-    private void Enter(TowerDefenseLevelBaseConfig level, string enterLevelMode, int chapterId, int levelId)
+    private void Enter(TowerDefenseLevelBaseConfig level, ValriLioLevelIdentity modLevel, int chapterId, int levelId)
     {
         if (level == null) return;
-        ValriLioLevelSession.Clear();
+        if (modLevel == null) ValriLioLevelSession.Clear();
+        else ValriLioLevelSession.Select(modLevel);
         TowerDefenseManager.Instance.currentLevelConfig = level;
-        Global.Instance.enterLevelMode = enterLevelMode;
+        Global.Instance.enterLevelMode = modLevel == null ? "" : "ModLevel";
         Global.Instance.currentChapterId = chapterId;
         Global.Instance.currentLevelId = levelId;
         GetTree().ChangeSceneToFile(SandboxSession.BattleScenePath);

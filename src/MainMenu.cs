@@ -24,4 +24,6 @@ public partial class MainMenu : Control
         ValriLioPresentation.Mount(this, ValriLioPresentationPoints.MainMenu, "main-menu");
         ValriLioRuntimeSession.MountUi(this);
     }
+
+    public override void _ExitTree() => ValriLioPresentation.Unmount(this);
 }
