@@ -11,4 +11,12 @@ public class LevelFlowTests
         Assert.False(TowerDefenseBattleProcess.ReachedHouse(20, 100, 80));
         Assert.True(TowerDefenseBattleProcess.ReachedHouse(19, 100, 80));
     }
+
+    [Fact]
+    public void AChooseLevelsSeedBankIsCutToItsChooseLimit()
+    {
+        Assert.Equal(6, TowerDefenseLevelSeedBankConfig.ResolveSlotCount(9, TowerDefenseEnum.LEVEL_SEEDBANK_METHOD.CHOOSE, 6));
+        Assert.Equal(9, TowerDefenseLevelSeedBankConfig.ResolveSlotCount(9, TowerDefenseEnum.LEVEL_SEEDBANK_METHOD.CHOOSE, -1));
+        Assert.Equal(9, TowerDefenseLevelSeedBankConfig.ResolveSlotCount(9, TowerDefenseEnum.LEVEL_SEEDBANK_METHOD.PRESET, 6));
+    }
 }
