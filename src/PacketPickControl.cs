@@ -28,6 +28,8 @@ public partial class PacketPickControl : Node2D
         }
         if (!IsInstanceValid(packet) || !packet.IsAvailable) return;
         PacketPickRelease();
+        // One tool in hand at a time.
+        TowerDefenseManager.CurrentControl?.GetFeature<TowerDefenseBattleFeatureShovel>("Shovel")?.shovelPickControl.ShovelRelease();
         packetPick = packet;
         packet.select = true;
         ValriLioCards.Notify(packet, "selected");
