@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using DALVEVAN.ModEditor.ScriptEditor;
 
 namespace DALVEVAN.ModEditor.Core;
 
@@ -39,9 +40,24 @@ public partial class XWEditorInterface : Control
     private readonly EditorSelection _selection = new();
     private readonly XWUndoRedoManager _undoRedo = new();
 
+    private XWScriptEditor _scriptEditor;
+
     public ISceneTreeDock SceneTreeDock { get; set; }
+    /// <summary>The open mod project's folder (absolute), where the editor's parts work.</summary>
+    public string ProjectRoot { get; private set; } = "";
 
     public override void _EnterTree() => Instance = this;
+
+    public override void _Ready()
+    {
+        _scriptEditor = GetNode<XWScriptEditor>("%ScriptEditor");
+    }
+
+    public void OpenProject(string root)
+    {
+        ProjectRoot = root;
+        _scriptEditor.OpenProject(root);
+    }
 
     public override void _ExitTree()
     {

@@ -43,6 +43,7 @@ public partial class XWScriptEditor
         _scriptTabBar.TabChanged += index => SwitchToTab((int)index);
         _codeEdit.TextChanged += MarkCurrentTabEdited;
         InitializeIdeFeatures();
+        InitializeModProjectFeatures();
         VisibilityChanged += () => SetWorkspaceActive(IsVisibleInTree());
         SetWorkspaceActive(IsVisibleInTree());
     }
@@ -59,7 +60,7 @@ public partial class XWScriptEditor
 
     public override void _Input(InputEvent @event)
     {
-        if (_workspaceActive && @event is InputEventKey { Pressed: true, Echo: false } key && _codeEdit.HasFocus() && HandleIdeShortcut(key))
+        if (_workspaceActive && @event is InputEventKey { Pressed: true, Echo: false } key && _codeEdit.HasFocus() && (HandleIdeShortcut(key) || HandleProjectShortcut(key)))
             GetViewport().SetInputAsHandled();
     }
 
@@ -266,9 +267,13 @@ public partial class XWScriptEditor
         }
     }
 
-    /// <summary>One tab per open script in _tabKeys order; * marks unsaved edits, ! an external conflict.</summary>
+    /// <summary>
+    /// One tab per open script in _tabKeys order; * marks unsaved edits, ! an external conflict.
+    /// The tab bar's signals are blocked meanwhile: adding the first tab would select it.
+    /// </summary>
     private void UpdateScriptList()
     {
+        _scriptTabBar.SetBlockSignals(true);
         _scriptTabBar.ClearTabs();
         foreach (var key in _tabKeys)
         {
@@ -278,6 +283,8 @@ public partial class XWScriptEditor
         int index = _tabKeys.IndexOf(_currentTabKey);
         if (index >= 0)
             _scriptTabBar.CurrentTab = index;
+        _scriptTabBar.SetBlockSignals(false);
+        UpdateProjectFileList();
     }
 
     private void SwitchToTab(int index)
