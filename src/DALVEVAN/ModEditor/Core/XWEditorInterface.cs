@@ -53,6 +53,18 @@ public partial class XWEditorInterface : Control
         _scriptEditor = GetNode<XWScriptEditor>("%ScriptEditor");
     }
 
+    /// <summary>Ctrl+Z and Ctrl+Shift+Z undo and redo the current history; a focused text field keeps its own.</summary>
+    public override void _UnhandledKeyInput(InputEvent @event)
+    {
+        if (@event is not InputEventKey { Pressed: true, CtrlPressed: true, Keycode: Key.Z } key)
+            return;
+        if (key.ShiftPressed)
+            _undoRedo.Redo();
+        else
+            _undoRedo.Undo();
+        GetViewport().SetInputAsHandled();
+    }
+
     public void OpenProject(string root)
     {
         ProjectRoot = root;

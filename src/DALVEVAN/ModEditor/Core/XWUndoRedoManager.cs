@@ -45,4 +45,9 @@ public partial class XWUndoRedoManager : RefCounted
         _pending.CommitAction();
         _pending = null;
     }
+
+    /// <summary>Undoes the current history's last action; false when there is none.</summary>
+    public bool Undo() => _histories.TryGetValue(CurrentHistoryId, out var history) && history.Undo();
+
+    public bool Redo() => _histories.TryGetValue(CurrentHistoryId, out var history) && history.Redo();
 }
