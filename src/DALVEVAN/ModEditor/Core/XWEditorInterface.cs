@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using DALVEVAN.ModEditor.Inspector;
+using DALVEVAN.ModEditor.SceneEditor;
 using DALVEVAN.ModEditor.ScriptEditor;
 
 namespace DALVEVAN.ModEditor.Core;
@@ -41,6 +43,8 @@ public partial class XWEditorInterface : Control
     private readonly XWUndoRedoManager _undoRedo = new();
 
     private XWScriptEditor _scriptEditor;
+    private XW2DViewport _viewport;
+    private XWInspector _inspector;
 
     public ISceneTreeDock SceneTreeDock { get; set; }
     /// <summary>The open mod project's folder (absolute), where the editor's parts work.</summary>
@@ -51,7 +55,13 @@ public partial class XWEditorInterface : Control
     public override void _Ready()
     {
         _scriptEditor = GetNode<XWScriptEditor>("%ScriptEditor");
+        _viewport = GetNode<XW2DViewport>("%Viewport2D");
+        _inspector = GetNode<XWInspector>("%Inspector");
+        _viewport.SelectionChanged += EditSelection;
     }
+
+    /// <summary>The inspector edits the first selected node.</summary>
+    public void EditSelection() => _inspector.Edit(_selection.GetTransformableSelectedNodes().FirstOrDefault());
 
     /// <summary>Ctrl+Z and Ctrl+Shift+Z undo and redo the current history; a focused text field keeps its own.</summary>
     public override void _UnhandledKeyInput(InputEvent @event)
@@ -62,6 +72,7 @@ public partial class XWEditorInterface : Control
             _undoRedo.Redo();
         else
             _undoRedo.Undo();
+        _inspector.Refresh();
         GetViewport().SetInputAsHandled();
     }
 

@@ -1,4 +1,5 @@
 using Godot;
+using DALVEVAN.ModEditor.Core;
 
 namespace DALVEVAN.ModEditor.Inspector;
 
@@ -13,10 +14,11 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
     public GodotObject Target { get; set; }
     public string Property { get; set; } = "";
 
+    /// <summary>Deferred: subclasses build their controls after calling this.</summary>
     public override void _Ready()
     {
         if (IsInstanceValid(Target))
-            UpdateValue();
+            Callable.From(UpdateValue).CallDeferred();
     }
 
     public abstract void UpdateValue();
@@ -29,7 +31,9 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
     {
         if (!IsInstanceValid(Target))
             return;
+        var before = GetPropertyValue();
         Target.Set(Property, value);
+        RecordEdit(before);
         EmitSignal(SignalName.PropertyChanged, Property, value);
     }
 
@@ -38,7 +42,27 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
     {
         if (!IsInstanceValid(Target))
             return;
+        var before = GetPropertyValue();
         Target.SetIndexed($"{Property}:{component}", value);
+        RecordEdit(before);
         EmitSignal(SignalName.PropertyChanged, Property, GetPropertyValue());
+    }
+
+    /// <summary>
+    /// One undo action per edit in the edited scene's history; quick edits of one property merge.
+    /// A write that changed nothing (a refresh) records none.
+    /// </summary>
+    private void RecordEdit(Variant before)
+    {
+        var after = GetPropertyValue();
+        var manager = XWEditorInterface.Instance?.GetUndoRedoManager();
+        if (manager == null || Equals(before.Obj, after.Obj))
+            return;
+        int historyId = manager.GetObjectHistoryId(Target is Node { Owner: { } owner } ? owner : Target);
+        manager.CreateAction($"修改 {Property}", UndoRedo.MergeMode.Ends, historyId);
+        manager.AddDoProperty(Target, Property, after);
+        manager.AddUndoProperty(Target, Property, before);
+        manager.CommitAction();
+        manager.SetCurrentHistoryType(historyId);
     }
 }
