@@ -11,7 +11,7 @@ namespace DALVEVAN.ModEditor.Core;
 /// The mod editor's shared services: selection, undo history, the scene tree dock and toasts.
 /// It lives in the editor scene and is reachable while that scene is open.
 /// </summary>
-public partial class XWEditorInterface : Control
+public partial class XWEditorInterface : Control, XW2DViewport.IEditorHost
 {
     public static XWEditorInterface Instance { get; private set; }
 
@@ -45,6 +45,7 @@ public partial class XWEditorInterface : Control
     private XWScriptEditor _scriptEditor;
     private XW2DViewport _viewport;
     private XWInspector _inspector;
+    private XWSceneTreeDock _sceneTreeDock;
 
     public ISceneTreeDock SceneTreeDock { get; set; }
     /// <summary>The open mod project's folder (absolute), where the editor's parts work.</summary>
@@ -57,8 +58,23 @@ public partial class XWEditorInterface : Control
         _scriptEditor = GetNode<XWScriptEditor>("%ScriptEditor");
         _viewport = GetNode<XW2DViewport>("%Viewport2D");
         _inspector = GetNode<XWInspector>("%Inspector");
+        _sceneTreeDock = GetNode<XWSceneTreeDock>("%SceneTreeDock");
+        SceneTreeDock = _sceneTreeDock;
+        _viewport.Editor = this;
         _viewport.SelectionChanged += EditSelection;
+        _viewport.SceneChanged += _sceneTreeDock.ShowScene;
+        _sceneTreeDock.NodeSelected += node =>
+        {
+            _selection.Clear();
+            _selection.SelectNode(node);
+            _viewport.QueueRedraw();
+            EditSelection();
+        };
     }
+
+    public void RefreshDirectTransformSurface() => _inspector.Refresh();
+
+    public void OpenScene(string path) => _viewport.OpenScene(path);
 
     /// <summary>The inspector edits the first selected node.</summary>
     public void EditSelection() => _inspector.Edit(_selection.GetTransformableSelectedNodes().FirstOrDefault());

@@ -24,6 +24,7 @@ public partial class XWScriptEditor
         _searchInput = GetNode<LineEdit>("%SearchInput");
         _closeConfirmDialog = GetNode<ConfirmationDialog>("%CloseConfirmDialog");
         _scriptList.ItemSelected += index => OpenProjectFile(Path.Combine(_activeProjectRoot, _scriptList.GetItemText((int)index)));
+        _scriptList.SetDragForwarding(Callable.From<Vector2, Variant>(GetProjectFileDragData), new Callable(), new Callable());
         _diagnosticList.ItemActivated += JumpToDiagnostic;
         _searchInput.TextChanged += _ => SelectNextSearchMatch(true);
         _searchInput.TextSubmitted += _ => SelectNextSearchMatch(false);
@@ -62,9 +63,25 @@ public partial class XWScriptEditor
                 _scriptList.AddItem(path);
     }
 
-    /// <summary>Scripts open in a tab (or switch to theirs).</summary>
+    /// <summary>A project file dragged to the 2D viewport, in Godot's own "files" drag format.</summary>
+    private Variant GetProjectFileDragData(Vector2 atPosition)
+    {
+        int index = _scriptList.GetItemAtPosition(atPosition, true);
+        if (index < 0)
+            return default;
+        string path = _scriptList.GetItemText(index);
+        _scriptList.SetDragPreview(new Label { Text = path });
+        return new Godot.Collections.Dictionary { ["type"] = "files", ["files"] = new[] { Path.Combine(_activeProjectRoot, path) } };
+    }
+
+    /// <summary>Scripts open in a tab (or switch to theirs); scenes open in the 2D viewport.</summary>
     private void OpenProjectFile(string path)
     {
+        if (path.GetExtension() == "tscn")
+        {
+            XWEditorInterface.Instance?.OpenScene(path);
+            return;
+        }
         if (path.GetExtension() != "cs")
             return;
         int index = _tabKeys.IndexOf(path);
