@@ -48,8 +48,6 @@ public partial class XWEditorInterface : Control, XW2DViewport.IEditorHost
     private XWSceneTreeDock _sceneTreeDock;
 
     public ISceneTreeDock SceneTreeDock { get; set; }
-    /// <summary>The open mod project's folder (absolute), where the editor's parts work.</summary>
-    public string ProjectRoot { get; private set; } = "";
 
     public override void _EnterTree() => Instance = this;
 
@@ -92,11 +90,8 @@ public partial class XWEditorInterface : Control, XW2DViewport.IEditorHost
         GetViewport().SetInputAsHandled();
     }
 
-    public void OpenProject(string root)
-    {
-        ProjectRoot = root;
-        _scriptEditor.OpenProject(root);
-    }
+    /// <summary>The editor works in the mod project folder root: its files are listed, scripts and scenes open from there.</summary>
+    public void OpenProject(string root) => _scriptEditor.OpenProject(root);
 
     public override void _ExitTree()
     {

@@ -109,7 +109,6 @@ public partial class XW2DViewport
         _dragMode = DragMode.DragMove;
         MoveSelectedBy(direction * (GridSnapActive ? MoveSnapStep : Vector2.One));
         FinishTransformDrag();
-        Editor?.RefreshDirectTransformSurface();
     }
 
     /// <summary>The last drawn (top-most) visible 2D item whose bounds hold the point.</summary>
