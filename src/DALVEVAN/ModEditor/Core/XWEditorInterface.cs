@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using DALVEVAN.ModEditor.Inspector;
+using DALVEVAN.ModEditor.SceneEditor;
+using DALVEVAN.ModEditor.ScriptEditor;
 
 namespace DALVEVAN.ModEditor.Core;
 
@@ -8,7 +11,7 @@ namespace DALVEVAN.ModEditor.Core;
 /// The mod editor's shared services: selection, undo history, the scene tree dock and toasts.
 /// It lives in the editor scene and is reachable while that scene is open.
 /// </summary>
-public partial class XWEditorInterface : Control
+public partial class XWEditorInterface : Control, XW2DViewport.IEditorHost
 {
     public static XWEditorInterface Instance { get; private set; }
 
@@ -39,9 +42,56 @@ public partial class XWEditorInterface : Control
     private readonly EditorSelection _selection = new();
     private readonly XWUndoRedoManager _undoRedo = new();
 
+    private XWScriptEditor _scriptEditor;
+    private XW2DViewport _viewport;
+    private XWInspector _inspector;
+    private XWSceneTreeDock _sceneTreeDock;
+
     public ISceneTreeDock SceneTreeDock { get; set; }
 
     public override void _EnterTree() => Instance = this;
+
+    public override void _Ready()
+    {
+        _scriptEditor = GetNode<XWScriptEditor>("%ScriptEditor");
+        _viewport = GetNode<XW2DViewport>("%Viewport2D");
+        _inspector = GetNode<XWInspector>("%Inspector");
+        _sceneTreeDock = GetNode<XWSceneTreeDock>("%SceneTreeDock");
+        SceneTreeDock = _sceneTreeDock;
+        _viewport.Editor = this;
+        _viewport.SelectionChanged += EditSelection;
+        _viewport.SceneChanged += _sceneTreeDock.ShowScene;
+        _sceneTreeDock.NodeSelected += node =>
+        {
+            _selection.Clear();
+            _selection.SelectNode(node);
+            _viewport.QueueRedraw();
+            EditSelection();
+        };
+    }
+
+    public void RefreshDirectTransformSurface() => _inspector.Refresh();
+
+    public void OpenScene(string path) => _viewport.OpenScene(path);
+
+    /// <summary>The inspector edits the first selected node.</summary>
+    public void EditSelection() => _inspector.Edit(_selection.GetTransformableSelectedNodes().FirstOrDefault());
+
+    /// <summary>Ctrl+Z and Ctrl+Shift+Z undo and redo the current history; a focused text field keeps its own.</summary>
+    public override void _UnhandledKeyInput(InputEvent @event)
+    {
+        if (@event is not InputEventKey { Pressed: true, CtrlPressed: true, Keycode: Key.Z } key)
+            return;
+        if (key.ShiftPressed)
+            _undoRedo.Redo();
+        else
+            _undoRedo.Undo();
+        _inspector.Refresh();
+        GetViewport().SetInputAsHandled();
+    }
+
+    /// <summary>The editor works in the mod project folder root: its files are listed, scripts and scenes open from there.</summary>
+    public void OpenProject(string root) => _scriptEditor.OpenProject(root);
 
     public override void _ExitTree()
     {
