@@ -36,4 +36,7 @@ public partial class TowerDefenseBattleFeatureSeedBank : TowerDefenseBattleFeatu
         }
         return base.GameInit();
     }
+
+    // The progress keeps no packets: a restored battle starts with the level's own.
+    public override Task GameInitFromProgress() => GameInit();
 }

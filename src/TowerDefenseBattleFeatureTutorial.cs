@@ -33,5 +33,8 @@ public partial class TowerDefenseBattleFeatureTutorial : TowerDefenseBattleFeatu
         return base.GameInit();
     }
 
+    // A restored battle runs its tutorial from the start.
+    public override Task GameInitFromProgress() => GameInit();
+
     public override void Process(double delta) => runner.Process();
 }

@@ -157,5 +157,7 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
     {
         currentWave = data.GetValueOrDefault("CurrentWave", 0).AsInt32();
         _waveTimer = data.GetValueOrDefault("WaveTimer", waveInterval).AsDouble();
+        // The restored battle ran its opening events before it was left.
+        _beginLevelEventsRun = true;
     }
 }
