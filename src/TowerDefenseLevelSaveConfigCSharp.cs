@@ -133,6 +133,8 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
         {
             RestoreReport.Try("Character", character.FinalizeProgressRestore);
             character.IsProgressRestoreInFlight = false;
+            // Bound for the mods now, as a restored character (its _Ready skipped it while in flight).
+            DALVEVAN.ModEditor.ModSystem.ValriLioCharacters.Ready(character, true);
         }
     }
 
