@@ -37,6 +37,36 @@ public partial class TowerDefenseBattleFeatureSeedBank : TowerDefenseBattleFeatu
         return base.GameInit();
     }
 
-    // The progress keeps no packets: a restored battle starts with the level's own.
-    public override Task GameInitFromProgress() => GameInit();
+    // A restored battle gets back the bank it had (LoadFeature), on as many slots as a fresh one.
+    public override Task GameInitFromProgress()
+    {
+        TowerDefenseManager.Instance.GetPacketSlotNum(config);
+        return base.GameInitFromProgress();
+    }
+
+    // The level's packets, those level events added (their opening events do not run again on a
+    // restore) and the conveyor's one-use packets.
+    public override Godot.Collections.Dictionary SaveFeature()
+    {
+        var packets = new Godot.Collections.Array();
+        foreach (var packet in TowerDefenseManager.Instance.GetSeedBankList())
+            packets.Add(new Godot.Collections.Dictionary { ["Name"] = packet.config.saveKey, ["Override"] = packet.config._override?.Export() ?? new(), ["PlantOnce"] = packet.plantOnce });
+        return new() { ["Packets"] = packets };
+    }
+
+    public override void LoadFeature(Godot.Collections.Dictionary saved, TowerDefenseLevelSaveConfigCSharp owner)
+    {
+        foreach (Variant item in saved.GetValueOrDefault("Packets", new Godot.Collections.Array()).AsGodotArray())
+        {
+            var packet = item.AsGodotDictionary();
+            string name = packet.GetValueOrDefault("Name", "").AsString();
+            var overrideData = packet.GetValueOrDefault("Override", new Godot.Collections.Dictionary()).AsGodotDictionary();
+            var override_ = overrideData.Count > 0 ? new TowerDefensePacketOverride() : null;
+            override_?.Init(overrideData);
+            if (packet.GetValueOrDefault("PlantOnce", false).AsBool())
+                GetFeature<TowerDefenseBattleFeatureConveyorBelt>("ConveyorBelt")?.SpawnPacket(TowerDefenseManager.GetPacketConfig(name));
+            else
+                TowerDefenseManager.Instance.AddPacket(name, override_);
+        }
+    }
 }
