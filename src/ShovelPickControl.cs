@@ -28,9 +28,9 @@ public partial class ShovelPickControl : Node2D
     public override void _UnhandledInput(InputEvent @event)
     {
         if (shovelPick == null || @event is not InputEventMouseButton { Pressed: true }) return;
-        GetViewport().SetInputAsHandled();
         if (!@event.IsActionPressed("Press"))
         {
+            GetViewport().SetInputAsHandled();
             ShovelRelease();
             return;
         }
@@ -38,7 +38,10 @@ public partial class ShovelPickControl : Node2D
         // The cell lists its characters bottom to top: the shovel takes the topmost of the player's side.
         var character = TowerDefenseManager.GetMapCell(cell)?.GetCharacterList()
             .LastOrDefault(c => c.camp == TowerDefenseEnum.CHARACTER_CAMP.PLANT && !c.IsDie());
+        // Added after the battle scene's nodes, this sees presses before the seed bank does: one
+        // that digs nothing is left to a packet or a pickup.
         if (character == null) return;
+        GetViewport().SetInputAsHandled();
         foreach (var shovelEvent in shovelPick.events)
             shovelEvent.Execute(character);
         ShovelRelease();
