@@ -174,6 +174,8 @@ public partial class TowerDefensePlantCherryPlantern : TowerDefensePlant
         {
             // A click the picker already used this frame must not also take the cherry out.
             if (GodotObject.IsInstanceValid(picker) && picker.HasPacketInteractionThisFrame) return;
+            // Nor one a held shovel digs with (the lantern sees the press first).
+            if (TowerDefenseManager.CurrentControl?.GetFeature<TowerDefenseBattleFeatureShovel>("Shovel")?.shovelPickControl.shovelPick != null) return;
             // A hypnotised lantern never gives its cherry back.
             if (!instance.hypnoses) TakeOutCherry();
             return;
