@@ -115,6 +115,7 @@ public partial class MultiPlayerManager : Node
             GD.PushError($"[Multiplayer] the host's level is not available here: {(diagnostic.Length > 0 ? diagnostic : levelPath)}");
             return;
         }
+        if (enterLevelMode != "ModLevel") ValriLioLevelSession.Clear();
         TowerDefenseManager.Instance.currentLevelConfig = config;
         var global = Global.Instance;
         global.enterLevelMode = enterLevelMode;
