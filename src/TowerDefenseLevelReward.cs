@@ -20,7 +20,6 @@ public partial class TowerDefenseLevelReward : Button
     public void Collection()
     {
         Disabled = true;
-        var manager = TowerDefenseManager.Instance;
         var saves = GameSaveManager.Instance;
         switch (rewardType)
         {
@@ -33,10 +32,19 @@ public partial class TowerDefenseLevelReward : Button
                 if (TowerDefenseManager.GetCollectableRewardConfig(rewardName) is MowerConfig mower) mower.Unlock();
                 break;
             case TowerDefenseEnum.LEVEL_REWARDTYPE.COIN:
-                manager.AddCoin(rewardCoin);
+                TowerDefenseManager.Instance.AddCoin(rewardCoin);
                 break;
         }
-        saves.Save();
+        LeadOn();
+    }
+
+    /// <summary>
+    /// Saves and goes on to the next level, or back to the level choice after the last.
+    /// </summary>
+    public static void LeadOn()
+    {
+        var manager = TowerDefenseManager.Instance;
+        GameSaveManager.Instance.Save();
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.SettlementCompleted,
             new(manager.currentControl?.levelConfig?.name ?? "", "settlement", "win"));
         var global = Global.Instance;

@@ -32,16 +32,22 @@ public partial class TowerDefenseManager : Node2D
 	}
 
 	/// <summary>
-	/// Puts the won level's reward on the field at GetRewardSpawnPosition.
+	/// Puts the won level's reward on the field at GetRewardSpawnPosition; a level without one goes
+	/// straight on.
 	/// </summary>
 	public TowerDefenseLevelReward LevelRewardCreate()
 	{
 		var config = currentControl?.levelConfig as TowerDefenseLevelConfig;
+		if ((config?.rewardType ?? LEVEL_REWARDTYPE.NOONE) == LEVEL_REWARDTYPE.NOONE)
+		{
+			TowerDefenseLevelReward.LeadOn();
+			return null;
+		}
 		var reward = new TowerDefenseLevelReward
 		{
-			rewardType = config?.rewardType ?? LEVEL_REWARDTYPE.NOONE,
-			rewardName = config?.rewardName ?? "",
-			rewardCoin = config?.rewardCoin ?? 0,
+			rewardType = config.rewardType,
+			rewardName = config.rewardName,
+			rewardCoin = config.rewardCoin,
 		};
 		GetCharacterNode().AddChild(reward);
 		reward.GlobalPosition = GetRewardSpawnPosition();
