@@ -87,6 +87,7 @@ public partial class XWEditorInterface : Control, XW2DViewport.IEditorHost
         else
             _undoRedo.Undo();
         _inspector.Refresh();
+        _viewport.QueueRedraw();
         GetViewport().SetInputAsHandled();
     }
 

@@ -29,6 +29,6 @@ public partial class XWInspector : VBoxContainer
     {
         foreach (var child in GetChildren())
             if (child is XWInspectorPropertyEditorBase editor && !editor.IsQueuedForDeletion())
-                editor.UpdateValue();
+                editor.Refresh();
     }
 }

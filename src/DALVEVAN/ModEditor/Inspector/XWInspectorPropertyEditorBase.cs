@@ -14,11 +14,21 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
     public GodotObject Target { get; set; }
     public string Property { get; set; } = "";
 
+    private bool _refreshing;
+
     /// <summary>Deferred: subclasses build their controls after calling this.</summary>
     public override void _Ready()
     {
         if (IsInstanceValid(Target))
-            Callable.From(UpdateValue).CallDeferred();
+            Callable.From(Refresh).CallDeferred();
+    }
+
+    /// <summary>Shows the property's value; what the controls write back meanwhile (rounded to their step) is no edit.</summary>
+    public void Refresh()
+    {
+        _refreshing = true;
+        UpdateValue();
+        _refreshing = false;
     }
 
     public abstract void UpdateValue();
@@ -50,13 +60,13 @@ public abstract partial class XWInspectorPropertyEditorBase : Control
 
     /// <summary>
     /// One undo action per edit in the edited scene's history; quick edits of one property merge.
-    /// A write that changed nothing (a refresh) records none.
+    /// A refresh or a write that changed nothing records none.
     /// </summary>
     private void RecordEdit(Variant before)
     {
         var after = GetPropertyValue();
         var manager = XWEditorInterface.Instance?.GetUndoRedoManager();
-        if (manager == null || Equals(before.Obj, after.Obj))
+        if (manager == null || _refreshing || Equals(before.Obj, after.Obj))
             return;
         int historyId = manager.GetObjectHistoryId(Target is Node { Owner: { } owner } ? owner : Target);
         manager.CreateAction($"修改 {Property}", UndoRedo.MergeMode.Ends, historyId);
