@@ -104,11 +104,6 @@ public partial class XWScriptEditor
                 _ = CheckCurrentFileAsync();
             return true;
         }
-        if (key.Keycode == Key.F && key.CtrlPressed)
-        {
-            _searchInput.GrabFocus();
-            return true;
-        }
         return false;
     }
 
