@@ -24,6 +24,13 @@ public partial class XWScriptEditor
         _searchInput = GetNode<LineEdit>("%SearchInput");
         _closeConfirmDialog = GetNode<ConfirmationDialog>("%CloseConfirmDialog");
         _scriptList.ItemSelected += index => OpenProjectFile(Path.Combine(_activeProjectRoot, _scriptList.GetItemText((int)index)));
+        // A scene opens on activation (double-click, Enter): pressing one to drag it into the open scene keeps that scene.
+        _scriptList.ItemActivated += index =>
+        {
+            string path = Path.Combine(_activeProjectRoot, _scriptList.GetItemText((int)index));
+            if (path.GetExtension() == "tscn")
+                XWEditorInterface.Instance?.OpenScene(path);
+        };
         _scriptList.SetDragForwarding(Callable.From<Vector2, Variant>(GetProjectFileDragData), new Callable(), new Callable());
         _diagnosticList.ItemActivated += JumpToDiagnostic;
         _searchInput.TextChanged += _ => SelectNextSearchMatch(true);
@@ -74,14 +81,9 @@ public partial class XWScriptEditor
         return new Godot.Collections.Dictionary { ["type"] = "files", ["files"] = new[] { Path.Combine(_activeProjectRoot, path) } };
     }
 
-    /// <summary>Scripts open in a tab (or switch to theirs); scenes open in the 2D viewport.</summary>
+    /// <summary>Scripts open in a tab (or switch to theirs).</summary>
     private void OpenProjectFile(string path)
     {
-        if (path.GetExtension() == "tscn")
-        {
-            XWEditorInterface.Instance?.OpenScene(path);
-            return;
-        }
         if (path.GetExtension() != "cs")
             return;
         int index = _tabKeys.IndexOf(path);
