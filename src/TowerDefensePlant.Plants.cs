@@ -47,9 +47,10 @@ public partial class TowerDefensePlant : IPlantStackHost
         sprite.AddAnimation(loopIdle, randomTime > 0 ? GD.RandRange(0, randomTime) : 0, true);
     }
 
-    /// <summary>Back to the idle loop.</summary>
+    /// <summary>Back to the main state (plant.plant) and the idle loop.</summary>
     public void Idle()
     {
+        SendStateEvent("ToIdle");
         if (IsInstanceValid(sprite))
             sprite.SetAnimation(idleAnimeClip, true);
     }

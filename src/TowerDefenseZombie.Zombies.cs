@@ -291,7 +291,13 @@ public partial class TowerDefenseZombie
         groundMoveComponent?.SetAlive(false);
         if (attackComponent != null)
             attackComponent.target = null;
-        if (isExplode || !IsInstanceValid(sprite))
+        // A burnt body leaves the field at once: its ash takes its place.
+        if (isExplode)
+        {
+            Destroy();
+            return;
+        }
+        if (!IsInstanceValid(sprite))
             return;
         if (sprite.HasClip(dieAnimeClip))
             sprite.SetAnimation(dieAnimeClip, false);
