@@ -141,7 +141,7 @@ public partial class TowerDefensePlantPeaGuardian : TowerDefensePlant, INetworkS
 	/// </summary>
 	public override void IdleProcessing(double delta) {
 		base.IdleProcessing(delta);
-		if (!TowerDefenseManager.HasGameplayAuthority || !CanRunAbility() || _castState?.IsValid != true) { return; }
+		if (!TowerDefenseManager.HasGameplayAuthority || !CanRunAbility() || _castState?.IsValid != true || _castState.IsActive) { return; }
 		// Target searches run at most every 0.1 s of logic time, and the interval shrinks or grows
 		// with the logic time scale.
 		_targetRetry -= delta * GetLogicTimeScale();

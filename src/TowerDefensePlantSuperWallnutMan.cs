@@ -278,7 +278,7 @@ public partial class TowerDefensePlantSuperWallnutMan : TowerDefensePlant, INetw
         base.IdleProcessing(delta);
 
         if (!TowerDefenseManager.HasGameplayAuthority || !CanRunAbility()) return;
-        if (_castState?.IsValid != true) return;
+        if (_castState?.IsValid != true || _castState.IsActive) return;
 
         // Picking is throttled to one try per 0.1 s of logic time, so a failed pick is not retried
         // every frame.
