@@ -196,11 +196,12 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
             else character.instance.ArmorDelete(piece.ArmorName);
         }
         TowerDefenseCharacter.ApplySpawnCampWhenReady(character, (CHARACTER_CAMP)V("camp").AsInt32());
-        var state = character.StateMachine?.GetStateById(V("state").AsString());
-        if (state != null && state != character.StateMachine.CurrentStateHandle)
-            character.StateMachine.ChangeState(state);
         var variant = V("variant").AsGodotDictionary();
         if (variant.Count > 0 || character.ImportVariantSaveWhenEmpty())
             character.ImportVariantSave(variant);
+        // The state is entered with the character's own data loaded (a cast reads it).
+        var state = character.StateMachine?.GetStateById(V("state").AsString());
+        if (state != null && state != character.StateMachine.CurrentStateHandle)
+            character.StateMachine.ChangeState(state);
     }
 }
