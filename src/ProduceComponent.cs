@@ -29,7 +29,8 @@ public class ProduceComponent : CharacterComponentRuntime
             return;
         var range = ResourceSpawnComponentDefinition.DefaultRandomVelocityXRange;
         var velocity = new Vector2((float)GD.RandRange(range.X, range.Y), -300);
-        var account = Owner.EconomyOwnerAccountId;
+        // A plant with no economy owner (restored, spawned by another) makes sun for the local account.
+        var account = Owner.HasEconomyOwner ? Owner.EconomyOwnerAccountId : manager.GetLocalSunAccountId();
         const TowerDefenseEnum.SUN_MOVING_METHOD gravity = TowerDefenseEnum.SUN_MOVING_METHOD.GRAVITY;
         switch (produceType)
         {

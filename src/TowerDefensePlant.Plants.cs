@@ -98,11 +98,11 @@ public partial class TowerDefensePlant : IPlantStackHost
         => TowerDefenseManager.Instance?.SpawnPacket(EconomyOwnerAccountId, packet, pos, exitMapDuration, isFall, useCost, useRandf);
 
     public TowerDefenseSunBase SunCreate(Vector2 pos, long sunNum, SUN_MOVING_METHOD movingMethod = SUN_MOVING_METHOD.LAND, Vector2 velocity = default, double gravity = 980, double moveStopTime = -1)
-        => TowerDefenseManager.Instance?.SunCreate(EconomyOwnerAccountId, pos, sunNum, movingMethod, 0, velocity, gravity, moveStopTime);
+        => TowerDefenseManager.Instance?.SunCreate(HasEconomyOwner ? EconomyOwnerAccountId : TowerDefenseManager.Instance.GetLocalSunAccountId(), pos, sunNum, movingMethod, 0, velocity, gravity, moveStopTime);
 
     // Sun for the zombie side (a hypnotized plant's).
     public TowerDefenseSunBase BrainSunCreate(Vector2 pos, long sunNum, SUN_MOVING_METHOD movingMethod = SUN_MOVING_METHOD.LAND, Vector2 velocity = default, double gravity = 980, double moveStopTime = -1)
-        => TowerDefenseManager.Instance?.BrainSunCreate(EconomyOwnerAccountId, pos, sunNum, movingMethod, 0, velocity, gravity, moveStopTime);
+        => TowerDefenseManager.Instance?.BrainSunCreate(HasEconomyOwner ? EconomyOwnerAccountId : TowerDefenseManager.Instance.GetLocalSunAccountId(), pos, sunNum, movingMethod, 0, velocity, gravity, moveStopTime);
 
     /// <summary>Sun made by the authority for one side; the manager sends it to the peers.</summary>
     public TowerDefenseSunBase ReplicatedEventSunCreate(Vector2 pos, long sunNum, bool zombieCamp, SUN_MOVING_METHOD movingMethod)
