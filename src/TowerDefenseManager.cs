@@ -467,7 +467,9 @@ public partial class TowerDefenseManager : Node2D
 			zombie = GetChacraterScene(characterName).Instantiate<TowerDefenseCharacter>();
 		}
 		zombie.gridPos = gridPos;
-		zombie.packet = GetPacketConfigReadOnlyByCharacterName(characterName);
+		// A zombie carries its packet so its death is recorded (DestroySet); plants get theirs when planted.
+		if (zombie is TowerDefenseZombie)
+			zombie.packet = GetPacketConfigReadOnlyByCharacterName(characterName);
 		return zombie;
 	}
 	
