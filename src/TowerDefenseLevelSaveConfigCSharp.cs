@@ -97,6 +97,8 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
             ["hitpoints"] = character.instance.hitpoints,
             ["armor"] = armor,
             ["camp"] = (int)character.camp,
+            // Single-player progress: an owned character belongs to the local account.
+            ["owned"] = character.HasEconomyOwner,
             ["state"] = character.StateMachine?.CurrentState ?? "",
             ["variant"] = character.ExportVariantSave(),
         };
@@ -160,7 +162,7 @@ public sealed class TowerDefenseLevelSaveConfigCSharp
                 packet._override = new TowerDefensePacketOverride();
                 packet._override.Init(packetOverride);
             }
-            character = packet?.Create(position, gridPos, groundHeight);
+            character = packet?.Create(V("owned").AsBool() ? TowerDefenseManager.Instance.GetLocalSunAccountId() : default, position, gridPos, groundHeight);
         }
         else
         {
