@@ -144,7 +144,8 @@ public partial class TowerDefenseControlNew : Node2D
         isGameFail = !win;
         if (win && IsInstanceValid(levelControl)) levelControl.awardCreate = true;
         if (win && ModLevelIdentity != null) ValriLioPlayerProgressService.RecordFinish(ModLevelIdentity);
-        GameSaveManager.Instance.DeleteLevelProgress(levelConfig?.name ?? "", ModLevelIdentity);
+        // A two-player battle keeps no progress, so it leaves the single-player one alone.
+        if (!Global.IsMultiplayerMode) GameSaveManager.Instance.DeleteLevelProgress(levelConfig?.name ?? "", ModLevelIdentity);
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.Result, new(levelConfig?.name ?? "", "result", win ? "win" : "lose"));
         if (win) TowerDefenseManager.Instance.RecordLevelFinish();
         // Coins picked up in the battle are kept whether it was won or lost.
