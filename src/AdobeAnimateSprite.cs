@@ -202,7 +202,8 @@ public partial class AdobeAnimateSprite : Node2D
         QueueRedraw();
     }
 
-    public void SetRenderColorMultiplier(Color color) => SelfModulate = color;
+    // Modulate, so a tint kept in the sprite's own SelfModulate (a zombie's ghost) shows with it.
+    public void SetRenderColorMultiplier(Color color) => Modulate = color;
 
     public void SetRenderSelfModulate(Color color) => SelfModulate = color;
 

@@ -1,7 +1,7 @@
 using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
-// Pausing the battle: the Pause action pauses the tree and opens the restart dialog.
+// Pausing the battle: the Pause action and a loss pause the tree and open the restart dialog.
 public partial class TowerDefenseControlNew
 {
     public override void _UnhandledInput(InputEvent @event)
@@ -9,6 +9,14 @@ public partial class TowerDefenseControlNew
         // The sandbox pauses through its own controls.
         if (!@event.IsActionPressed("Pause") || GetTree().Paused || process is TowerDefenseBattleProcessSandbox) return;
         GetViewport().SetInputAsHandled();
+        OpenRestartDialog();
+    }
+
+    /// <summary>
+    /// Pauses the battle and opens the restart dialog.
+    /// </summary>
+    public void OpenRestartDialog()
+    {
         SetPause(true);
         DialogManager.Instance.DialogCreate("DialogBoxReStart");
     }

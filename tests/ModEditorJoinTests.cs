@@ -27,6 +27,7 @@ public class ModEditorJoinTests : IDisposable
         Assert.Equal("mod_2", manifest.Id);
         Assert.True(ValriLioMetadataValidation.TryValidate(manifest.Author, manifest.Id, manifest.Version, out _));
         Assert.True(ValriLioRuntimeApi.IsSupported(manifest.RuntimeApi));
+        Assert.Equal("ModEntry", manifest.Entry);
         Assert.Contains($"class {manifest.Entry}", File.ReadAllText(Path.Combine(second, XWModProject.EntryScriptPath)));
     }
 

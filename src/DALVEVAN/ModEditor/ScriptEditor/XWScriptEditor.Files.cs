@@ -265,6 +265,7 @@ public partial class XWScriptEditor
         {
             _loadingTab = false;
         }
+        RestartSearchAndCheck();
     }
 
     /// <summary>

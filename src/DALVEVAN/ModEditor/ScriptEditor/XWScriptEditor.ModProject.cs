@@ -36,11 +36,6 @@ public partial class XWScriptEditor
         _searchInput.TextChanged += _ => SelectNextSearchMatch(true);
         _searchInput.TextSubmitted += _ => SelectNextSearchMatch(false);
         _codeEdit.TextChanged += _searchMatches.Clear;
-        _scriptTabBar.TabChanged += index =>
-        {
-            _searchMatches.Clear();
-            _ = CheckCurrentFileAsync();
-        };
         _scriptTabBar.TabCloseDisplayPolicy = TabBar.CloseButtonDisplayPolicy.ShowActiveOnly;
         _scriptTabBar.TabClosePressed += index => RequestCloseTab(_tabKeys[(int)index]);
         _closeConfirmDialog.Confirmed += () =>
@@ -94,7 +89,6 @@ public partial class XWScriptEditor
             SwitchToTab(index);
             UpdateScriptList();
         }
-        _ = CheckCurrentFileAsync();
     }
 
     private bool HandleProjectShortcut(InputEventKey key)
@@ -147,6 +141,7 @@ public partial class XWScriptEditor
         if (key == _currentTabKey)
         {
             _currentTabKey = "";
+            _searchMatches.Clear();
             _diagnosticEntries.Clear();
             _diagnosticList.Clear();
             if (_tabKeys.Count > 0)
@@ -160,6 +155,13 @@ public partial class XWScriptEditor
         }
         UpdateScriptList();
         UpdateDebugControls();
+    }
+
+    /// <summary>A file was put into the code edit (any tab switch, open or close): the search starts over and the file is checked.</summary>
+    private void RestartSearchAndCheck()
+    {
+        _searchMatches.Clear();
+        _ = CheckCurrentFileAsync();
     }
 
     /// <summary>Fills the diagnostics list with the compiler's errors and warnings for the open file.</summary>
