@@ -151,7 +151,7 @@ public partial class TowerDefenseControlNew : Node2D
         // Coins picked up in the battle are kept whether it was won or lost.
         GameSaveManager.Instance.Save();
         if (win) TowerDefenseManager.Instance.LevelRewardCreate();
-        if (!win) OpenRestartDialog();
+        else OpenRestartDialog();
     }
 
     public void TipsPlay(string text, double duration)
