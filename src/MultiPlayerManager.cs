@@ -27,6 +27,7 @@ public partial class MultiPlayerManager : Node
         Instance = this;
         Multiplayer.ConnectedToServer += () => peerId = Multiplayer.GetUniqueId().ToString();
         Multiplayer.ServerDisconnected += Stop;
+        Multiplayer.ConnectionFailed += Stop;
         // A client that joins while the host is in a battle enters that battle's level.
         Multiplayer.PeerConnected += peer => SendLevel(peer);
     }
@@ -77,6 +78,7 @@ public partial class MultiPlayerManager : Node
     public void BattleReady()
     {
         if (!Global.IsMultiplayerMode) return;
+        _sentRevisions.Clear();
         if (isHost) SendLevel();
         else RpcId(1, MethodName.RemoteClientBattleReady);
     }
@@ -137,6 +139,12 @@ public partial class MultiPlayerManager : Node
         foreach (var pair in control.featureDictionary)
             states[pair.Key] = pair.Value.SyncSerialize();
         RpcId(Multiplayer.GetRemoteSenderId(), MethodName.RemoteFeatureStates, states);
+        SendSyncCharacters(control);
+    }
+
+    public void SendFeatureState(string name, Godot.Collections.Dictionary state)
+    {
+        Rpc(MethodName.RemoteFeatureStates, new Godot.Collections.Dictionary { [name] = state });
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
@@ -185,6 +193,8 @@ public partial class MultiPlayerManager : Node
         var control = TowerDefenseManager.CurrentControl;
         var parent = TowerDefenseManager.GetCharacterNode();
         if (!IsInstanceValid(control) || !IsInstanceValid(parent)) return;
+        // A character sent again to a client that joined late is made once.
+        if (control._syncCharacters.TryGetValue(syncId, out var known) && IsInstanceValid(known)) return;
         var grid = new Vector2I(gridX, gridY);
         var owner = FromSender(economyOwnerAccountId);
         var config = TowerDefenseManager.GetPacketConfig(packetName);
@@ -233,7 +243,7 @@ public partial class MultiPlayerManager : Node
         if (extraFlags.GetValueOrDefault("wake_up", false).AsBool()) character.WakeUp();
         if (character is INetworkSpawnStateReceiver receiver) receiver.ImportNetworkSpawnState(spawnState);
         if (riseDuration > 0) character.Rise(riseDuration, 0, true, true, 150, true);
-        if (walkAfterSpawn) (character as TowerDefenseZombie)?.WalkReady();
+        if (walkAfterSpawn || spawnState.GetValueOrDefault("walk_ready_after_spawn", false).AsBool()) (character as TowerDefenseZombie)?.WalkReady();
     }
 
     public void SendPacketSpawn(int syncId, string saveKey, float x, float y, double aliveTime, bool isFall, bool useCost,

@@ -28,4 +28,17 @@ public partial class TowerDefenseBattleFeatureWave
         }
         manager.ExecuteLevelEvent(events);
     }
+
+    public override Godot.Collections.Dictionary SyncSerialize() => new() { ["CurrentWave"] = currentWave };
+
+    /// <summary>
+    /// A client catches up with the host's waves and runs their level events (the events that
+    /// spawn leave that to the host).
+    /// </summary>
+    public override void SyncDeserialize(Godot.Collections.Dictionary state)
+    {
+        RunBeginLevelEvents();
+        int wave = state.GetValueOrDefault("CurrentWave", currentWave).AsInt32();
+        while (currentWave < wave) RunLevelEvents(++currentWave);
+    }
 }

@@ -58,6 +58,7 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         SpawnWave(_waveList[currentWave].AsGodotArray());
         currentWave++;
         RunLevelEvents(currentWave);
+        if (Global.IsMultiplayerMode) MultiPlayerManager.Instance.SendFeatureState("Wave", SyncSerialize());
         ValriLioExtensions.Notify(ValriLioLifecyclePoints.WaveSpawnCompleted, state);
         _waveTimer = waveInterval;
     }
@@ -101,7 +102,7 @@ public partial class TowerDefenseBattleFeatureWave : TowerDefenseBattleFeature
         characterNode.AddChild(zombie);
         (zombie as TowerDefenseZombie)?.WalkReady();
         AddSpawnCharacter(zombie);
-        TowerDefenseManager.PublishSpawnedCharacter(name, zombie, true);
+        TowerDefenseManager.PublishSpawnedCharacter(name, zombie, true, 0, true);
         return zombie;
     }
 

@@ -142,6 +142,7 @@ public partial class TowerDefenseControlNew : Node2D
     {
         isGameRunning = false;
         isGameFail = !win;
+        MultiPlayerManager.Instance?.SendGameOver(win);
         if (win && IsInstanceValid(levelControl)) levelControl.awardCreate = true;
         if (win && ModLevelIdentity != null) ValriLioPlayerProgressService.RecordFinish(ModLevelIdentity);
         // A two-player battle keeps no progress, so it leaves the single-player one alone.
@@ -170,7 +171,7 @@ public partial class TowerDefenseControlNew : Node2D
 
     public int GetNextPacketSyncId() => ++_nextPacketSyncId;
 
-    public void RegisterSyncCharacter(int syncId, TowerDefenseCharacter character) => _syncCharacters[syncId] = character;
+    public void RegisterSyncCharacter(int syncId, TowerDefenseCharacter character) { _syncCharacters[syncId] = character; character.syncId = syncId; }
 
     public void RegisterSyncPacket(int syncId, TowerDefenseInGamePacketShow packet) => _syncPackets[syncId] = packet;
 

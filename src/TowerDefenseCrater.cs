@@ -43,7 +43,7 @@ public partial class TowerDefenseCrater : TowerDefenseCharacter
         {
             ApplySpawnCampWhenReady(zombie, TowerDefenseEnum.CHARACTER_CAMP.ZOMBIE);
             (zombie as TowerDefenseZombie)?.WalkReady();
-            TowerDefenseManager.PublishSpawnedCharacter(characterName, zombie, true);
+            TowerDefenseManager.PublishSpawnedCharacter(characterName, zombie, true, 0, true);
         }
         return zombie;
     }

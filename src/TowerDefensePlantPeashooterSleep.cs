@@ -219,6 +219,9 @@ public partial class TowerDefensePlantPeashooterSleep : TowerDefensePlant
 
 	public override Godot.Collections.Dictionary ExportNetworkSpecialState() => ExportVariantSave();
 
+	// Each wake and each pea fired changes it, so the peers replay the peas.
+	public override int GetNetworkSpecialStateRevision() => (int)(_wakeCount * PeasPerWake) + _peasFired;
+
 	public override void ImportNetworkSpecialState(Godot.Collections.Dictionary data)
 	{
 		var oldWakeCount = _wakeCount;
