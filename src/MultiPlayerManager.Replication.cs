@@ -3,8 +3,8 @@ using System.Linq;
 using Godot;
 
 // The host keeps the clients' copies of its sync characters in step: their special state once
-// and whenever its revision changes, their destruction, and a few times a second their place, hit points and
-// state. The host's GameOver ends the clients' battles too.
+// and whenever its revision changes, their destruction, and a few times a second their place,
+// hit points and state, and the mowers. The host's GameOver ends the clients' battles too.
 public partial class MultiPlayerManager
 {
     private const double CharacterStateInterval = 0.2;
@@ -38,6 +38,8 @@ public partial class MultiPlayerManager
             states?.Add(syncId, CaptureCharacterState(character));
         }
         if (states?.Count > 0) Rpc(MethodName.RemoteCharacterStates, states);
+        // The mowers' runs (a wild mower's carts through portals and water) follow the host's too.
+        if (states != null && TowerDefenseManager.Instance.GetMowerFeature() is { } mower) SendFeatureState("Mower", mower.SyncSerialize());
     }
 
     /// <summary>
