@@ -9,6 +9,8 @@ public partial class PacketPickControl : Node2D
 {
     public TowerDefenseInGamePacketShow packetPick;
     private ulong _interactionFrame = ulong.MaxValue;
+    // A two-player client's cards sent to the host to plant, in the order the host answers.
+    private readonly Queue<TowerDefenseInGamePacketShow> _requests = new();
 
     /// <summary>True when a click this frame already picked, planted or dropped a packet.</summary>
     public bool HasPacketInteractionThisFrame => _interactionFrame == Engine.GetProcessFrames();
@@ -53,6 +55,14 @@ public partial class PacketPickControl : Node2D
         packetPick = null;
     }
 
+    /// <summary>The host answered the client's oldest plant request: its card is used only when the host planted.</summary>
+    public void HostAnswered(bool planted)
+    {
+        if (!_requests.TryDequeue(out var card) || !planted || !IsInstanceValid(card)) return;
+        if (card == packetPick) Release();
+        else card.Used();
+    }
+
     public List<TowerDefenseInGamePacketShow.ColumnPlacement> CollectColumnPlacements(int column)
     {
         var manager = TowerDefenseManager.Instance;
@@ -77,8 +87,25 @@ public partial class PacketPickControl : Node2D
         lastPlanted = null;
         if (!IsInstanceValid(packetPick) || placements == null || placements.Count == 0) return false;
         MarkInteraction();
+        if (TowerDefenseManager.HasGameplayAuthority) return PlacePacket(packetPick.config, packetPick.CostAccountId, placements, out lastPlanted);
+        // A two-player client asks the host to plant; the card is used when the host answers it planted (HostAnswered).
+        var cells = new int[placements.Count * 2];
+        for (int i = 0; i < placements.Count; i++) (cells[2 * i], cells[2 * i + 1]) = (placements[i].GridPos.X, placements[i].GridPos.Y);
+        _requests.Enqueue(packetPick);
+        MultiPlayerManager.Instance.SendPlantRequest(packetPick.config.saveKey, cells, packetPick.useCost ? packetPick.Cost : 0);
+        PacketPickRelease();
+        return false;
+    }
+
+    /// <summary>
+    /// Plants config as ProcessColumnPlacements describes, on the gameplay authority, with account as
+    /// the plants' economy owner. The host publishes each plant to the client.
+    /// </summary>
+    public bool PlacePacket(TowerDefensePacketConfig config, EconomyAccountId account,
+        List<TowerDefenseInGamePacketShow.ColumnPlacement> placements, out TowerDefenseCharacter lastPlanted)
+    {
+        lastPlanted = null;
         var hooks = ValriLioRuntimeSession.Current?.Hooks;
-        var config = packetPick.config;
         bool cover = config._GetType() == TowerDefenseEnum.PACKET_TYPE.COVER;
         bool used = false;
         foreach (var placement in placements)
@@ -95,10 +122,11 @@ public partial class PacketPickControl : Node2D
             if (config.characterConfig is TowerDefensePlantConfig && !(IsInstanceValid(cell) && cell.CanPacketPlant(config, cover, false, false)))
                 continue;
             var covered = cover && IsInstanceValid(cell) ? cell.GetCharacterListSave(true).FindAll(IsCoverable) : [];
-            if (config.Plant(packetPick.CostAccountId, placement.GridPos, true, true) is not { } planted)
+            if (config.Plant(account, placement.GridPos, true, true) is not { } planted)
                 continue;
             used = true;
             lastPlanted = planted;
+            TowerDefenseManager.PublishSpawnedCharacter(config.saveKey, planted);
             foreach (var old in covered)
             {
                 (planted as TowerDefensePlant)?.Cover(old);

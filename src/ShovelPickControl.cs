@@ -35,15 +35,28 @@ public partial class ShovelPickControl : Node2D
             return;
         }
         Vector2I cell = TowerDefenseManager.Instance.GetMapGridPosFromMouse(GetGlobalMousePosition());
+        // Added after the battle scene's nodes, this sees presses before the seed bank does: one
+        // that digs nothing is left to a packet or a pickup.
+        if (!Dig(shovelPick, cell)) return;
+        GetViewport().SetInputAsHandled();
+        ShovelRelease();
+    }
+
+    /// <summary>
+    /// Digs the topmost character of the player's side in cell with shovel; false when there is
+    /// none. A two-player client asks the host to dig there, and the host's dig reaches it.
+    /// </summary>
+    public bool Dig(ShovelConfig shovel, Vector2I cell)
+    {
         // The cell lists its characters bottom to top: the shovel takes the topmost of the player's side.
         var character = TowerDefenseManager.GetMapCell(cell)?.GetCharacterList()
             .LastOrDefault(c => c.camp == TowerDefenseEnum.CHARACTER_CAMP.PLANT && !c.IsDie());
-        // Added after the battle scene's nodes, this sees presses before the seed bank does: one
-        // that digs nothing is left to a packet or a pickup.
-        if (character == null) return;
-        GetViewport().SetInputAsHandled();
-        foreach (var shovelEvent in shovelPick.events)
-            shovelEvent.Execute(character);
-        ShovelRelease();
+        if (character == null) return false;
+        if (!TowerDefenseManager.HasGameplayAuthority)
+            MultiPlayerManager.Instance.SendDigRequest(ResourceManager.Instance.SHOVELS.FirstOrDefault(pair => pair.Value == shovel).Key, cell);
+        else
+            foreach (var shovelEvent in shovel.events)
+                shovelEvent.Execute(character);
+        return true;
     }
 }

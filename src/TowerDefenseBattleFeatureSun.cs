@@ -26,8 +26,11 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
     public event Action<long, string> OnSkySunDropped;
 
     private readonly Dictionary<EconomyAccountId, long> _balances = new();
+    // A two-player battle's sun drops by their syncId.
+    private readonly Dictionary<int, TowerDefenseSunBase> _drops = new();
     private double _skyTimer;
     private long _nextTransactionId;
+    private int _nextDropId;
 
     public EconomyAccountId LocalAccountId => EconomyAccountId.Local;
 
@@ -75,11 +78,15 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
         _skyTimer = config.interval;
         var manager = TowerDefenseManager.Instance;
         var pos = new Vector2((float)GD.RandRange(manager.GetMapGroundLeft(), manager.GetMapGroundRight()), manager.GetMapGridBeginPos().Y - 60);
-        TowerDefenseManager.CreateSunLikeSkyDrop(LocalAccountId, pos, spawnNum, type, TowerDefenseEnum.SUN_MOVING_METHOD.MOVING, false);
+        var sun = TowerDefenseManager.CreateSunLikeSkyDrop(LocalAccountId, pos, spawnNum, type, TowerDefenseEnum.SUN_MOVING_METHOD.MOVING, false);
+        // In a two-player battle sky sun is shared: whoever collects it earns half of it.
+        if (sun != null && Global.IsMultiplayerMode) sun.ownershipPolicy = SunDropOwnershipPolicy.LegacySharedReplica;
         OnSkySunDropped?.Invoke(spawnNum, type);
     }
 
-    public override Godot.Collections.Dictionary SyncSerialize() => new() { ["sun"] = sunNum };
+    /// <summary>Sent to the client whose battle is ready: the balance of that client's own account.</summary>
+    public override Godot.Collections.Dictionary SyncSerialize() =>
+        new() { ["sun"] = TryGetSun(MultiPlayerManager.Instance?.SenderSunAccount() ?? default, out long balance) ? balance : sunNum };
 
     public override void SyncDeserialize(Godot.Collections.Dictionary state) => _balances[LocalAccountId] = state.GetValueOrDefault("sun", sunNum).AsInt64();
 
@@ -98,12 +105,24 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
         _skyTimer = data.GetValueOrDefault("skyTimer", config.interval).AsDouble();
     }
 
+    /// <summary>Opens the account with balance; true when the account is registered (also when it already was).</summary>
     public bool RegisterAccount(EconomyAccountId accountId, long balance)
     {
-        if (!accountId.IsValid || _balances.ContainsKey(accountId)) return false;
-        _balances[accountId] = Math.Max(0, balance);
+        if (!accountId.IsValid) return false;
+        _balances.TryAdd(accountId, Math.Max(0, balance));
         return true;
     }
+
+    /// <summary>Gives a new sun drop the next id (host), or the id the host gave it (client).</summary>
+    public void RegisterDrop(TowerDefenseSunBase sun, int syncId = 0)
+    {
+        sun.syncId = syncId > 0 ? syncId : ++_nextDropId;
+        _drops[sun.syncId] = sun;
+    }
+
+    /// <summary>The drop with syncId, while it is still that drop (pooled drops are reused).</summary>
+    public TowerDefenseSunBase GetDrop(int syncId) =>
+        _drops.TryGetValue(syncId, out var sun) && IsInstanceValid(sun) && sun.syncId == syncId ? sun : null;
 
     public bool TryGetSun(EconomyAccountId accountId, out long balance) => _balances.TryGetValue(accountId, out balance);
 
@@ -115,6 +134,7 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
         if (!_balances.TryGetValue(accountId, out long balance)) return false;
         _balances[accountId] = Math.Max(0, balance + delta);
         ValriLioExtensions.Notify(ValriLioEconomyPoints.BalanceChanged, new(accountId.ToString(), balance, _balances[accountId], reason));
+        MultiPlayerManager.Instance?.SendSunBalance(accountId, _balances[accountId]);
         return true;
     }
 
@@ -129,6 +149,7 @@ public partial class TowerDefenseBattleFeatureSun : TowerDefenseBattleFeature
         if (!_balances.TryGetValue(accountId, out long before)) return false;
         _balances[accountId] = Math.Max(0, value);
         ValriLioExtensions.Notify(ValriLioEconomyPoints.BalanceChanged, new(accountId.ToString(), before, _balances[accountId], reason.ToString()));
+        MultiPlayerManager.Instance?.SendSunBalance(accountId, _balances[accountId]);
         return true;
     }
 

@@ -170,7 +170,7 @@ public partial class TowerDefenseControlNew : Node2D
 
     public int GetNextPacketSyncId() => ++_nextPacketSyncId;
 
-    public void RegisterSyncCharacter(int syncId, TowerDefenseCharacter character) => _syncCharacters[syncId] = character;
+    public void RegisterSyncCharacter(int syncId, TowerDefenseCharacter character) { _syncCharacters[syncId] = character; character.syncId = syncId; }
 
     public void RegisterSyncPacket(int syncId, TowerDefenseInGamePacketShow packet) => _syncPackets[syncId] = packet;
 

@@ -113,6 +113,7 @@ public partial class TowerDefenseManager : Node2D
         double moveStopTime,
         ValriLioSunSource attribution = default)
     {
+        if (!CanCreateSunDropHere()) return null;
         // A zero vector counts as "not given", so a caller cannot request a motionless drop; it
         // gets a random horizontal speed and an upward launch of -280.
         if (velocity == default)
@@ -146,7 +147,50 @@ public partial class TowerDefenseManager : Node2D
             gravity,
             moveStopTime,
             attribution);
+        PublishSunDrop(sun);
         return sun;
+    }
+
+    // Set while a client makes its copy of a host's sun drop.
+    private bool _creatingSunDropCopy;
+
+    // A two-player client's sun drops are the host's: it makes none of its own.
+    private bool CanCreateSunDropHere() => HasGameplayAuthority || _creatingSunDropCopy;
+
+    /// <summary>
+    /// The host gives a new sun drop its id and sends it to the client once its maker has set it
+    /// up (CreateSunLikeSkyDrop sets the camp after creating it).
+    /// </summary>
+    private void PublishSunDrop(TowerDefenseSunBase sun)
+    {
+        var feature = GetSunFeature();
+        if (!MultiPlayerManager.IsHost || feature is null) return;
+        feature.RegisterDrop(sun);
+        int syncId = sun.syncId;
+        Callable.From(() =>
+        {
+            if (GodotObject.IsInstanceValid(sun) && sun.syncId == syncId && !sun.isCollect && !sun.die) sun.SendToPeers();
+        }).CallDeferred();
+    }
+
+    /// <summary>The client's copy of the host's sun drop syncId, launched as the host launched it.</summary>
+    public void CreateSunDropCopy(int syncId, ObjectManagerConfig.OBJECT poolKey, EconomyAccountId accountId, SunDropOwnershipPolicy policy,
+        long sunNum, TowerDefenseEnum.SUN_MOVING_METHOD movingMethod, Vector2 pos, double height, Vector2 velocity, double gravity,
+        double moveStopTime, Godot.Collections.Dictionary dropState)
+    {
+        var feature = GetSunFeature();
+        if (feature is null) return;
+        _creatingSunDropCopy = true;
+        try
+        {
+            var sun = poolKey == ObjectManagerConfig.OBJECT.NOONE
+                ? CreateNormalSun(accountId, policy, pos, sunNum, movingMethod, height, velocity, gravity, moveStopTime)
+                : CreateSunDrop(poolKey, accountId, policy, pos, sunNum, movingMethod, height, velocity, gravity, moveStopTime);
+            if (sun is null) return;
+            sun.ImportDropState(dropState);
+            feature.RegisterDrop(sun, syncId);
+        }
+        finally { _creatingSunDropCopy = false; }
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ public partial class TowerDefenseManager : Node2D
 	private TowerDefenseSunBase CreateNormalSun(EconomyAccountId accountId, SunDropOwnershipPolicy policy, Vector2 pos, long sunNum, SUN_MOVING_METHOD movingMethod, double height, Vector2 velocity, double gravity, double moveStopTime)
 	{
 		Node2D characterNode = GetCharacterNode();
-		if (!IsInstanceValid(characterNode)) return null;
+		if (!IsInstanceValid(characterNode) || !CanCreateSunDropHere()) return null;
 		// Same launch as the pooled drops when no velocity is given.
 		if (velocity == default)
 		{
@@ -111,6 +111,7 @@ public partial class TowerDefenseManager : Node2D
 		characterNode.AddChild(sun);
 		sun.GlobalPosition = pos;
 		sun.InitAttributed(accountId, policy, sunNum, movingMethod, height, velocity, gravity, moveStopTime, default);
+		PublishSunDrop(sun);
 		return sun;
 	}
 }

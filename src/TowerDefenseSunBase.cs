@@ -12,9 +12,14 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
     public EconomyAccountId accountId = EconomyAccountId.Local;
     public SunDropOwnershipPolicy ownershipPolicy;
     public ValriLioSunSource attribution;
+    /// <summary>The drop's id on both sides of a two-player battle; -1 when it has none.</summary>
+    public int syncId = -1;
 
     private TowerDefenseEnum.SUN_MOVING_METHOD _movingMethod;
     private double _moveStopTime;
+    // The launch as InitAttributed resolved it, for the client's copy.
+    private Vector2 _launchPosition, _launchVelocity;
+    private double _launchHeight, _launchGravity;
 
     public override string GetGroupName() => "Sun";
 
@@ -28,6 +33,7 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
     public void InitAttributed(EconomyAccountId owner, SunDropOwnershipPolicy policy, long value, TowerDefenseEnum.SUN_MOVING_METHOD movingMethod,
         double height, Vector2 velocity, double gravity, double moveStopTime, ValriLioSunSource source)
     {
+        syncId = -1;
         accountId = owner;
         ownershipPolicy = policy;
         sunNum = value;
@@ -41,10 +47,15 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
             var manager = TowerDefenseManager.Instance;
             if (height <= 0)
                 height = GD.RandRange(manager.GetMapGroundUp() + manager.gridSize.Y, manager.GetMapGroundDown() - manager.gridSize.Y * 0.5) - GlobalPosition.Y;
-            Init(height, new Vector2(0, 60), 0);
+            (velocity, gravity) = (new Vector2(0, 60), 0);
         }
-        else Init(height, velocity, gravity);
+        (_launchPosition, _launchHeight, _launchVelocity, _launchGravity) = (GlobalPosition, height, velocity, gravity);
+        Init(height, velocity, gravity);
     }
+
+    /// <summary>The host sends the drop, as it was launched and with its state, to the client.</summary>
+    public void SendToPeers() => MultiPlayerManager.Instance.SendSunDrop(syncId, poolKey, accountId, ownershipPolicy, sunNum, _movingMethod,
+        _launchPosition, _launchHeight, _launchVelocity, _launchGravity, _moveStopTime, ExportDropState());
 
     protected override void Move(double delta)
     {
@@ -73,8 +84,37 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
         if (OnDieDown()) base.DieDown();
     }
 
+    /// <summary>
+    /// In a two-player battle the host collects every drop: a client asks it to, and shows the
+    /// collection when the host marks the drop collected. The host marks each collection there.
+    /// </summary>
+    public override void Collection()
+    {
+        if (isCollect || die) return;
+        if (!TowerDefenseManager.HasGameplayAuthority)
+        {
+            if (syncId > 0) MultiPlayerManager.Instance.SendSunCollect(syncId);
+            return;
+        }
+        base.Collection();
+        if (syncId > 0) MultiPlayerManager.Instance?.SendSunCollected(syncId);
+    }
+
+    /// <summary>On the host, a client collects the drop: a shared drop credits that client's account.</summary>
+    public void CollectFor(EconomyAccountId collector)
+    {
+        if (isCollect || die) return;
+        if (ownershipPolicy == SunDropOwnershipPolicy.LegacySharedReplica) accountId = collector;
+        Collection();
+    }
+
+    /// <summary>On the client, the host collected the drop: its copy shows the collection.</summary>
+    public void MarkCollected() => base.Collection();
+
     protected override void Credit()
     {
+        // The host credits the account; the balance reaches the client from there.
+        if (!TowerDefenseManager.HasGameplayAuthority) return;
         var context = new DropItemCollectionContext(accountId, GetCollectValue(), attribution, ValriLioExtensions.SessionId,
             ownershipPolicy == SunDropOwnershipPolicy.LegacySharedReplica);
         if (handler != null) handler.OnCollect(context);
