@@ -34,8 +34,8 @@ public partial class MultiPlayerManager
         var placements = new System.Collections.Generic.List<TowerDefenseInGamePacketShow.ColumnPlacement>();
         for (int i = 0; i + 1 < cells.Length; i += 2)
             placements.Add(new(new Vector2I(cells[i], cells[i + 1]), null, "cell"));
-        bool planted = isHost && IsInstanceValid(picker) && IsInstanceValid(config) && account.IsValid &&
-            manager.CanAffordSun(account, cost) && picker.PlacePacket(config, account, placements, out _);
+        bool planted = isHost && IsInstanceValid(picker) && IsInstanceValid(config) &&
+            (cost <= 0 || manager.CanAffordSun(account, cost)) && picker.PlacePacket(config, account, placements, out _);
         // Answered before the spend, so the balance the spend sends reaches the client after its
         // card has paid locally.
         RpcId(Multiplayer.GetRemoteSenderId(), MethodName.RemotePlantAnswer, planted);

@@ -103,7 +103,6 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
     /// <summary>On the host, a client collects the drop: a shared drop credits that client's account.</summary>
     public void CollectFor(EconomyAccountId collector)
     {
-        if (isCollect || die) return;
         if (ownershipPolicy == SunDropOwnershipPolicy.LegacySharedReplica) accountId = collector;
         Collection();
     }
