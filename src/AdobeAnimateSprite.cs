@@ -202,10 +202,13 @@ public partial class AdobeAnimateSprite : Node2D
         QueueRedraw();
     }
 
-    // Modulate, so a tint kept in the sprite's own SelfModulate (a zombie's ghost) shows with it.
-    public void SetRenderColorMultiplier(Color color) => Modulate = color;
+    // The renderer's colour multiplier and self modulate tint this sprite alone, not its parts (the
+    // zen garden brightens each sprite of a tree), so the stand-in shows their product in SelfModulate.
+    private Color _renderColorMultiplier = Colors.White, _renderSelfModulate = Colors.White;
 
-    public void SetRenderSelfModulate(Color color) => SelfModulate = color;
+    public void SetRenderColorMultiplier(Color color) => SelfModulate = (_renderColorMultiplier = color) * _renderSelfModulate;
+
+    public void SetRenderSelfModulate(Color color) => SelfModulate = _renderColorMultiplier * (_renderSelfModulate = color);
 
     public void NotifyAncestorTransformChangedForRender(bool immediate) => QueueRedraw();
 

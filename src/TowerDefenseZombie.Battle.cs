@@ -40,8 +40,9 @@ public partial class TowerDefenseZombie
     {
         if (_intimidationGhostModulate != null || !IsInstanceValid(sprite))
             return;
-        _intimidationGhostModulate = sprite.SelfModulate;
-        sprite.SelfModulate = new Color(0.7f, 0.7f, 1f, 0.6f);
+        // Modulate, beside the buffs' tint that the sprite keeps in its SelfModulate.
+        _intimidationGhostModulate = sprite.Modulate;
+        sprite.Modulate = new Color(0.7f, 0.7f, 1f, 0.6f);
     }
 
     public void RemoveIntimidationGhost()
@@ -50,6 +51,6 @@ public partial class TowerDefenseZombie
             return;
         _intimidationGhostModulate = null;
         if (IsInstanceValid(sprite))
-            sprite.SelfModulate = color;
+            sprite.Modulate = color;
     }
 }
