@@ -27,6 +27,8 @@ public partial class DialogBoxReStart : DialogPopup
 			GameSaveManager.Instance.DeleteLevelProgress(levelName, tdNew.ModLevelIdentity);
 		else
 			GD.PushWarning("[ReStart] 缺少当前关卡信息，跳过进度清理直接重载。");
+		// The dialog sits under the DialogManager autoload, which outlives the reloaded battle.
+		CloseDialog();
 		SceneManager.Instance.ReloadScene(restart: true);
 	}
 
