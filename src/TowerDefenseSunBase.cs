@@ -100,10 +100,14 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
         if (syncId > 0) MultiPlayerManager.Instance?.SendSunCollected(syncId);
     }
 
-    /// <summary>On the host, a client collects the drop: a shared drop credits that client's account.</summary>
+    /// <summary>
+    /// On the host, a client collects the drop: a shared drop credits that client's account; an
+    /// owned one is collected by its owner only.
+    /// </summary>
     public void CollectFor(EconomyAccountId collector)
     {
         if (ownershipPolicy == SunDropOwnershipPolicy.LegacySharedReplica) accountId = collector;
+        else if (accountId != collector) return;
         Collection();
     }
 
