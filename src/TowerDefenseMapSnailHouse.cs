@@ -4,7 +4,7 @@ public partial class TowerDefenseMapSnailHouse : TowerDefenseMap
 {
     internal override void OnBattleCharacterRemoved(TowerDefenseCharacter character)
     {
-        if ((!(character is TowerDefensePlant) && !(character is TowerDefenseZombie)) || character.IsEffectImmune || character.suppressDeathrattles || !character.inGame || character.editorPreviewMode || character.isShow || !TowerDefenseManager._IsGameRunning())
+        if ((!(character is TowerDefensePlant) && !(character is TowerDefenseZombie)) || character.IsEffectImmune || character.suppressDeathrattles || !character.inGame || character.editorPreviewMode || character.isShow || !TowerDefenseManager._IsGameRunning() || !TowerDefenseManager.HasGameplayAuthority)
             return;
 
         var manager = TowerDefenseManager.Instance;
