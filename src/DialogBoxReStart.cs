@@ -19,6 +19,13 @@ public partial class DialogBoxReStart : DialogPopup
 			// Not awaited, so the reload below goes ahead without waiting for the failure report.
 			_ = InternetServerManager.Instance.OnlineLevelPost("failure");
 		}
+		// A two-player battle keeps no progress, so its restart leaves the single-player one alone;
+		// the host restarts it for both sides.
+		if (Global.IsMultiplayerMode)
+		{
+			MultiPlayerManager.Instance.RestartBattle();
+			return;
+		}
 		var tdNew = TowerDefenseManager.Instance?.currentControl;
 		// A freed control or a level with no name skips the progress deletion, but the scene still
 		// reloads.

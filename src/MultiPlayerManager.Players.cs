@@ -14,22 +14,28 @@ public partial class MultiPlayerManager
         TowerDefenseManager.Instance is { } manager &&
         manager.TryResolveTrustedPeerSunAccount(Multiplayer.GetRemoteSenderId().ToString(), out var account) ? account : default;
 
-    /// <summary>cells: the placements' grid positions as x, y pairs.</summary>
-    public void SendPlantRequest(string saveKey, int[] cells, long cost)
+    /// <summary>
+    /// cells: the placements' grid positions as x, y pairs. The card's override goes along, and a
+    /// dropped packet is named by its sync id (0 for a seed bank card).
+    /// </summary>
+    public void SendPlantRequest(TowerDefenseInGamePacketShow card, int[] cells, long cost)
     {
-        RpcId(1, MethodName.RemotePlantRequest, saveKey, cells, cost);
+        RpcId(1, MethodName.RemotePlantRequest, card.config.saveKey, card.config._override?.Export() ?? new Godot.Collections.Dictionary(),
+            card.GetMeta("packet_sync_id", 0).AsInt32(), cells, cost);
     }
 
     /// <summary>
     /// The host plants the client's packet as its own picker does, for the client's account,
-    /// when that account can pay cost, and answers whether it planted.
+    /// when that account can pay cost, and answers whether it planted. A dropped packet is planted
+    /// from the host's copy, while it is still there, and goes with it.
     /// </summary>
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void RemotePlantRequest(string saveKey, int[] cells, long cost)
+    private void RemotePlantRequest(string saveKey, Godot.Collections.Dictionary packetOverride, int packetSyncId, int[] cells, long cost)
     {
         var manager = TowerDefenseManager.Instance;
         var picker = manager?.GetPacketPickControl();
-        var config = TowerDefenseManager.GetPacketConfig(saveKey);
+        var dropped = packetSyncId != 0 ? FindSyncPacket(packetSyncId) : null;
+        var config = packetSyncId == 0 ? PacketConfigWithOverride(saveKey, packetOverride) : dropped?.config;
         var account = SenderSunAccount();
         var placements = new System.Collections.Generic.List<TowerDefenseInGamePacketShow.ColumnPlacement>();
         for (int i = 0; i + 1 < cells.Length; i += 2)
@@ -39,7 +45,9 @@ public partial class MultiPlayerManager
         // Answered before the spend, so the balance the spend sends reaches the client after its
         // card has paid locally.
         RpcId(Multiplayer.GetRemoteSenderId(), MethodName.RemotePlantAnswer, planted);
-        if (planted) manager.TrySpendSun(account, cost);
+        if (!planted) return;
+        manager.TrySpendSun(account, cost);
+        if (dropped != null) FreePacket(dropped);
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
@@ -75,15 +83,16 @@ public partial class MultiPlayerManager
         if (sun != null && account.IsValid) sun.CollectFor(account);
     }
 
-    public void SendSunCollected(int syncId)
+    /// <summary>The host's drop was collected or expired.</summary>
+    public void SendSunGone(int syncId, bool collected)
     {
-        if (isHost) Rpc(MethodName.RemoteSunCollected, syncId);
+        if (isHost) Rpc(MethodName.RemoteSunGone, syncId, collected);
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
-    private void RemoteSunCollected(int syncId)
+    private void RemoteSunGone(int syncId, bool collected)
     {
-        TowerDefenseManager.Instance?.GetSunFeature()?.GetDrop(syncId)?.MarkCollected();
+        TowerDefenseManager.Instance?.GetSunFeature()?.GetDrop(syncId)?.MarkGone(collected);
     }
 
     public void SendSunDrop(int syncId, ObjectManagerConfig.OBJECT poolKey, EconomyAccountId accountId, SunDropOwnershipPolicy policy,

@@ -24,6 +24,7 @@ public partial class MultiPlayerManager
             if (!IsInstanceValid(character) || character.isDestroy)
             {
                 control._syncCharacters.Remove(syncId);
+                control._syncSpawnMessages.Remove(syncId);
                 _sentRevisions.Remove(syncId);
                 Rpc(MethodName.RemoteDestroyCharacter, syncId);
                 continue;
@@ -38,21 +39,32 @@ public partial class MultiPlayerManager
             states?.Add(syncId, CaptureCharacterState(character));
         }
         if (states?.Count > 0) Rpc(MethodName.RemoteCharacterStates, states);
+        // A dropped packet used or expired here goes on the clients too.
+        foreach (var (syncId, packet) in control._syncPackets.ToArray())
+        {
+            if (IsInstanceValid(packet)) continue;
+            control._syncPackets.Remove(syncId);
+            Rpc(MethodName.RemotePacketGone, syncId);
+        }
         // The mowers' runs (a wild mower's carts through portals and water) follow the host's too.
         if (states != null && TowerDefenseManager.Instance.GetMowerFeature() is { } mower) SendFeatureState("Mower", mower.SyncSerialize());
     }
 
     /// <summary>
     /// Sends the sync characters already on the field to a client whose battle has just become
-    /// ready (the server takes one client); their special state follows on the next frame.
+    /// ready (the server takes one client), each with its first spawn message: its cell, place and
+    /// hypnosis as they are now, its rise over. Their special state follows on the next frame.
     /// </summary>
-    private void SendSyncCharacters(TowerDefenseControlNew control)
+    private void SendSyncCharacters(TowerDefenseControlNew control, long peer)
     {
         foreach (var (syncId, character) in control._syncCharacters.ToArray())
         {
-            if (IsInstanceValid(character) && !character.isDestroy && character.IsInsideTree())
-                TowerDefenseManager.BroadcastSpawnedCharacter(IsInstanceValid(character.packet) ? character.packet.saveKey : character.name,
-                    character, control, syncId, true, 0, false, "", null);
+            if (!IsInstanceValid(character) || character.isDestroy || !character.IsInsideTree()
+                || !control._syncSpawnMessages.TryGetValue(syncId, out var message)) continue;
+            var position = character.GetLogicalGlobalPosition();
+            (message[1], message[2], message[7], message[9], message[10]) = (character.gridPos.X, character.gridPos.Y, 0d, position.X, position.Y);
+            message[6] = message[6].AsBool() || character.instance.hypnoses;
+            RpcId(peer, MethodName.RemoteSpawnCharacterAt, message);
         }
         _sentRevisions.Clear();
     }

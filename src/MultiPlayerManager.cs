@@ -1,3 +1,4 @@
+using System.Linq;
 using DALVEVAN.ModEditor.ModSystem;
 using Godot;
 
@@ -124,7 +125,36 @@ public partial class MultiPlayerManager : Node
         global.currentLevelChoose = levelChoose;
         global.currentChapterId = chapterId;
         global.currentLevelId = levelId;
+        // A restart on the host moves a client that may still be paused under its restart dialog.
+        CloseRestartDialogs();
+        GetTree().Paused = false;
         GetTree().ChangeSceneToFile(SandboxSession.BattleScenePath);
+    }
+
+    /// <summary>
+    /// The host restarts the battle, which moves the client into the new one (BattleReady); a
+    /// client asks the host to.
+    /// </summary>
+    public void RestartBattle()
+    {
+        if (!isHost)
+        {
+            RpcId(1, MethodName.RemoteRestartBattle);
+            return;
+        }
+        CloseRestartDialogs();
+        SceneManager.Instance.ReloadScene(restart: true);
+    }
+
+    [Rpc(MultiplayerApi.RpcMode.AnyPeer, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemoteRestartBattle()
+    {
+        if (isHost && IsInstanceValid(TowerDefenseManager.CurrentControl)) RestartBattle();
+    }
+
+    private static void CloseRestartDialogs()
+    {
+        foreach (var dialog in DialogManager.Instance.GetChildren().OfType<DialogBoxReStart>()) dialog.CloseDialog();
     }
 
     /// <summary>
@@ -139,7 +169,7 @@ public partial class MultiPlayerManager : Node
         foreach (var pair in control.featureDictionary)
             states[pair.Key] = pair.Value.SyncSerialize();
         RpcId(Multiplayer.GetRemoteSenderId(), MethodName.RemoteFeatureStates, states);
-        SendSyncCharacters(control);
+        SendSyncCharacters(control, Multiplayer.GetRemoteSenderId());
     }
 
     public void SendFeatureState(string name, Godot.Collections.Dictionary state)
@@ -179,9 +209,11 @@ public partial class MultiPlayerManager : Node
         double groundHeight = 0, string size = "", Godot.Collections.Dictionary spawnState = null, string economyOwnerAccountId = "",
         bool relyOnCell = true, Godot.Collections.Dictionary extraFlags = null)
     {
-        Rpc(MethodName.RemoteSpawnCharacterAt, packetName, gridX, gridY, syncId, hitpointScale, scaleX, hypnoses, riseDuration,
+        Variant[] message = [packetName, gridX, gridY, syncId, hitpointScale, scaleX, hypnoses, riseDuration,
             useCreate, posX, posY, walkAfterSpawn, groundHeight, spawnState ?? new Godot.Collections.Dictionary(), economyOwnerAccountId,
-            relyOnCell, extraFlags ?? new Godot.Collections.Dictionary());
+            relyOnCell, extraFlags ?? new Godot.Collections.Dictionary()];
+        if (IsInstanceValid(TowerDefenseManager.CurrentControl)) TowerDefenseManager.CurrentControl._syncSpawnMessages[syncId] = message;
+        Rpc(MethodName.RemoteSpawnCharacterAt, message);
     }
 
     [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
@@ -263,13 +295,8 @@ public partial class MultiPlayerManager : Node
     {
         var manager = TowerDefenseManager.Instance;
         var control = TowerDefenseManager.CurrentControl;
-        var config = TowerDefenseManager.GetPacketConfig(saveKey);
+        var config = PacketConfigWithOverride(saveKey, packetOverride);
         if (!IsInstanceValid(control) || !IsInstanceValid(config)) return;
-        if (packetOverride.Count > 0)
-        {
-            config._override = new TowerDefensePacketOverride();
-            config._override.Init(packetOverride);
-        }
         var packet = TowerDefenseManager.CreatePacketShowWithConfig();
         var account = FromSender(sunAccountId);
         if (account.IsValid && !packet.TryBindSunAccount(account))
@@ -303,6 +330,36 @@ public partial class MultiPlayerManager : Node
         if (picker != null) packet.OnPressed += picker.PickPacket;
         packet.SetMeta("packet_sync_id", syncId);
         control.RegisterSyncPacket(syncId, packet);
+    }
+
+    /// <summary>The packet saveKey with a sent override (an empty one leaves it without).</summary>
+    private static TowerDefensePacketConfig PacketConfigWithOverride(string saveKey, Godot.Collections.Dictionary packetOverride)
+    {
+        var config = TowerDefenseManager.GetPacketConfig(saveKey);
+        if (!IsInstanceValid(config) || packetOverride.Count == 0) return config;
+        config._override = new TowerDefensePacketOverride();
+        config._override.Init(packetOverride);
+        return config;
+    }
+
+    private static TowerDefenseInGamePacketShow FindSyncPacket(int syncId)
+    {
+        var control = TowerDefenseManager.CurrentControl;
+        return IsInstanceValid(control) && control._syncPackets.TryGetValue(syncId, out var packet)
+            && IsInstanceValid(packet) && !packet.IsQueuedForDeletion() ? packet : null;
+    }
+
+    /// <summary>A dropped packet used on the other side goes here too.</summary>
+    [Rpc(MultiplayerApi.RpcMode.Authority, TransferMode = MultiplayerPeer.TransferModeEnum.Reliable)]
+    private void RemotePacketGone(int syncId)
+    {
+        if (FindSyncPacket(syncId) is { } packet) FreePacket(packet);
+    }
+
+    private static void FreePacket(TowerDefenseInGamePacketShow packet)
+    {
+        ValriLioCards.Unbind(packet);
+        packet.QueueFree();
     }
 
     public void SendProjectileEffectSpawn(ProjectileEffectSpawnDto effect)

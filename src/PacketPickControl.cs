@@ -92,7 +92,7 @@ public partial class PacketPickControl : Node2D
         var cells = new int[placements.Count * 2];
         for (int i = 0; i < placements.Count; i++) (cells[2 * i], cells[2 * i + 1]) = (placements[i].GridPos.X, placements[i].GridPos.Y);
         _requests.Enqueue(packetPick);
-        MultiPlayerManager.Instance.SendPlantRequest(packetPick.config.saveKey, cells, packetPick.useCost ? packetPick.Cost : 0);
+        MultiPlayerManager.Instance.SendPlantRequest(packetPick, cells, packetPick.useCost ? packetPick.Cost : 0);
         PacketPickRelease();
         return false;
     }

@@ -17,7 +17,9 @@ public partial class TowerDefenseControlNew : Node2D
     public readonly Dictionary<string, TowerDefenseBattleFeature> featureDictionary = new();
     public readonly List<TowerDefensePacketChangeCost> changeCostList = new();
     public readonly Dictionary<int, TowerDefenseCharacter> _syncCharacters = new();
-    private readonly Dictionary<int, TowerDefenseInGamePacketShow> _syncPackets = new();
+    public readonly Dictionary<int, TowerDefenseInGamePacketShow> _syncPackets = new();
+    // Each sync character's spawn message as the host first sent it, resent to a client that joins late.
+    public readonly Dictionary<int, Variant[]> _syncSpawnMessages = new();
     private readonly HashSet<int> _pendingBattleOperations = new();
     private readonly HashSet<int> _pendingVictoryOperations = new();
 

@@ -359,7 +359,7 @@ public partial class TowerDefenseManager : Node2D
 		return syncId;
 	}
 
-	internal static void BroadcastSpawnedCharacter(string packetName, TowerDefenseCharacter character, TowerDefenseControlNew control, int syncId, bool useCreate, double riseDuration, bool walkAfterSpawn, string sizeVal, Godot.Collections.Dictionary spawnState)
+	private static void BroadcastSpawnedCharacter(string packetName, TowerDefenseCharacter character, TowerDefenseControlNew control, int syncId, bool useCreate, double riseDuration, bool walkAfterSpawn, string sizeVal, Godot.Collections.Dictionary spawnState)
 	{
 		// A missing instance or transform falls back to a scale of 1.
 		var hypnoScale = GodotObject.IsInstanceValid(character.instance) ? character.instance.hitpointScale : 1;

@@ -79,9 +79,12 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
     /// <summary>Whether the drop may expire now; false keeps it on the field.</summary>
     public virtual bool OnDieDown() => true;
 
+    /// <summary>The host's drop that expires leaves the client too.</summary>
     public override void DieDown()
     {
-        if (OnDieDown()) base.DieDown();
+        if (!OnDieDown()) return;
+        base.DieDown();
+        if (syncId > 0) MultiPlayerManager.Instance?.SendSunGone(syncId, false);
     }
 
     /// <summary>
@@ -97,7 +100,7 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
             return;
         }
         base.Collection();
-        if (syncId > 0) MultiPlayerManager.Instance?.SendSunCollected(syncId);
+        if (syncId > 0) MultiPlayerManager.Instance?.SendSunGone(syncId, true);
     }
 
     /// <summary>
@@ -111,8 +114,12 @@ public partial class TowerDefenseSunBase : TowerDefenseCoinBase
         Collection();
     }
 
-    /// <summary>On the client, the host collected the drop: its copy shows the collection.</summary>
-    public void MarkCollected() => base.Collection();
+    /// <summary>On the client, the host's drop was collected or expired: its copy shows it.</summary>
+    public void MarkGone(bool collected)
+    {
+        if (collected) base.Collection();
+        else base.DieDown();
+    }
 
     protected override void Credit()
     {
