@@ -18,7 +18,7 @@ public partial class TowerDefenseControlNew : Node2D
     public readonly List<TowerDefensePacketChangeCost> changeCostList = new();
     public readonly Dictionary<int, TowerDefenseCharacter> _syncCharacters = new();
     public readonly Dictionary<int, TowerDefenseInGamePacketShow> _syncPackets = new();
-    // Each sync character's spawn message as the host first sent it, resent to a client that joins late.
+    // Each sync character's spawn message, which SendSyncCharacters resends to a client that joins late.
     public readonly Dictionary<int, Variant[]> _syncSpawnMessages = new();
     private readonly HashSet<int> _pendingBattleOperations = new();
     private readonly HashSet<int> _pendingVictoryOperations = new();
