@@ -803,12 +803,12 @@ private void RenderSyncANIMATED_MESH(double delta) {
                 return;
             }
             b.target = nearestTarget;
-            // For a plant, the final target is whatever the cell's GetTarget returns for these
-            // flags. That can be a different character in the same cell.
-            if (b.target is TowerDefensePlant && GodotObject.IsInstanceValid(b.cell)) {
+            // For a plant, the final target is whatever the plant's cell GetTarget returns for
+            // these flags. That can be a different character in the same cell.
+            if (b.target is TowerDefensePlant && GodotObject.IsInstanceValid(nearestTarget.cell)) {
                 // GetProjectileTarget already applies the bullet flags/camp; do not re-run
                 // GetTarget's independent plant scan or its extra RNG draw per projectile.
-                b.target = b.cell.GetTarget(b.collisionFlags, b.camp, true, false);
+                b.target = nearestTarget.cell.GetTarget(b.collisionFlags, b.camp, true, false);
             }
             _trackSearchBudgetUsed++;
         }
