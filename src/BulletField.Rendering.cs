@@ -522,6 +522,7 @@ public partial class BulletField : Node2D
             allocation.TextureArraySize.Y > 0f)
         {
             SetAtlasTextureArray(entry, allocation.TextureArray, allocation.TextureArraySize);
+            entry.atlasLayer = allocation.AtlasPage;
         }
         else if (GodotObject.IsInstanceValid(allocation.Texture) &&
                  TryGetOrCreateStaticTextureArray(
@@ -530,6 +531,7 @@ public partial class BulletField : Node2D
                     out var compatibilityTextureArraySize))
         {
             SetAtlasTextureArray(entry, compatibilityTextureArray, compatibilityTextureArraySize);
+            entry.atlasLayer = 0;
         }
         else
         {
@@ -537,7 +539,6 @@ public partial class BulletField : Node2D
             return false;
         }
 
-        entry.atlasLayer = allocation.AtlasPage;
         entry.uvOffset = allocation.Rect.Position / entry.atlasTextureArraySize;
         entry.uvSize = allocation.Rect.Size / entry.atlasTextureArraySize;
 
@@ -733,7 +734,9 @@ public partial class BulletField : Node2D
             }
 
             var sprite = instance as Sprite2D;
-            sprite ??= instance.FindChild("*", recursive: true, owned: false) as Sprite2D;
+            sprite ??= instance.FindChildren("*", nameof(Sprite2D), recursive: true, owned: false) is { Count: > 0 } sprites
+                ? sprites[0] as Sprite2D
+                : null;
             if (sprite == null)
             {
                 reason = "projectile scene does not contain a Sprite2D";
