@@ -473,6 +473,17 @@ void fragment() {
 		if (b.absorbSpin != 0f) b.rotation += (float)delta * b.absorbSpin * (0.35f + progress);
 		if (progress >= 1f) Despawn(index);
 	}
+	private int NextSimulationSlot(int i, int visitedIdx, ref int n)
+	{
+		// Despawn swap-removes: when a bullet from the start-of-frame range moved into slot i,
+		// slot i is stepped again and the range shrinks by one.
+		if (i < _activeCount && _activeIndices[i] != visitedIdx && _activeCount < n)
+		{
+			n--;
+			return i;
+		}
+		return i + 1;
+	}
 	public void Update(double delta, ulong currentFrame)
 	{
 		UpdateSimulation(delta, currentFrame);
@@ -544,12 +555,12 @@ void fragment() {
 		if (!parallelMotionHandled || ParallelMotionNeedsReconciliation)
 		{
 		sequentialHandle = TowerDefensePerfProfiler.BeginHotPath();
-		// n caps the loop at the count from the start of the frame, so bullets spawned during the
-		// loop (appended at the end) are not stepped until the next frame; the second test stops
-		// the loop if despawns shrink the list below i.
-		for (int i = 0, n = _activeCount; i < n && i < _activeCount; i++)
+		// n caps the loop at the bullets present at the start of the frame, so bullets spawned
+		// during the loop (appended at the end) are not stepped until the next frame; the second
+		// test stops the loop if despawns shrink the list below i.
+		for (int i = 0, n = _activeCount, cur = -1; i < n && i < _activeCount; i = NextSimulationSlot(i, cur, ref n))
 		{
-			int idx = _activeIndices[i];
+			int idx = cur = _activeIndices[i];
 			if (!_data[idx].active) continue;
 			ref BulletData b = ref _data[idx];
 			// An absorbing bullet skips all flight, zone and collision logic. AdvanceAbsorb alone
