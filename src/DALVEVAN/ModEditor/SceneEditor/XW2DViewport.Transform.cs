@@ -867,11 +867,11 @@ public partial class XW2DViewport
             if (node is Control control)
             {
                 // Control pivots and Sprite2D offsets are stored in local coordinates.
-                control.PivotOffset = control.GetGlobalTransform().AffineInverse() * worldPosition;
+                control.PivotOffset = SceneWorldToItemLocal(control, worldPosition);
             }
             else if (node is Sprite2D sprite)
             {
-                sprite.Offset = sprite.GetGlobalTransform().AffineInverse() * worldPosition;
+                sprite.Offset = SceneWorldToItemLocal(sprite, worldPosition);
             }
             else
             {
@@ -880,6 +880,10 @@ public partial class XW2DViewport
             }
         }
     }
+
+    private Vector2 SceneWorldToItemLocal(CanvasItem item, Vector2 worldPosition) =>
+        (GetCanvasLayerPreviewTransformForItem(item) * item.GetGlobalTransform()).AffineInverse()
+            * (GetCanvasLayerPreviewTransform() * worldPosition);
 
     private void CapturePivotStartStates()
     {
