@@ -716,8 +716,8 @@ namespace DALVEVAN.ModEditor.ScriptEditor
                 Mathf.RoundToInt(motion.Position.X),
                 Mathf.RoundToInt(motion.Position.Y)));
             _hoverLocalPosition = motion.Position;
-            _hoverLine = Mathf.Clamp(lineColumn.X, 0, Math.Max(0, _codeEdit.GetLineCount() - 1));
-            _hoverColumn = Mathf.Clamp(lineColumn.Y, 0, _codeEdit.GetLine(_hoverLine).Length);
+            _hoverLine = Mathf.Clamp(lineColumn.Y, 0, Math.Max(0, _codeEdit.GetLineCount() - 1));
+            _hoverColumn = Mathf.Clamp(lineColumn.X, 0, _codeEdit.GetLine(_hoverLine).Length);
             // Each motion bumps the generation and restarts the one-shot timer. Only a pause of
             // the full wait time fires a hover, and the hover carries the generation it was
             // started for.
