@@ -74,6 +74,9 @@ public partial class TowerDefenseIceSeaShroom : TowerDefensePlant
             return;
         }
         fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
+        projectileName = _projectileName;
     }
 
     public override Dictionary ExportVariantSave()
