@@ -397,7 +397,9 @@ public partial class TowerDefenseManager : Node2D
 			return null;
 		// builtInOnly looks only in the built-in library. Otherwise ResourceManager resolves the
 		// name.
-		return builtInOnly ? (PackedScene)library[ch.name] : rm.GetCharacterSprite(ch.name);
+		return builtInOnly
+			? (library.TryGetValue(ch.name, out var named) ? (PackedScene)named : null)
+			: rm.GetCharacterSprite(ch.name);
 	}
 
 	/// <summary>
