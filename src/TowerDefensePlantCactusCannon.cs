@@ -214,7 +214,19 @@ public partial class TowerDefensePlantCactusCannon : TowerDefensePlant
     private void TimerTimeout(string timerName)
     {
         // Timers act only on the authority, and only after the charge-up has finished.
-        if (!TowerDefenseManager.HasGameplayAuthority || !CanRunAbility() || _entryStage != 2) return;
+        if (!TowerDefenseManager.HasGameplayAuthority || _entryStage != 2) return;
+        if (!CanRunAbility())
+        {
+            // Keep the cycle alive while the ability is briefly unavailable.
+            if (timerName == "Main")
+            {
+                _mainReady = true;
+                _revision++;
+            }
+            else if (timerName == "Check") _timer.Run("Check", 0.2);
+            else if (timerName == "Drone") _timer.Run("Drone", 1.5);
+            return;
+        }
         switch (timerName)
         {
             case "Main":
@@ -382,15 +394,15 @@ public partial class TowerDefensePlantCactusCannon : TowerDefensePlant
             visual.GlobalPosition = from;
             visual.Rotation = (to - from).Angle();
             visual.Scale = _shell.scale;
-            var tween = CreateTween();
+            var tween = visual.CreateTween();
             tween.TweenProperty(visual, "global_position", to, duration);
-            await ToSignal(tween, Tween.SignalName.Finished);
+            await visual.ToSignal(tween, Tween.SignalName.Finished);
             if (GodotObject.IsInstanceValid(visual)) visual.QueueFree();
         }
 
         // This is an async void continuation, so the plant may have left the tree during the
         // await. Without this check, a freed plant would still spawn spikes.
-        if (!IsInsideTree() || !TowerDefenseManager.HasGameplayAuthority) return;
+        if (!GodotObject.IsInstanceValid(this) || !IsInsideTree() || !TowerDefenseManager.HasGameplayAuthority) return;
         BurstSpikes(to);
         ExplodeAt(to);
     }
