@@ -80,6 +80,9 @@ public partial class TowerDefensePlantCatTailTP : TowerDefensePlant
             return;
         }
         _fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        // 应用已存储的开火参数 / Apply stored fire settings on _Ready
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
         // 应用当前皮肤运行时名 / Apply current skin name on _Ready
         skinName = ResolveSkinName(currentCustom);
     }
