@@ -62,8 +62,9 @@ public partial class TowerDefensePlantCornNut : TowerDefensePlant
     }
     public override void AttackDeal(TowerDefenseCharacter character, string type, double num)
     {
-        base.AttackDeal(character, type, num);
         RememberAttacker(character);
+        try { base.AttackDeal(character, type, num); }
+        finally { _attacker = null; }
     }
     public override double ProjectileHurt(TowerDefenseProjectile projectile, TowerDefenseProjectileConfig projectileConfig, bool playSplatAudio = true, Vector2 velocity = default, bool isRange = false)
     {
@@ -318,7 +319,7 @@ public partial class TowerDefensePlantCornNut : TowerDefensePlant
         _revision = data.GetValueOrDefault("revision", 0).AsInt32();
         // A save taken during a launch but before the fire event launches the shell once after
         // import. The call is deferred so it happens after the import finishes.
-        if (_launching && !_fired)
+        if (_launching && !_fired && TowerDefenseManager.HasGameplayAuthority)
         {
             _fired = true;
             Callable.From(LaunchShell).CallDeferred();
