@@ -68,6 +68,8 @@ public partial class TowerDefensePlantCornpultGene : TowerDefensePlant
             return;
         }
         _fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
         // This must follow the fetch above. In the editor the early return means no handlers are
         // attached.
         BindBattlefieldAbilities();
