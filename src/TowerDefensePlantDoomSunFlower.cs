@@ -34,13 +34,17 @@ public partial class TowerDefensePlantDoomSunFlower : TowerDefensePlant
 		{
 			return;
 		}
-		plant.skipDestroySet = true;
+		if (plant._stacks < 1)
+		{
+			plant.skipDestroySet = true;
+		}
 		instance.wakeUp = plant.instance.wakeUp;
 		_stacks = 1;
 		ApplyStack();
 		// If the covered flower was already stacked, the new copy removes itself.
 		if (plant._stacks >= 1)
 		{
+			skipDestroySet = true;
 			Destroy(true);
 		}
 	}
