@@ -78,6 +78,9 @@ public partial class TowerDefensePlantIcenut : TowerDefensePlant
         base._Ready();
         if (Engine.IsEditorHint()) return;
         fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
+        projectileName = _projectileName;
     }
 
     /// <summary>
