@@ -85,10 +85,11 @@ public partial class TowerDefensePlantImitaterQX : TowerDefensePlant, INetworkSp
         base._EnterTree();
 
         // _Ready does not run again after re-entering the tree, and _ExitTree unsubscribed, so the
-        // subscription is restored here.
+        // subscriptions are restored here.
         if (IsNodeReady() && !Engine.IsEditorHint() && !editorPreviewMode && inGame)
         {
             ConnectPlantingEvent();
+            ConnectStateSignals();
         }
     }
 
