@@ -47,6 +47,8 @@ public partial class TowerDefensePlantKabbageTail : TowerDefensePlant
 		if (Engine.IsEditorHint()) return;
 
 		fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+		fireInterval = _fireInterval;
+		fireNum = _fireNum;
 		BindBattlefieldAbilities();
 	}
 
