@@ -70,6 +70,9 @@ public partial class TowerDefensePlantWinterMelonX : TowerDefensePlant
             return;
         }
         _fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
+        projectileName = _projectileName;
     }
     
     public override Godot.Collections.Dictionary ExportVariantSave()
