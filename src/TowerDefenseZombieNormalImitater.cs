@@ -192,7 +192,10 @@ public partial class TowerDefenseZombieNormalImitater : TowerDefenseZombie
                     {
                         TowerDefenseCharacter zombie = targetZombie.packet.Plant(gridPos, true, false, default, false, false, this);
                         if (!GodotObject.IsInstanceValid(zombie))
+                        {
+                            CallDeferred("Destroy", true);
                             return;
+                        }
                         // The copy keeps the imitater's X position and takes the Y of the lane's
                         // plant cell.
                         zombie.SetLogicalGlobalPosition(new Vector2(GetLogicalGlobalPosition().X, TowerDefenseManager.GetMapCellPlantPos(gridPos).Y));
@@ -282,6 +285,11 @@ public partial class TowerDefenseZombieNormalImitater : TowerDefenseZombie
                 true,
                 false
             );
+            if (!GodotObject.IsInstanceValid(character))
+            {
+                Destroy(true);
+                return;
+            }
             character.WakeUp();
             // A hypnotized imitater passes its hypnosis on to the plant.
             if (instance.hypnoses)
