@@ -1,3 +1,4 @@
+using System.Linq;
 using Godot;
 
 public partial class BulletField : Node2D
@@ -37,7 +38,7 @@ public partial class BulletField : Node2D
 		try
 		{
 			instance = config.projectileScene.Instantiate();
-			var sprite = instance as AdobeAnimateSprite ?? instance.FindChild("*", recursive: true, owned: false) as AdobeAnimateSprite;
+			var sprite = instance as AdobeAnimateSprite ?? instance.FindChildren("*", "", recursive: true, owned: false).OfType<AdobeAnimateSprite>().FirstOrDefault();
 			if (sprite?.flashAnimeData == null || sprite.flashAnimeData.frameMax <= 0) return false;
 			data = sprite.flashAnimeData;
 			offset = sprite.Position + sprite.offset;
