@@ -49,6 +49,8 @@ public partial class TowerDefensePlantFireSnowPeaG : TowerDefensePlant
         if (Engine.IsEditorHint())
             return;
         fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
         _mousePressComponent = componentManager.GetRuntime<MousePressComponent>();
         // The first subscription happens here because _EnterTree runs before _Ready on the first
         // entry.

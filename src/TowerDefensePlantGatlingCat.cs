@@ -63,6 +63,9 @@ public partial class TowerDefensePlantGatlingCat : TowerDefensePlant
 		if (Engine.IsEditorHint())
 			return;
 		_fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+		fireInterval = _fireInterval;
+		fireNum = _fireNum;
+		projectileName = _projectileName;
 	}
 
 	public override Godot.Collections.Dictionary ExportVariantSave()

@@ -60,6 +60,8 @@ public partial class TowerDefensePlantGloompult : TowerDefensePlant
         if (Engine.IsEditorHint()) return;
         fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
         attackComponent = componentManager.GetRuntime<AttackComponent>("character.attack.0");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
         // This must follow the lookups, because binding skips the handler while attackComponent is
         // null.
         BindBattlefieldAbilities();

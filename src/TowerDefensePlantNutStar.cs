@@ -62,6 +62,7 @@ public partial class TowerDefensePlantNutStar : TowerDefensePlant
         // component. fireNum keeps its field value.
         fireInterval = 3f;
         projectileName = "NutStar";
+        fireNum = _fireNum;
     }
 
     public override void BatchUpdate(double delta)

@@ -46,6 +46,8 @@ public partial class TowerDefensePlantPotatoStar : TowerDefensePlant
         if (Engine.IsEditorHint()) return;
 
         _fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
     }
 
     public override Godot.Collections.Dictionary ExportVariantSave()

@@ -112,6 +112,9 @@ public partial class TowerDefensePlantScaredyShroom : TowerDefensePlant, INetwor
         base._Ready();
         if (Engine.IsEditorHint()) return;
         _fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
+        projectileName = _projectileName;
         _scaredComponent = componentManager.GetRuntime<ScaredComponent>();
         if (_scaredComponent == null)
         {

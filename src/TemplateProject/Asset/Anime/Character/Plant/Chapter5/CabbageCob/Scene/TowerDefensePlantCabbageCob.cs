@@ -74,6 +74,9 @@ using Godot;
         // Editor instances never fetch the component, so exported setters there only store values.
         if (Engine.IsEditorHint()) return;
         fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
+        fireInterval = _fireInterval;
+        fireNum = _fireNum;
+        projectileName = _projectileName;
     }
 
     public override Godot.Collections.Dictionary ExportVariantSave()
