@@ -3,9 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Godot;
-using FakeTween=Godot.Tween;
-using FakeTweenType=Godot.Tween.TransitionType;
-using FakeTweenEase=Godot.Tween.EaseType;
 using GArray=Godot.Collections.Array;
 using GColor=Godot.Color;
 using GDictionary=Godot.Collections.Dictionary;
@@ -320,20 +317,20 @@ private void RenderSyncANIMATED_MESH(double delta) {
     }
 
     // 保持与原 Godot Tween.InterpolateValue 公式一致（InterpolateValue -> Simple.MathInterpolate）。
-    private static float EvalTweenEase(float t, FakeTweenEase ease, FakeTweenType trans) {
+    private static float EvalTweenEase(float t, Tween.EaseType ease, Tween.TransitionType trans) {
         if (t <= 0f) return 0f;
         if (t >= 1f) return 1f;
 
         switch (ease) {
-            case FakeTweenEase.In:
+            case Tween.EaseType.In:
                 return EvalTransition(trans, t);
-            case FakeTweenEase.Out:
+            case Tween.EaseType.Out:
                 return 1f - EvalTransition(trans, 1f - t);
-            case FakeTweenEase.InOut:
+            case Tween.EaseType.InOut:
                 return t < 0.5f
                     ? EvalTransition(trans, 2f * t) * 0.5f
                     : 1f - EvalTransition(trans, 2f * (1f - t)) * 0.5f;
-            case FakeTweenEase.OutIn:
+            case Tween.EaseType.OutIn:
                 return t < 0.5f
                     ? (1f - EvalTransition(trans, 1f - 2f * t)) * 0.5f
                     : EvalTransition(trans, 2f * t - 1f) * 0.5f + 0.5f;
@@ -343,27 +340,27 @@ private void RenderSyncANIMATED_MESH(double delta) {
         return EvalTransition(trans, t);
     }
 
-    private static float EvalTransition(FakeTweenType trans, float t) {
+    private static float EvalTransition(Tween.TransitionType trans, float t) {
         switch (trans) {
-            case FakeTweenType.Linear:
+            case Tween.TransitionType.Linear:
                 return t;
-            case FakeTweenType.Quad:
+            case Tween.TransitionType.Quad:
                 return t * t;
-            case FakeTweenType.Quint:
+            case Tween.TransitionType.Quint:
                 return t * t * t * t * t;
-            case FakeTweenType.Quart:
+            case Tween.TransitionType.Quart:
                 return t * t * t * t;
-            case FakeTweenType.Cubic:
+            case Tween.TransitionType.Cubic:
                 return t * t * t;
-            case FakeTweenType.Sine:
+            case Tween.TransitionType.Sine:
                 return 1f - Mathf.Cos(t * Mathf.Pi * 0.5f);
-            case FakeTweenType.Expo:
+            case Tween.TransitionType.Expo:
                 // At t = 0 the formula would give 2^-10 rather than 0, hence the explicit branch.
                 return t <= 0f ? 0f : Mathf.Pow(2f, 10f * (t - 1f));
-            case FakeTweenType.Circ:
+            case Tween.TransitionType.Circ:
                 // The Max keeps Sqrt from getting a slightly negative argument caused by rounding.
                 return -(Mathf.Sqrt(Mathf.Max(0f, 1f - t * t)) - 1f);
-            case FakeTweenType.Back:
+            case Tween.TransitionType.Back:
                 return t * t * (2.70158f * t - 1.70158f);
         }
         // An unlisted transition type behaves as Linear.
