@@ -602,7 +602,7 @@ public partial class BulletField : Node2D
     private Dictionary ExportBulletSave(int index)
     {
         ref BulletData b = ref _data[index];
-        var npc = new Dictionary
+        var save = new Dictionary
         {
             ["configName"] = b.config != null ? b.config.name : "",
             ["skinName"] = b.config != null ? b.config.skinName.ToString() : "Default",
@@ -700,26 +700,26 @@ public partial class BulletField : Node2D
         // the ids are a shallow copy.
         if (b.config?.behaviors.Count > 0)
         {
-            npc["projectileBehaviors"] = b.config.behaviors.Duplicate(true);
+            save["projectileBehaviors"] = b.config.behaviors.Duplicate(true);
         }
         if (b.config?.behaviorIds.Count > 0)
         {
-            npc["projectileBehaviorIds"] = b.config.behaviorIds.Duplicate(false);
+            save["projectileBehaviorIds"] = b.config.behaviorIds.Duplicate(false);
         }
         if (b.behaviorProgramId > 0)
         {
-            npc["projectileBehaviorState"] = ExportBulletBehaviorState(index);
+            save["projectileBehaviorState"] = ExportBulletBehaviorState(index);
         }
         if (_eventMetadataByIndex.TryGetValue(index, out Variant eventMetadata))
         {
-            npc["eventMetadata"] = eventMetadata;
+            save["eventMetadata"] = eventMetadata;
         }
         if (_eventProjectilesByIndex.TryGetValue(
                 index,
                 out BulletFieldStoredProjectile[] eventProjectiles
             ))
         {
-            npc["eventProjectiles"] = BulletFieldStoredProjectile.ExportSave(
+            save["eventProjectiles"] = BulletFieldStoredProjectile.ExportSave(
                 eventProjectiles
             );
         }
@@ -731,20 +731,20 @@ public partial class BulletField : Node2D
             // Tower owns the runtime identity and original prepared batch
             // order. Storing both lets import rebind after the character's
             // children are recreated without appending stale entries.
-            npc["storedOwnerOrder"] = storedOwner.GetStoredProjectileSaveOrder(
+            save["storedOwnerOrder"] = storedOwner.GetStoredProjectileSaveOrder(
                 this,
                 index
             );
             // For externally controlled bullets, the owner's config name replaces the bullet's
             // own.
-            npc["configName"] = storedOwner.StoredProjectileSaveConfigName;
+            save["configName"] = storedOwner.StoredProjectileSaveConfigName;
         }
 
         var attribution = b.attribution;
         // Attribution is written only when it is not empty, with GUIDs in hyphenated "D" form.
         if (!attribution.IsEmpty)
         {
-            npc["attribution"] = new Dictionary
+            save["attribution"] = new Dictionary
             {
                 ["modId"] = attribution.ModId,
                 ["sessionId"] = attribution.SessionId.ToString("D"),
@@ -753,6 +753,6 @@ public partial class BulletField : Node2D
             };
         }
 
-        return npc;
+        return save;
     }
 }
