@@ -979,9 +979,8 @@ public partial class BulletField : Node2D // BulletField.cs
                 return 0;
             }
             // ySpeed is positive downward: z decreases by ySpeed times delta.
-            const double gravity = 2000.0;
             double nextCatapultTimer = b.catapultTimer + delta;
-            double nextYSpeed = b.ySpeed + gravity * delta;
+            double nextYSpeed = b.ySpeed + CatapultGravity * delta;
             double nextZ = b.z - nextYSpeed * delta;
             // Landing is left to the serial pass.
             if (nextZ <= b.groundHeight && nextYSpeed >= 0)
