@@ -655,19 +655,19 @@ public partial class BulletField : Node2D // BulletField.cs
 
     private void BeginSpatialCacheFrame(ulong currentFrame)
     {
-        _gridRefreshPhaseForFrame = (byte)(currentFrame % 5ul);
+        _gridRefreshPhaseForFrame = (byte)(currentFrame % (ulong)GridRefreshInterval);
     }
 
     private void InitializeBulletSpatialCaches(int index, ref BulletData bullet)
     {
         // Preserve the historical random target-refresh phase while using one
         // shared modulo operation per frame instead of one per projectile.
-        ulong counter = unchecked((ulong)(long)bullet.randFreshIndex % 5ul);
+        ulong counter = unchecked((ulong)(long)bullet.randFreshIndex % (ulong)GridRefreshInterval);
         // Chooses the phase so that currentFrame % 5 equals it exactly when (currentFrame +
         // randFreshIndex) % 5 is zero, matching the per-bullet test in the parallel path. Example:
         // randFreshIndex 7 gives counter 2 and phase 3; at frame 8, 8 % 5 is 3 and (8 + 7) % 5 is
         // 0.
-        _gridRefreshPhases[index] = (byte)((5ul - counter) % 5ul);
+        _gridRefreshPhases[index] = (byte)(((ulong)GridRefreshInterval - counter) % (ulong)GridRefreshInterval);
         RefreshBulletGroundData(index, ref bullet);
     }
 
@@ -996,7 +996,7 @@ public partial class BulletField : Node2D // BulletField.cs
             // blocked.
             b.collisionEnabled = nextYSpeed > 0 && nextZ - b.groundHeight < 100 && !b.blocked;
             refreshesGrid = !b.lockGridY &&
-                unchecked((ulong)((long)currentFrame + b.randFreshIndex) % 5ul) == 0;
+                unchecked((ulong)((long)currentFrame + b.randFreshIndex) % (ulong)GridRefreshInterval) == 0;
         }
         else if (b.useGravity)
         {
@@ -1012,7 +1012,7 @@ public partial class BulletField : Node2D // BulletField.cs
             b.collisionEnabled = nextYSpeed >= 0 && nextZ - b.groundHeight < 60;
             b.pos += b.vel * (float)delta;
             refreshesGrid = !b.lockGridY &&
-                unchecked((ulong)((long)currentFrame + b.randFreshIndex) % 5ul) == 0;
+                unchecked((ulong)((long)currentFrame + b.randFreshIndex) % (ulong)GridRefreshInterval) == 0;
         }
         else if (b.useFall)
         {
@@ -1038,7 +1038,7 @@ public partial class BulletField : Node2D // BulletField.cs
             b.collisionEnabled = nextZ - b.groundHeight <= 100;
             b.pos += b.vel * (float)delta;
             refreshesGrid = !b.lockGridY &&
-                unchecked((ulong)((long)currentFrame + b.randFreshIndex) % 5ul) == 0;
+                unchecked((ulong)((long)currentFrame + b.randFreshIndex) % (ulong)GridRefreshInterval) == 0;
         }
         else if (b.trackOpen)
         {
@@ -1070,7 +1070,7 @@ public partial class BulletField : Node2D // BulletField.cs
             // frame.
             refreshesGrid = !Mathf.IsZeroApprox(b.vel.Y) ||
                 (!b.lockGridY &&
-                    unchecked((ulong)((long)currentFrame + b.randFreshIndex) % 5ul) == 0);
+                    unchecked((ulong)((long)currentFrame + b.randFreshIndex) % (ulong)GridRefreshInterval) == 0);
         }
 
         b.rotation = targetRotation;
