@@ -281,7 +281,7 @@ public partial class BulletField : Node2D
         {
             if (!_staticBuckets.TryGetValue(_staticTouchedBucketsThisFrame[i], out var bucket)) continue;
             ShrinkStaticBucketIfUnderused(bucket);
-            var desired = bucket.Buffer.Length / 16;
+            var desired = bucket.Buffer.Length / StaticBufferStride;
             if (bucket.MultiMesh.InstanceCount != desired)
             {
                 bucket.MultiMesh.InstanceCount = desired;

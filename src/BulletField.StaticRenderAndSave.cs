@@ -20,7 +20,7 @@ public partial class BulletField : Node2D
         EnsureStaticBucketCapacity(bucket, bucket.Count);
         // Each instance takes 16 floats: two transform rows of four, four 1.0 values, then the
         // atlas UV offset and size.
-        int offset = staticInstance * 16;
+        int offset = staticInstance * StaticBufferStride;
         // Absorb scaling affects only the drawn size, never the position offsets below.
         var visualScale = entry.size * b.config.scale * GetAbsorbVisualScale(ref b);
         var bodyAngle = GetStaticRenderAngle(ref b);
@@ -178,7 +178,7 @@ public partial class BulletField : Node2D
 
     private static void EnsureStaticBucketCapacity(StaticBucket bucket, int count)
     {
-        int capacity = bucket.Buffer.Length / 16;
+        int capacity = bucket.Buffer.Length / StaticBufferStride;
         if (count <= capacity)
         {
             return;
@@ -190,7 +190,7 @@ public partial class BulletField : Node2D
             count,
             Math.Max(StaticInitialBucketCapacity, capacity * 2)
         );
-        System.Array.Resize(ref bucket.Buffer, nextCapacity * 16);
+        System.Array.Resize(ref bucket.Buffer, nextCapacity * StaticBufferStride);
         // A freshly grown bucket starts its underuse count over, so a stale counter cannot shrink
         // it right away.
         bucket.UnderusedFrames = 0;
@@ -198,7 +198,7 @@ public partial class BulletField : Node2D
 
     private static void ShrinkStaticBucketIfUnderused(StaticBucket bucket)
     {
-        int capacity = bucket.Buffer.Length / 16;
+        int capacity = bucket.Buffer.Length / StaticBufferStride;
         // Shrinking is considered only above the initial capacity and below a quarter of capacity
         // in use. Any frame outside that condition resets the counter, so the delay counts
         // consecutive frames.
@@ -230,7 +230,7 @@ public partial class BulletField : Node2D
         // smaller. Resizing happens only when it actually shrinks.
         if (nextCapacity < capacity)
         {
-            System.Array.Resize(ref bucket.Buffer, nextCapacity * 16);
+            System.Array.Resize(ref bucket.Buffer, nextCapacity * StaticBufferStride);
         }
 
         bucket.UnderusedFrames = 0;
