@@ -218,7 +218,7 @@ public partial class BulletField : Node2D
     private void ReclaimIdleStaticBuckets()
     {
         if (_staticFrameVersion < _lastStaticBucketMaintenanceFrame ||
-            _staticFrameVersion - _lastStaticBucketMaintenanceFrame < 120)
+            _staticFrameVersion - _lastStaticBucketMaintenanceFrame < StaticBucketReclaimIntervalFrames)
         {
             return;
         }

@@ -202,7 +202,7 @@ public partial class BulletField : Node2D
         // Shrinking is considered only above the initial capacity and below a quarter of capacity
         // in use. Any frame outside that condition resets the counter, so the delay counts
         // consecutive frames.
-        if (capacity <= StaticInitialBucketCapacity || bucket.Count * 4 >= capacity)
+        if (capacity <= StaticInitialBucketCapacity || bucket.Count * StaticBucketShrinkRatio >= capacity)
         {
             bucket.UnderusedFrames = 0;
             return;
