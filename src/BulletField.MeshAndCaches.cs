@@ -843,7 +843,7 @@ public partial class BulletField : Node2D // BulletField.cs
         {
             // NegativeInfinity makes CheckShooterGroundBlock never block this bullet until the
             // next refresh.
-            _shooterGroundBlockHeights[index] = double.NegativeInfinity;
+            _shooterGroundBlockHeights[index] = NoShooterGroundBlock;
             return;
         }
         if (bullet.useFall)
@@ -867,7 +867,7 @@ public partial class BulletField : Node2D // BulletField.cs
         // the check disabled until its next refresh.
         _shooterGroundBlockHeights[index] =
             !_groundHeightSnapshotContainsCurve && bullet.height >= groundBlockHeight ?
-            double.NegativeInfinity : groundBlockHeight;
+            NoShooterGroundBlock : groundBlockHeight;
     }
 
     private bool CheckShooterGroundBlock(int index, ref BulletData bullet)
