@@ -469,7 +469,7 @@ public partial class TowerDefenseManager : Node2D
 	/// </summary>
 	public static TowerDefensePacketConfig GetPacketConfig(string packetName)
 	{
-		if (DropItemReward.TryCreatePacket(packetName, out TowerDefensePacketConfig tnt)) return tnt;
+		if (DropItemReward.TryCreatePacket(packetName, out TowerDefensePacketConfig dropItemPacket)) return dropItemPacket;
 		if (ResourceManager.Instance == null)
 		{
 			_logger.ZLogError($"GetPacketConfig: ResourceManager.Instance is null");
@@ -497,13 +497,13 @@ public partial class TowerDefenseManager : Node2D
 			return null;
 		}
 		_packetConfigRefCache.TryAdd(packetName, resource as TowerDefensePacketConfig);
-		Resource variant1 = resource.Duplicate(true) as Resource;
-		if (variant1 == null)
+		Resource packetCopy = resource.Duplicate(true) as Resource;
+		if (packetCopy == null)
 		{
 			_logger.ZLogError($"GetPacketConfig: packet '{packetName}' Duplicate returned null");
 			return null;
 		}
-		return variant1 as TowerDefensePacketConfig;
+		return packetCopy as TowerDefensePacketConfig;
 	}
 	/// <summary>
 	/// No copy is made, so callers must treat the result as read-only. The explicit cast throws if
@@ -511,7 +511,7 @@ public partial class TowerDefenseManager : Node2D
 	/// </summary>
 	public static TowerDefensePacketConfig GetPacketConfigReadOnly(string packetName)
 	{
-		if (DropItemReward.TryCreatePacket(packetName, out TowerDefensePacketConfig tnt)) return tnt;
+		if (DropItemReward.TryCreatePacket(packetName, out TowerDefensePacketConfig dropItemPacket)) return dropItemPacket;
 		Variant variant = ResourceManager.Instance.GetPacket(packetName);
 		return variant.VariantType == Variant.Type.Nil ? null : (TowerDefensePacketConfig)variant.AsGodotObject();
 	}

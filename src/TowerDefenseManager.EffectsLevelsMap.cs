@@ -465,8 +465,8 @@ public partial class TowerDefenseManager : Node2D
         if (!data.ContainsKey(levelListName))
             return -1;
 
-        var chapArr1 = data[levelListName].AsGodotDictionary()["Chapter"].AsGodotArray();
-        foreach (var chap in chapArr1)
+        var chapters = data[levelListName].AsGodotDictionary()["Chapter"].AsGodotArray();
+        foreach (var chap in chapters)
         {
             var chapterDict = chap.AsGodotDictionary();
             string chapter = chapterDict["Name"].AsString();
@@ -1002,22 +1002,22 @@ public partial class TowerDefenseManager : Node2D
     /// </summary>
     public Vector2I GetMapGridPosFromMouse(Vector2 pos)
     {
-        // Here line is a zero-based column, while a match returns a one-based cell. When no row
+        // The column is zero-based, while a match returns a one-based cell. When no row
         // matches, the result keeps the raw zero-based column with Y set to -1.
-        int line = (int)Mathf.Floor((pos.X - gridBeginPos.X) / gridSize.X);
-        double offsetX = (pos.X - (gridBeginPos.X + line * gridSize.X)) / gridSize.X;
+        int column = (int)Mathf.Floor((pos.X - gridBeginPos.X) / gridSize.X);
+        double offsetX = (pos.X - (gridBeginPos.X + column * gridSize.X)) / gridSize.X;
 
         Godot.Collections.Array<Godot.Collections.Array> lines = GetMapPlantGrid();
         if (lines.Count == 0)
         {
-            return new Vector2I(line, -1);
+            return new Vector2I(column, -1);
         }
 
         // Rows are scanned from the top and the first band holding the cursor wins, so where a
         // raised row overlaps the one above, the upper row takes the click.
         for (int i = 0; i < gridNum.Y; i++)
         {
-            Vector2I grid = new Vector2I(line, i) + Vector2I.One;
+            Vector2I grid = new Vector2I(column, i) + Vector2I.One;
             if (grid.X >= 1 && grid.Y >= 1
                 && grid.X <= gridNum.X && grid.Y <= gridNum.Y
                 && lines.Count > grid.X)
@@ -1056,7 +1056,7 @@ public partial class TowerDefenseManager : Node2D
             }
         }
 
-        return new Vector2I(line, -1);
+        return new Vector2I(column, -1);
     }
     /// <summary>
     /// 获取内部控件

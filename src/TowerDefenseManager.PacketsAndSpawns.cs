@@ -267,18 +267,18 @@ public partial class TowerDefenseManager : Node2D
 
 	public static Godot.Collections.Array GetShovelList()
 	{
-		var dum1 = new List<Variant>();
+		var shovelNames = new List<Variant>();
 		// Keys are copied in the dictionary's enumeration order.
 		foreach (String i in ResourceManager.Instance.SHOVELS.Keys)
 		{
-			dum1.Add(i);
+			shovelNames.Add(i);
 		}
-		var dum2 = new Godot.Collections.Array();
-		foreach (var i in dum1)
+		var shovelList = new Godot.Collections.Array();
+		foreach (var i in shovelNames)
 		{
-			dum2.Add(i);
+			shovelList.Add(i);
 		}
-		return dum2;
+		return shovelList;
 	}
 
 	//掉落黄币

@@ -360,7 +360,7 @@ public partial class TowerDefenseManager : Node2D
 
     public string PickRandomZomie(Godot.Collections.Array zombiePool)
     {
-        var zombiePool1 = new Godot.Collections.Array<WeightPickItemBase>();
+        var weightedPool = new Godot.Collections.Array<WeightPickItemBase>();
         // Entries whose character config is not a zombie config are skipped rather than given a
         // weight.
         foreach (string v in zombiePool)
@@ -374,10 +374,10 @@ public partial class TowerDefenseManager : Node2D
             {
                 var weight = packetConfig.GetWeight();
                 var weightedItem = new WeightPickItemBase(spawnConfig, weight);
-                zombiePool1.Add(weightedItem);
+                weightedPool.Add(weightedItem);
             }
         }
-        if (zombiePool1.Count > 0) return (WeightPickMathine.Pick(zombiePool1).item.AsGodotObject() as TowerDefenseLevelSpawnConfig).zombie;
+        if (weightedPool.Count > 0) return (WeightPickMathine.Pick(weightedPool).item.AsGodotObject() as TowerDefenseLevelSpawnConfig).zombie;
         // An empty string means no entry in the pool was a zombie.
         return "";
     }

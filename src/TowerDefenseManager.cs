@@ -462,17 +462,17 @@ public partial class TowerDefenseManager : Node2D
 			gridPos = new Vector2I(-1, -1);
 		// A mod's character script takes precedence. A warning is logged only when the mod reports
 		// an error text, and then the built-in scene is used.
-		if (!ModLoader.TryInstantiateEffectiveCharacter(characterName, out var zombie, out var modError))
+		if (!ModLoader.TryInstantiateEffectiveCharacter(characterName, out var character, out var modError))
 		{
 			if (!string.IsNullOrWhiteSpace(modError))
 				GD.PushWarning($"[TowerDefenseManager] Mod 角色脚本实例化失败，回退内置场景路径：{characterName}: {modError}");
-			zombie = GetChacraterScene(characterName).Instantiate<TowerDefenseCharacter>();
+			character = GetChacraterScene(characterName).Instantiate<TowerDefenseCharacter>();
 		}
-		zombie.gridPos = gridPos;
+		character.gridPos = gridPos;
 		// A zombie carries its packet so its death is recorded (DestroySet); plants get theirs when planted.
-		if (zombie is TowerDefenseZombie)
-			zombie.packet = GetPacketConfigReadOnlyByCharacterName(characterName);
-		return zombie;
+		if (character is TowerDefenseZombie)
+			character.packet = GetPacketConfigReadOnlyByCharacterName(characterName);
+		return character;
 	}
 	
 	/// <summary>
@@ -646,16 +646,16 @@ public partial class TowerDefenseManager : Node2D
 	/// </summary>
 	public string GetEffectDirtName()
 	{
-		var effectName = GetLevelHomeworld();
+		var homeworld = GetLevelHomeworld();
 		var variant = ResourceManager.Instance.Get("effect_dirt_name");
 		// Without an effect_dirt_name table, and for a homeworld missing from it, the default
 		// DirtSpawnDirt is used.
 		if (variant.VariantType == Variant.Type.Nil)
 			return "DirtSpawnDirt";
 
-		var effectDels = variant.AsGodotDictionary();
+		var dirtEffectNames = variant.AsGodotDictionary();
 		// The table is keyed by the homeworld enum cast to int.
-		return effectDels.ContainsKey((int)effectName) ? effectDels[(int)effectName].AsString() : "DirtSpawnDirt";
+		return dirtEffectNames.ContainsKey((int)homeworld) ? dirtEffectNames[(int)homeworld].AsString() : "DirtSpawnDirt";
 	}
 	
 	/// <summary>
