@@ -283,7 +283,7 @@ public partial class TowerDefenseManager : Node2D
 		var godotArray = new Godot.Collections.Array();
 		foreach (var item in mowerNameList)
 		{
-			godotArray.Add((Variant)item);
+			godotArray.Add(item);
 		}
 		return godotArray;
 	}
@@ -497,7 +497,7 @@ public partial class TowerDefenseManager : Node2D
 			return null;
 		}
 		_packetConfigRefCache.TryAdd(packetName, resource as TowerDefensePacketConfig);
-		Resource packetCopy = resource.Duplicate(true) as Resource;
+		Resource packetCopy = resource.Duplicate(true);
 		if (packetCopy == null)
 		{
 			_logger.ZLogError($"GetPacketConfig: packet '{packetName}' Duplicate returned null");

@@ -44,9 +44,9 @@ public partial class TowerDefenseManager : Node2D
 			return;
 
 		int syncId = control.GetNextPacketSyncId();
-		((GodotObject)packet).SetMeta((StringName)"packet_sync_id", (Variant)syncId);
+		packet.SetMeta((StringName)"packet_sync_id", (Variant)syncId);
 		control.RegisterSyncPacket(syncId, packet);
-		MultiPlayerManager.Instance.SendPacketSpawn(syncId, packetConfig.saveKey, pos.X, pos.Y, aliveTime, isFall, useCost, (float)velocityX, (float)velocityY, ((CanvasItem)packet).ZIndex, (float)height, packetConfig, packet.SunAccountId);
+		MultiPlayerManager.Instance.SendPacketSpawn(syncId, packetConfig.saveKey, pos.X, pos.Y, aliveTime, isFall, useCost, (float)velocityX, (float)velocityY, packet.ZIndex, (float)height, packetConfig, packet.SunAccountId);
 	}
 
 	public TowerDefenseBattleFeaturePortal GetPortalFeature()
