@@ -76,14 +76,14 @@ public partial class TowerDefenseCharacterBuffFear : TowerDefenseCharacterBuffCo
     internal void RefreshSweatAnchor()
     {
         if (!GodotObject.IsInstanceValid(_sweat)
-            || character is not TowerDefenseZombie authority)
+            || character is not TowerDefenseZombie zombie)
         {
             return;
         }
-        var lobbedButter = GodotObject.IsInstanceValid(authority.ButterVisualSlot);
+        var lobbedButter = GodotObject.IsInstanceValid(zombie.ButterVisualSlot);
         var slotParent = lobbedButter
-            ? authority.ButterVisualSlot
-            : (Node)authority.sprite;
+            ? zombie.ButterVisualSlot
+            : (Node)zombie.sprite;
         // Already under the chosen parent, so nothing needs to move.
         if (_sweat.GetParent() == slotParent)
         {
@@ -91,19 +91,19 @@ public partial class TowerDefenseCharacterBuffFear : TowerDefenseCharacterBuffCo
         }
         if (lobbedButter)
         {
-            authority.ButterVisualSlot.Update();
+            zombie.ButterVisualSlot.Update();
         }
-        var sweatTransform = authority.GetLogicalGlobalTransform(authority.transformPoint);
+        var sweatTransform = zombie.GetLogicalGlobalTransform(zombie.transformPoint);
         sweatTransform.Origin = lobbedButter
-            ? authority.GetLogicalGlobalPosition(authority.ButterVisualSlot)
+            ? zombie.GetLogicalGlobalPosition(zombie.ButterVisualSlot)
                 + new Vector2(-15f, -16f)
-            : authority.GetLogicalGlobalPosition(authority.sprite) + new Vector2(-25f, -30f);
+            : zombie.GetLogicalGlobalPosition(zombie.sprite) + new Vector2(-25f, -30f);
         // Detaches from the old parent before reattaching.
         if (_sweat.GetParent() != null)
         {
-            authority.DetachAnimatedStatusVisual(_sweat);
+            zombie.DetachAnimatedStatusVisual(_sweat);
         }
-        authority.AttachAnimatedStatusVisual(_sweat, authority.ButterVisualSlot, sweatTransform);
+        zombie.AttachAnimatedStatusVisual(_sweat, zombie.ButterVisualSlot, sweatTransform);
     }
     public override void EnterReadOnlyClient()
     {

@@ -47,8 +47,8 @@ public partial class TowerDefenseCharacterEventSpikeballAttach : TowerDefenseCha
             return;
         // A zombie in the source's own camp gets ItemSpikeball; any other gets ItemSpikeballM, and
         // vehicles among them burst wheels first.
-        var areEnemies = zombie.camp == sourceCamp.Value;
-        if (!areEnemies && IsVehicle(zombie))
+        var sameCamp = zombie.camp == sourceCamp.Value;
+        if (!sameCamp && IsVehicle(zombie))
             // 载具会爆轮
             zombie.BurstWheel();
         // Rechecked because BurstWheel may kill or destroy the zombie; one already holding a
@@ -56,7 +56,7 @@ public partial class TowerDefenseCharacterEventSpikeballAttach : TowerDefenseCha
         if (zombie.IsDie() || zombie.isDestroy || zombie.hasSpikeball || zombie.isRise ||
             !zombie.targetRegistrationComponent.canCarry)
             return;
-        var resourceID = areEnemies ? "ItemSpikeball" : "ItemSpikeballM";
+        var resourceID = sameCamp ? "ItemSpikeball" : "ItemSpikeballM";
         var carrierWorldPosition = zombie.GetLogicalGlobalPosition();
         var shouldApplyHypnosis = sourceCamp == TowerDefenseEnum.CHARACTER_CAMP.PLANT;
         var character = TowerDefenseCharacter.CreateCharacter(resourceID, carrierWorldPosition, zombie.gridPos,

@@ -43,11 +43,11 @@ public partial class TowerDefenseMowerWild : TowerDefenseMower
         // launch origin.
         float travelled = Mathf.Max(0, position.X - _launchX);
         var mainRect = WorldHitRect;
-        var map = TowerDefenseManager.Instance;
-        var features = TowerDefenseManager.GetMapFeature();
-        if (!GodotObject.IsInstanceValid(features)) return;
-        int maxLine = map.GetMapGridNum().Y;
-        float rightBorder = features.config.edge.Z;
+        var manager = TowerDefenseManager.Instance;
+        var mapFeature = TowerDefenseManager.GetMapFeature();
+        if (!GodotObject.IsInstanceValid(mapFeature)) return;
+        int maxLine = manager.GetMapGridNum().Y;
+        float rightBorder = mapFeature.config.edge.Z;
         // Hits and portal moves happen only offline or on the host; clients receive cart
         // translation and sinking through sync.
         bool damage = IsHitBoxEnabled && (!Global.IsMultiplayerMode || MultiPlayerManager.IsHost);
@@ -70,7 +70,7 @@ public partial class TowerDefenseMowerWild : TowerDefenseMower
             // Lateral offset is travelled × tan(angle), so after 200 units the 15° cart sits about
             // 200 × 0.268 ≈ 54 units off the body's line.
             var logical = position + relative;
-            var grid = map.GetMapGridPos(logical);
+            var grid = manager.GetMapGridPos(logical);
             var rect = new Rect2(mainRect.Position + relative, mainRect.Size);
             bool active = grid.Y >= 1 && grid.Y <= maxLine && logical.X <= rightBorder;
 
@@ -82,7 +82,7 @@ public partial class TowerDefenseMowerWild : TowerDefenseMower
             // Sinking is checked before portals, so a cart that enters water never teleports.
             // Portals are only tried when damage is on, which also keeps the null group arrays
             // from being iterated.
-            if (active && !TrySinkTrack(ref track, features, grid, logical)
+            if (active && !TrySinkTrack(ref track, mapFeature, grid, logical)
                 && damage && !track.ExitRightEdge.HasValue
                 && TryGetSplitExit(rect, grid.Y, levelPortals, nutPortals, out var exitRect, out var exitPosition))
             {
@@ -91,10 +91,10 @@ public partial class TowerDefenseMowerWild : TowerDefenseMower
                 track.ExitRightEdge = exitRect.End.X;
                 relative += portalDelta;
                 rect.Position += portalDelta;
-                grid = map.GetMapGridPos(exitPosition);
+                grid = manager.GetMapGridPos(exitPosition);
                 active = grid.Y >= 1 && grid.Y <= maxLine && exitPosition.X <= rightBorder;
                 // The exit point can itself be water, so the sink check runs again there.
-                if (active) TrySinkTrack(ref track, features, grid, exitPosition);
+                if (active) TrySinkTrack(ref track, mapFeature, grid, exitPosition);
             }
 
             if (!active || track.Sunk)

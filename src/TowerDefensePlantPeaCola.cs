@@ -205,10 +205,10 @@ public partial class TowerDefensePlantPeaCola : TowerDefensePlant
         // Refreshes the sprite's child nodes before the marker's position is read.
         sprite.UpdateChild();
         Vector2 muzzle = GetMuzzlePosition(_peaMarker, new Vector2(24, -15), FireDirection);
-        float rotation = 360 * FireDirection * FireComponent.GetProjectileFacing(this);
+        float speedX = 360 * FireDirection * FireComponent.GetProjectileFacing(this);
         FireComponent.CreateProjectilePosition(this, null,
             GetGroundHeight(muzzle.Y) - groundHeight, muzzle,
-            new Vector2(rotation, 0), _pea, GroundMask, camp);
+            new Vector2(speedX, 0), _pea, GroundMask, camp);
     }
 
     void ShootBubble()

@@ -82,7 +82,7 @@ public partial class TowerDefensePlantPresentNG : TowerDefensePlant
         TowerDefensePacketConfig outcome = packets[(int)(GD.Randi() % (uint)packets.Count)];
         TowerDefenseCharacter drop = TowerDefensePlantPresentBox.SpawnReplacement(outcome, cell, targets[outcome], false, default(EconomyAccountId), true);
         if (!GodotObject.IsInstanceValid(drop)) return;
-        if (drop is TowerDefensePlant villager) villager.WakeUp();
+        if (drop is TowerDefensePlant plant) plant.WakeUp();
         // Only the host registers a sync id and sends the spawn to others.
         if (!Global.IsMultiplayerMode || !MultiPlayerManager.IsHost) return;
         TowerDefenseControlNew control = TowerDefenseManager.CurrentControl;

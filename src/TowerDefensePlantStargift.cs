@@ -48,7 +48,7 @@ public partial class TowerDefensePlantStargift : TowerDefensePlant
         if (GD.Randf() < ShootingStarsChance)
             packetList.Insert(0, ShootingStars);
 
-        var invinciblePresent = !UsesSandboxTeams && IsHypnotizedForSpawn;
+        var hypnotized = !UsesSandboxTeams && IsHypnotizedForSpawn;
         // The plant leaves the cell before any candidate is tried, so if no packet fits, the cell
         // ends up with no replacement.
         cell.RemoveCharacter(this);
@@ -59,7 +59,7 @@ public partial class TowerDefensePlantStargift : TowerDefensePlant
             var index = packetList[0] == ShootingStars ? 0 : GD.RandRange(0, packetList.Count - 1);
             var packetId = packetList[index];
             packetList.RemoveAt(index);
-            var replacementPacket = TowerDefensePlantPresentBox.CreateReplacementPacket(packetId, invinciblePresent);
+            var replacementPacket = TowerDefensePlantPresentBox.CreateReplacementPacket(packetId, hypnotized);
 
             if (TowerDefensePlantPresentBox.TryGetReplacementTarget(replacementPacket, cell, true, out var suppressedTarget))
             {
@@ -83,7 +83,7 @@ public partial class TowerDefensePlantStargift : TowerDefensePlant
                     var syncId = control.GetNextSyncId();
                     control.RegisterSyncCharacter(syncId, newPlant);
                     MultiPlayerManager.Instance.SendSpawnCharacterAt(packetId, gridPos.X, gridPos.Y, syncId,
-                        1.0, 1.0, invinciblePresent, 0.0, false, 0.0, 0.0, false, 0.0, "",
+                        1.0, 1.0, hypnotized, 0.0, false, 0.0, 0.0, false, 0.0, "",
                         TowerDefensePlantPresentBox.CreateReplacementSpawnState(suppressedTarget, true), "");
                 }
                 break;

@@ -549,9 +549,9 @@ public partial class TowerDefensePlantSuperWallnutMan : TowerDefensePlant, INetw
 
         // Accepts mask bits 1 or 16, or collision bit 16, the same bit ForceDiggerEmerge tests.
         int maskFlags = 1 | 16;
-        bool hasAirOrGlobalBomb = (target.instance.maskFlags & maskFlags) != 0;
+        bool onGroundOrUnderground = (target.instance.maskFlags & maskFlags) != 0;
         bool hitBelow = (target.instance.collisionFlags & 16) != 0;
-        return hasAirOrGlobalBomb || hitBelow;
+        return onGroundOrUnderground || hitBelow;
     }
 
     private void ForceDiggerEmerge(TowerDefenseCharacter target)

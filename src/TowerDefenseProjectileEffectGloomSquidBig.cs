@@ -32,11 +32,11 @@ public partial class TowerDefenseProjectileEffectGloomSquidBig : TowerDefensePro
 
 		AudioManager.Instance.AudioPlay("SplatNormal", AudioManagerEnum.TYPE.SFX);
 
-		Node2D worknode = TowerDefenseManager.GetCharacterNode();
+		Node2D characterNode = TowerDefenseManager.GetCharacterNode();
 
 		var node = GLOOM_SQUID_BIG_SPLATS_SCENE.Instantiate<TowerDefenseEffectParticlesOnce>();
 		node.objectId = ObjectManagerConfig.OBJECT.NOONE;
-		worknode.AddChild(node);
+		characterNode.AddChild(node);
 		node.Refresh();
 		node.gridPos = gridPos;
 
@@ -46,9 +46,9 @@ public partial class TowerDefenseProjectileEffectGloomSquidBig : TowerDefensePro
 		{
 			node.GlobalPosition = GlobalPosition - new Vector2(0, height);
 
-			Array<TowerDefenseCharacter> buff = new Array<TowerDefenseCharacter>();
+			Array<TowerDefenseCharacter> exclude = new Array<TowerDefenseCharacter>();
 
-			TowerDefenseExplode.CreateExplode(GlobalPosition - new Vector2(0, height), new Vector2(1.5f, 1.5f), Eventlist, buff, camp, collisionFlag);
+			TowerDefenseExplode.CreateExplode(GlobalPosition - new Vector2(0, height), new Vector2(1.5f, 1.5f), Eventlist, exclude, camp, collisionFlag);
 		}
 		else
 		{
@@ -56,9 +56,9 @@ public partial class TowerDefenseProjectileEffectGloomSquidBig : TowerDefensePro
 
 			node.GlobalPosition = targetPosition;
 
-			Array<TowerDefenseCharacter> buff = new Array<TowerDefenseCharacter>();
+			Array<TowerDefenseCharacter> exclude = new Array<TowerDefenseCharacter>();
 
-			TowerDefenseExplode.CreateExplode(targetPosition, new Vector2(1.5f, 1.5f), Eventlist, buff, camp, collisionFlag);
+			TowerDefenseExplode.CreateExplode(targetPosition, new Vector2(1.5f, 1.5f), Eventlist, exclude, camp, collisionFlag);
 		}
 
 

@@ -115,22 +115,22 @@ public partial class TowerDefenseSunIce : TowerDefenseSunBase
             campType: camp);
 
         // Haste friendly camp in range (1x1 around sun)
-        foreach (var objVar in TowerDefenseManager.Instance.GetCampFriendly(camp, true, true))
+        foreach (var characterVariant in TowerDefenseManager.Instance.GetCampFriendly(camp, true, true))
         {
-            var tdc = objVar.AsGodotObject() as TowerDefenseCharacter;
+            var character = characterVariant.AsGodotObject() as TowerDefenseCharacter;
             // The type test also rejects a null from the failed cast, so the member reads below
             // never see null.
-            if (tdc is not TowerDefensePlant
-                || tdc is TowerDefensePlantBowlingBase
-                || tdc.IsEffectImmune
-                || tdc.IsDie()
-                || tdc.isDestroy) continue;
+            if (character is not TowerDefensePlant
+                || character is TowerDefensePlantBowlingBase
+                || character.IsEffectImmune
+                || character.IsDie()
+                || character.isDestroy) continue;
             // Only characters with the lowest element flag bit set are hasted.
-            if ((tdc.instance.elementFlags & 1) == 0) continue;
+            if ((character.instance.elementFlags & 1) == 0) continue;
             // Only characters overlapping the single grid cell under the sun qualify.
-            if (!tdc.IsInGridArea(gridPos, Vector2I.One)) continue;
+            if (!character.IsInGridArea(gridPos, Vector2I.One)) continue;
 
-            tdc.BuffAdd(new TowerDefenseCharacterBuffOverallHaste
+            character.BuffAdd(new TowerDefenseCharacterBuffOverallHaste
             {
                 key = HasteKey,
                 timeScaleValue = HasteTimeScale,

@@ -153,9 +153,9 @@ public partial class TowerDefenseZombieJackGhost : TowerDefenseZombie, INetworkS
 
 			if (IsInsideComponentBattlefield)
 			{
-				// The local shadows the field. The setter runs only on a change.
-				bool _ghost = CheckGhost();
-				if (ghost != _ghost) ghost = _ghost;
+				// The setter runs only on a change.
+				bool shouldBeGhost = CheckGhost();
+				if (ghost != shouldBeGhost) ghost = shouldBeGhost;
 
 				ProcessHitBoxOverlaps();
 
@@ -470,25 +470,24 @@ public partial class TowerDefenseZombieJackGhost : TowerDefenseZombie, INetworkS
 
 	public bool CheckGhost()
 	{
-		bool _ghost = true;
-		// Any lit cell in the 3x3 block around gridPos reveals the ghost. The z here is a local
-		// grid offset, not the height field.
+		bool inDarkness = true;
+		// Any lit cell in the 3x3 block around gridPos reveals the ghost.
 		for (int x = -1; x <= 1; x++)
 		{
-			for (int z = -1; z <= 1; z++)
+			for (int dy = -1; dy <= 1; dy++)
 			{
-				TowerDefenseCellInstance mapCell = TowerDefenseManager.GetMapCell(gridPos + new Vector2I(x, z));
+				TowerDefenseCellInstance mapCell = TowerDefenseManager.GetMapCell(gridPos + new Vector2I(x, dy));
 				if (GodotObject.IsInstanceValid(mapCell) && mapCell.HasLight())
 				{
-					_ghost = false;
+					inDarkness = false;
 					break;
 				}
 			}
-			if (!_ghost)
+			if (!inDarkness)
 				break;
 		}
 
-		return _ghost;
+		return inDarkness;
 	}
 
 	private void StartBomb()

@@ -302,36 +302,36 @@ public partial class TowerDefenseZombieNormalWallnutZ : TowerDefenseZombie
         // spawns another.
         _deathSpawned = true;
         var logicalPos = GetLogicalGlobalPosition();
-        TowerDefenseZombie zombieCenter = TowerDefenseCharacter.CreateCharacter(
+        TowerDefenseZombie gargantuar = TowerDefenseCharacter.CreateCharacter(
             DeathGargantuarPacket,
             logicalPos,
             gridPos,
             groundHeight,
             this
             ) as TowerDefenseZombie;
-        if (zombieCenter == null)
+        if (gargantuar == null)
         {
             return;
         }
-        TowerDefenseCharacter.InheritSpawnCamp(zombieCenter, this, true);
+        TowerDefenseCharacter.InheritSpawnCamp(gargantuar, this, true);
         // The random rise time is also sent to peers, so their copy rises over the same 0.4 to 0.6
         // seconds.
         double riseTime = GD.RandRange(0.4, 0.6);
-        zombieCenter.Rise(riseTime, 0, true, true, 150, true);
+        gargantuar.Rise(riseTime, 0, true, true, 150, true);
         // 联机
         var currentControl = TowerDefenseManager.CurrentControl;
         if (Global.IsMultiplayerMode && MultiPlayerManager.IsHost
             && GodotObject.IsInstanceValid(currentControl))
         {
             int tSyncId = currentControl.GetNextSyncId();
-            currentControl.RegisterSyncCharacter(tSyncId, zombieCenter);
-            double hitpointScale = GetInheritedSpawnHitpointScale(zombieCenter);
+            currentControl.RegisterSyncCharacter(tSyncId, gargantuar);
+            double hitpointScale = GetInheritedSpawnHitpointScale(gargantuar);
             MultiPlayerManager.Instance.SendSpawnCharacterAt(
                 DeathGargantuarPacket,
                 gridPos.X, gridPos.Y,
                 tSyncId,
                 hitpointScale,
-                GetInheritedSpawnVisualScale(zombieCenter).X,
+                GetInheritedSpawnVisualScale(gargantuar).X,
                 IsHypnotizedForSpawn,
                 riseTime,
                 true,

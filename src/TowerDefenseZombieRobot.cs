@@ -91,11 +91,11 @@ public partial class TowerDefenseZombieRobot : TowerDefenseZombie
         over = true;
         ViewManager.Instance.CameraShake(
             new Vector2((float)GD.RandRange(-1, 1), (float)GD.RandRange(-1, 1)), 5.0, 0.05, 4);
-        var g = GetLogicalGlobalPosition();
+        var position = GetLogicalGlobalPosition();
         var explosion = TowerDefenseManager.CreateEffectParticlesOnce(RobotExplosionScene, gridPos);
-        explosion.GlobalPosition = g;
+        explosion.GlobalPosition = position;
         TowerDefenseManager.GetCharacterNode().AddChild(explosion);
-        TowerDefenseExplode.CreateExplode(g, new Vector2(0.25f, 0.25f), eventList,
+        TowerDefenseExplode.CreateExplode(position, new Vector2(0.25f, 0.25f), eventList,
             new Godot.Collections.Array<TowerDefenseCharacter>(), camp, -1, true, true, -1, 0);
         var count = 0;
         foreach (var node in GetTree().GetNodesInGroup(config.name))

@@ -97,14 +97,14 @@ public partial class TowerDefenseZombieZamboniFB : TowerDefenseZombie
     private bool ApplyPendingRestoreStage()
     {
         if (_pendingRestoreStage.Length == 0) return false;
-        string event_name = _pendingRestoreStage;
+        string restoreStage = _pendingRestoreStage;
         _pendingRestoreStage = "";
         // If the saved stage is already current, returning false lets the caller continue with
         // normal processing.
-        if (Stage == event_name) return false;
+        if (Stage == restoreStage) return false;
         // This blocks RequestDrive from sending ToDrive over the restore event.
         _driveRequested = true;
-        SendStateEvent(RestoreEvent(event_name));
+        SendStateEvent(RestoreEvent(restoreStage));
         return true;
     }
     public override void WalkProcessing(double delta)
@@ -309,9 +309,9 @@ public partial class TowerDefenseZombieZamboniFB : TowerDefenseZombie
         // manually.
         if (!TowerDefenseManager.TryCreateEffectSceneOnceFast(ZAMBONI_EXPLOSION, node, gridPos, position))
         {
-            var instance = TowerDefenseManager.CreateEffectParticlesOnce(ZAMBONI_EXPLOSION, gridPos);
-            instance.GlobalPosition = position;
-            node.AddChild(instance);
+            var particles = TowerDefenseManager.CreateEffectParticlesOnce(ZAMBONI_EXPLOSION, gridPos);
+            particles.GlobalPosition = position;
+            node.AddChild(particles);
         }
     }
 
