@@ -23,7 +23,7 @@ public partial class TowerDefenseCharacterBuffPoisoning : TowerDefenseCharacterB
 
     public override void Enter()
     {
-        if ((character.instance.unUseBuffFlags & 64) != 0)
+        if ((character.instance.unUseBuffFlags & (int)TowerDefenseEnum.CHARACTER_BUFF_FLAGS.POISONING) != 0)
         {
             character.buff.DeleteBuff("Poisoning");
             return;

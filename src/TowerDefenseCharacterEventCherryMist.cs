@@ -56,7 +56,7 @@ public partial class TowerDefenseCharacterEventCherryMist : TowerDefenseCharacte
 		double cherryTime, bool refreshTakesLongest)
 	{
 		// Damage still lands when this bit blocks the status.
-		if ((target.instance.unUseBuffFlags & 1024) != 0)
+		if ((target.instance.unUseBuffFlags & (int)TowerDefenseEnum.CHARACTER_BUFF_FLAGS.CHERRY) != 0)
 		{
 			return;
 		}

@@ -46,10 +46,11 @@ public partial class TowerDefenseCharacterEventPoisonBottleLand : TowerDefenseCh
         foreach (TowerDefenseCharacter target in targets)
         {
             // The rect query can return units from neighbouring cells. A plant counts only if it
-            // stands on this exact cell, belongs to another camp, is alive and has mask bit 1 set.
+            // stands on this exact cell, belongs to another camp, is alive and has the ground mask
+            // bit set.
             if (target is not TowerDefensePlant || target.camp == sourceCamp ||
                 target.gridPos != gridPos || target.die || target.isDestroy ||
-                (target.instance.maskFlags & 1) == 0)
+                (target.instance.maskFlags & (int)TowerDefenseEnum.CHARACTER_COLLISION_FLAGS.GROUND_CHARACTRE) == 0)
             {
                 continue;
             }

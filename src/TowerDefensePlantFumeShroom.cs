@@ -56,7 +56,7 @@ public partial class TowerDefensePlantFumeShroom : TowerDefensePlant, INetworkSp
 	void INetworkSpawnStateReceiver.ImportNetworkSpawnState(Godot.Collections.Dictionary data)
 	{
 		// Only switches the form on. A missing or false key leaves the current form.
-		if (data.GetValueOrDefault("power_shroom_form", false).AsBool())
+		if (data.GetValueOrDefault(TowerDefensePlantPowerShroom.FormSpawnKey, false).AsBool())
 		{
 			ApplyPowerShroomForm();
 		}
@@ -209,7 +209,7 @@ public partial class TowerDefensePlantFumeShroom : TowerDefensePlant, INetworkSp
 		}
 		if (_form.penetrateNum != 0)
 		{
-			projectileConfig.fireMethodFlags |= 4;
+			projectileConfig.fireMethodFlags |= (int)TowerDefenseEnum.PROJECTILE_FIRE_METHOD_FLAG.PENETRATE;
 			projectileConfig.penetrateNum = _form.penetrateNum;
 		}
 		bool isZombie = camp == TowerDefenseEnum.CHARACTER_CAMP.ZOMBIE;

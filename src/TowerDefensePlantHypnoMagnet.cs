@@ -39,9 +39,9 @@ public partial class TowerDefensePlantHypnoMagnet : TowerDefensePlant
 
 	public override bool TryConsumeAttack(TowerDefenseCharacter character, string type, double num)
 	{
-		// Only a positive Eat by a live, enemy, non-boss zombie without immunities or buff flag 8
-		// is consumed, and only on the authority side.
-		if (!TowerDefenseManager.HasGameplayAuthority || _over || IsDie() || instance.sleep || type != "Eat" || num <= 0.0 || !(character is TowerDefenseZombie) || !GodotObject.IsInstanceValid(character) || character.IsDie() || character.camp == camp || character.IsHardControlImmune || character.IsEffectImmune || character.instance.zombiePhysique == TowerDefenseEnum.ZOMBIE_PHYSIQUE.BOSS || (character.instance.unUseBuffFlags & 8) != 0)
+		// Only a positive Eat by a live, enemy, non-boss zombie without immunities or the HYPNOSES
+		// buff flag is consumed, and only on the authority side.
+		if (!TowerDefenseManager.HasGameplayAuthority || _over || IsDie() || instance.sleep || type != "Eat" || num <= 0.0 || !(character is TowerDefenseZombie) || !GodotObject.IsInstanceValid(character) || character.IsDie() || character.camp == camp || character.IsHardControlImmune || character.IsEffectImmune || character.instance.zombiePhysique == TowerDefenseEnum.ZOMBIE_PHYSIQUE.BOSS || (character.instance.unUseBuffFlags & (int)TowerDefenseEnum.CHARACTER_BUFF_FLAGS.HYPNOSES) != 0)
 		{
 			return false;
 		}

@@ -143,7 +143,7 @@ public partial class TowerDefensePlantScaredyShroom : TowerDefensePlant, INetwor
     {
         // This can only switch the brave state on. A false or missing flag leaves the current
         // state unchanged.
-        if (data.GetValueOrDefault("power_shroom_form", false).AsBool())
+        if (data.GetValueOrDefault(TowerDefensePlantPowerShroom.FormSpawnKey, false).AsBool())
         {
             ApplyPowerShroomForm();
         }

@@ -125,8 +125,8 @@ public partial class TowerDefenseSunIce : TowerDefenseSunBase
                 || character.IsEffectImmune
                 || character.IsDie()
                 || character.isDestroy) continue;
-            // Only characters with the lowest element flag bit set are hasted.
-            if ((character.instance.elementFlags & 1) == 0) continue;
+            // Only characters with the Water element flag set are hasted.
+            if ((character.instance.elementFlags & (int)TowerDefenseCharacterConfig.ElementFlags.Water) == 0) continue;
             // Only characters overlapping the single grid cell under the sun qualify.
             if (!character.IsInGridArea(gridPos, Vector2I.One)) continue;
 

@@ -31,7 +31,7 @@ public partial class TowerDefenseZombieBedHypno : TowerDefenseZombie
         if (IsBrainTarget(contact) || contact is TowerDefenseItem or TowerDefenseGravestone) { attackComponent.SmashAttackCell(config.smashAttack); return; }
         if (!_contacts.Add(contact)) return;
         contact = attackComponent.GetContactSpike(contact) ?? contact;
-        if ((contact.instance.physiqueTypeFlags & 16) != 0)
+        if ((contact.instance.physiqueTypeFlags & CharacterPhysiqueType.Armor) != 0)
         {
             if (contact.instance.spikeHurt != -1)
                 attackComponent.HurtContactSpike(contact, contact.instance.spikeHurt);
@@ -54,7 +54,7 @@ public partial class TowerDefenseZombieBedHypno : TowerDefenseZombie
     }
     private static bool IsHypnosisBlocked(TowerDefenseCharacter target)
     {
-        if ((target.instance.unUseBuffFlags & 8) != 0 ||
+        if ((target.instance.unUseBuffFlags & (int)TowerDefenseEnum.CHARACTER_BUFF_FLAGS.HYPNOSES) != 0 ||
            target.instance.hologram ||
            target.instance.shieldValue > 0)
             return true;

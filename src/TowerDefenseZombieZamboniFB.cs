@@ -192,7 +192,7 @@ public partial class TowerDefenseZombieZamboniFB : TowerDefenseZombie
     {
         attackComponent.target = target;
         // Targets with this flag bit burst the wheels instead of being smashed.
-        bool spiked = (target.instance.physiqueTypeFlags & 16) != 0;
+        bool spiked = (target.instance.physiqueTypeFlags & CharacterPhysiqueType.Armor) != 0;
         _puncturedThisHit = false;
         if (spiked)
         {
