@@ -75,7 +75,7 @@ public partial class TowerDefenseControlNew : Node2D
         {
             foreach (var pair in config.featureData)
             {
-                string name = pair.Key.ToString();
+                string name = pair.Key;
                 var feature = CreateByName<TowerDefenseBattleFeature>("TowerDefenseBattleFeature" + name);
                 if (feature == null)
                 {
@@ -87,8 +87,8 @@ public partial class TowerDefenseControlNew : Node2D
             }
             foreach (var pair in config.featureData)
             {
-                if (featureDictionary.TryGetValue(pair.Key.ToString(), out var feature))
-                    feature.Init((Godot.Collections.Dictionary)pair.Value);
+                if (featureDictionary.TryGetValue(pair.Key, out var feature))
+                    feature.Init(pair.Value);
             }
         }
         // Grid metrics come from the map feature and are needed by the features' GameInit.

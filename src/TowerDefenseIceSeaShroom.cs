@@ -36,7 +36,7 @@ public partial class TowerDefenseIceSeaShroom : TowerDefensePlant
             }
             if (fireComponent is { IsReleased: false })
             {
-                fireComponent.fireNum = (int)value;
+                fireComponent.fireNum = value;
             }
         }
     }

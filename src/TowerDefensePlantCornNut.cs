@@ -225,7 +225,7 @@ public partial class TowerDefensePlantCornNut : TowerDefensePlant
     {
         // Refresh the slot so the marker reflects the current animation frame before its position
         // is read.
-        if (((Node)marker).GetParent() is AdobeAnimateSlot slot) slot.Update();
+        if (marker.GetParent() is AdobeAnimateSlot slot) slot.Update();
         Vector2 start = GetLogicalGlobalPosition(marker);
         FireComponent.CreateProjectilePosition<TowerDefensePlantCornNut>(this, null,
             GetGroundHeight(start.Y) - groundHeight, start, new Vector2(300, 0), data,

@@ -83,12 +83,9 @@ public partial class TowerDefensePlantCornRotater : TowerDefensePlant
     public void FireVolley(ulong randomSeed)
     {
         // The same seed gives the same projectile data and spread, so a volley can be reproduced.
-        var fireRand = new RandomNumberGenerator{
+        using var rand = new RandomNumberGenerator{
             Seed = randomSeed,
         };
-
-
-        using var rand = fireRand;
         //创建子弹数据
         var projectileData = _fireComponent.fireCheckList[0].projectile.GetProjectile(rand);
         //发射玉米

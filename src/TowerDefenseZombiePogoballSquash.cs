@@ -712,8 +712,7 @@ public partial class TowerDefenseZombiePogoballSquash : TowerDefenseZombie
     public override void DamagePointReach(string damagePointName)
     {
         base.DamagePointReach(damagePointName);
-        var dmp = damagePointName;
-        if (dmp == "Head")
+        if (damagePointName == "Head")
         {
             if (GodotObject.IsInstanceValid(_squashHead))
             {

@@ -295,7 +295,7 @@ public partial class TowerDefenseZombieZamboniFB : TowerDefenseZombie
             if (!GodotObject.IsInstanceValid(characters) || characters.IsQueuedForDeletion()) { rider.Free(); return; }
             characters.AddChild(rider);
             if (hypnotized) rider.EnsureSpawnHypnosis(true);
-            ((Node)rider as TowerDefenseZombie)?.WalkReady();
+            (rider as TowerDefenseZombie)?.WalkReady();
             TowerDefenseManager.PublishSpawnedCharacter("ZombieFootball", rider, true, rider.groundHeight, false, "", new Godot.Collections.Dictionary { ["walk_ready_after_spawn"] = true });
         }).CallDeferred();
     }
