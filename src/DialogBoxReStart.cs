@@ -26,12 +26,12 @@ public partial class DialogBoxReStart : DialogPopup
 			MultiPlayerManager.Instance.RestartBattle();
 			return;
 		}
-		var tdNew = TowerDefenseManager.Instance?.currentControl;
+		var control = TowerDefenseManager.Instance?.currentControl;
 		// A freed control or a level with no name skips the progress deletion, but the scene still
 		// reloads.
-		var levelName = IsInstanceValid(tdNew) ? tdNew.levelConfig?.name : null;
+		var levelName = IsInstanceValid(control) ? control.levelConfig?.name : null;
 		if (!string.IsNullOrEmpty(levelName))
-			GameSaveManager.Instance.DeleteLevelProgress(levelName, tdNew.ModLevelIdentity);
+			GameSaveManager.Instance.DeleteLevelProgress(levelName, control.ModLevelIdentity);
 		else
 			GD.PushWarning("[ReStart] 缺少当前关卡信息，跳过进度清理直接重载。");
 		// The dialog sits under the DialogManager autoload, which outlives the reloaded battle.
@@ -44,8 +44,8 @@ public partial class DialogBoxReStart : DialogPopup
 	/// </summary>
 	public void FalseButtonPressed()
 	{
-		var tdNew = TowerDefenseManager.Instance?.currentControl;
-		if (IsInstanceValid(tdNew)) tdNew.SetPause(false);
+		var control = TowerDefenseManager.Instance?.currentControl;
+		if (IsInstanceValid(control)) control.SetPause(false);
 		CloseDialog();
 	}
 }

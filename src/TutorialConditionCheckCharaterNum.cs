@@ -34,22 +34,22 @@ public partial class TutorialConditionCheckCharaterNum : TutorialConditionConfig
 	}
 	public override bool Step()
 	{
-		var _tower = TowerDefenseManager.Instance;
-		var _arr = _tower.GetCharacterFromName(characterName);
+		var manager = TowerDefenseManager.Instance;
+		var characters = manager.GetCharacterFromName(characterName);
 
 		// Only the five exact operator strings match; any other method leaves Step false forever.
 		switch (method)
 		{
 			case ">":
-				return _arr.Count > num;
+				return characters.Count > num;
 			case ">=":
-				return _arr.Count >= num;
+				return characters.Count >= num;
 			case "==":
-				return _arr.Count == num;
+				return characters.Count == num;
 			case "<":
-				return _arr.Count < num;
+				return characters.Count < num;
 			case "<=":
-				return _arr.Count <= num;
+				return characters.Count <= num;
 		}
 
 		return false;

@@ -28,12 +28,12 @@ public partial class TutorialConditionCheckSunCollect : TutorialConditionConfig
 	{
 		base.Enter();
 
-		var _sunFeatre = TowerDefenseManager.Instance.GetSunFeature();
+		var sunFeature = TowerDefenseManager.Instance.GetSunFeature();
 		// Without a valid sun feature nothing is counted and Step stays false while num is above
 		// 0.
-		if (GodotObject.IsInstanceValid(_sunFeatre))
+		if (GodotObject.IsInstanceValid(sunFeature))
 		{
-			_sunFeatre.OnSunCollect += SunCollect;
+			sunFeature.OnSunCollect += SunCollect;
 		}
 
 		return;
@@ -42,8 +42,8 @@ public partial class TutorialConditionCheckSunCollect : TutorialConditionConfig
 	{
 		return currentNum >= num;
 	}
-	public void SunCollect(long _sun)
+	public void SunCollect(long amount)
 	{
-		currentNum += _sun;
+		currentNum += amount;
 	}
 }

@@ -195,9 +195,9 @@ namespace DALVEVAN.ModEditor.ScriptEditor
                 tempPath = "";
                 return true;
             }
-            catch (Exception error_)
+            catch (Exception exception)
             {
-                error = error_.Message;
+                error = exception.Message;
                 // The kind is still None only when an exception was thrown. If the target's
                 // existence no longer matches the snapshot, this is reported as a conflict rather
                 // than a plain IO error.
