@@ -12,8 +12,7 @@ public partial class UnlockConditionPacketBankCategoryPacketUnlockNumConfig : Un
     public override bool Check()
     {
         var packetBank = TowerDefenseManager.GetPacketBankData(packetBankName);
-        // Local count shadows the exported minimum; the final check reads this.num.
-        int num = 0;
+        int unlocked = 0;
         if (IsInstanceValid(packetBank))
         {
             var array = packetBank.GetCategory(category);
@@ -22,12 +21,12 @@ public partial class UnlockConditionPacketBankCategoryPacketUnlockNumConfig : Un
                 var packetName = (string)data;
                 if (GameSaveManager.Instance.GetTowerDefensePacketValue(packetName).GetValueOrDefault("Unlock", false).AsBool())
                 {
-                    num++;
+                    unlocked++;
                 }
             }
         }
         // A missing bank leaves the count at 0, so this passes only when the minimum is 0 or
         // below.
-        return num >= this.num;
+        return unlocked >= num;
     }
 }
