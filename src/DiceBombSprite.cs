@@ -14,6 +14,6 @@ public partial class DiceBombSprite : AdobeAnimateSpriteBase
             return;
         }
         // 每帧在基准偏移上叠加 [-1, 1] 的随机偏移 / Each frame, add a random [-1, 1] offset to the base offset
-        offset = new Vector2(-40, -40) + new Vector2((float)(GD.Randf() * 2 - 1), (float)(GD.Randf() * 2 - 1));
+        offset = new Vector2(-40, -40) + new Vector2(GD.Randf() * 2 - 1, GD.Randf() * 2 - 1);
     }
 }

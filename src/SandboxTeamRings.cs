@@ -71,7 +71,7 @@ public partial class SandboxTeamRings : Node2D
             image.Decompress();
 
         var used = image.GetUsedRect();
-        var size = (Vector2)texture.GetSize();
+        var size = texture.GetSize();
         // Maps the opaque pixel rect into the quad's unit space, centred on the origin. For
         // example, a 100 px wide texture that is opaque from x 10 to 90 gives position -0.4 and
         // size 0.8.

@@ -411,8 +411,8 @@ public partial class ZenGardenScreen : Control
             if (count.Text != text)
             {
                 count.Text = text;
-                ((Control)count).AddThemeFontSizeOverride("font_size", Math.Min(16,
-                    (int)(16 * ((Control)count).Size.X / Math.Max(1, ((Control)count).GetThemeFont("font").GetStringSize(text, HorizontalAlignment.Left, -1, 16).X))));
+                count.AddThemeFontSizeOverride("font_size", Math.Min(16,
+                    (int)(16 * count.Size.X / Math.Max(1, count.GetThemeFont("font").GetStringSize(text, HorizontalAlignment.Left, -1, 16).X))));
             }
         }
         RefreshSnailInteraction();
