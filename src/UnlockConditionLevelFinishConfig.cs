@@ -23,7 +23,6 @@ public partial class UnlockConditionLevelFinishConfig : UnlockConditionBaseConfi
 		}
 
 		// A missing "Key" entry or "Finish" value reads as 0, so only a positive Finish counts.
-		var _unlocked = GameSaveManager.Instance.GetLevelValue(levelSaveKey).GetValueOrDefault("Key", new Godot.Collections.Dictionary()).AsGodotDictionary().GetValueOrDefault("Finish", 0d).AsDouble() > 0;
-		return _unlocked;
+		return GameSaveManager.Instance.GetLevelValue(levelSaveKey).GetValueOrDefault("Key", new Godot.Collections.Dictionary()).AsGodotDictionary().GetValueOrDefault("Finish", 0d).AsDouble() > 0;
 	}
 }
