@@ -33,9 +33,9 @@ public partial class TowerDefensePlantHypnoBean : TowerDefensePlant
             targetZombie.WakeUp();
             if (targetZombie.camp != camp)
             {
-                // Only the targeted zombie can drop sun: bit 8 of unUseBuffFlags must be clear and
-                // it must have no SpecialHelmet.
-                if ((targetZombie.instance.unUseBuffFlags & 8) == 0
+                // Only the targeted zombie can drop sun: the HYPNOSES flag of unUseBuffFlags must be
+                // clear and it must have no SpecialHelmet.
+                if ((targetZombie.instance.unUseBuffFlags & (int)TowerDefenseEnum.CHARACTER_BUFF_FLAGS.HYPNOSES) == 0
                     && !targetZombie.instance.ArmorHas("SpecialHelmet"))
                     BrainSunCreate(targetZombie.GetLogicalGlobalPosition(), 100);
                 targetZombie.Hypnoses();
