@@ -597,7 +597,7 @@ public partial class ZenGardenScreen : Control
                 $"res://Asset/Anime/Effect/ZenGarden/{folder}/{folder}.tscn", "Use", _canvas, _canvas, Vector2.Zero, .8f, false);
             effect.ZIndex = 60;
             // Animation speed is normalised to 60 frames a second; 30 fps data gives timeScale 2.
-            effect.timeScale = 60 / effect.flashAnimeData.frameRate;
+            effect.timeScale = ZenGardenAnimation.ToolFrameRate / effect.flashAnimeData.frameRate;
             _careEffects.Add(tool, effect);
             effect.OnAnimeCompleted += _ => FinishCareEffect(tool);
             RestCareEffect(tool);
@@ -1073,7 +1073,7 @@ public partial class ZenGardenScreen : Control
                 "Water", _canvas, _canvas, Vector2.Zero, .8f, false)
         };
         action.Can.ZIndex = 60;
-        action.Can.timeScale = 60 / action.Can.flashAnimeData.frameRate;
+        action.Can.timeScale = ZenGardenAnimation.ToolFrameRate / action.Can.flashAnimeData.frameRate;
         action.Can.OnAnimeCompleted += clip =>
         {
             // Completion commits only for a can that still holds targets.

@@ -82,7 +82,7 @@ public partial class ZenGardenWisdom : Control
         ShowHeight(1);
         _food = ZenGardenAnimation.CreateEffect("res://Asset/Anime/Effect/ZenGarden/TreeFood/TreeFood.tscn", "Use", this, this, new Vector2(340f, 300f));
         _food!.ZIndex = 60;
-        _food.timeScale = 60.0 / _food.flashAnimeData.frameRate;
+        _food.timeScale = ZenGardenAnimation.ToolFrameRate / _food.flashAnimeData.frameRate;
         // This forwards only to the callback set by Feed. ClearFeeding nulls it, so a stale
         // completion does nothing.
         _food.OnAnimeCompleted += _ => _feedingComplete?.Invoke();
