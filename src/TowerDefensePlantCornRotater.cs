@@ -47,7 +47,7 @@ public partial class TowerDefensePlantCornRotater : TowerDefensePlant
         //获取组件
         _fireComponent = componentManager.GetRuntime<FireComponent>("character.fire");
         //同步射击间隔
-        _fireComponent.fireInterval = (float)_fireInterval;
+        fireInterval = _fireInterval;
         //绑定方法
         _fireComponent.OnFireVolley += FireVolley;
     }
